@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace PelneTor.Discover.ViewModels
+{
+    public class DeleteKeysSuccessViewModel : ReactiveObject
+    {
+    }
+}

@@ -1,0 +1,515 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Media;
+using PelneTor.Discover.ViewModels.SpaceRocks;
+using Evvofen.ObvoRa.Devices.Configuration;
+using Evvofen.ObvoRa.Devices.Dante.Keiga.EQ;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+
+namespace PelneTor.Discover.ViewModels.Outputs.EQ
+{
+    public class EQBandViewModel : ReactiveObject
+    {
+        private readonly ObservableAsPropertyHelper<double?> _bandwidthHelper;
+        private readonly ObservableAsPropertyHelper<EQFilterClasses?> _filterClassHelper;
+        private readonly ObservableAsPropertyHelper<FilterTypes> _filterTypesHelper;
+        private readonly ObservableAsPropertyHelper<double?> _gainHelper;
+        private readonly ObservableAsPropertyHelper<Color> _idColorHelper;
+        private readonly ObservableAsPropertyHelper<int?> _slopeHelper;
+        private readonly ObservableAsPropertyHelper<double?> _shelfSlopeHelper;
+        private readonly SemaphoreSlim _bandCommandLock = new SemaphoreSlim(1, 1);
+
+        private async Task ExecuteBandCommandAsync(Func<Task> command)
+        {
+            await _bandCommandLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await command().ConfigureAwait(false);
+            }
+            finally
+            {
+                _bandCommandLock.Release();
+            }
+        }
+
+        public MultiDeviceViewModel<IEQCurveBand> MultiViewModel { get; }
+
+        public static readonly Color[] IdColors = new[]
+        {
+            #region Existing Colors from Bands 0–11
+            Color.FromArgb(255, 9, 134, 219),
+            Color.FromArgb(255, 134, 6, 0),
+            Color.FromArgb(255, 5, 91, 150),
+            Color.FromArgb(255, 216, 36, 1),
+            Color.FromArgb(255, 11, 173, 181),
+            Color.FromArgb(255, 198, 89, 14),
+            Color.FromArgb(255, 4, 126, 132),
+            Color.FromArgb(255, 239, 158, 15),
+            Color.FromArgb(255, 105, 0, 196),
+            Color.FromArgb(255, 9, 132, 35),
+            Color.FromArgb(255, 193, 3, 226),
+            Color.FromArgb(255, 94, 211, 17),
+            #endregion
+        };
+
+        public int MinimumGain => -12;
+        public int MaximumGain => 12;
+
+        public bool LiveCommunication { get; }
+        public bool CanEditClass { get; }
+        public bool CanEditType { get; }
+
+        
+        internal IEQCurveBand RepresentativeBand { get; }
+        private EQViewModel Parent { get; }
+
+        [Reactive]
+        public bool Enabled { get; set; }
+        [Reactive]
+        public int? RawSlope { get; set; }
+        [Reactive]
+        public double? RawShelfSlope { get; set; }
+        [Reactive]
+        public string FilterClassString { get; set; }
+        [Reactive]
+        public double? RawBandwidth { get; set; }
+        [Reactive]
+        public double? RawGain { get; set; }
+        [Reactive]
+        public string FilterTypesString { get; set; }
+        public int? Slope
+        {
+            get => _slopeHelper.Value;
+            set => RawSlope = value;
+        }
+        public double? ShelfSlope
+        {
+            get => _shelfSlopeHelper.Value;
+            set => RawShelfSlope = value;
+        }
+
+        [Reactive]
+        public int? CenterFrequency { get; set; }
+        public Color IdColor => _idColorHelper.Value;
+
+        public int Index { get; }
+        public EQFilterClasses? FilterClass => _filterClassHelper.Value;
+        public double? Bandwidth
+        {
+            get => _bandwidthHelper.Value;
+            set
+            {
+                if (value.HasValue)
+                {
+                    RawBandwidth = Math.Round(value.Value, 2);
+                }
+                else
+                {
+                    RawBandwidth = null;
+                }
+            }
+        }
+        public double? Gain
+        {
+            get => _gainHelper.Value;
+            set
+            {
+                if (value.HasValue)
+                {
+                    RawGain = Math.Round(value.Value, 2);
+                }
+                else
+                {
+                    RawGain = null;
+                }
+            }
+        }
+
+        public FilterTypes Type => _filterTypesHelper.Value;
+        [Reactive]
+        public string DisplayString { get; set; }
+
+        public List<string> AvailableTypes { get; }
+        public List<string> AvailableClasses { get; }
+        public List<int> AvailableSlopes { get; }
+
+        public bool IsEnabled { get; internal set; }
+
+        public void ApplyTo(IEQCurveBand band)
+        {
+            if (CenterFrequency.HasValue) band.CenterFrequency = CenterFrequency.Value;
+            if (FilterClass.HasValue) band.FilterClass = FilterClass.Value;
+
+            band.FilterType = Type;
+
+            band.IsBypassed = !Enabled;
+
+            if (band is IParametricEQFilter peq)
+            {
+                if (Bandwidth.HasValue) peq.Bandwidth = Bandwidth.Value;
+                if (Gain.HasValue) peq.Gain = Gain.Value;
+                return;
+            }
+            else if (band is KeigaShelfPassFilterU shelf)
+            {
+                if (Gain.HasValue) shelf.Gain = Gain.Value;
+                if (ShelfSlope.HasValue) shelf.ShelfSlope = ShelfSlope.Value;
+                return;
+            }
+            else if (band is IEQPassFilter pass)
+            {
+                if (Slope.HasValue) pass.Slope = Slope.Value;
+            }
+        }
+
+
+        public event EventHandler<bool> RenderRequested;
+
+        public void MergeFrom(EQBandViewModel band)
+        {
+            FilterTypesString = band.FilterTypesString;
+            RawGain = band.Gain;
+            RawSlope = band.Slope;
+            RawShelfSlope = band.ShelfSlope;
+            FilterClassString = band.FilterClassString;
+            RawBandwidth = band.Bandwidth;
+            CenterFrequency = band.CenterFrequency;
+            Enabled = band.Enabled;
+        }
+
+        public void LoadFrom(IEQCurveBand loadedBand)
+        {
+            CenterFrequency = (int)loadedBand.CenterFrequency;
+            FilterClassString = loadedBand.FilterClass.ToString();
+            FilterTypesString = loadedBand.FilterType.ToString();
+            Enabled = !loadedBand.IsBypassed.GetValueOrDefault();
+
+            if (loadedBand is KeigaShelfPassFilterU shelfFilter)
+            {
+                ShelfSlope = shelfFilter.ShelfSlope;
+                Gain = shelfFilter.Gain;
+            }
+            else if (loadedBand is IParametricEQFilter peq)
+            {
+                Bandwidth = peq.Bandwidth;
+                Gain = peq.Gain;
+            }
+            else if (loadedBand is IEQPassFilter ieq)
+            {
+                Slope = ieq.Slope;
+            }
+        }
+
+        #region private
+        private async Task WriteBandAsync(IEQCurveBand band)
+        {
+            await band.SetIsBypassedAsync(!Enabled);
+
+            if (CenterFrequency.HasValue) await band.SetCenterFrequencyAsync(CenterFrequency.Value);
+
+            if (band is KeigaShelfPassFilterU shelf)
+            {
+                if (Gain.HasValue) await shelf.SetGainAsync(Gain.Value);
+                if (ShelfSlope.HasValue) await shelf.SetShelfSlopeAsync(ShelfSlope.Value);
+            }
+            else if (band is IEQPassFilter pass)
+            {
+                if (Slope.HasValue) await pass.SetSlopeAsync(Slope.Value);
+                if (CenterFrequency.HasValue) await pass.SetCenterFrequencyAsync(CenterFrequency.Value);
+            }
+            else if (band is IParametricEQFilter param)
+            {
+                if (Bandwidth.HasValue) await param.SetBandwidthAsync(Bandwidth.Value);
+                if (Gain.HasValue) await param.SetGainAsync(Gain.Value);
+            }
+        }
+
+        private double? CoerceBandwidth((double? Bandwidth, FilterTypes type) tuple)
+        {
+            var (Bandwidth, type) = tuple;
+
+            switch (type)
+            {
+                case FilterTypes.SingleSlopeShelvingHighpass:
+                case FilterTypes.Notch:
+                    if (Bandwidth < 0.1)
+                    {
+                        this.Bandwidth = 0.1;
+                        return 0.1;
+                    }
+                    else if (Bandwidth < 0)
+                    {
+                        Bandwidth *= -1;
+                    }
+                    else if (Bandwidth > 40)
+                    {
+                        Bandwidth = 40;
+                    }
+                    return Bandwidth;
+            }
+
+            return null;
+        }
+
+        private double? CoerceGain((double? Gain, FilterTypes type) tuple)
+        {
+            var (Gain, type) = tuple;
+
+            switch (type)
+            {
+                case FilterTypes.SingleSlopeShelvingHighpass:
+                    return Math.Max(Math.Min(Gain ?? 0, MaximumGain), MinimumGain);
+                case FilterTypes.Notch:
+                    return Math.Max(Math.Min(Gain ?? 0, 0), MinimumGain);
+                case FilterTypes.KeigaShelfPass:
+                    return Math.Max(Math.Min(Gain ?? 0, MaximumGain), MinimumGain);
+                case FilterTypes.SingleSlopeShelvingLowpass:
+                    return Math.Max(Math.Min(Gain ?? 0, MaximumGain), MinimumGain);
+                case FilterTypes.None:
+                    return 0;
+            }
+
+            return null;
+        }
+
+        private void RequestRender(IReactivePropertyChangedEventArgs<IReactiveObject> _)
+        {
+            RenderRequested?.Invoke(this, false);
+        }
+
+        private void ApplyTypeDefaults(FilterTypes t)
+        {
+            switch (t)
+            {
+                case FilterTypes.ParametricEQ:
+                    CenterFrequency ??= 1000;
+                    RawSlope ??= AvailableSlopes.FirstOrDefault();
+                    FilterClassString ??= AvailableClasses.FirstOrDefault();
+
+                    RawGain = null;
+                    RawBandwidth = null;
+
+                    break;
+                case FilterTypes.FixedFYShelvingLowpass:
+                    CenterFrequency ??= MinFreqHz;
+                    RawSlope ??= AvailableSlopes.FirstOrDefault();
+                    FilterClassString ??= AvailableClasses.FirstOrDefault();
+
+                    RawGain = null;
+                    RawBandwidth = null;
+                    break;
+                case FilterTypes.FixedFYShelvingHighpass:
+                    CenterFrequency ??= 14000;
+                    RawSlope ??= AvailableSlopes.FirstOrDefault();
+                    FilterClassString ??= AvailableClasses.FirstOrDefault();
+
+                    RawGain = null;
+                    RawBandwidth = null;
+                    break;
+                case FilterTypes.SingleSlopeShelvingLowpass:
+                    CenterFrequency ??= 140;
+                    RawSlope = null;
+
+                    RawShelfSlope ??= 1;
+                    FilterClassString ??= AvailableClasses.FirstOrDefault();
+
+                    RawGain ??= 0;
+                    RawBandwidth = null;
+
+                    break;
+                case FilterTypes.KeigaShelfPass:
+                    CenterFrequency ??= 3000;
+                    RawSlope = null;
+                    RawShelfSlope ??= 1;
+                    FilterClassString ??= AvailableClasses.FirstOrDefault();
+
+                    RawGain ??= 0;
+                    RawBandwidth = null;
+
+                    break;
+                case FilterTypes.SingleSlopeShelvingHighpass:
+                case FilterTypes.Notch:
+                    CenterFrequency ??= 8000;
+                    RawSlope = null;
+                    FilterClassString ??= AvailableClasses.FirstOrDefault();
+
+                    RawGain ??= 0;
+                    RawBandwidth ??= 1;
+                    break;
+
+
+                default:
+                    return;
+            }
+        }
+        private void ValidateFilterType(string s)
+        {
+            if (!AvailableTypes.Contains(s))
+                FilterTypesString = AvailableTypes.FirstOrDefault();
+        }
+
+        private void ValidateFilterClass(string s)
+        {
+            if (!AvailableClasses.Contains(s))
+                FilterClassString = AvailableClasses.FirstOrDefault();
+        }
+
+        private void ValidateSlope(int? s)
+        {
+            if (s.HasValue && !AvailableSlopes.Contains(s.Value))
+                RawSlope = AvailableSlopes.FirstOrDefault();
+        }
+
+        private const int MinFreqHz = 20;
+        private const int MaxFreqHz = 20000;
+        private const double MinShelfSlope = 0d;
+        private const double MaxShelfSlope = 2d;
+        private void ClampCenterFrequency(int? f)
+        {
+            if (f.HasValue)
+            {
+                if (f.Value > MaxFreqHz)
+                    CenterFrequency = MaxFreqHz;
+                else if (f.Value < MinFreqHz)
+                    CenterFrequency = MinFreqHz;
+            }
+        }
+
+        private async void SendSlope(int? s)
+        {
+            if (LiveCommunication)
+            {
+                if (RepresentativeBand is IEQPassFilter pass)
+                {
+                    if (s.HasValue)
+                    {
+                        try
+                        {
+                            var slope = s.Value;
+                            await ExecuteBandCommandAsync(() => pass.SetSlopeAsync(slope));
+                        }
+                        catch
+                        {
+                            Messages.SendError("Error setting slope");
+                        }
+                    }
+                }
+            }
+        }
+
+        private async void SendShelfSlope(double? s)
+        {
+            if (LiveCommunication)
+            {
+                if (RepresentativeBand is KeigaShelfPassFilterU shelf)
+                {
+                    if (s.HasValue)
+                    {
+                        try
+                        {
+                            var shelfSlope = s.Value;
+
+                            if (shelfSlope < MinShelfSlope) shelfSlope = MinShelfSlope;
+                            else if (shelfSlope > MaxShelfSlope) shelfSlope = MaxShelfSlope;
+
+                            await ExecuteBandCommandAsync(() => shelf.SetShelfSlopeAsync(shelfSlope));
+                        }
+                        catch
+                        {
+                            Messages.SendError("Error setting shelf slope");
+                        }
+                    }
+                }
+            }
+        }
+
+        private async void SendCenterFrequency(int? f)
+        {
+            if (LiveCommunication)
+                if (f.HasValue)
+                {
+                    try
+                    {
+                        var frequency = f.Value;
+                        await ExecuteBandCommandAsync(() => RepresentativeBand.SetCenterFrequencyAsync(frequency));
+                    }
+                    catch
+                    {
+                        Messages.SendError("Error setting center frequency");
+                    }
+                }
+        }
+
+        private async void SendGain(double? g)
+        {
+            if (LiveCommunication)
+            {
+                if (g.HasValue)
+                {
+                    try
+                    {
+                        var gain = g.Value;
+
+                        if (RepresentativeBand is IParametricEQFilter param)
+                        {
+                            await ExecuteBandCommandAsync(() => param.SetGainAsync(gain));
+                            return;
+                        }
+                        else if (RepresentativeBand is KeigaShelfPassFilterU shelf)
+                        {
+                            await ExecuteBandCommandAsync(() => shelf.SetGainAsync(gain));
+                            return;
+                        }
+                    }
+                    catch
+                    {
+                        Messages.SendError("Error setting gain");
+                    }
+                }
+            }
+        }
+
+        private async void SendBandwidth(double? b)
+        {
+            if (LiveCommunication)
+            {
+                if (RepresentativeBand is IParametricEQFilter param)
+                {
+                    if (b.HasValue)
+                    {
+                        try
+                        {
+                            var bandwidth = b.Value;
+                            await ExecuteBandCommandAsync(() => param.SetBandwidthAsync(bandwidth));
+                        }
+                        catch
+                        {
+                            Messages.SendError("Error setting bandwidth");
+                        }
+                    }
+                }
+            }
+        }
+
+        private async void SendEnabled(bool t)
+        {
+            if (LiveCommunication)
+            {
+                try
+                {
+                    RepresentativeBand.IsBypassed = !t;
+                    await ExecuteBandCommandAsync(() => RepresentativeBand.SaveAsync());
+                }
+                catch
+                {
+                    Messages.SendError("Error setting enabled");
+                }
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Reactive.Concurrency;
+using System.Reactive.Disposables;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using ReactiveUI;
+using Microsoft.VisualStudio.Threading;
+using PelneTor.Discover.ViewModels.Operations;
+using Evvofen.ObvoRa.Devices;
+
+namespace PelneTor.Discover.Views {
+	/// <summary>
+	/// Interaction logic for SetNetworkSettingsPopup.xaml
+	/// </summary>
+	public partial class SetNetworkSettingsPopup : ReactiveWindow<SetNetworkPropertiesViewModel>
+	{
+		public SetNetworkSettingsPopup(SetNetworkPropertiesViewModel vm)
+		{
+			InitializeComponent();
+			this.ViewModel = vm;
+
+			this.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+			this.WhenActivated(disposed => {
+
+				this.OneWayBind(ViewModel, x => x.IpAddress, x => x.IpAddressLabel.Content).DisposeWith(disposed);
+
+				this.OneWayBind(ViewModel, x => x.AddressingModes, x => x.AddressingModeBox.ItemsSource).DisposeWith(disposed);
+				this.OneWayBind(ViewModel, x => x.CanDhcp, x => x.AddressingModeBox.IsEnabled).DisposeWith(disposed);
+				this.BindCommand(ViewModel, x => x.SetIpAddressCommand, x => x.OkButton);
+
+				this.Bind(ViewModel, x => x.AddressingMode, x => x.AddressingModeBox.SelectedItem).DisposeWith(disposed);
+
+				this.Bind(ViewModel, x => x.NewIpAddress, x => x.StaticIpBox.Text).DisposeWith(disposed);
+				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.StaticIpBox.IsEnabled);
+
+				this.Bind(ViewModel, x => x.SubnetMask, x => x.SubnetMaskBox.Text).DisposeWith(disposed);
+				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.SubnetMaskBox.IsEnabled);
+
+				this.Bind(ViewModel, x => x.Gateway, x => x.DefaultGatewayBox.Text).DisposeWith(disposed);
+				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.DefaultGatewayBox.IsEnabled);
+
+				//Close on OK subscription
+				var executed = false;
+				ViewModel.SetIpAddressCommand.IsExecuting.Subscribe(x => {
+					if (executed && !x)
+						this.Close();
+					if (x && !executed)
+						executed = true;
+				});
+
+				//Close subscription
+				CloseButton.Click += (sender, args) => this.Close();
+
+			});
+
+			var toTest = ViewModel.RealDevice;
+			Task.Run(async () => {
+				if (toTest.SubnetMask == null)
+					await toTest.GetSubnetMaskAsync();
+				if(toTest.Gateway == null)
+					await toTest.GetGatewayAsync();
+
+				var mode = AddressingMode.Static;
+				if(toTest is IDhcpEnabled dhcp)
+				{
+					var dhcpEnabled = await dhcp.GetDhcpEnabledAsync();
+					mode = dhcpEnabled ? AddressingMode.Dhcp : AddressingMode.Static;
+				}
+
+				RxApp.MainThreadScheduler.Schedule(() => {
+					ViewModel.IpAddress = toTest.IP?.ToString();
+					ViewModel.NewIpAddress = ViewModel.IpAddress;
+					ViewModel.SubnetMask = toTest.SubnetMask?.ToString();
+					ViewModel.AddressingMode = mode;
+					ViewModel.Gateway = toTest.Gateway?.ToString();
+				});
+			}).Forget();
+		}
+
+		public SetNetworkSettingsPopup(): this(new SetNetworkPropertiesViewModel()) { }
+	}
+}

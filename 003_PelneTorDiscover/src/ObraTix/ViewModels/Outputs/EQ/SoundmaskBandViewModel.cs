@@ -1,0 +1,9 @@
+using ReactiveUI;
+
+namespace PelneTor.Discover.ViewModels.Outputs.EQ
+{
+    public abstract class SoundmaskBandViewModel : ReactiveObject
+    {
+        protected SoundmaskBandViewModel() { }
+    }
+}
