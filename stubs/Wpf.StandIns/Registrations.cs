@@ -1,0 +1,67 @@
+// Stand-in for ReactiveUI.WPF (not served here): the WPF activation and dependency-property change notification
+// that ReactiveUI registers from the assembly ReactiveUI.Wpf at start-up. The real package is used on Windows.
+using System.ComponentModel;
+using Expression = System.Linq.Expressions.Expression;
+using System.Reactive.Linq;
+using System.Windows;
+
+namespace ReactiveUI.Wpf
+{
+    public class Registrations : IWantsToRegisterStuff
+    {
+        public void Register(Action<Func<object>, Type> registerFunction)
+        {
+            registerFunction(() => new ActivationForViewFetcher(), typeof(IActivationForViewFetcher));
+            registerFunction(() => new DependencyObjectObservableForProperty(), typeof(ICreatesObservableForProperty));
+        }
+    }
+
+    /// <summary>A FrameworkElement view is active while it is loaded.</summary>
+    public class ActivationForViewFetcher : IActivationForViewFetcher
+    {
+        public int GetAffinityForView(Type view) => typeof(FrameworkElement).IsAssignableFrom(view) ? 10 : 0;
+
+        public IObservable<bool> GetActivationForView(IActivatableView view)
+        {
+            if (view is not FrameworkElement fe)
+            {
+                return Observable.Empty<bool>();
+            }
+
+            var loaded = Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(h => fe.Loaded += h, h => fe.Loaded -= h).Select(_ => true);
+            var unloaded = Observable.FromEventPattern<RoutedEventHandler, RoutedEventArgs>(h => fe.Unloaded += h, h => fe.Unloaded -= h).Select(_ => false);
+            return loaded.Merge(unloaded).StartWith(fe.IsLoaded).DistinctUntilChanged();
+        }
+    }
+
+    /// <summary>Change notification for dependency properties (e.g. a view's ViewModel).</summary>
+    public class DependencyObjectObservableForProperty : ICreatesObservableForProperty
+    {
+        public int GetAffinityForObject(Type type, string propertyName, bool beforeChanged = false) =>
+            typeof(DependencyObject).IsAssignableFrom(type) && Find(type, propertyName) != null ? 4 : 0;
+
+        public IObservable<IObservedChange<object, object>> GetNotificationForProperty(object sender, Expression expression, string propertyName, bool beforeChanged = false, bool suppressWarnings = false)
+        {
+            var descriptor = DependencyPropertyDescriptor.FromProperty(Find(sender.GetType(), propertyName), sender.GetType());
+            return Observable.Create<IObservedChange<object, object>>(observer =>
+            {
+                EventHandler handler = (_, _) => observer.OnNext(new ObservedChange<object, object>(sender, expression, default));
+                descriptor.AddValueChanged(sender, handler);
+                return () => descriptor.RemoveValueChanged(sender, handler);
+            });
+        }
+
+        private static DependencyProperty Find(Type type, string propertyName)
+        {
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                if (t.GetField(propertyName + "Property", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?.GetValue(null) is DependencyProperty dp)
+                {
+                    return dp;
+                }
+            }
+
+            return null;
+        }
+    }
+}
