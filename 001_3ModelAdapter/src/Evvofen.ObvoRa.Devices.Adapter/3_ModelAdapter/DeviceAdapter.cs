@@ -652,7 +652,7 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 		            device.IP = ip;
 
 		            return device; })),
-	            (DeviceTypes.T9032LVio, typeof(TitanT9064Lvio), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+	            (DeviceTypes.T9064LVio, typeof(TitanT9064Lvio), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9064Lvio();
 		            device.IP = ip;

@@ -1,0 +1,45 @@
+// Stand-in for the maker's Evvofen.ObvoRa library (not served): device classes of the Evvofen.ObvoRa.Devices namespace.
+namespace Evvofen.ObvoRa.Devices
+{
+    public class InboxX2 : DeviceBase { }
+    public class InboxR8 : DeviceBase { }
+    public class Aiolr1522 : DeviceBase { }
+    public class Bas1544 : DeviceBase { }
+    public class Ddc : DeviceBase { }
+    public class Srm : DeviceBase { }
+    public class AudioScienceSoundcard : DeviceBase { }
+    public class MS524 : DeviceBase { }
+
+    public class AtlasIPSpeaker : DeviceBase
+    {
+        public enum Option
+        {
+            _2wire,
+        }
+
+        public AtlasIPSpeaker(Option option)
+        {
+            SpeakerOption = option;
+        }
+
+        public Option SpeakerOption { get; }
+    }
+
+    // A CobraNet module (a device's CobraNet interface, or a CobraNet device of another maker).
+    public class GenericCobranetDevice : DeviceBase
+    {
+        public GenericCobranetDevice(int receiverCount, int transmitterCount)
+        {
+            ReceiverCount = receiverCount;
+            TransmitterCount = transmitterCount;
+        }
+
+        public int ReceiverCount { get; }
+        public int TransmitterCount { get; }
+    }
+
+    public class LI1516 : DeviceBase
+    {
+        public bool HasExpansion { get; set; }
+    }
+}
