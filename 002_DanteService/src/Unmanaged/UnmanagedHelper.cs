@@ -88,6 +88,11 @@ public static class UnmanagedHelper
 
     private static DapiException ToException(this AUD_STATUS errorCode) => new DapiException(errorCode, errorCode.GetErrorString());
 
+    internal static void AssertSuccess(AUD_STATUS result) => result.ThrowIfNotSuccess();
+
+    internal static void ThrowIfNot(this AUD_STATUS errorCode, AUD_STATUS success, [CallerFilePath] string? filePath = null, [CallerMemberName] string? memberName = null, [CallerLineNumber] int lineNumber = 0)
+        => ThrowIfNot(errorCode, new[] { success }, filePath, memberName, lineNumber);
+
     internal static void ThrowIfNot(this AUD_STATUS errorCode, AUD_STATUS[] exceptions, [CallerFilePath] string? filePath = null, [CallerMemberName] string? memberName = null, [CallerLineNumber] int lineNumber = 0)
     {
         if (!exceptions.Contains(errorCode))

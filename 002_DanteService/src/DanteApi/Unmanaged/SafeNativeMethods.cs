@@ -97,12 +97,13 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                         deviceName, (uint) client,
                         (uint) device);
                     UnmanagedHelper.ThrowIfNot(
-                        _conmon_client_send_control_message(device, client, messageClass, vendorID, body, bodySize,
-                            serverTimeout, ptr), new[]
+                        _conmon_client_send_control_message(client, ConmonResponseDelegate, out var requestId, deviceName, messageClass, vendorID, body, bodySize,
+                            ref serverTimeout), new[]
                         {
                             AUD_STATUS.AUD_SUCCESS,
                             AUD_STATUS.AUD_ERR_CONFLICT,
                         });
+                    Register(requestId, tcs);
 
                     var result = await tcs.Task.WithTimeout(ConmonMessageSendTimeout).ConfigureAwait(false);
                     return result;
@@ -207,11 +208,12 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                     }
                 }
 
-                UnmanagedHelper.ThrowIfNot(_dr_device_query_capabilities(device, CallbackDelegate, ptr), new[]
+                UnmanagedHelper.ThrowIfNot(_dr_device_query_capabilities(device, CallbackDelegate, out var requestId), new[]
                 {
                     AUD_STATUS.AUD_SUCCESS,
                     AUD_STATUS.AUD_ERR_CONFLICT,
                 }, null, null);
+                Register(requestId, tcs);
                 try
                 {
                     Logger.Verbose("Sending query_capabilities to {device_name} ({ip_address}), correlation id: {correlation_id}", deviceName,
@@ -247,11 +249,10 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
         {
             try
             {
-                using (var ignored = await AsyncDanteApiLocker.EnterAsync().ConfigureAwait(false))
-                {
-                }
+                await Task.Yield();
                 Logger.Verbose("{request_id} called back with {Result}", $"0x{requestID:x}", result);
-                var completion = MemoryCache.Default.Remove(requestID.ToString());
+                object completion;
+                lock (UnsolicitedResponses) if ((completion = MemoryCache.Default.Remove(requestID.ToString())) == null) UnsolicitedResponses.TryAdd(requestID, result);
                 if (completion is TaskCompletionSource<AUD_STATUS> tsc)
                 {
                     if (!tsc.TrySetResult(result))
@@ -262,13 +263,19 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                 else
                 {
                     Logger.Warning("{request_id} did not match an outgoing request", $"0x{requestID:x}");
-                    UnsolicitedResponses.TryAdd(requestID, result);
                 }
             }
             catch (Exception e)
             {
                 Logger.Exception(e);
             }
+        }
+
+        private static void Register(IntPtr requestID, TaskCompletionSource<AUD_STATUS> tcs)
+        {
+            lock (UnsolicitedResponses)
+                if (UnsolicitedResponses.TryRemove(requestID, out var result)) tcs.TrySetResult(result);
+                else MemoryCache.Default.Set(requestID.ToString(), tcs, CallbackPolicy);
         }
 
         internal static async Task dr_device_update_componentAsync(IntPtr device, string? deviceName,
@@ -293,11 +300,12 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                     }
                 }
 
-                UnmanagedHelper.ThrowIfNot(_dr_device_update_component(device, CallbackDelegate, ptr, component), new[]
+                UnmanagedHelper.ThrowIfNot(_dr_device_update_component(device, CallbackDelegate, out var requestId, component), new[]
                 {
                     AUD_STATUS.AUD_SUCCESS,
                     AUD_STATUS.AUD_ERR_CONFLICT,
                 }, null, null);
+                Register(requestId, tcs);
                 AUD_STATUS result;
                 try
                 {
@@ -466,12 +474,13 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                         }
 
                         UnmanagedHelper.ThrowIfNot(
-                            _dr_rxchannel_unsubscribe(device, rxChannel, CallbackDelegate,
-                                device), new[]
+                            _dr_rxchannel_unsubscribe(rxChannel, CallbackDelegate,
+                                out var requestId), new[]
                             {
                                 AUD_STATUS.AUD_SUCCESS,
                                 AUD_STATUS.AUD_ERR_CONFLICT,
                             });
+                        Register(requestId, tcs);
                     }
                 }
                 var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
@@ -545,14 +554,15 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                         }
 
                         UnmanagedHelper.ThrowIfNot(
-                            _dr_rxchannel_subscribe(device, rxChannel, channel, CallbackDelegate,
-                                device), new[]
+                            _dr_rxchannel_subscribe(rxChannel, CallbackDelegate,
+                                out var requestId, deviceName, channel), new[]
                             {
                                 AUD_STATUS.AUD_SUCCESS,
                                 AUD_STATUS.AUD_ERR_CONFLICT,
                                 AUD_STATUS.AUD_ERR_INVALID,
                                 AUD_STATUS.AUD_ERR_NORESOURCE,
                             });
+                        Register(requestId, tcs);
                     }
                 }
                 var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
@@ -627,12 +637,13 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                 }
 
                 UnmanagedHelper.ThrowIfNot(
-                    _dr_txflow_config_commit(device, config, CallbackDelegate, device), new[]
+                    _dr_txflow_config_commit(config, CallbackDelegate, out var requestId), new[]
                     {
                         AUD_STATUS.AUD_SUCCESS,
                         AUD_STATUS.AUD_ERR_CONFLICT,
                         AUD_STATUS.AUD_ERR_INVALID,
                     });
+                Register(requestId, tcs);
                 try
                 {
                     Logger.VerboseFormat("Requesting {device_name}->TxFlow Create: {flow_name}", deviceName,
@@ -671,11 +682,12 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                 }
 
                 UnmanagedHelper.ThrowIfNot(
-                    _dr_txflow_delete(device, flowPtr, CallbackDelegate, device), new[]
+                    _dr_txflow_delete(ref flowPtr, CallbackDelegate, out var requestId), new[]
                     {
                         AUD_STATUS.AUD_SUCCESS,
                         AUD_STATUS.AUD_ERR_CONFLICT,
                     });
+                Register(requestId, tcs);
                 try
                 {
                     Logger.VerboseFormat("Requesting {device_name}->TxFlow Delete: {flow_name}", deviceName,

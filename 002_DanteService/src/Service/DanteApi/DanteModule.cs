@@ -245,7 +245,7 @@ internal sealed partial class DanteModule : IDisposable
         return internalReceivers
             .Select(rx => new ReceiverFlowStatus
             {
-                FlowStatus = rx.Status.ToFlowStatus(true),
+                FlowStatus = rx.Status.ToFlowStatus(isManual),
                 Receiver = rx.ToDanteReceiver()
             }).ToArray();
     }
@@ -447,7 +447,7 @@ internal sealed partial class DanteModule : IDisposable
         data.AddRange(BitConverter.GetBytes((ushort)33).Reverse());
         data.AddRange(BitConverter.GetBytes((ushort)1).Reverse());
 
-        Socket.ForEach(s => s.SendTo(data.ToArray(), new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353)));
+        Socket.ForEach(s => s.SendTo(data.ToArray(), Discovery.DanteDiscoveryServer.MdnsEndpoint));
         Verbose("MDNS Query sent");
     }
 }

@@ -53,7 +53,7 @@ namespace Evvofen.Dante.Service.DanteApi
         /// will increase the speed for opening devices, but will also encroach on
         /// timeouts, with the possibility that some devices will not get opened in time.
         /// </summary>
-        public static int OpeningDevicesLimit { get; set; }
+        public static int OpeningDevicesLimit { get; set; } = 4;
 
         /// <summary>
         /// Gets an <c>IEnumerable</c> instance with the current list of opened <c>RoutingDevice</c>s

@@ -26,6 +26,9 @@ public class DanteDiscoveryServer
     private static readonly object Locker = new object();
     private const string DanteServiceName = "_netaudio-arc._udp.local";
 
+    /// <summary>Where mDNS queries go: the mDNS group, or a local responder in runs and tests</summary>
+    public static IPEndPoint MdnsEndpoint { get; set; } = new(IPAddress.Parse("224.0.0.251"), 5353);
+
     public DanteDiscoveryServer()
     {
         Questions = new List<string>
@@ -62,7 +65,7 @@ public class DanteDiscoveryServer
         {
             foreach (var unicastIPAddressInformation in @interface.UnicastAddresses
                          .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork
-                                     && a.PrefixOrigin != PrefixOrigin.WellKnown))
+                                     && (!OperatingSystem.IsWindows() || a.PrefixOrigin != PrefixOrigin.WellKnown)))
             {
                 try
                 {
@@ -84,7 +87,7 @@ public class DanteDiscoveryServer
                         false);
 
                     s.Client.Bind(new IPEndPoint(unicastIPAddressInformation.Address, 5353));
-                    s.JoinMulticastGroup(IPAddress.Parse("224.0.0.251"), unicastIPAddressInformation.Address);
+                    if (MdnsEndpoint.Address.GetAddressBytes()[0] is >= 224 and <= 239) s.JoinMulticastGroup(MdnsEndpoint.Address, unicastIPAddressInformation.Address);
                     s.BeginReceive(ReceiveCallback, s);
                     _sockets.Add(s);
                 }
@@ -123,7 +126,7 @@ public class DanteDiscoveryServer
             data.AddRange(BitConverter.GetBytes((ushort)12).Reverse()); // PTR (12)
             data.AddRange(BitConverter.GetBytes((ushort)1).Reverse()); // IN (1)
         }
-        _sockets.ForEach(a => a.Send(data.ToArray(), data.Count, new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353)));
+        _sockets.ForEach(a => a.Send(data.ToArray(), data.Count, MdnsEndpoint));
     }
 
     private static MdnsAnswer Parse_mDNSAnswer(Pointer p)

@@ -1670,6 +1670,9 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
             [MarshalAs(UnmanagedType.LPStr)] string channel);
 
         [DllImport("DanteWrapperCore.dll", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern AUD_STATUS _dr_rxchannel_unsubscribe(IntPtr rx, dr_device_response_fn response_fn, out IntPtr request_id);
+
+        [DllImport("DanteWrapperCore.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern AUD_STATUS _dr_txflow_config_new(IntPtr device, UInt16 id, UInt16 num_slots, out IntPtr config_ptr);
 
         [DllImport("DanteWrapperCore.dll", CallingConvention = CallingConvention.Cdecl)]

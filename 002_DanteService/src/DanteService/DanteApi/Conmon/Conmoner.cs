@@ -163,6 +163,7 @@ internal sealed partial class Conmoner : IDisposable
             Data = vendorId,
         };
 
+        var pinned = GCHandle.Alloc(msg, GCHandleType.Pinned);
         var result =
             await SafeNativeMethods.conmon_client_send_control_messageAsync(
                 deviceHandle,
@@ -170,10 +171,11 @@ internal sealed partial class Conmoner : IDisposable
                 deviceName,
                 message.Size,
                 message.Data,
-                msg,
+                pinned.AddrOfPinnedObject(),
                 (ushort)msg.Length,
                 timeoutStruct,
                 canceller).ConfigureAwait(false);
+        pinned.Free();
 
         return result;
     }

@@ -59,7 +59,7 @@ internal sealed partial class TransmitFlow : IDisposable
     /// <returns>A task representing the asynchronous operation.</returns>
     public async Task DeleteAsync(CancellationToken canceller)
     {
-        await SafeNativeMethods.dr_txflow_deleteAsync(_flowHandle, _deviceHandle, DeviceName, canceller).ConfigureAwait(false);
+        await SafeNativeMethods.dr_txflow_deleteAsync(_deviceHandle, DeviceName, _flowHandle, Name, canceller).ConfigureAwait(false);
     }
 
     #region IDisposable

@@ -227,6 +227,7 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     internal void RenameAndClose(string newName)
     {
       UnmanagedHelper.ThrowIfNotSuccess(NativeMethods._dr_device_close_rename(this._deviceHandle, newName));
+      this._deviceHandle = nint.Zero;
       this.Dispose();
     }
 
@@ -282,7 +283,7 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
         if (reboot)
         {
           await Task.Delay(TimeSpan.FromMilliseconds(100.0), canceller).ConfigureAwait(continueOnCapturedContext: false);
-          return await new ResetMessage(forceFactoryReset: false, Name).SendAsync(_deviceHandle, timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
+          return await new ResetMessage(factory: false, Name).SendAsync(_deviceHandle, timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
         }
         return null;
       }
@@ -298,7 +299,7 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     {
       using (await _transmitterLocker.EnterAsync(canceller).ConfigureAwait(false))
       {
-        TransmitChannel routingDeviceTransmitChannel = Evvofen.Dante.Service.DanteModule.DefaultInstance().KnownDevices.GetTransmitter(channel.ToString()!) ?? throw new InvalidOperationException("Dante Module is not started");
+        TransmitChannel routingDeviceTransmitChannel = Evvofen.Dante.Service.DanteApi.DanteModule.DefaultInstance().KnownDevices.GetTransmitter(channel.ToString()!) ?? throw new InvalidOperationException("Dante Module is not started");
         DanteFlowStatus flowStatus = await routingDeviceTransmitChannel.TransmitMulticastAsync(canceller).ConfigureAwait(false);
         return new TransmitterFlowStatus()
         {
@@ -314,7 +315,7 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     {
       using (await _transmitterLocker.EnterAsync(canceller).ConfigureAwait(false))
       {
-        TransmitChannel routingDeviceTransmitChannel = Evvofen.Dante.Service.DanteModule.DefaultInstance().KnownDevices.GetTransmitter(channel.ToString()!) ?? throw new InvalidOperationException("Dante Module is not started");
+        TransmitChannel routingDeviceTransmitChannel = Evvofen.Dante.Service.DanteApi.DanteModule.DefaultInstance().KnownDevices.GetTransmitter(channel.ToString()!) ?? throw new InvalidOperationException("Dante Module is not started");
         DanteFlowStatus flowStatus = await routingDeviceTransmitChannel.EndTransmitMulticastAsync(canceller).ConfigureAwait(false);
         return new TransmitterFlowStatus()
         {

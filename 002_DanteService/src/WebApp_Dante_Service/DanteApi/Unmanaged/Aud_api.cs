@@ -167,6 +167,15 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged {
         [Description("Error Num Errors")]
         AUD_NUM_ERRORS = 49,
 
+        [Description("The request conflicts with one in progress")]
+        AUD_ERR_CONFLICT = 50,
+
+        [Description("The request is invalid")]
+        AUD_ERR_INVALID = 51,
+
+        [Description("No resource is left for the request")]
+        AUD_ERR_NORESOURCE = 52,
+
         [Description("The passed handle never existed or has been released.")]
         DR_ERR_INVALID_HANDLE = 256,
 

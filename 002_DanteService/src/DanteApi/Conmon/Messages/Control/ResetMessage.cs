@@ -15,7 +15,7 @@ internal class ResetMessage : ControlMessage
 
     public bool Factory { get; }
 
-    public ResetMessage(bool factory, string deviceName) : base(deviceName, conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_INTERFACE_STATUS)
+    public ResetMessage(bool factory, string deviceName) : base(deviceName, conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_INTERFACE_STATUS, null)
     {
         Factory = factory;
     }

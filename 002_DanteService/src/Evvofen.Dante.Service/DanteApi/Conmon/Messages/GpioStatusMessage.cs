@@ -18,7 +18,7 @@ public sealed record GpioStatusMessage : ConmonMessage
     /// <param name="body">The body.</param>
     internal GpioStatusMessage(conmon_channel_type channelType,
         conmon_channel_direction channelDirection, IntPtr head, IntPtr body)
-        : base(channelType, channelDirection, head)
+        : base(channelType, channelDirection, head, body)
     {
         States = Array.Empty<SafeNativeMethods.GpioState>();
         var names = new List<SafeNativeMethods.GpioState>();

@@ -16,7 +16,7 @@ internal record InterfaceStatusMessage : ConmonMessage
 
 	public List<InterfaceStatus> Interfaces { get; init; } = new();
 
-	public InterfaceStatusMessage(conmon_channel_type channelType, conmon_channel_direction channelDirection, nint head, nint body) : base(channelType, channelDirection, head)
+	public InterfaceStatusMessage(conmon_channel_type channelType, conmon_channel_direction channelDirection, nint head, nint body) : base(channelType, channelDirection, head, body)
 	{
 		ushort numInterfaces = NativeMethods._conmon_audinate_interface_status_num_interfaces(body);
 		Mode = NativeMethods._conmon_audinate_interface_status_get_mode(body);

@@ -30,7 +30,7 @@ internal record ManufacturerVersionStatusMessage : ConmonMessage
 
 	public Version FirmwareVersion { get; init; }
 
-	public ManufacturerVersionStatusMessage(conmon_channel_type channelType, conmon_channel_direction channelDirection, nint head, nint body) : base(channelType, channelDirection, head)
+	public ManufacturerVersionStatusMessage(conmon_channel_type channelType, conmon_channel_direction channelDirection, nint head, nint body) : base(channelType, channelDirection, head, body)
 	{
 		Manufacturer = Marshal.PtrToStringAnsi(NativeMethods._conmon_audinate_manf_versions_status_get_manufacturer(body)) ?? string.Empty;
 		ManufacturerName = Marshal.PtrToStringAnsi(NativeMethods._conmon_audinate_manf_versions_status_get_manufacturer_name(body)) ?? string.Empty;

@@ -1,0 +1,19 @@
+using System.Net;
+using Evvofen.Dante.Service.Discovery;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseUrls("http://localhost:17436");
+builder.Services.AddControllers();
+builder.Services.AddSwaggerGen(o => o.EnableAnnotations());
+
+var app = builder.Build();
+app.UsePathBase("/dante");
+app.UseRouting();
+app.UseSwagger();
+app.UseSwaggerUI();
+app.MapControllers();
+
+DanteDiscoveryServer.MdnsEndpoint = IPEndPoint.Parse(app.Configuration["Dante:MdnsEndpoint"] ?? "224.0.0.251:5353");
+app.Run();
+
+public partial class Program;
