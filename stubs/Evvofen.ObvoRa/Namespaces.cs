@@ -5,3 +5,5 @@ namespace Evvofen.ObvoRa.Devices.Abstract { internal static class NamespaceMarke
 namespace Evvofen.ObvoRa.Devices.Configuration.Cobranet.Mibs { internal static class NamespaceMarker { } }
 namespace Evvofen.ObvoRa.Devices.Dante.Beacon { internal static class NamespaceMarker { } }
 namespace Evvofen.Iednet.Messages { internal static class NamespaceMarker { } }
+namespace Evvofen.ObvoRa.Devices.Adapter.Dante { internal static class NamespaceMarker { } }
+namespace evvofen.tools.secureshell { internal static class NamespaceMarker { } }

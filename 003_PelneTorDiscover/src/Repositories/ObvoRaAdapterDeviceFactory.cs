@@ -40,7 +40,7 @@ namespace PelneTor.Discover.Repositories
                 });
             }
 
-            return device.ToDevice();
+            return DeviceAdapter.ToDevice(device);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Flurl;
 using Flurl.Http;
 using Newtonsoft.Json;
+using PelneTor.Discover.ViewModels.Operations;
 
 namespace PelneTor.Discover.Repositories
 {

@@ -1,6 +1,10 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the common device base.
-// A plain in-memory device: it keeps what is set and answers from it.
+// A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline until
+// MarkOnline (the discoverer's part) brings it back and raises CameOnline.
+using System;
 using System.Net;
+using System.Threading.Tasks;
+using Evvofen.ObvoRa.Devices.Events;
 
 namespace Evvofen.ObvoRa.Devices
 {
@@ -12,5 +16,56 @@ namespace Evvofen.ObvoRa.Devices
         public IPAddress SubnetMask { get; set; }
         public string Mac { get; set; }
         public DeviceVersion Version { get; set; }
+        public string Description { get; set; }
+        public string Location { get; set; }
+        public bool IsOnline { get; set; } = true;
+        public DateTime LastResponse { get; protected set; } = DateTime.Now;
+
+        public event EventHandler<CameOnlineEventArgs> CameOnline;
+        public event EventHandler<RebootRequiredEventArgs> RebootRequired;
+
+        public Task<string> GetNameAsync() => Answer(Name);
+        public Task SetNameAsync(string name) => Answer(Name = name);
+        public Task<string> GetLocationAsync() => Answer(Location);
+        public Task SetLocationAsync(string location) => Answer(Location = location);
+        public Task<string> GetMacAsync() => Answer(Mac);
+        public Task<IPAddress> GetSubnetMaskAsync() => Answer(SubnetMask);
+        public Task<IPAddress> GetGatewayAsync() => Answer(Gateway);
+        public Task<DeviceVersion> GetVersionAsync() => Answer(Version);
+
+        public virtual Task ResetAsync()
+        {
+            IsOnline = false;
+            return Task.CompletedTask;
+        }
+
+        public Task SetIPAsync(IPAddress ip, IPAddress subnet = null, IPAddress gateway = null)
+        {
+            IP = ip;
+            SubnetMask = subnet ?? SubnetMask;
+            Gateway = gateway ?? Gateway;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>The device answered again (after a reset, or first found).</summary>
+        public void MarkOnline()
+        {
+            var wasOffline = !IsOnline;
+            IsOnline = true;
+            LastResponse = DateTime.Now;
+            if (wasOffline)
+            {
+                CameOnline?.Invoke(this, new CameOnlineEventArgs());
+            }
+        }
+
+        /// <summary>A setting changed that takes effect only after a reboot.</summary>
+        protected void OnRebootRequired() => RebootRequired?.Invoke(this, new RebootRequiredEventArgs());
+
+        protected Task<T> Answer<T>(T value)
+        {
+            LastResponse = DateTime.Now;
+            return Task.FromResult(value);
+        }
     }
 }

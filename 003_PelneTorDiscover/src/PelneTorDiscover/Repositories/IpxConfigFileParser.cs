@@ -5,7 +5,7 @@ using PelneTor.Discover.ViewModels.Operations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NuGet;
-using PelneTor.Discover.Properties;
+using Settings = PelneTor.Discover.Properties.Settings;
 
 namespace PelneTor.Discover.Repositories
 {

@@ -5,6 +5,8 @@ namespace PelneTor.Discover.ViewModels.Operations;
 
 public class FirmwarePackage : ReactiveObject
 {
+    public string DeviceType { get; set; }
+    public string FileName { get; set; }
     [Reactive]
     public string FilePath { get; set; }
 
