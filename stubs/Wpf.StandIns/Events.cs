@@ -1,5 +1,5 @@
 // Stand-in for ReactiveUI.Fody and ReactiveUI.Events.WPF (not served here). The real packages are used on Windows.
-// [Reactive] marks the properties that the ReactiveUI.Fody weaver turns into change-notifying ones; no weaver runs here.
+// [Reactive] marks the properties that the weaver (stubs/ReactiveUI.Fody) turns into change-notifying ones.
 // Events() turns the WPF events that the code observes into observables.
 using System.ComponentModel;
 using System.Reactive.Linq;
