@@ -268,7 +268,7 @@ public class EQViewModel : ReactiveObject
 
                                 if (bandVm.FilterClass != null)
                                 {
-                                    band.FilterClass = (FilterClasses)bandVm.FilterClass;
+                                    band.FilterClass = (EQFilterClasses)bandVm.FilterClass;
                                 }
 
                                 switch (band)
