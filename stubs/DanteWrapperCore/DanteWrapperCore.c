@@ -181,7 +181,7 @@ static intptr_t next_request = 1;
 static int dapi_count;
 static const char audinate_vendor[9] = "Audinate";
 
-static struct { pthread_t th; int fd, running; volatile int stop; } md = { .fd = -1 };
+static struct { pthread_t th; int fd, running, stop; } md = { .fd = -1 };
 
 __attribute__((constructor)) static void init_lock(void)
 {
@@ -621,7 +621,7 @@ static void *mdns_main(void *arg)
 {
     (void)arg;
     uint8_t buf[1500], out[600];
-    while (!md.stop) {
+    while (!__atomic_load_n(&md.stop, __ATOMIC_SEQ_CST)) {
         struct sockaddr_in from;
         socklen_t fl = sizeof from;
         int n = (int)recvfrom(md.fd, buf, sizeof buf, 0, (struct sockaddr *)&from, &fl);
@@ -722,7 +722,7 @@ void _dapi_delete(void *dapi)
     if (last) md.running = 0;
     unlock();
     if (last) {
-        md.stop = 1;
+        __atomic_store_n(&md.stop, 1, __ATOMIC_SEQ_CST);
         pthread_join(md.th, NULL);
         close(md.fd);
         md.fd = -1;
