@@ -1,4 +1,5 @@
 using System.Net;
+using Evvofen.Dante.Service.DanteApi;
 using Evvofen.Dante.Service.Discovery;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -14,6 +15,8 @@ app.UseSwaggerUI();
 app.MapControllers();
 
 DanteDiscoveryServer.MdnsEndpoint = IPEndPoint.Parse(app.Configuration["Dante:MdnsEndpoint"] ?? "224.0.0.251:5353");
+app.Lifetime.ApplicationStarted.Register(() => DanteModule.DefaultInstance().Start());
+app.Lifetime.ApplicationStopping.Register(() => DanteModule.DefaultInstance().Dispose());
 app.Run();
 
 public partial class Program;
