@@ -28,6 +28,10 @@ namespace ReactiveUI.Validation.Contexts
 
 namespace ReactiveUI.Validation.Helpers
 {
+    // The namespace is imported; nothing from it is used.
+    internal static class NamespaceMarker
+    {
+    }
 }
 
 namespace ReactiveUI.Validation.Extensions

@@ -34,6 +34,11 @@ namespace ReactiveUI
         object IViewFor.ViewModel { get => ViewModel; set => ViewModel = (TViewModel)value; }
     }
 
+    // ReactiveUI.Winforms' view host, named in `using static` by files that use nothing from it.
+    public static class RoutedControlHost
+    {
+    }
+
     /// <summary>Shows the view of the router's current view model.</summary>
     public class RoutedViewHost : ContentControl
     {

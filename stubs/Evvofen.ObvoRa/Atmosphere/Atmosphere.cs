@@ -32,7 +32,7 @@ namespace Evvofen.Atmosphere.Devices
 namespace Evvofen.Atmosphere.Devices.Accessories
 {
     // An accessory (wall panel, paging station) on a controller's bus, with its type and device id there.
-    public class AtmosphereAccessory
+    public class AtmosphereAccessory : ISubunit
     {
         private static readonly string[] TypeNames = { "Unknown", "Zone Controller", "Paging Station", "Source Selector", "Volume Control" };
 

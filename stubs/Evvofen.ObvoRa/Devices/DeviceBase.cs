@@ -2,7 +2,9 @@
 // A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline until
 // MarkOnline (the discoverer's part) brings it back and raises CameOnline.
 using System;
+using System.IO;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Evvofen.ObvoRa.Devices.Events;
 
@@ -36,7 +38,48 @@ namespace Evvofen.ObvoRa.Devices
         public virtual Task ResetAsync()
         {
             IsOnline = false;
+            BootTime = DateTime.Now;
             return Task.CompletedTask;
+        }
+
+        // When the device last started; a device with uptime answers from it.
+        protected DateTime BootTime { get; set; } = DateTime.Now;
+
+        // Credentials the device accepts (its factory defaults until changed).
+        protected string DeviceUsername { get; set; } = "admin";
+        protected string DevicePassword { get; set; } = "admin";
+
+        // The firmware file last uploaded, and the configuration file last applied.
+        public string UploadedFirmwareFile { get; protected set; }
+        public string ConfigFile { get; protected set; }
+
+        // Reads the file in chunks as an upload would, reporting each chunk; one upload at a time per lock.
+        protected async Task UploadAsync(string path, SemaphoreSlim uploadLock, Action<FileProgressEventArgs> progress)
+        {
+            if (uploadLock != null)
+            {
+                await uploadLock.WaitAsync().ConfigureAwait(false);
+            }
+
+            try
+            {
+                using var file = File.OpenRead(path);
+                var buffer = new byte[64 * 1024];
+                long sent = 0;
+                int read;
+                while ((read = await file.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+                {
+                    sent += read;
+                    progress?.Invoke(new FileProgressEventArgs(sent, file.Length));
+                }
+
+                UploadedFirmwareFile = path;
+                await ResetAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                uploadLock?.Release();
+            }
         }
 
         public Task SetIPAsync(IPAddress ip, IPAddress subnet = null, IPAddress gateway = null)

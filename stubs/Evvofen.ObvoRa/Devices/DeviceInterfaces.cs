@@ -1,12 +1,15 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the optional device interfaces (features a device may have).
 using System.Collections.Generic;
 using System.Net;
+using System.Threading.Tasks;
 
 namespace Evvofen.ObvoRa.Devices
 {
     public interface IDhcpEnabled
     {
         bool DhcpEnabled { get; set; }
+        Task<bool> GetDhcpEnabledAsync();
+        Task SetDhcpEnabledAsync(bool enabled);
     }
 
     // A device with no hardware of its own.
@@ -38,6 +41,10 @@ namespace Evvofen.ObvoRa.Devices
     public interface IMicStation
     {
         int? MicNumber { get; }
+        Task<int> GetMicNumberAsync();
+        Task SetMicNumberAsync(ushort number);
+        Task<int> GetGroupNumberAsync();
+        Task SetGroupNumberAsync(byte group);
     }
 
     public interface IEmergencyMicStation

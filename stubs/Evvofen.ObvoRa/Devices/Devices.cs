@@ -1,4 +1,6 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): device classes of the Evvofen.ObvoRa.Devices namespace.
+using System.Collections.Generic;
+
 namespace Evvofen.ObvoRa.Devices
 {
     public class InboxX2 : DeviceBase { }
@@ -26,7 +28,7 @@ namespace Evvofen.ObvoRa.Devices
     }
 
     // A CobraNet module (a device's CobraNet interface, or a CobraNet device of another maker).
-    public class GenericCobranetDevice : DeviceBase
+    public class GenericCobranetDevice : DeviceBase, ISubunit
     {
         public GenericCobranetDevice(int receiverCount, int transmitterCount)
         {
@@ -36,6 +38,14 @@ namespace Evvofen.ObvoRa.Devices
 
         public int ReceiverCount { get; }
         public int TransmitterCount { get; }
+
+        // The module's receivers and transmitters (bundle numbers; 0 = unused) and the module type.
+        public IList<int> Receivers => _receivers ??= new int[ReceiverCount];
+        public IList<int> Transmitters => _transmitters ??= new int[TransmitterCount];
+        public string CobranetModule { get; set; } = "CM-1";
+
+        private IList<int> _receivers;
+        private IList<int> _transmitters;
     }
 
     public class LI1516 : DeviceBase

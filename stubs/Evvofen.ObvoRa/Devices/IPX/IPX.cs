@@ -1,14 +1,123 @@
-// Stand-in for the maker's Evvofen.ObvoRa library (not served): the IPX.
+// Stand-in for the maker's Evvofen.ObvoRa library (not served): the IPX and the devices reached like it.
+// In memory: it keeps what is set (credentials, keys, files, settings) and answers from it; an upload or a reset
+// takes it offline until the discoverer marks it online again.
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Evvofen.ObvoRa.Devices.Events;
 
 namespace Evvofen.ObvoRa.Devices.IPX
 {
-    public class IPX : DeviceBase
+    public class IPXConnectionDevice : DeviceBase, IConfigurableAuthorization, IFirmwareFileUpdatable, IConfigFileUpdatable,
+        IFactoryResettable, IDhcpEnabled, ILocatable, ILogDevice, IWebConfigurable, IHostAddressable, IUptimeTrackable
     {
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public bool IsLoggedIn { get; private set; }
+        public bool DhcpEnabled { get; set; }
+        public bool LocateEnabled { get; private set; }
+        public string Hostname { get; set; }
+        public TimeSpan? Uptime => IsOnline ? DateTime.Now - BootTime : null;
+        public Uri ConfigurationUri => IP == null ? null : new Uri($"http://{IP}/");
+
+        public string FirmwareFileExtensionFilter => "IPX firmware (*.tgz)|*.tgz";
+        public string FirmwareUpdateUserName { get; set; }
+        public string FirmwareUpdatePassword { get; set; }
+        public string ConfigFileExtensionFilter => "IPX configuration (*.xml;*.json)|*.xml;*.json";
+
+        public event EventHandler<FileProgressEventArgs> FileProgress;
+
+        public Task<bool> LogInAsync() => Answer(IsLoggedIn = Username == DeviceUsername && Password == DevicePassword);
+
+        public Task LogOutAsync() => Answer(IsLoggedIn = false);
+
+        public Task SetUserNameAndPasswordAsync(string username, string password)
+        {
+            DeviceUsername = Username = username;
+            DevicePassword = Password = password;
+            return Task.CompletedTask;
+        }
+
+        public Task UpdateFirmwareFileAsync(string path, SemaphoreSlim cancel) => UploadAsync(path, cancel, e => FileProgress?.Invoke(this, e));
+
+        public Task UpdateConfigFileAsync(string contents)
+        {
+            ConfigFile = contents;
+            return ResetAsync();
+        }
+
+        public Task ResetToFactoryDefaultsAsync()
+        {
+            DeviceUsername = DevicePassword = "admin";
+            ConfigFile = null;
+            return ResetAsync();
+        }
+
+        public Task<bool> GetDhcpEnabledAsync() => Answer(DhcpEnabled);
+        public Task SetDhcpEnabledAsync(bool enabled) => Answer(DhcpEnabled = enabled);
+        public Task<bool> GetLocateEnabledAsync() => Answer(LocateEnabled);
+        public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null) => Answer(LocateEnabled = enabled);
+        public Task<string> GetHostnameAsync() => Answer(Hostname);
+        public Task SetHostnameAsync(string hostname) => Answer(Hostname = hostname);
+        public Task<TimeSpan?> GetUptimeAsync() => Answer(Uptime);
+    }
+
+    public class IPX : IPXConnectionDevice
+    {
+        private static readonly Regex VersionInName = new(@"\d+(\.\d+){1,3}");
+
         public IPX(IPAddress ip, string mac)
         {
             IP = ip;
             Mac = mac;
         }
+
+        // The name under which a firmware file is uploaded to the device.
+        public string FirmwareUploadFile { get; set; }
+        public bool KeyAuthEnabled { get; set; }
+        public string LivePublicKeyPem { get; set; }
+        public string StoredPublicKeyPem { get; private set; }
+        public IList<string> PermanentRoutes { get; } = new List<string>();
+        public bool IsPermanent { get; private set; }
+        public IList<string> SlpLog { get; } = new List<string>();
+
+        // The version an IPX firmware file carries in its name (e.g. ipx_2.4.1.tgz), or null.
+        public static string GetFirmwareFileVersion(string path)
+        {
+            var match = VersionInName.Match(Path.GetFileNameWithoutExtension(path) ?? string.Empty);
+            return match.Success ? match.Value : null;
+        }
+
+        public Tuple<bool, string> CanUpdateToVersion(string version) =>
+            version != null && System.Version.TryParse(version, out _)
+                ? Tuple.Create(true, (string)null)
+                : Tuple.Create(false, $"{IP}: the firmware file has no valid version");
+
+        public Task DeleteUpdateFileAsync() => Answer(UploadedFirmwareFile = null);
+
+        public Task DeletePermanentRoutesAsync()
+        {
+            PermanentRoutes.Clear();
+            return Task.CompletedTask;
+        }
+
+        public Task MakePermanentAsync() => Answer(IsPermanent = true);
+
+        public Task ClearSlpLogsAsync()
+        {
+            SlpLog.Clear();
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetKeyAuthEnabledAsync() => Answer(KeyAuthEnabled);
+        public Task<string> GetLivePublicKeyPemAsync() => Answer(LivePublicKeyPem);
+        public void SetStoredPublicKeyPem(string pem) => StoredPublicKeyPem = pem;
     }
+
+    // The IP console, an IPX-family device.
+    public class IPConsole : IPXConnectionDevice { }
 }

@@ -11,6 +11,11 @@ namespace Evvofen.ObvoRa.Devices.Dante.Generic
 
         public string DanteServicePath { get; }
         public string DanteName { get; set; }
+        public string DanteModelName { get; set; }
         public bool DhcpEnabled { get; set; }
+
+        public System.Threading.Tasks.Task SetDanteNameAsync(string name) => Answer(DanteName = name);
+        public System.Threading.Tasks.Task<bool> GetDhcpEnabledAsync() => Answer(DhcpEnabled);
+        public System.Threading.Tasks.Task SetDhcpEnabledAsync(bool enabled) => Answer(DhcpEnabled = enabled);
     }
 }

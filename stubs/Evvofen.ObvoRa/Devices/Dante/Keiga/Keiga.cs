@@ -1,11 +1,25 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the Keiga amplifiers, Dante devices of another vendor.
-// In memory: each keeps the Dante service path, its Dante name and vendor, and what is set.
+// In memory: each keeps the Dante service path, its Dante name and vendor, and what is set, and answers from it.
+// Their audio channels come with the issue that brings in 003's channel and EQ editors.
+using System;
+using System.Collections.Generic;
 using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using Evvofen.ObvoRa.Devices.Dante.Generic;
+using Evvofen.ObvoRa.Devices.Dante.Keiga.Types;
+using Evvofen.ObvoRa.Devices.Events;
+
+namespace Evvofen.ObvoRa.Devices.Dante.Keiga.Types
+{
+    // Accessory parameters an amplifier reports with its data.
+    public enum AccParameter { PoEConnectedSetting }
+}
 
 namespace Evvofen.ObvoRa.Devices.Dante.Keiga
 {
-    public class KeigaAmp : GenericDanteDevice
+    public class KeigaAmp : GenericDanteDevice, ILocatable, ITimeoutLocatable, IAudibleLocatable, IPoEEnabled, IAuthorizable,
+        IFirmwareFileUpdatable, IConfigFileUpdatable, IFactoryResettable, IUptimeTrackable, IGainRollback
     {
         public KeigaAmp(string danteServicePath, string danteName, string vendor) : base(danteServicePath)
         {
@@ -14,14 +28,116 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         }
 
         public string Vendor { get; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public bool IsAuthorized { get; private set; }
+        public bool LocateEnabled { get; private set; }
+        public TimeSpan LocateTimeout { get; set; } = TimeSpan.FromMinutes(3);
+        public double LocateLevel { get; set; } = -20;
+        public PoEType PoEType { get; set; } = PoEType.Auto;
+        public IList<PoEType> AvailablePoETypes { get; set; } = new List<PoEType> { PoEType.Auto, PoEType.PoE, PoEType.PoEPlus };
+        public double? CurrentRollback { get; set; }
+        public TimeSpan? Uptime => IsOnline ? DateTime.Now - BootTime : null;
+
+        public string FirmwareFileExtensionFilter => "Keiga firmware (*.bin)|*.bin";
+        public string FirmwareUpdateUserName { get; set; }
+        public string FirmwareUpdatePassword { get; set; }
+        public string ConfigFileExtensionFilter => "Keiga configuration (*.xml)|*.xml";
+
+        public event EventHandler<FileProgressEventArgs> FileProgress;
+
+        // Reads every setting from the device; in memory the settings are already here.
+        public Task GetAllDataAsync() => Answer(true);
+
+        public Task<bool> LogInAsync() => Answer(IsAuthorized = Username == DeviceUsername && Password == DevicePassword);
+        public Task LogOutAsync() => Answer(IsAuthorized = false);
+
+        public Task<bool> GetLocateEnabledAsync() => Answer(LocateEnabled);
+        public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null)
+        {
+            LocateTimeout = timeout ?? LocateTimeout;
+            return Answer(LocateEnabled = enabled);
+        }
+
+        public Task<TimeSpan> GetLocateTimeoutAsync() => Answer(LocateTimeout);
+        public Task SetLocateTimeoutAsync(TimeSpan timeout) => Answer(LocateTimeout = timeout);
+        public Task<double> GetLocateLevelAsync() => Answer(LocateLevel);
+        public Task SetLocateLevelAsync(double level) => Answer(LocateLevel = level);
+        public Task<PoEType> GetPoETypeAsync() => Answer(PoEType);
+        public Task SetPoETypeAsync(PoEType type) => Answer(PoEType = type);
+        public Task<IList<PoEType>> GetAvailablePoETypesAsync() => Answer(AvailablePoETypes);
+
+        public Task UpdateFirmwareFileAsync(string path, SemaphoreSlim cancel) => UploadAsync(path, cancel, e => FileProgress?.Invoke(this, e));
+
+        public Task UpdateConfigFileAsync(string contents)
+        {
+            ConfigFile = contents;
+            return ResetAsync();
+        }
+
+        public Task ResetToFactoryDefaultsAsync()
+        {
+            DeviceUsername = DevicePassword = "admin";
+            ConfigFile = null;
+            PoEType = PoEType.Auto;
+            return ResetAsync();
+        }
+
+        public Task<TimeSpan?> GetUptimeAsync() => Answer(Uptime);
+        public Task<double?> GetCurrentRollbackAsync() => Answer(CurrentRollback);
     }
 
     // The newer Keiga amplifiers, reached on their IP address.
-    public class KeigaAmpU : KeigaAmp
+    public class KeigaAmpU : KeigaAmp, IGeneratesPinkNoise, ITimeoutPinkNoise, ILEDBrightness, IPoePowerMatchGain
     {
+        public SemaphoreSlim _firmwareUpdateLock = new SemaphoreSlim(1, 1);
+
         public KeigaAmpU(string danteServicePath, string danteName, string vendor, IPAddress ip) : base(danteServicePath, danteName, vendor)
         {
             IP = ip;
+        }
+
+        public Dictionary<AccParameter, byte> AccessoryParameters { get; } = new() { [AccParameter.PoEConnectedSetting] = 0 };
+        public bool PinkNoiseEnabled { get; private set; }
+        public double PinkNoiseLevel { get; private set; } = -20;
+        public TimeSpan PinkNoiseTimeout { get; private set; } = TimeSpan.FromMinutes(3);
+        public int LEDBrightness { get; set; } = 100;
+        public bool PoePowerMatchGainEnabled { get; private set; }
+        public int PoePowerPercentage { get; private set; } = 100;
+
+        // Reads every setting (and the accessory parameters) from the device.
+        public Task<Dictionary<AccParameter, byte>> GetAllDataUAsync(bool includeChannels = true, bool forceRefresh = false, int retries = 0) =>
+            Answer(new Dictionary<AccParameter, byte>(AccessoryParameters));
+
+        // Writes back accessory parameters read before a firmware update.
+        public Task ReapplyPreviousConfig(Dictionary<AccParameter, byte> previousConfig)
+        {
+            foreach (var pair in previousConfig)
+            {
+                AccessoryParameters[pair.Key] = pair.Value;
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetPinkNoiseEnabledAsync() => Answer(PinkNoiseEnabled);
+        public Task<double> GetPinkNoiseLevelAsync() => Answer(PinkNoiseLevel);
+        public Task SetPinkNoiseEnabledAsync(bool enabled, TimeSpan timeout, double level)
+        {
+            PinkNoiseTimeout = timeout;
+            PinkNoiseLevel = level;
+            return Answer(PinkNoiseEnabled = enabled);
+        }
+
+        public Task<TimeSpan> GetPinkNoiseTimeoutAsync() => Answer(PinkNoiseTimeout);
+        public Task<int> GetLEDBrightnessAsync() => Answer(LEDBrightness);
+        public Task SetLEDBrightnessAsync(int value) => Answer(LEDBrightness = value);
+        public Task<bool> GetPoePowerMatchGainEnabledAsync() => Answer(PoePowerMatchGainEnabled);
+        public Task<int> GetPoePowerPercentageAsync() => Answer(PoePowerPercentage);
+        public Task SetPoePowerMatchGainEnabledAsync(bool enabled, int percentage)
+        {
+            PoePowerPercentage = percentage;
+            return Answer(PoePowerMatchGainEnabled = enabled);
         }
     }
 
