@@ -1,3 +1,4 @@
+#nullable disable
 using Evvofen.Dante.Service.DanteApi.Unmanaged.Types.Conmon;
 
 namespace Evvofen.Dante.Api.Contracts.Dante;
