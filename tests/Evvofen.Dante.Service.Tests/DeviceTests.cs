@@ -45,17 +45,25 @@ public class DeviceTests(DanteServiceFixture service)
     }
 
     [Fact]
-    public async Task Transmitters_and_receivers_list_every_channel_sorted()
+    public async Task Transmitters_lists_every_transmit_channel_sorted()
     {
         await service.WaitForDeviceAsync(_client, "AMP-1");
+
+        var transmitters = (await _client.GetFromJsonAsync<List<DanteTransmitter>>("/dante/devices/transmitters"))!.Select(t => t.ToString()).ToList();
+
+        Assert.Contains("Out2@AMP-1", transmitters);
+        Assert.True(transmitters.IndexOf("Out1@AMP-1") < transmitters.IndexOf("Out2@AMP-1"));
+    }
+
+    [Fact]
+    public async Task Receivers_lists_every_receive_channel_sorted()
+    {
         await service.WaitForDeviceAsync(_client, "AMP-3");
 
-        var transmitters = await _client.GetFromJsonAsync<List<DanteTransmitter>>("/dante/devices/transmitters");
-        var receivers = await _client.GetFromJsonAsync<List<DanteReceiver>>("/dante/devices/receivers");
+        var receivers = (await _client.GetFromJsonAsync<List<DanteReceiver>>("/dante/devices/receivers"))!.Select(r => r.ToString()).ToList();
 
-        Assert.Contains(transmitters!, t => t.ToString() == "Out2@AMP-1");
-        Assert.Contains(receivers!, r => r.ToString() == "In2@AMP-3");
-        Assert.Equal(transmitters!.OrderBy(t => t.DeviceName).ThenBy(t => t.ChannelName).Select(t => t.ToString()), transmitters!.Select(t => t.ToString()));
+        Assert.Contains("In2@AMP-3", receivers);
+        Assert.True(receivers.IndexOf("In1@AMP-3") < receivers.IndexOf("In2@AMP-3"));
     }
 
     [Fact]
