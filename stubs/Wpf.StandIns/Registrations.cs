@@ -13,6 +13,20 @@ namespace ReactiveUI.Wpf
         {
             registerFunction(() => new ActivationForViewFetcher(), typeof(IActivationForViewFetcher));
             registerFunction(() => new DependencyObjectObservableForProperty(), typeof(ICreatesObservableForProperty));
+            registerFunction(() => new BooleanToVisibilityTypeConverter(), typeof(IBindingTypeConverter));
+        }
+    }
+
+    /// <summary>Binds a bool to a Visibility (true = Visible, false = Collapsed) and back.</summary>
+    public class BooleanToVisibilityTypeConverter : IBindingTypeConverter
+    {
+        public int GetAffinityForObjects(Type fromType, Type toType) =>
+            (fromType == typeof(bool) && toType == typeof(Visibility)) || (fromType == typeof(Visibility) && toType == typeof(bool)) ? 10 : 0;
+
+        public bool TryConvert(object from, Type toType, object conversionHint, out object result)
+        {
+            result = toType == typeof(Visibility) ? (from is true ? Visibility.Visible : Visibility.Collapsed) : from is Visibility.Visible;
+            return true;
         }
     }
 

@@ -132,8 +132,10 @@ namespace Evvofen.ObvoRa.Devices
 
     public interface ITempTrackable { Task<double?> GetTempAsync(); }
 
+    // The device's syslog: one line per entry, "<ISO time> <severity> <source>: <message>".
+    public interface ILogDevice { Task<IList<string>> GetSysLogAsync(); Task ClearSysLogAsync(); }
+
     // Markers.
-    public interface ILogDevice { }
     public interface II24MicStation { }
     public interface IAdaptiveCardProvider { }
 }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -31,7 +32,18 @@ namespace Evvofen.ObvoRa.Devices.IPX
 
         public event EventHandler<FileProgressEventArgs> FileProgress;
 
-        public Task<bool> LogInAsync() => Answer(IsLoggedIn = Username == DeviceUsername && Password == DevicePassword);
+        public Task<bool> LogInAsync()
+        {
+            IsLoggedIn = Username == DeviceUsername && Password == DevicePassword;
+            Record(IsLoggedIn ? "notice" : "warning", "auth", IsLoggedIn ? $"login {Username}" : $"failed login {Username}");
+            return Answer(IsLoggedIn);
+        }
+
+        // The syslog the device keeps of what was done to it.
+        private readonly List<string> _sysLog = new();
+        private void Record(string severity, string source, string message) { lock (_sysLog) _sysLog.Add($"{DateTime.Now:s} {severity} {source}: {message}"); }
+        public Task<IList<string>> GetSysLogAsync() { lock (_sysLog) return Answer<IList<string>>(_sysLog.ToList()); }
+        public Task ClearSysLogAsync() { lock (_sysLog) _sysLog.Clear(); return Task.CompletedTask; }
 
         public Task LogOutAsync() => Answer(IsLoggedIn = false);
 
@@ -42,16 +54,22 @@ namespace Evvofen.ObvoRa.Devices.IPX
             return Task.CompletedTask;
         }
 
-        public Task UpdateFirmwareFileAsync(string path, SemaphoreSlim cancel) => UploadAsync(path, cancel, e => FileProgress?.Invoke(this, e));
+        public Task UpdateFirmwareFileAsync(string path, SemaphoreSlim cancel)
+        {
+            Record("notice", "firmware", $"update from {Path.GetFileName(path)}");
+            return UploadAsync(path, cancel, e => FileProgress?.Invoke(this, e));
+        }
 
         public Task UpdateConfigFileAsync(string contents)
         {
+            Record("notice", "config", "configuration file applied");
             ConfigFile = contents;
             return ResetAsync();
         }
 
         public Task ResetToFactoryDefaultsAsync()
         {
+            Record("crit", "system", "reset to factory defaults");
             DeviceUsername = DevicePassword = "admin";
             ConfigFile = null;
             return ResetAsync();
