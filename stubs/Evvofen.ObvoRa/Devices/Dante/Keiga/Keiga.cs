@@ -1,14 +1,17 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the Keiga amplifiers, Dante devices of another vendor.
 // In memory: each keeps the Dante service path, its Dante name and vendor, and what is set, and answers from it.
-// Their audio channels come with the issue that brings in 003's channel and EQ editors.
+// Each has one output channel and one network input (KeigaChannels.cs); which models generate masking noise
+// (DaPm8Gd, the FS models) is this stand-in's choice.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Evvofen.ObvoRa.Devices.Dante.Generic;
 using Evvofen.ObvoRa.Devices.Dante.Keiga.Types;
 using Evvofen.ObvoRa.Devices.Events;
+using Evvofen.ObvoRa.Devices.Generic;
 
 namespace Evvofen.ObvoRa.Devices.Dante.Keiga.Types
 {
@@ -18,14 +21,24 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga.Types
 
 namespace Evvofen.ObvoRa.Devices.Dante.Keiga
 {
-    public class KeigaAmp : GenericDanteDevice, ILocatable, ITimeoutLocatable, IAudibleLocatable, IPoEEnabled, IAuthorizable,
+    public class KeigaAmp : GenericDanteDevice, IHasAudioOutputs<KeigaAmpPrimaryChannel>, IInputDevice<KeigaAmpInputChannel>,
+        ILocatable, ITimeoutLocatable, IAudibleLocatable, IPoEEnabled, IAuthorizable,
         IFirmwareFileUpdatable, IConfigFileUpdatable, IFactoryResettable, IUptimeTrackable, IGainRollback
     {
         public KeigaAmp(string danteServicePath, string danteName, string vendor) : base(danteServicePath)
         {
             DanteName = danteName;
             Vendor = vendor;
+            Channels = new[] { CreateChannel() };
+            Inputs = new[] { CreateInput() };
         }
+
+        public IEnumerable<KeigaAmpPrimaryChannel> Channels { get; }
+        public IEnumerable<KeigaAmpInputChannel> Inputs { get; }
+
+        // The kinds of channel the model has.
+        protected virtual KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpPrimaryChannel();
+        protected virtual KeigaAmpInputChannel CreateInput() => new KeigaAmpInputChannel();
 
         public string Vendor { get; }
         public string Username { get; set; }
@@ -88,7 +101,8 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
     }
 
     // The newer Keiga amplifiers, reached on their IP address.
-    public class KeigaAmpU : KeigaAmp, IGeneratesPinkNoise, ITimeoutPinkNoise, ILEDBrightness, IPoePowerMatchGain
+    public class KeigaAmpU : KeigaAmp, IHasAudioOutputs<KeigaAmpPrimaryChannelU>, IInputDevice<KeigaAmpInputChannelU>,
+        IGeneratesPinkNoise, ITimeoutPinkNoise, ILEDBrightness, IPoePowerMatchGain
     {
         public SemaphoreSlim _firmwareUpdateLock = new SemaphoreSlim(1, 1);
 
@@ -96,6 +110,12 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         {
             IP = ip;
         }
+
+        public new IEnumerable<KeigaAmpPrimaryChannelU> Channels => base.Channels.Cast<KeigaAmpPrimaryChannelU>();
+        public new IEnumerable<KeigaAmpInputChannelU> Inputs => base.Inputs.Cast<KeigaAmpInputChannelU>();
+
+        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpPrimaryChannelU();
+        protected override KeigaAmpInputChannel CreateInput() => new KeigaAmpInputChannelU();
 
         public Dictionary<AccParameter, byte> AccessoryParameters { get; } = new() { [AccParameter.PoEConnectedSetting] = 0 };
         public bool PinkNoiseEnabled { get; private set; }
@@ -144,16 +164,47 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
     public class DaApx : KeigaAmp { public DaApx(string path, string danteName, string vendor) : base(path, danteName, vendor) { } }
     public class Da22Sys : KeigaAmp { public Da22Sys(string path, string danteName, string vendor) : base(path, danteName, vendor) { } }
     public class Da63 : KeigaAmp { public Da63(string path, string danteName, string vendor) : base(path, danteName, vendor) { } }
-    public class DaPm8Gd : KeigaAmp { public DaPm8Gd(string path, string danteName, string vendor) : base(path, danteName, vendor) { } }
+    public class DaPm8Gd : KeigaAmp, IHasAudioOutputs<KeigaAmpMaskingChannel>
+    {
+        public DaPm8Gd(string path, string danteName, string vendor) : base(path, danteName, vendor) { }
+        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannel();
+        IEnumerable<KeigaAmpMaskingChannel> IHasAudioOutputs<KeigaAmpMaskingChannel>.Channels => Channels.Cast<KeigaAmpMaskingChannel>();
+    }
+
     public class AL003M : KeigaAmp { public AL003M(string path, string danteName, string vendor) : base(path, danteName, vendor) { } }
 
     public class FC4D : KeigaAmpU { public FC4D(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
     public class FC6D : KeigaAmpU { public FC6D(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
     public class FC8D : KeigaAmpU { public FC8D(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
-    public class FS4DB : KeigaAmpU { public FS4DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
-    public class FS4DW : KeigaAmpU { public FS4DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
-    public class FS6DB : KeigaAmpU { public FS6DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
-    public class FS6DW : KeigaAmpU { public FS6DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
+
+    public class FS4DB : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
+    {
+        public FS4DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
+        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
+        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
+    }
+
+    public class FS4DW : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
+    {
+        public FS4DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
+        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
+        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
+    }
+
+    public class FS6DB : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
+    {
+        public FS6DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
+        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
+        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
+    }
+
+    public class FS6DW : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
+    {
+        public FS6DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
+        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
+        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
+    }
+
     public class FP6DB : KeigaAmpU { public FP6DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
     public class FP6DW : KeigaAmpU { public FP6DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
     public class FP8DB : KeigaAmpU { public FP8DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
