@@ -1,4 +1,5 @@
 using System.Net;
+using Evvofen.Dante.Service.Controllers;
 using Evvofen.Dante.Service.DanteApi;
 using Evvofen.Dante.Service.Discovery;
 
@@ -15,6 +16,7 @@ app.UseSwaggerUI();
 app.MapControllers();
 
 DanteDiscoveryServer.MdnsEndpoint = IPEndPoint.Parse(app.Configuration["Dante:MdnsEndpoint"] ?? "224.0.0.251:5353");
+RouteController.UsePreexistingRoutes = app.Configuration.GetValue<bool>("Dante:UsePreexistingRoutes");
 app.Lifetime.ApplicationStarted.Register(() => DanteModule.DefaultInstance().Start());
 app.Lifetime.ApplicationStopping.Register(() => DanteModule.DefaultInstance().Dispose());
 app.Run();
