@@ -14,6 +14,28 @@ namespace ReactiveUI.Wpf
             registerFunction(() => new ActivationForViewFetcher(), typeof(IActivationForViewFetcher));
             registerFunction(() => new DependencyObjectObservableForProperty(), typeof(ICreatesObservableForProperty));
             registerFunction(() => new BooleanToVisibilityTypeConverter(), typeof(IBindingTypeConverter));
+            registerFunction(() => new AutoDataTemplateBindingHook(), typeof(IPropertyBindingHook));
+        }
+    }
+
+    /// <summary>An ItemsControl whose ItemsSource is bound with no item template shows each item through its registered view.</summary>
+    public class AutoDataTemplateBindingHook : IPropertyBindingHook
+    {
+        public static Lazy<DataTemplate> DefaultItemTemplate { get; } = new(() => (DataTemplate)System.Windows.Markup.XamlReader.Parse(
+            "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:rxui='clr-namespace:ReactiveUI;assembly=ReactiveUI.Wpf'>" +
+            "<rxui:ViewModelViewHost ViewModel='{Binding Mode=OneWay}' HorizontalContentAlignment='Stretch' VerticalContentAlignment='Stretch' IsTabStop='False' /></DataTemplate>"));
+
+        public bool ExecuteHook(object source, object target, Func<IObservedChange<object, object>[]> getCurrentViewModelProperties,
+            Func<IObservedChange<object, object>[]> getCurrentViewProperties, BindingDirection direction)
+        {
+            var last = getCurrentViewProperties().LastOrDefault();
+            if (last?.Sender is System.Windows.Controls.ItemsControl items && last.GetPropertyName() == "ItemsSource"
+                && string.IsNullOrEmpty(items.DisplayMemberPath) && items.ItemTemplate == null && items.ItemTemplateSelector == null)
+            {
+                items.ItemTemplate = DefaultItemTemplate.Value;
+            }
+
+            return true;
         }
     }
 

@@ -77,6 +77,9 @@ namespace ReactiveUI
 
         public IViewLocator ViewLocator { get; set; }
 
-        private void Show(object vm) => Content = RoutedViewHost.ResolveView(vm, ViewLocator);
+        // A value with no registered view (e.g. a string in a combo box) shows as itself.
+        private void Show(object vm) => Content = vm == null || (ViewLocator ?? ReactiveUI.ViewLocator.Current).ResolveView(vm) == null
+            ? vm
+            : RoutedViewHost.ResolveView(vm, ViewLocator);
     }
 }

@@ -137,5 +137,7 @@ namespace Evvofen.ObvoRa.Devices
 
     // Markers.
     public interface II24MicStation { }
-    public interface IAdaptiveCardProvider { }
+    // Advanced settings as an Adaptive Card (JSON: body of Input.Text / Input.Toggle with id, label, value);
+    // the submitted data is a JSON object of input id to value.
+    public interface IAdaptiveCardProvider { Task<string> GetAdaptiveCardAsync(); Task SubmitAdaptiveCardAsync(string data); }
 }

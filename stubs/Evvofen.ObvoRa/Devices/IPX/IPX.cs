@@ -10,11 +10,12 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Evvofen.ObvoRa.Devices.Events;
+using System.Text.Json.Nodes;
 
 namespace Evvofen.ObvoRa.Devices.IPX
 {
     public class IPXConnectionDevice : DeviceBase, IConfigurableAuthorization, IFirmwareFileUpdatable, IConfigFileUpdatable,
-        IFactoryResettable, IDhcpEnabled, ILocatable, ILogDevice, IWebConfigurable, IHostAddressable, IUptimeTrackable
+        IFactoryResettable, IDhcpEnabled, ILocatable, ILogDevice, IWebConfigurable, IHostAddressable, IUptimeTrackable, IAdaptiveCardProvider
     {
         public string Username { get; set; }
         public string Password { get; set; }
@@ -73,6 +74,26 @@ namespace Evvofen.ObvoRa.Devices.IPX
             DeviceUsername = DevicePassword = "admin";
             ConfigFile = null;
             return ResetAsync();
+        }
+
+        // The advanced settings card: hostname, location and DHCP, as the device holds them.
+        public Task<string> GetAdaptiveCardAsync() => Answer(new JsonObject
+        {
+            ["type"] = "AdaptiveCard",
+            ["body"] = new JsonArray(
+                new JsonObject { ["type"] = "Input.Text", ["id"] = "hostname", ["label"] = "Hostname", ["value"] = Hostname ?? "" },
+                new JsonObject { ["type"] = "Input.Text", ["id"] = "location", ["label"] = "Location", ["value"] = Location ?? "" },
+                new JsonObject { ["type"] = "Input.Toggle", ["id"] = "dhcp", ["label"] = "DHCP", ["value"] = DhcpEnabled ? "true" : "false" })
+        }.ToJsonString());
+
+        public Task SubmitAdaptiveCardAsync(string data)
+        {
+            var values = JsonNode.Parse(data)!.AsObject();
+            Hostname = (string)values["hostname"] ?? Hostname;
+            Location = (string)values["location"] ?? Location;
+            if (values["dhcp"] != null) DhcpEnabled = (string)values["dhcp"] == "true";
+            Record("notice", "config", "advanced settings changed");
+            return Task.CompletedTask;
         }
 
         public Task<bool> GetDhcpEnabledAsync() => Answer(DhcpEnabled);

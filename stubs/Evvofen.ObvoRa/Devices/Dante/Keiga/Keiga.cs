@@ -22,7 +22,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga.Types
 namespace Evvofen.ObvoRa.Devices.Dante.Keiga
 {
     public class KeigaAmp : GenericDanteDevice, IHasAudioOutputs<KeigaAmpPrimaryChannel>, IInputDevice<KeigaAmpInputChannel>,
-        ILocatable, ITimeoutLocatable, IAudibleLocatable, IPoEEnabled, IAuthorizable,
+        ILocatable, ITimeoutLocatable, IAudibleLocatable, IPoEEnabled, IAuthorizable, IConfigurableAuthorization,
         IFirmwareFileUpdatable, IConfigFileUpdatable, IFactoryResettable, IUptimeTrackable, IGainRollback
     {
         public KeigaAmp(string danteServicePath, string danteName, string vendor) : base(danteServicePath)
@@ -64,6 +64,15 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
 
         public Task<bool> LogInAsync() => Answer(IsAuthorized = Username == DeviceUsername && Password == DevicePassword);
         public Task LogOutAsync() => Answer(IsAuthorized = false);
+
+        // Changes the login the amplifier accepts; only while logged in.
+        public Task SetUserNameAndPasswordAsync(string username, string password)
+        {
+            if (!IsAuthorized) throw new InvalidOperationException("Not logged in");
+            DeviceUsername = Username = username;
+            DevicePassword = Password = password;
+            return Task.CompletedTask;
+        }
 
         public Task<bool> GetLocateEnabledAsync() => Answer(LocateEnabled);
         public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null)
