@@ -43,6 +43,8 @@ namespace PelneTor.Discover.Operations
         /// </summary>
         SingleColorSvgImage Icon { get; }
 
+        IList<DeviceViewModel> OperableDevices { get; set; }
+
     }
 
     public abstract class DiscoverOperation : ReactiveObject, IDiscoverOperation

@@ -2,6 +2,8 @@ using System.Windows;
 using Evvofen.ObvoRa.Devices.Discovery;
 using PelneTor.Discover.Repositories;
 using PelneTor.Discover.Repositories.Mock;
+using PelneTor.Discover.Repositories.Operations;
+using PelneTor.Discover.Views;
 
 namespace PelneTor.Discover
 {
@@ -16,6 +18,15 @@ namespace PelneTor.Discover
             Locator.CurrentMutable.RegisterLazySingleton<ICsvSerializer>(() => new CsvSerializer());
             Locator.CurrentMutable.RegisterLazySingleton<IDeviceFactory>(() => new ExtraObvoRaDeviceFactory());
             Locator.CurrentMutable.RegisterLazySingleton<IFirmwareRepository>(() => new OnlineFirmwareRepository());
+            Locator.CurrentMutable.RegisterLazySingleton<IOperationsStore>(() => new OperationsStore());
+            // The views that RoutedViewHost / ViewModelViewHost look up for their view models.
+            Locator.CurrentMutable.RegisterViewsForViewModels(typeof(App).Assembly);
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            new MainWindow().Show();
         }
     }
 }

@@ -340,7 +340,7 @@ namespace PelneTor.Discover.ViewModels
                     DeviceViewModel.PollLocker.Release();
                 }
             });
-            this._isRefreshing = this.RefreshAllPropertiesCommand.IsExecuting.ToProperty(this, x => x.IsRefreshing, false);
+            this._isRefreshing = this.RefreshAllPropertiesCommand.IsExecuting.ToProperty(this, x => x.IsRefreshing);
 
             switch(this.RealDevice)
             {
@@ -616,7 +616,7 @@ namespace PelneTor.Discover.ViewModels
 				var realLR = this.RealDevice.LastResponse;
                 return new DateTime?((realLR > this._lastResponse) ? realLR : this._lastResponse.Value);
             }
-			set => base.RaiseAndSetIfChanged(ref this._lastResponse, value);
+			set => this.RaiseAndSetIfChanged(ref this._lastResponse, value);
 		}
 		public bool CanSetIP { get; }
 		public bool CanSetNetmask { get; }
@@ -824,6 +824,7 @@ namespace PelneTor.Discover.ViewModels
 			return this.RealDevice.ToString();
 		}
 
+        public void ForceRefreshStatus() => RefreshAllPropertiesCommand.Execute(false).Subscribe();
         internal void PauseRefresh()
         {
             _refreshCanceller.Cancel();

@@ -16,11 +16,12 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Reactive.Concurrency;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Windows;
 
-namespace PelneTor.Discover.ViewModels;
+namespace PelneTor.Discover.ViewModels.SpaceRocks;
 
 public class InputViewModel : ReactiveObject, IRoutableViewModel, IActivatableViewModel
 {

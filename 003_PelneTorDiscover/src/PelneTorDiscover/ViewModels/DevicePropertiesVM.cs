@@ -35,7 +35,8 @@ public class DevicePropertyViewModel<T> : DevicePropertyViewModel
         Func<Task<T>> pullTask,
         Func<T?, string?> valueSelector,
         Func<T?, Task>? setTask = null,
-        bool requireVerification = false)
+        bool requireVerification = false,
+        bool transferOnEdit = false)
     {
         RequireVerification = requireVerification;
         PropertyName = propertyName;
@@ -62,6 +63,12 @@ public class DevicePropertyViewModel<T> : DevicePropertyViewModel
                 }
             });
         }
+
+        // An edit of Value made while the device row is being edited goes straight to the device.
+        if (transferOnEdit && SetCommand is not null)
+            this.WhenAnyValue(x => x.Value)
+                .Where(v => device.IsEditing && !Equals(v, DeviceValue))
+                .InvokeCommand(SetCommand);
 
         PullCommand = ReactiveCommand.CreateFromTask(async (bool? reportErrors) =>
         {

@@ -1,6 +1,7 @@
 namespace PelneTor.Discover.ViewModels.Operations
 {
     using System;
+    using System.Diagnostics;
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
@@ -12,7 +13,6 @@ namespace PelneTor.Discover.ViewModels.Operations
     using System.Threading;
     using System.Threading.Tasks;
 
-    using PelneTor.Discover.ViewModels.Messages;
     using PelneTor.Discover.Properties;
 
     using Evvofen.ObvoRa.Devices;

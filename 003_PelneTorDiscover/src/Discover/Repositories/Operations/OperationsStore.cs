@@ -54,7 +54,8 @@ namespace PelneTor.Discover.Repositories.Operations
                 CollectKeyOperation,
                 DeleteKeysOperation,
                 ResetToFactoryDefaultsOperation,
-                SetNetworkPropertiesOperation
+                SetNetworkPropertiesOperation,
+                new EditInputs(), new EditOutputs(), new SetChannelLevels(), new SetEQ(), new SetSoundmasking(), new AdvancedSettings()
             };
             _overrideOperations = new IDiscoverOperation[]
             {

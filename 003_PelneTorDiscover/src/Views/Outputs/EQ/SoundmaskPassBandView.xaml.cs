@@ -45,7 +45,7 @@ namespace PelneTor.Discover.Views.Outputs.EQ
                     .DisposeWith(disposed);
 
                 this.Bind(ViewModel, vm => vm.Bypass, v => v.TglEnabled.IsChecked,
-                    c => !c, c => !c)
+                    c => !c, c => !(c ?? false))
                     .DisposeWith(disposed);
 
                 // Binding for name

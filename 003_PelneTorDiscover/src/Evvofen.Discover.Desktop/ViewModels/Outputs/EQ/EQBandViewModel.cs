@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
@@ -34,6 +35,72 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             {
                 _bandCommandLock.Release();
             }
+        }
+
+        public EQBandViewModel(EQViewModel eq, int index, IList<(DeviceViewModel, IEQCurveBand)> map, bool live)
+        {
+            Parent = eq;
+            Index = index;
+            LiveCommunication = live;
+            RepresentativeBand = map.First().Item2;
+
+            // Applying to several devices writes this band's values into each device's band and saves it there.
+            MultiViewModel = new MultiDeviceViewModel<IEQCurveBand>($"applying EQ band {index}", map, async band =>
+            {
+                ApplyTo(band);
+                await band.SaveAsync();
+            });
+
+            // A parametric band may become a shelf; pass and Keiga shelf bands keep their type; only pass filters have a class and a slope.
+            AvailableTypes = (RepresentativeBand is IParametricEQFilter
+                    ? new[] { FilterTypes.ParametricEQ, FilterTypes.LowShelf, FilterTypes.HighShelf }
+                    : new[] { RepresentativeBand.FilterType })
+                .Select(t => t.ToString()).ToList();
+            AvailableClasses = Enum.GetNames(typeof(EQFilterClasses)).ToList();
+            AvailableSlopes = RepresentativeBand is IEQPassFilter ? new List<int> { 6, 12, 18, 24 } : new List<int>();
+            CanEditType = AvailableTypes.Count > 1;
+            CanEditClass = RepresentativeBand is IEQPassFilter;
+            IsEnabled = true;
+
+            _idColorHelper = this.WhenAnyValue(x => x.Index).Select(i => IdColors[(i - 1) % IdColors.Length])
+                .ToProperty(this, x => x.IdColor, deferSubscription: false);
+            _filterTypesHelper = this.WhenAnyValue(x => x.FilterTypesString)
+                .Select(t => Enum.TryParse(t, out FilterTypes type) ? type : RepresentativeBand.FilterType)
+                .ToProperty(this, x => x.Type, deferSubscription: false);
+            _filterClassHelper = this.WhenAnyValue(x => x.FilterClassString)
+                .Select(c => Enum.TryParse(c, out EQFilterClasses filterClass) ? filterClass : (EQFilterClasses?)null)
+                .ToProperty(this, x => x.FilterClass, deferSubscription: false);
+            // The types CoerceGain/CoerceBandwidth know are limited there; other bands with a gain or bandwidth keep theirs, the gain within ±12 dB.
+            _gainHelper = this.WhenAnyValue(x => x.RawGain, x => x.Type)
+                .Select(t => CoerceGain(t) ?? (RepresentativeBand is IParametricEQFilter or KeigaShelfPassFilterU
+                    ? Math.Max(Math.Min(t.Item1 ?? 0, MaximumGain), MinimumGain) : (double?)null))
+                .ToProperty(this, x => x.Gain, deferSubscription: false);
+            _bandwidthHelper = this.WhenAnyValue(x => x.RawBandwidth, x => x.Type)
+                .Select(t => CoerceBandwidth(t) ?? (RepresentativeBand is IParametricEQFilter ? t.Item1 : null))
+                .ToProperty(this, x => x.Bandwidth, deferSubscription: false);
+            _slopeHelper = this.WhenAnyValue(x => x.RawSlope)
+                .Select(sl => RepresentativeBand is IEQPassFilter ? sl : null)
+                .ToProperty(this, x => x.Slope, deferSubscription: false);
+            _shelfSlopeHelper = this.WhenAnyValue(x => x.RawShelfSlope)
+                .Select(sl => RepresentativeBand is KeigaShelfPassFilterU && sl.HasValue ? Math.Max(Math.Min(sl.Value, MaxShelfSlope), MinShelfSlope) : (double?)null)
+                .ToProperty(this, x => x.ShelfSlope, deferSubscription: false);
+
+            this.WhenAnyValue(x => x.FilterTypesString).Subscribe(ValidateFilterType);
+            this.WhenAnyValue(x => x.FilterClassString).Subscribe(ValidateFilterClass);
+            this.WhenAnyValue(x => x.RawSlope).Subscribe(ValidateSlope);
+            this.WhenAnyValue(x => x.CenterFrequency).Subscribe(ClampCenterFrequency);
+
+            LoadFrom(RepresentativeBand);
+
+            // A type chosen by the user gets that type's defaults; every edit redraws the curve and, live, goes to the band.
+            this.WhenAnyValue(x => x.Type).Skip(1).Subscribe(ApplyTypeDefaults);
+            Changed.Subscribe(RequestRender);
+            this.WhenAnyValue(x => x.Slope).Skip(1).Subscribe(SendSlope);
+            this.WhenAnyValue(x => x.ShelfSlope).Skip(1).Throttle(TimeSpan.FromSeconds(0.25)).Subscribe(SendShelfSlope);
+            this.WhenAnyValue(x => x.CenterFrequency).Skip(1).Throttle(TimeSpan.FromSeconds(0.25)).Subscribe(SendCenterFrequency);
+            this.WhenAnyValue(x => x.Gain).Skip(1).Throttle(TimeSpan.FromSeconds(0.25)).Subscribe(SendGain);
+            this.WhenAnyValue(x => x.Bandwidth).Skip(1).Throttle(TimeSpan.FromSeconds(0.25)).Subscribe(SendBandwidth);
+            this.WhenAnyValue(x => x.Enabled).Skip(1).Subscribe(SendEnabled);
         }
 
         public MultiDeviceViewModel<IEQCurveBand> MultiViewModel { get; }

@@ -18,6 +18,17 @@ using ReactiveUI;
 namespace PelneTor.Discover.Views.Outputs.EQ;
 
 public sealed class Renderer : IDisposable {
+	public Renderer(Canvas c, EQViewModel e) {
+		Canvas = c;
+		EQ = e;
+		_brushBackground = Evvofen.GUI.Brushes.PrimaryBlackBrush;
+		_brushGrid = System.Windows.Media.Brushes.DimGray;
+		_brushMagnitude = Evvofen.GUI.Brushes.PrimaryBrightBrush;
+		_brushTextselector = Evvofen.GUI.Brushes.PrimaryWhiteBrush;
+		RegisterEvents();
+		// Started on the UI thread: each wait resumes there, so the drawing touches the canvas from it.
+		_ = DrawLoopAsync();
+	}
 	public int[] DbScale { get; } = [
 		-12,
 		-11,
