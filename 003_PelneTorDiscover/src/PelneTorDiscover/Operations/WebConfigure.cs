@@ -38,7 +38,7 @@ namespace PelneTor.Discover.Operations
 
             foreach (var configurable in operableDevices.Select(d => d.RealDevice).OfType<IWebConfigurable>())
             {
-                Process.Start(configurable.ConfigurationUri.ToString());
+                Process.Start(new ProcessStartInfo(configurable.ConfigurationUri.ToString()) { UseShellExecute = true });
             }
             return Task.FromResult(true);
         }

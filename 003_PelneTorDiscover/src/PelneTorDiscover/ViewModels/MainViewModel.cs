@@ -304,7 +304,7 @@ namespace PelneTor.Discover.ViewModels
                                         ?.DanteName)));
                             }
                         }
-                        Process.Start(sfd.FileName);
+                        Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception e)

@@ -61,7 +61,7 @@ namespace PelneTor.Discover.ViewModels
                             CsvSerializer.WriteRecords(writer, StatusList.Select(StatusEventExportModel.FromStatusEvent));
                         }
 
-                        Process.Start(dialog.FileName);
+                        Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
                     }
                 }
                 catch (Exception ex)

@@ -187,7 +187,7 @@ namespace PelneTor.Discover.ViewModels.Logs
                           }
                       }
 
-                      Process.Start(saveFileDialog.FileName);
+                      Process.Start(new ProcessStartInfo(saveFileDialog.FileName) { UseShellExecute = true });
                   }
                   catch (Exception ex)
                   {

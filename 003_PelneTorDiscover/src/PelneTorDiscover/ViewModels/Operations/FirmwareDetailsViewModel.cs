@@ -68,7 +68,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                 {
                     if (File.Exists(ReleaseNotesFilePath))
                     {
-                        Process.Start(ReleaseNotesFilePath);
+                        Process.Start(new ProcessStartInfo(ReleaseNotesFilePath) { UseShellExecute = true });
                     }
                 });
 

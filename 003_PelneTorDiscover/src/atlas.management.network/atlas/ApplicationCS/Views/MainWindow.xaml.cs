@@ -417,7 +417,7 @@ namespace PelneTor.Discover.Views
 
                 var faqPath = Path.Combine(folder, "Discover Tool FAQs.pdf");
                 File.WriteAllBytes(faqPath, RequiredSoftware.Discover_Tool_FAQs);
-                Process.Start(faqPath);
+                Process.Start(new ProcessStartInfo(faqPath) { UseShellExecute = true });
             }
             catch
             {
