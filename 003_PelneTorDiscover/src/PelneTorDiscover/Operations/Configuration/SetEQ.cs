@@ -23,7 +23,7 @@ namespace PelneTor.Discover.Operations.Configuration
 
         private static IList<OutputSelectionWindow> PopupFactory(IEnumerable<DeviceViewModel> devices)
         {
-            var selectionViewModel = new EQSelectionViewModel(devices.Select(d => d.RealDevice))
+            var selectionViewModel = new EQSelectionViewModel(devices.Select(d => d.RealDevice), devices.ToList())
             {
                 CommandText = "Adjust EQ"
             };
