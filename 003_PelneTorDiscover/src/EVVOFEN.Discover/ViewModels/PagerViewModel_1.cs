@@ -20,7 +20,7 @@ namespace PelneTor.Discover.ViewModels
         public PagerViewModel(ReadOnlyObservableCollection<T> itemsSource, IEnumerable<Expression<Func<T, IComparable>>> sortMembers)
         {
             BindingOperations.EnableCollectionSynchronization(PagedItemsSource, _pagedCollectionLocker);
-            SortSelectors = sortMembers.Select(s => (s.Name, s.Compile())).ToList();
+            SortSelectors = sortMembers.Select(s => (((MemberExpression)(s.Body is UnaryExpression u ? u.Operand : s.Body)).Member.Name, s.Compile())).ToList();
             ItemsSource = itemsSource;
             ((System.Collections.Specialized.INotifyCollectionChanged)itemsSource).CollectionChanged += (_, _) =>
             {
