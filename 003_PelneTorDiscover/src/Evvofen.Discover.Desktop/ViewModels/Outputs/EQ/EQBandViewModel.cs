@@ -76,7 +76,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                     ? Math.Max(Math.Min(t.Item1 ?? 0, MaximumGain), MinimumGain) : (double?)null))
                 .ToProperty(this, x => x.Gain, deferSubscription: false);
             _bandwidthHelper = this.WhenAnyValue(x => x.RawBandwidth, x => x.Type)
-                .Select(t => CoerceBandwidth(t) ?? (RepresentativeBand is IParametricEQFilter ? t.Item1 : null))
+                .Select(t => CoerceBandwidth(t) ?? (RepresentativeBand is IParametricEQFilter ? t.Item1 ?? 1 : null))
                 .ToProperty(this, x => x.Bandwidth, deferSubscription: false);
             _slopeHelper = this.WhenAnyValue(x => x.RawSlope)
                 .Select(sl => RepresentativeBand is IEQPassFilter ? sl : null)
