@@ -23,9 +23,10 @@
  * connection-state changes and browse node changes are delivered only from _dante_runtime_process*, on
  * the caller's thread, outside the library lock.
  *
- * Values (match the managed enums, see /work/notes/native-contract.md): AUD_STATUS as Aud_api.cs;
+ * Values (match the managed enums in 002_DanteService/src/DanteApi/Unmanaged/Types/NativeTypes.cs): AUD_STATUS as Aud_api.cs;
  * dr_device_state_t RESOLVED=0 ACTIVE=1 (+ RESOLVING=2 QUERYING=3); dr_device_component_t RX=0 TX=1 TXFLOWS=2;
- * RxStatus IDLE=0 SUBSCRIBE_SELF=1 DYNAMIC=2 RESOLVE_FAIL=5; conmon_client_state_t NO_CONNECTION=0
+ * RxStatus IDLE=0 SUBSCRIBE_SELF=1 DYNAMIC=2 MANUAL=3 (tx channel in a manual flow) RESOLVE_FAIL=5;
+ * conmon_client_state_t NO_CONNECTION=0
  * CONNECTING=1 CONNECTED=2; conmon_channel_type STATUS=0, direction RX=0; interface flags UP=1 STATIC=2,
  * mode SWITCHED=1; db_browse_types_t CONMON_DEVICE=1 ALL=0xFF; db_node_type_t DEVICE=0;
  * db_node_change_t NONE=0 DEVICE_UPDATED=1 REMOVED=2.
@@ -68,7 +69,7 @@
 enum { AUD_SUCCESS = 0, AUD_ERR_INVALIDPARAMETER = 3, AUD_ERR_INVALIDSTATE = 5, AUD_ERR_NOTFOUND = 11,
        AUD_ERR_RANGE = 13, AUD_ERR_ADDRINUSE = 17, DR_ERR_INVALID_HANDLE = 256, DR_ERR_NO_MORE_HANDLES = 257 };
 enum { ST_RESOLVED = 0, ST_ACTIVE = 1, ST_RESOLVING = 2, ST_QUERYING = 3 };
-enum { RX_IDLE = 0, RX_SUBSCRIBE_SELF = 1, RX_DYNAMIC = 2, RX_RESOLVE_FAIL = 5 };
+enum { RX_IDLE = 0, RX_SUBSCRIBE_SELF = 1, RX_DYNAMIC = 2, RX_MANUAL = 3, RX_RESOLVE_FAIL = 5 };
 enum { CL_NO_CONNECTION = 0, CL_CONNECTING = 1, CL_CONNECTED = 2 };
 enum { CH_STATUS = 0, DIR_RX = 0 };
 enum { FLAG_UP = 1, FLAG_STATIC = 2, MODE_SWITCHED = 1 };
@@ -496,8 +497,14 @@ static int rx_status(struct sim *s, struct rxsub *r)
     if (!r->subscribed) return RX_IDLE;
     struct sim *t = find_name(r->dev);
     if (!t) return RX_RESOLVE_FAIL;
-    for (int i = 0; i < t->ntx; i++)
-        if (!strcasecmp(t->tx[i], r->ch)) return t == s ? RX_SUBSCRIBE_SELF : RX_DYNAMIC;
+    for (int i = 0; i < t->ntx; i++) {
+        if (strcasecmp(t->tx[i], r->ch)) continue;
+        if (t == s) return RX_SUBSCRIBE_SELF;
+        for (int f = 0; f < MAXFLOWS; f++)          /* carried by a manual tx flow: MANUAL */
+            for (int k = 0; t->flows[f].used && t->flows[f].manual && k < t->flows[f].nslots; k++)
+                if (t->flows[f].slots[k] == i) return RX_MANUAL;
+        return RX_DYNAMIC;
+    }
     return RX_RESOLVE_FAIL;
 }
 
