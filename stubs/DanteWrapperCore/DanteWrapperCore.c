@@ -20,7 +20,7 @@
  * lives in memory only; a factory reset restores the name and interface settings from the line.
  *
  * Asynchrony: requests return AUD_SUCCESS with a fresh non-zero request id; completions, conmon replies,
- * connection-state changes and browse node changes are delivered only from _dante_runtime_process*, on
+ * connection-state changes and browse node changes are delivered only from _dante_runtime_process, on
  * the caller's thread, outside the library lock.
  *
  * Values (match the managed enums in 002_DanteService/src/DanteApi/Unmanaged/Types/NativeTypes.cs): AUD_STATUS as Aud_api.cs;
@@ -739,21 +739,7 @@ void _dapi_delete(void *dapi)
 
 void *_dapi_get_runtime(void *dapi) { return dapi ? &((struct dapi *)dapi)->runtime : NULL; }
 
-int _dante_runtime_get_sockets_and_timeout(void *runtime, void *sockets, tv32 *max_timeout)
-{
-    (void)runtime;
-    if (sockets) *(int32_t *)sockets = 0;
-    lock();
-    long limit = ev_head ? 0 : 100000;
-    unlock();
-    if (max_timeout && (long)max_timeout->sec * 1000000L + max_timeout->usec > limit)
-        max_timeout->sec = 0, max_timeout->usec = (int32_t)limit;
-    return AUD_SUCCESS;
-}
-
 int _dante_runtime_process(void *runtime) { (void)runtime; return tick(); }
-int _dante_runtime_process_with_sockets(void *runtime, void *sockets) { (void)runtime; (void)sockets; return tick(); }
-void _dante_sockets_clear(void *sockets) { if (sockets) *(int32_t *)sockets = 0; }
 
 /* ---- routing: devices ---- */
 
