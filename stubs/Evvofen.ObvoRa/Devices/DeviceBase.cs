@@ -1,6 +1,5 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the common device base.
-// A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline until
-// MarkOnline (the discoverer's part) brings it back and raises CameOnline.
+// A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline.
 using System;
 using System.IO;
 using System.Net;
@@ -89,21 +88,6 @@ namespace Evvofen.ObvoRa.Devices
             Gateway = gateway ?? Gateway;
             return Task.CompletedTask;
         }
-
-        /// <summary>The device answered again (after a reset, or first found).</summary>
-        public void MarkOnline()
-        {
-            var wasOffline = !IsOnline;
-            IsOnline = true;
-            LastResponse = DateTime.Now;
-            if (wasOffline)
-            {
-                CameOnline?.Invoke(this, new CameOnlineEventArgs());
-            }
-        }
-
-        /// <summary>A setting changed that takes effect only after a reboot.</summary>
-        protected void OnRebootRequired() => RebootRequired?.Invoke(this, new RebootRequiredEventArgs());
 
         protected Task<T> Answer<T>(T value)
         {

@@ -19,12 +19,7 @@ namespace Evvofen.ObvoRa.Devices
             _2wire,
         }
 
-        public AtlasIPSpeaker(Option option)
-        {
-            SpeakerOption = option;
-        }
-
-        public Option SpeakerOption { get; }
+        public AtlasIPSpeaker(Option option) { }
     }
 
     // A CobraNet module (a device's CobraNet interface, or a CobraNet device of another maker).

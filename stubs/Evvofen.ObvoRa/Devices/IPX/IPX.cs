@@ -1,6 +1,6 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the IPX and the devices reached like it.
 // In memory: it keeps what is set (credentials, keys, files, settings) and answers from it; an upload or a reset
-// takes it offline until the discoverer marks it online again.
+// takes it offline.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
-// Stand-in for the maker's Evvofen.Server.BootP (not served): a BootP server's address plan. It reads the adapter's
-// own address from this machine and hands out addresses from its range to MACs (keeping the mapping), but sends nothing
-// on the network.
+// Stand-in for the maker's Evvofen.Server.BootP (not served): a BootP server. It reads the adapter's own address from
+// this machine and keeps the MAC-to-address mapping it is given, but sends nothing on the network.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,19 +14,9 @@ namespace Evvofen.Server.BootP
         public BootPServer(IPAddress rangeStart, IPAddress rangeStop, IPAddress serverIp, IPAddress subnet, PhysicalAddress serverMac,
             Dictionary<string, IPAddress> mapping)
         {
-            RangeStart = rangeStart;
-            RangeStop = rangeStop;
-            ServerIp = serverIp;
-            Subnet = subnet;
-            ServerMac = serverMac;
             Mapping = mapping ?? new Dictionary<string, IPAddress>();
         }
 
-        public IPAddress RangeStart { get; }
-        public IPAddress RangeStop { get; }
-        public IPAddress ServerIp { get; }
-        public IPAddress Subnet { get; }
-        public PhysicalAddress ServerMac { get; }
         public Dictionary<string, IPAddress> Mapping { get; }
         public bool IsRunning { get; private set; }
 
@@ -47,31 +36,6 @@ namespace Evvofen.Server.BootP
         public void Start() => IsRunning = true;
 
         public void Stop() => IsRunning = false;
-
-        // The address for a MAC: its mapped one, or the next free one in the range (then kept in the mapping).
-        public IPAddress AddressFor(string mac)
-        {
-            if (Mapping.TryGetValue(mac, out var mapped))
-            {
-                return mapped;
-            }
-
-            var start = ToNumber(RangeStart);
-            for (var n = start; n <= ToNumber(RangeStop); n++)
-            {
-                var candidate = FromNumber(n);
-                if (!Mapping.Values.Contains(candidate) && !candidate.Equals(ServerIp))
-                {
-                    return Mapping[mac] = candidate;
-                }
-            }
-
-            return null;
-        }
-
-        private static uint ToNumber(IPAddress a) => BitConverter.ToUInt32(a.GetAddressBytes().Reverse().ToArray(), 0);
-
-        private static IPAddress FromNumber(uint n) => new IPAddress(BitConverter.GetBytes(n).Reverse().ToArray());
     }
 
     public static class BootPMappingExtensions

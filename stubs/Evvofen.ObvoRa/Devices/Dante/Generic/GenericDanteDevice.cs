@@ -1,15 +1,11 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): a Dante device, reached through the Dante service at danteServicePath.
-// In memory: it keeps the path and what is set, and sends nothing.
+// In memory: it keeps what is set, and sends nothing.
 namespace Evvofen.ObvoRa.Devices.Dante.Generic
 {
     public class GenericDanteDevice : DeviceBase, IDanteModule
     {
-        public GenericDanteDevice(string danteServicePath)
-        {
-            DanteServicePath = danteServicePath;
-        }
+        public GenericDanteDevice(string danteServicePath) { }
 
-        public string DanteServicePath { get; }
         public string DanteName { get; set; }
         public string DanteModelName { get; set; }
         public bool DhcpEnabled { get; set; }

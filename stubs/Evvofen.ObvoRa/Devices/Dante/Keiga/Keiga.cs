@@ -1,5 +1,5 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the Keiga amplifiers, Dante devices of another vendor.
-// In memory: each keeps the Dante service path, its Dante name and vendor, and what is set, and answers from it.
+// In memory: each keeps its Dante name and what is set, and answers from it.
 // Each has one output channel and one network input (KeigaChannels.cs); which models generate masking noise
 // (DaPm8Gd, the FS models) is this stand-in's choice.
 using System;
@@ -28,7 +28,6 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public KeigaAmp(string danteServicePath, string danteName, string vendor) : base(danteServicePath)
         {
             DanteName = danteName;
-            Vendor = vendor;
             Channels = new[] { CreateChannel() };
             Inputs = new[] { CreateInput() };
         }
@@ -40,7 +39,6 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         protected virtual KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpPrimaryChannel();
         protected virtual KeigaAmpInputChannel CreateInput() => new KeigaAmpInputChannel();
 
-        public string Vendor { get; }
         public string Username { get; set; }
         public string Password { get; set; }
         public bool IsAuthorized { get; private set; }

@@ -5,11 +5,6 @@ namespace Evvofen.ObvoRa.Devices.Dante.T112
 {
     public class T112 : TitanOneFrame
     {
-        public T112(string danteServicePath)
-        {
-            DanteServicePath = danteServicePath;
-        }
-
-        public string DanteServicePath { get; }
+        public T112(string danteServicePath) { }
     }
 }
