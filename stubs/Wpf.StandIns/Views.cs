@@ -15,8 +15,6 @@ namespace ReactiveUI
         public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(
             nameof(ViewModel), typeof(TViewModel), typeof(ReactiveWindow<TViewModel>), new PropertyMetadata(null));
 
-        public TViewModel BindingRoot => ViewModel;
-
         public TViewModel ViewModel { get => (TViewModel)GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
 
         object IViewFor.ViewModel { get => ViewModel; set => ViewModel = (TViewModel)value; }
@@ -26,8 +24,6 @@ namespace ReactiveUI
     {
         public static readonly DependencyProperty ViewModelProperty = DependencyProperty.Register(
             nameof(ViewModel), typeof(TViewModel), typeof(ReactiveUserControl<TViewModel>), new PropertyMetadata(null));
-
-        public TViewModel BindingRoot => ViewModel;
 
         public TViewModel ViewModel { get => (TViewModel)GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
 
@@ -49,19 +45,17 @@ namespace ReactiveUI
 
         public RoutingState Router { get => (RoutingState)GetValue(RouterProperty); set => SetValue(RouterProperty, value); }
 
-        public IViewLocator ViewLocator { get; set; }
-
         private void Attach(RoutingState router) =>
-            _subscription.Disposable = router?.CurrentViewModel.ObserveOn(RxApp.MainThreadScheduler).Subscribe(vm => Content = ResolveView(vm, ViewLocator));
+            _subscription.Disposable = router?.CurrentViewModel.ObserveOn(RxApp.MainThreadScheduler).Subscribe(vm => Content = ResolveView(vm));
 
-        internal static object ResolveView(object vm, IViewLocator locator)
+        private static object ResolveView(object vm)
         {
             if (vm == null)
             {
                 return null;
             }
 
-            var view = (locator ?? ReactiveUI.ViewLocator.Current).ResolveView(vm) ?? throw new InvalidOperationException($"Couldn't find view for '{vm}'.");
+            var view = ViewLocator.Current.ResolveView(vm) ?? throw new InvalidOperationException($"Couldn't find view for '{vm}'.");
             view.ViewModel = vm;
             return view;
         }
@@ -75,11 +69,16 @@ namespace ReactiveUI
 
         public object ViewModel { get => GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
 
-        public IViewLocator ViewLocator { get; set; }
-
         // A value with no registered view (e.g. a string in a combo box) shows as itself.
-        private void Show(object vm) => Content = vm == null || (ViewLocator ?? ReactiveUI.ViewLocator.Current).ResolveView(vm) == null
-            ? vm
-            : RoutedViewHost.ResolveView(vm, ViewLocator);
+        private void Show(object vm)
+        {
+            var view = vm == null ? null : ViewLocator.Current.ResolveView(vm);
+            if (view != null)
+            {
+                view.ViewModel = vm;
+            }
+
+            Content = view ?? vm;
+        }
     }
 }
