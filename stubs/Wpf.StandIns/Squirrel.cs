@@ -15,17 +15,13 @@ namespace Squirrel
         private static readonly Regex EntryLine = new(@"^([0-9a-fA-F]{40})\s+(\S+)\s+(\d+)");
         private static readonly Regex VersionInName = new(@"-(\d+(\.\d+){1,3}(-[0-9A-Za-z.]+)?)-(full|delta)\.nupkg$", RegexOptions.IgnoreCase);
 
-        public ReleaseEntry(string sha1, string filename, long filesize, SemanticVersion version)
+        public ReleaseEntry(string filename, SemanticVersion version)
         {
-            SHA1 = sha1;
             Filename = filename;
-            Filesize = filesize;
             Version = version;
         }
 
-        public string SHA1 { get; }
         public string Filename { get; }
-        public long Filesize { get; }
         public SemanticVersion Version { get; }
         public bool IsDelta => Filename?.EndsWith("-delta.nupkg", StringComparison.OrdinalIgnoreCase) ?? false;
 
@@ -38,7 +34,7 @@ namespace Squirrel
                 throw new FormatException($"Invalid release entry: {line}");
             }
 
-            return new ReleaseEntry(m.Groups[1].Value, m.Groups[2].Value, long.Parse(m.Groups[3].Value), SemanticVersion.Parse(v.Groups[1].Value));
+            return new ReleaseEntry(m.Groups[2].Value, SemanticVersion.Parse(v.Groups[1].Value));
         }
     }
 
@@ -61,7 +57,7 @@ namespace Squirrel
         public async Task<UpdateInfo> CheckForUpdate()
         {
             var installed = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
-            var current = new ReleaseEntry(null, null, 0, new SemanticVersion(installed));
+            var current = new ReleaseEntry(null, new SemanticVersion(installed));
             var releases = (await ReadText("RELEASES")).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(ReleaseEntry.ParseReleaseEntry).ToList();
             var newer = releases.Where(r => !r.IsDelta && r.Version > current.Version).OrderBy(r => r.Version).ToList();
