@@ -49,7 +49,6 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
         public DeviceInfoViewModel(DeviceViewModel device, IScreen screen)
         {
             Device = device;
-            Screen = screen;
             DanteDeviceName = (device.RealDevice as IDanteModule)?.DanteName
                               ?? (device.RealDevice as IContainsSubunits<IDanteModule>)?.SubUnits.FirstOrDefault()?.DanteName;
             _locateString = device.WhenAnyValue(d => d.LocateActive).Select(a => a ? "Locating..." : "Locate")
@@ -59,7 +58,6 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
         }
 
         public DeviceViewModel Device { get; }
-        public IScreen Screen { get; }
         public string DanteDeviceName { get; }
         public string LocateString => _locateString.Value;
         public ReactiveCommand<Unit, Unit> LocateCommand { get; }
