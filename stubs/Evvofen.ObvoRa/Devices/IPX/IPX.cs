@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -117,8 +118,10 @@ namespace Evvofen.ObvoRa.Devices.IPX
 
         // The name under which a firmware file is uploaded to the device.
         public string FirmwareUploadFile { get; set; }
-        public bool KeyAuthEnabled { get; set; }
-        public string LivePublicKeyPem { get; set; }
+        // Key authentication is on; the device's key pair is made when its public key is first asked for.
+        public bool KeyAuthEnabled { get; } = true;
+        public string LivePublicKeyPem => _livePublicKeyPem ??= RSA.Create(2048).ExportSubjectPublicKeyInfoPem();
+        private string _livePublicKeyPem;
         public string StoredPublicKeyPem { get; private set; }
         public IList<string> PermanentRoutes { get; } = new List<string>();
         public bool IsPermanent { get; private set; }
