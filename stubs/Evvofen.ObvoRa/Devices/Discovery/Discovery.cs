@@ -54,7 +54,6 @@ namespace Evvofen.ObvoRa.Devices.Discovery
         bool EnableMulticast { get; set; }
 
         event EventHandler<DeviceFoundEventArgs> DevicesChanged;
-        event EventHandler<UnreachableDeviceFoundEventArgs> UnreachableDevicesChanged;
 
         void StartPolling(Guid adapter, int intervalMs, bool doWcfPollRoutine = false);
         void StopPolling();
