@@ -86,7 +86,7 @@ namespace Evvofen.ObvoRa.Devices.Adapter.Tests
             Assert.Equal(("192.0.2.30", "255.255.0.0", "192.0.2.1", "001dc1ab", "Lobby amp", true),
                 (dante.IpAddress, dante.SubnetMask, dante.Gateway, dante.MacAddress, dante.Name, dante.IsDynamicIp));
 
-            Assert.False(new DeviceAdapter(new IPX.IPX(Ip("192.0.2.40"), "00:1D:C1:00:00:40")).Network.IsDynamicIp);
+            Assert.False(new DeviceAdapter(new TitanT9160 { Mac = "00:1D:C1:00:00:40" }).Network.IsDynamicIp);
             Assert.Equal("Virtual", new DeviceAdapter(new SoftPlayer { Mac = "00:1D:C1:00:00:50" }).Network.MacAddress);
         }
 
