@@ -184,33 +184,18 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
     public class FC6D : KeigaAmpU { public FC6D(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
     public class FC8D : KeigaAmpU { public FC8D(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
 
-    public class FS4DB : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
+    // The FS models generate masking noise on their output channel.
+    public class KeigaMaskingAmpU : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
     {
-        public FS4DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
+        public KeigaMaskingAmpU(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
         protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
         IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
     }
 
-    public class FS4DW : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
-    {
-        public FS4DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
-        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
-        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
-    }
-
-    public class FS6DB : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
-    {
-        public FS6DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
-        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
-        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
-    }
-
-    public class FS6DW : KeigaAmpU, IHasAudioOutputs<KeigaAmpMaskingChannelU>
-    {
-        public FS6DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { }
-        protected override KeigaAmpPrimaryChannel CreateChannel() => new KeigaAmpMaskingChannelU(this);
-        IEnumerable<KeigaAmpMaskingChannelU> IHasAudioOutputs<KeigaAmpMaskingChannelU>.Channels => Channels.Cast<KeigaAmpMaskingChannelU>();
-    }
+    public class FS4DB : KeigaMaskingAmpU { public FS4DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
+    public class FS4DW : KeigaMaskingAmpU { public FS4DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
+    public class FS6DB : KeigaMaskingAmpU { public FS6DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
+    public class FS6DW : KeigaMaskingAmpU { public FS6DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
 
     public class FP6DB : KeigaAmpU { public FP6DB(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
     public class FP6DW : KeigaAmpU { public FP6DW(string path, string danteName, string vendor, IPAddress ip) : base(path, danteName, vendor, ip) { } }
