@@ -65,7 +65,7 @@ public class DevicePropertyViewModel<T> : DevicePropertyViewModel
         }
 
         // An edit of Value made while the device row is being edited goes straight to the device.
-        if (transferOnEdit && SetCommand is not null)
+        if (transferOnEdit)
             this.WhenAnyValue(x => x.Value)
                 .Where(v => device.IsEditing && !Equals(v, DeviceValue))
                 .InvokeCommand(SetCommand);
