@@ -1,5 +1,4 @@
 using System.Reactive.Disposables;
-using System.Windows;
 using PelneTor.Discover.Helpers;
 
 namespace PelneTor.Discover.Controls
@@ -19,9 +18,9 @@ namespace PelneTor.Discover.Controls
                 this.Bind(ViewModel, x => x.Gain, x => x.SldGain.Value).DisposeWith(d);
                 this.Bind(ViewModel, x => x.Gain, x => x.EdtGain.Text, EdtGain.TextEntered()).DisposeWith(d);
                 this.Bind(ViewModel, x => x.IsMuted, x => x.BtnMute.IsChecked).DisposeWith(d);
-                this.OneWayBind(ViewModel, x => x.CanMute, x => x.BtnMute.Visibility, m => m ? Visibility.Visible : Visibility.Collapsed).DisposeWith(d);
+                this.OneWayBind(ViewModel, x => x.CanMute, x => x.BtnMute.Visibility).DisposeWith(d);
                 this.Bind(ViewModel, x => x.IsInverted, x => x.ChkInvert.IsChecked, i => i, c => c ?? false).DisposeWith(d);
-                this.OneWayBind(ViewModel, x => x.CanInvert, x => x.ChkInvert.Visibility, i => i ? Visibility.Visible : Visibility.Collapsed).DisposeWith(d);
+                this.OneWayBind(ViewModel, x => x.CanInvert, x => x.ChkInvert.Visibility).DisposeWith(d);
                 this.OneWayBind(ViewModel, x => x.IsDisabled, x => x.IsEnabled, dis => !dis).DisposeWith(d);
             });
         }

@@ -20,7 +20,7 @@ namespace PelneTor.Discover.Views.SpaceRocks
                 this.BindCommand(ViewModel, x => x.SetPasswordCommand, x => x.BtnSetPassword).DisposeWith(d);
                 this.OneWayBind(ViewModel, x => x.ErrorMessage, x => x.LblError.Text).DisposeWith(d);
                 this.OneWayBind(ViewModel, x => x.MustChangePassword, x => x.LoginPanel.Visibility, m => m ? Visibility.Collapsed : Visibility.Visible).DisposeWith(d);
-                this.OneWayBind(ViewModel, x => x.MustChangePassword, x => x.ChangePasswordPanel.Visibility, m => m ? Visibility.Visible : Visibility.Collapsed).DisposeWith(d);
+                this.OneWayBind(ViewModel, x => x.MustChangePassword, x => x.ChangePasswordPanel.Visibility).DisposeWith(d);
                 this.WhenAnyValue(x => x.ViewModel.AuthorizedCount, x => x.ViewModel.UnauthorizedCount, (a, u) => $"Authorized: {a}  Refused: {u}")
                     .BindTo(this, x => x.LblCounts.Text).DisposeWith(d);
                 this.OneWayBind(ViewModel, x => x.DevicesViewModels, x => x.DeviceList.ItemsSource).DisposeWith(d);
