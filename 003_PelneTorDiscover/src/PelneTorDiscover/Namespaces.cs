@@ -3,7 +3,6 @@ namespace PelneTor.Discover.Business.Core { internal static class NamespaceMarke
 namespace PelneTor.Discover.Configuration { internal static class NamespaceMarker { } }
 namespace PelneTor.Discover.Models.Devices { internal static class NamespaceMarker { } }
 namespace PelneTor.Discover.Models.Eventing { internal static class NamespaceMarker { } }
-namespace PelneTor.Discover.Services { internal static class NamespaceMarker { } }
 namespace PelneTor.Discover.Services.Logging { internal static class NamespaceMarker { } }
 namespace PelneTor.Discover.Utilities { internal static class NamespaceMarker { } }
 namespace PelneTor.Discover.ViewModels.BaseViewmodels { internal static class NamespaceMarker { } }
