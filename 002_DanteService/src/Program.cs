@@ -15,7 +15,7 @@ app.UseSwagger();
 app.UseSwaggerUI();
 app.MapControllers();
 
-DanteDiscoveryServer.MdnsEndpoint = IPEndPoint.Parse(app.Configuration["Dante:MdnsEndpoint"] ?? "224.0.0.251:5353");
+if (app.Configuration["Dante:MdnsEndpoint"] is { } mdns) DanteDiscoveryServer.MdnsEndpoint = IPEndPoint.Parse(mdns);
 RouteController.UsePreexistingRoutes = app.Configuration.GetValue<bool>("Dante:UsePreexistingRoutes");
 app.Lifetime.ApplicationStarted.Register(() => DanteModule.DefaultInstance().Start());
 app.Lifetime.ApplicationStopping.Register(() => DanteModule.DefaultInstance().Dispose());
