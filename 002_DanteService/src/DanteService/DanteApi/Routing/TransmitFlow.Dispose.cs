@@ -9,7 +9,6 @@ internal sealed partial class TransmitFlow
         if (!_disposedValue && _flowHandle != 0)
         {
             NativeMethods._dr_txflow_release(ref _flowHandle);
-            _flowHandle = 0;
         }
 
         _disposedValue = true;
