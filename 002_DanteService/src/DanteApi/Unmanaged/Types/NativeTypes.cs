@@ -174,13 +174,13 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
 
     internal class DapiException : Exception
     {
-        public DapiException(AUD_STATUS status, string message) : base(message) => Status = status;
+        public DapiException(AUD_STATUS status, string message) : base(message)
+        {
+        }
 
         public DapiException(AUD_STATUS status) : this(status, status.GetErrorString())
         {
         }
-
-        public AUD_STATUS Status { get; }
     }
 
     /// <summary>Names of native handles, for logging</summary>
