@@ -89,6 +89,9 @@ namespace Evvofen.ObvoRa.Devices
             return Task.CompletedTask;
         }
 
+        /// <summary>A setting changed that takes effect only after a reboot.</summary>
+        protected void OnRebootRequired() => RebootRequired?.Invoke(this, new RebootRequiredEventArgs());
+
         protected Task<T> Answer<T>(T value)
         {
             LastResponse = DateTime.Now;

@@ -98,7 +98,18 @@ namespace Evvofen.ObvoRa.Devices.IPX
         }
 
         public Task<bool> GetDhcpEnabledAsync() => Answer(DhcpEnabled);
-        public Task SetDhcpEnabledAsync(bool enabled) => Answer(DhcpEnabled = enabled);
+        // A change of addressing takes effect after a reboot.
+        public Task SetDhcpEnabledAsync(bool enabled)
+        {
+            if (DhcpEnabled != enabled)
+            {
+                DhcpEnabled = enabled;
+                OnRebootRequired();
+            }
+
+            return Answer(DhcpEnabled);
+        }
+
         public Task<bool> GetLocateEnabledAsync() => Answer(LocateEnabled);
         public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null) => Answer(LocateEnabled = enabled);
         public Task<string> GetHostnameAsync() => Answer(Hostname);
