@@ -99,7 +99,7 @@ typedef struct { int32_t sec, usec; } tv32;
 
 struct ifset { uint32_t flags; uint8_t ip[4], mask[4], dns[4], gw[4]; };
 struct iface { struct ifset cur, reboot; int reboot_configured; };
-struct rxsub { int subscribed, status; char dev[NAMEMAX], ch[NAMEMAX]; };
+struct rxsub { int subscribed; char dev[NAMEMAX], ch[NAMEMAX]; };
 struct flow { int used, manual, nslots; uint16_t id; char name[NAMEMAX]; int slots[MAXSLOTS]; };
 
 struct sim {
@@ -533,8 +533,6 @@ static int tick(void)
     load_file(0);
     for (struct handle *h = handles; h; h = h->next)
         if (!h->closed && !h->sim && (h->sim = find_name(h->name)) != NULL) h->state = ST_RESOLVED;
-    for (int i = 0; i < nsims; i++)
-        for (int j = 0; j < MAXCH; j++) sims[i].sub[j].status = rx_status(&sims[i], &sims[i].sub[j]);
     for (struct browse *b = browses; b; b = b->next)
         if (b->started && !b->deleted && b->on_node) browse_diff(b);
     struct event *list = ev_head;
@@ -921,7 +919,7 @@ int _dr_rxchannel_get_status(void *rx)
 {
     struct chan *c = rx;
     lock();
-    int s = c->h->sim ? c->h->sim->sub[c->idx].status : RX_IDLE;
+    int s = c->h->sim ? rx_status(c->h->sim, &c->h->sim->sub[c->idx]) : RX_IDLE;
     unlock();
     return s;
 }
