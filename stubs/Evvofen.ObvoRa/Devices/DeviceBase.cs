@@ -1,5 +1,6 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the common device base.
-// A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline.
+// A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline until it has
+// started again (RestartTime later), when it raises CameOnline.
 using System;
 using System.IO;
 using System.Net;
@@ -38,8 +39,16 @@ namespace Evvofen.ObvoRa.Devices
         {
             IsOnline = false;
             BootTime = DateTime.Now;
+            _ = Task.Delay(RestartTime).ContinueWith(_ =>
+            {
+                IsOnline = true;
+                CameOnline?.Invoke(this, new CameOnlineEventArgs());
+            });
             return Task.CompletedTask;
         }
+
+        // How long the device takes to start again after a reset.
+        private static readonly TimeSpan RestartTime = TimeSpan.FromSeconds(5);
 
         // When the device last started; a device with uptime answers from it.
         protected DateTime BootTime { get; set; } = DateTime.Now;
