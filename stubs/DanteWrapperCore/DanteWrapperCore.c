@@ -126,7 +126,6 @@ struct handle {
     struct sim *sim;
     char name[NAMEMAX];
     int state, closed;
-    uint32_t stale;
     struct chan rx[MAXCH], tx[MAXCH];
     void *rxp[MAXCH], *txp[MAXCH];
     struct flowh fl[MAXFLOWS];
@@ -159,7 +158,7 @@ enum { EV_DR, EV_CONMON, EV_STATE, EV_MSG, EV_NODE };
 enum { ACT_NONE, ACT_CAPS, ACT_FRESH };
 struct event {
     struct event *next;
-    int kind, act, comp, status;
+    int kind, act, status;
     void *fn, *obj;
     intptr_t req;
     struct head head;
@@ -545,7 +544,6 @@ static int tick(void)
             h->state = ok ? ST_ACTIVE : h->sim ? ST_RESOLVED : ST_RESOLVING;
         } else if (e->act == ACT_FRESH) {
             e->status = h->sim && h->sim->present ? AUD_SUCCESS : AUD_ERR_NOTFOUND;
-            if (!e->status) h->stale &= ~(1u << (e->comp & 31));
         } else if (e->kind == EV_STATE) {
             ((struct client *)e->obj)->state = CL_CONNECTED;
         }
@@ -791,7 +789,6 @@ int _dr_device_open_remote(void *devices, const char *name, void **device_ptr)
     if (h) {
         h->devs = d;
         copystr(h->name, name, NAMEMAX);
-        h->stale = ~0u;
         for (int i = 0; i < MAXCH; i++) {
             h->rx[i] = (struct chan){ h, i }, h->tx[i] = (struct chan){ h, i };
             h->rxp[i] = &h->rx[i], h->txp[i] = &h->tx[i];
@@ -847,12 +844,12 @@ int _dr_device_close_rename(void *device, const char *new_name)
     return r;
 }
 
-static int device_request(void *device, dr_response_fn fn, void **request_id, int act, int comp)
+static int device_request(void *device, dr_response_fn fn, void **request_id, int act)
 {
     lock();
     struct handle *h = device;
     struct event *e = queue(EV_DR, (void *)fn, h, new_request(request_id), AUD_SUCCESS);
-    if (e) e->act = act, e->comp = comp;
+    if (e) e->act = act;
     if (act == ACT_CAPS && h->sim) h->state = ST_QUERYING;
     unlock();
     return AUD_SUCCESS;
@@ -860,28 +857,17 @@ static int device_request(void *device, dr_response_fn fn, void **request_id, in
 
 int _dr_device_query_capabilities(void *device, dr_response_fn fn, void **request_id)
 {
-    return device_request(device, fn, request_id, ACT_CAPS, 0);
+    return device_request(device, fn, request_id, ACT_CAPS);
 }
 
+/* Channels and flows are read from the simulated device when asked, so every component is always fresh. */
 int _dr_device_update_component(void *device, dr_response_fn fn, void **request_id, int component)
 {
-    return device_request(device, fn, request_id, ACT_FRESH, component);
+    (void)component;
+    return device_request(device, fn, request_id, ACT_FRESH);
 }
 
-void _dr_device_mark_component_stale(void *device, int component)
-{
-    lock();
-    ((struct handle *)device)->stale |= 1u << (component & 31);
-    unlock();
-}
-
-uint32_t _dr_device_is_component_stale(void *device, int component)
-{
-    lock();
-    uint32_t s = (((struct handle *)device)->stale >> (component & 31)) & 1;
-    unlock();
-    return s;
-}
+void _dr_device_mark_component_stale(void *device, int component) { (void)device, (void)component; }
 
 static int get_channels(void *device, uint16_t *num, void **channels, int tx)
 {
