@@ -146,8 +146,7 @@ struct client_config { char name[128]; };
 struct bnode { char name[NAMEMAX]; uint8_t iid[10]; int types; };
 struct browse {
     struct browse *next;
-    int types, started, deleted;
-    uint32_t max_sockets;
+    int started, deleted;
     node_fn on_node;
     char reported[MAXDEV][NAMEMAX];
 };
@@ -1366,10 +1365,9 @@ uint16_t _conmon_audinate_sys_reset_control_get_size(const uint8_t *b) { (void)b
 
 int _db_browse_new_dapi(void *dapi, int types, void **browse_ptr)
 {
-    (void)dapi;
+    (void)dapi, (void)types;
     struct browse *b = calloc(1, sizeof *b);
     if (!b) return 6;
-    b->types = types, b->max_sockets = 16;
     lock();
     b->next = browses;
     browses = b;
@@ -1378,13 +1376,8 @@ int _db_browse_new_dapi(void *dapi, int types, void **browse_ptr)
     return AUD_SUCCESS;
 }
 
-int _db_browse_set_max_sockets(void *browse, uint32_t max_sockets)
-{
-    lock();
-    ((struct browse *)browse)->max_sockets = max_sockets;
-    unlock();
-    return AUD_SUCCESS;
-}
+/* Simulated browsing opens no sockets. */
+int _db_browse_set_max_sockets(void *browse, uint32_t max_sockets) { (void)browse, (void)max_sockets; return AUD_SUCCESS; }
 
 void _db_browse_set_node_changed_callback(void *browse, node_fn fn)
 {
