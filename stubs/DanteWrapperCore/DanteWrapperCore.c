@@ -882,23 +882,17 @@ static int get_channels(void *device, uint16_t *num, void **channels, int tx)
 int _dr_device_get_rxchannels(void *device, uint16_t *num, void **channels) { return get_channels(device, num, channels, 0); }
 int _dr_device_get_txchannels(void *device, uint16_t *num, void **channels) { return get_channels(device, num, channels, 1); }
 
-const char *_dr_rxchannel_get_name(void *rx)
+static const char *channel_name(struct chan *c, int tx)
 {
-    struct chan *c = rx;
     lock();
-    const char *n = c->h->sim && c->idx < c->h->sim->nrx ? c->h->sim->rx[c->idx] : NULL;
+    struct sim *s = c->h->sim;
+    const char *n = s && c->idx < (tx ? s->ntx : s->nrx) ? (tx ? s->tx : s->rx)[c->idx] : NULL;
     unlock();
     return n;
 }
 
-const char *_dr_txchannel_get_canonical_name(void *tx)
-{
-    struct chan *c = tx;
-    lock();
-    const char *n = c->h->sim && c->idx < c->h->sim->ntx ? c->h->sim->tx[c->idx] : NULL;
-    unlock();
-    return n;
-}
+const char *_dr_rxchannel_get_name(void *rx) { return channel_name(rx, 0); }
+const char *_dr_txchannel_get_canonical_name(void *tx) { return channel_name(tx, 1); }
 
 int _dr_rxchannel_get_status(void *rx)
 {
