@@ -805,6 +805,7 @@ int _dr_device_open_remote(void *devices, const char *name, void **device_ptr)
 
 int _dr_device_get_state(void *device)
 {
+    if (!device) return ST_RESOLVED;    /* a closed (zeroed) handle: its next request fails with DR_ERR_INVALID_HANDLE */
     lock();
     int s = ((struct handle *)device)->state;
     unlock();
@@ -845,6 +846,7 @@ int _dr_device_close_rename(void *device, const char *new_name)
 
 static int device_request(void *device, dr_response_fn fn, void **request_id, int act)
 {
+    if (!device) return DR_ERR_INVALID_HANDLE;
     lock();
     struct handle *h = device;
     struct event *e = queue(EV_DR, (void *)fn, h, new_request(request_id), AUD_SUCCESS);
@@ -871,6 +873,7 @@ void _dr_device_mark_component_stale(void *device, int component) { (void)device
 static int get_channels(void *device, uint16_t *num, void **channels, int tx)
 {
     struct handle *h = device;
+    if (!h) return DR_ERR_INVALID_HANDLE;
     lock();
     int ok = h->sim != NULL;
     *num = ok ? (uint16_t)(tx ? h->sim->ntx : h->sim->nrx) : 0;
@@ -928,6 +931,7 @@ int _dr_rxchannel_unsubscribe(void *rx, dr_response_fn fn, void **request_id)
 int _dr_device_max_txflows(void *device, uint16_t *max_flows)
 {
     struct handle *h = device;
+    if (!h) return DR_ERR_INVALID_HANDLE;
     lock();
     *max_flows = h->sim ? (uint16_t)h->sim->maxflows : 0;
     unlock();
