@@ -18,15 +18,15 @@ namespace Evvofen.Atmosphere.Devices
         IEnumerable<AtmosphereAccessory> IContainsSubunits<AtmosphereAccessory>.SubUnits => SubUnits;
     }
 
-    public class Azm4 : AtmosphereDevice { }
-    public class Azm8 : AtmosphereDevice { }
-    public class AzmP4 : AtmosphereDevice { }
-    public class AzmP8 : AtmosphereDevice { }
-    public class Azm4d : AtmosphereDevice { }
-    public class Azm8d : AtmosphereDevice { }
-    public class Azmp4d : AtmosphereDevice { }
-    public class Azmp8d : AtmosphereDevice { }
-    public class Azmp8dw : AtmosphereDevice { }
+    public class Azm4 : AtmosphereZoneMixer { public Azm4() : base(4) { } }
+    public class Azm8 : AtmosphereZoneMixer { public Azm8() : base(8) { } }
+    public class AzmP4 : AtmosphereZoneMixer { public AzmP4() : base(4) { } }
+    public class AzmP8 : AtmosphereZoneMixer { public AzmP8() : base(8) { } }
+    public class Azm4d : AtmosphereZoneMixer { public Azm4d() : base(4) { } }
+    public class Azm8d : AtmosphereZoneMixer { public Azm8d() : base(8) { } }
+    public class Azmp4d : AtmosphereZoneMixer { public Azmp4d() : base(4) { } }
+    public class Azmp8d : AtmosphereZoneMixer { public Azmp8d() : base(8) { } }
+    public class Azmp8dw : AtmosphereZoneMixer { public Azmp8dw() : base(8) { } }
 }
 
 namespace Evvofen.Atmosphere.Devices.Accessories
