@@ -158,10 +158,7 @@ public class AudioChannelViewModel : DeviceObjectViewModel<IAudioOutputChannel>
     {
         if (BgmChannel != null)
         {
-            if (BgmLevel != null)
-            {
-                return await BgmChannel.GetBgmLevelAsync();
-            }
+            return BgmLevel = await BgmChannel.GetBgmLevelAsync();
         }
 
         return null;
