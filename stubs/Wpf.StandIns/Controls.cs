@@ -1,5 +1,5 @@
 // Stand-ins for MahApps.Metro's ProgressRing, AvalonDock's FindVisualChildren and the maker's Evvofen.GUI brushes
-// (not served here). The real packages are used on Windows.
+// (not served here). The app builds against them on Windows too.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;

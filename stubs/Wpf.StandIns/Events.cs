@@ -1,4 +1,4 @@
-// Stand-in for ReactiveUI.Fody and ReactiveUI.Events.WPF (not served here). The real packages are used on Windows.
+// Stand-in for ReactiveUI.Fody and ReactiveUI.Events.WPF (not served here). The app builds against them on Windows too.
 // [Reactive] marks the properties that the weaver (stubs/ReactiveUI.Fody) turns into change-notifying ones.
 // Events() turns the WPF events that the code observes into observables.
 using System.ComponentModel;

@@ -1,7 +1,9 @@
-// Stand-in for ReactiveUI.WPF (not served here): the WPF activation and dependency-property change notification
-// that ReactiveUI registers from the assembly ReactiveUI.Wpf at start-up. The real package is used on Windows.
+// Stand-in for ReactiveUI.WPF (not served here): the WPF activation, dependency-property change notification and
+// main-thread scheduler (the UI thread's dispatcher) that ReactiveUI registers from the assembly ReactiveUI.Wpf at
+// start-up. The app builds against it on Windows too.
 using System.ComponentModel;
 using Expression = System.Linq.Expressions.Expression;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Windows;
 
@@ -15,6 +17,7 @@ namespace ReactiveUI.Wpf
             registerFunction(() => new DependencyObjectObservableForProperty(), typeof(ICreatesObservableForProperty));
             registerFunction(() => new BooleanToVisibilityTypeConverter(), typeof(IBindingTypeConverter));
             registerFunction(() => new AutoDataTemplateBindingHook(), typeof(IPropertyBindingHook));
+            RxApp.MainThreadScheduler = new DispatcherScheduler(Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher);
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for Squirrel.Windows (not served here): reads the RELEASES list at the update location (a folder or an
 // http(s) URL), compares it with this app's version and downloads the newer packages beside the app. It installs
-// nothing: the real package (used on Windows) unpacks and switches to the new version.
+// nothing: the real package unpacks and switches to the new version.
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;

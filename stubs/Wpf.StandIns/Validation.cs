@@ -1,5 +1,5 @@
 // Stand-in for ReactiveUI.Validation (not served here): the rules SetNetworkPropertiesViewModel declares and IsValid().
-// The real package is used on Windows.
+// The app builds against it on Windows too.
 using System.Linq.Expressions;
 using System.Reactive.Linq;
 using ReactiveUI.Validation.Abstractions;

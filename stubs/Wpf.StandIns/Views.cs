@@ -1,5 +1,5 @@
 // Stand-in for ReactiveUI.WPF (not served here): the view base classes, view hosts and the WPF registrations
-// that ReactiveUI loads by the assembly name ReactiveUI.Wpf. The real package is used on Windows.
+// that ReactiveUI loads by the assembly name ReactiveUI.Wpf. The app builds against it on Windows too.
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows;
@@ -69,10 +69,10 @@ namespace ReactiveUI
 
         public object ViewModel { get => GetValue(ViewModelProperty); set => SetValue(ViewModelProperty, value); }
 
-        // A value with no registered view (e.g. a string in a combo box) shows as itself.
+        // A value with no registered view (e.g. a string or a number in a combo box) shows as itself.
         private void Show(object vm)
         {
-            var view = vm == null ? null : ViewLocator.Current.ResolveView(vm);
+            var view = vm is null or ValueType ? null : ViewLocator.Current.ResolveView(vm);
             if (view != null)
             {
                 view.ViewModel = vm;

@@ -6,11 +6,9 @@ namespace PelneTor.Discover.Views
     /// <summary>The event log: the status messages of <see cref="StatusViewModel"/>, with filter, clear and CSV export.</summary>
     public partial class StatusWindow
     {
-        public StatusWindow(StatusViewModel vm)
+        public StatusWindow()
         {
             InitializeComponent();
-            ViewModel = vm;
-            EventsGrid.ItemsSource = vm.StatusView.View;
             this.WhenActivated(d =>
             {
                 this.Bind(ViewModel, x => x.FilterString, x => x.TxtFilter.Text).DisposeWith(d);
@@ -18,6 +16,12 @@ namespace PelneTor.Discover.Views
                 this.BindCommand(ViewModel, x => x.ClearCommand, x => x.BtnClear).DisposeWith(d);
                 this.BindCommand(ViewModel, x => x.ExportCommand, x => x.BtnExport).DisposeWith(d);
             });
+        }
+
+        public StatusWindow(StatusViewModel vm) : this()
+        {
+            ViewModel = vm;
+            EventsGrid.ItemsSource = vm.StatusView.View;
         }
     }
 }
