@@ -9,7 +9,10 @@
  *                        that answers each query for PTR _netaudio-arc._udp.local with one response per
  *                        device: answer PTR _netaudio-arc._udp.local -> <name>._netaudio-arc._udp.local and
  *                        additional A <name>.local -> the device's current IPv4. Replies go only to the
- *                        sender of the query. Other questions are ignored.
+ *                        sender of the query. Other questions are ignored. A device also announces itself,
+ *                        unasked, with that response to every address that has queried (the first 8), when
+ *                        it comes up under a new name (_dr_device_close_rename) and when it is back after a
+ *                        reset.
  *
  * Device file: one device per line, '#' starts a comment, ';'-separated key=value pairs:
  *   name=AMP-1;ip=127.0.0.11;mac=00:1d:c1:00:00:01;tx=Out1,Out2;rx=In1,In2;manufacturer=Evvofen;model=DA-63
@@ -17,7 +20,9 @@
  * default 8). The file is re-read at most once a second (on processing ticks, mDNS queries, opens);
  * devices dropped from it stop answering (mDNS, browse REMOVED, conmon) and new ones appear. If the file
  * can't be read the last read stays. Each device is keyed by its line's name: a rename (_dr_device_close_rename)
- * lives in memory only; a factory reset restores the name and interface settings from the line.
+ * lives in memory only; a factory reset restores the name and interface settings from the line. A reset (soft
+ * or factory) restarts the device: it replies, then answers nothing (mDNS, conmon, browse, opens) until it is
+ * back RESTART (3) seconds later, on a processing tick.
  *
  * Asynchrony: requests return AUD_SUCCESS with a fresh non-zero request id; completions, conmon replies,
  * connection-state changes and browse node changes are delivered only from _dante_runtime_process, on
@@ -88,6 +93,8 @@ enum { T_GPIO_STATUS = 1, T_IF_STATUS = 2, T_MANF_QUERY = 3, T_MANF_STATUS = 4, 
 #define MAXIFCTL 8
 #define GPIO_BITS 0xFFu
 #define IF_SIZE 56
+#define MAXASKED 8
+#define RESTART 3.0
 
 typedef void (*dr_response_fn)(void *device, void *request_id, int result);
 typedef void (*conmon_response_fn)(void *client, void *request_id, int result);
@@ -104,6 +111,7 @@ struct flow { int used, manual, nslots; uint16_t id; char name[NAMEMAX]; int slo
 
 struct sim {
     int present, seen;
+    double back;
     char key[NAMEMAX], name[NAMEMAX];
     uint8_t fip[4], mac[6], devid[8];
     char manufacturer[64], model[64], version[32];
@@ -180,7 +188,7 @@ static intptr_t next_request = 1;
 static int dapi_count;
 static const char audinate_vendor[9] = "Audinate";
 
-static struct { pthread_t th; int fd, running, stop; } md = { .fd = -1 };
+static struct { pthread_t th; int fd, running, stop, nasked; struct sockaddr_in asked[MAXASKED]; } md = { .fd = -1 };
 
 __attribute__((constructor)) static void init_lock(void)
 {
@@ -332,7 +340,7 @@ static void load_file(int force)
     char line[4096];
     while (f && fgets(line, sizeof line, f)) parse_line(line);
     if (f) fclose(f);
-    for (int i = 0; i < nsims; i++) sims[i].present = sims[i].seen;
+    for (int i = 0; i < nsims; i++) sims[i].present = sims[i].seen && !sims[i].back;
 }
 
 /* ---- events ---- */
@@ -470,6 +478,7 @@ static void device_receive(struct sim *s, uint16_t cls, const char *vendor, cons
     case T_SYS_RESET:
         if (size >= 10 && get16(b + 8) == 1) factory_settings(s);
         else soft_reset(s);
+        s->present = 0, s->back = now() + RESTART;
         reply = T_IF_STATUS;
         break;
     case T_MANF_QUERY:
@@ -525,10 +534,17 @@ static void browse_diff(struct browse *b)
     }
 }
 
+static void announce(struct sim *s);
+
 static int tick(void)
 {
     lock();
     load_file(0);
+    for (int i = 0; i < nsims; i++)
+        if (sims[i].back && now() >= sims[i].back) {
+            sims[i].back = 0, sims[i].present = sims[i].seen;
+            if (sims[i].present) announce(&sims[i]);
+        }
     for (struct handle *h = handles; h; h = h->next)
         if (!h->closed && !h->sim && (h->sim = find_name(h->name)) != NULL) h->state = ST_RESOLVED;
     for (struct browse *b = browses; b; b = b->next)
@@ -619,10 +635,41 @@ static int put_name(uint8_t *p, const char *name)
 
 static const char *service = "_netaudio-arc._udp.local";
 
+/* Sends the device's response to a query (id) to one address. Caller holds the lock. */
+static void respond(struct sim *s, unsigned id, const struct sockaddr_in *to)
+{
+    uint8_t out[600];
+    char target[128], host[64];
+    snprintf(target, sizeof target, "%.31s.%s", s->name, service);
+    snprintf(host, sizeof host, "%.31s.local", s->name);
+    memset(out, 0, 12);
+    put16(out, id);
+    put16(out + 2, 0x8400);
+    put16(out + 6, 1);
+    put16(out + 10, 1);
+    int p = 12;
+    p += put_name(out + p, service);
+    put16(out + p, 12), put16(out + p + 2, 1), put32(out + p + 4, 4500);
+    int rd = put_name(out + p + 10, target);
+    put16(out + p + 8, (unsigned)rd);
+    p += 10 + rd;
+    p += put_name(out + p, host);
+    put16(out + p, 1), put16(out + p + 2, 0x8001), put32(out + p + 4, 120), put16(out + p + 8, 4);
+    memcpy(out + p + 10, s->ifc[0].cur.ip, 4);
+    p += 14;
+    sendto(md.fd, out, (size_t)p, 0, (const struct sockaddr *)to, sizeof *to);
+}
+
+/* The device announces itself, unasked, to every address that has queried. Caller holds the lock. */
+static void announce(struct sim *s)
+{
+    for (int i = 0; i < md.nasked; i++) respond(s, 0, &md.asked[i]);
+}
+
 static void *mdns_main(void *arg)
 {
     (void)arg;
-    uint8_t buf[1500], out[600];
+    uint8_t buf[1500];
     while (!__atomic_load_n(&md.stop, __ATOMIC_SEQ_CST)) {
         struct sockaddr_in from;
         socklen_t fl = sizeof from;
@@ -638,37 +685,14 @@ static void *mdns_main(void *arg)
             pos += 4;
         }
         if (!want) continue;
-        struct { char name[NAMEMAX]; uint8_t ip[4]; } devs[MAXDEV];
-        int nd = 0;
         lock();
         load_file(0);
+        int a = 0;
+        while (a < md.nasked && memcmp(&md.asked[a], &from, sizeof from)) a++;
+        if (a == md.nasked && a < MAXASKED) md.asked[md.nasked++] = from;
         for (int i = 0; i < nsims; i++)
-            if (sims[i].present) {
-                copystr(devs[nd].name, sims[i].name, NAMEMAX);
-                memcpy(devs[nd++].ip, sims[i].ifc[0].cur.ip, 4);
-            }
+            if (sims[i].present) respond(&sims[i], get16(buf), &from);
         unlock();
-        for (int d = 0; d < nd; d++) {
-            char target[128], host[64];
-            snprintf(target, sizeof target, "%.31s.%s", devs[d].name, service);
-            snprintf(host, sizeof host, "%.31s.local", devs[d].name);
-            memset(out, 0, 12);
-            out[0] = buf[0], out[1] = buf[1];
-            put16(out + 2, 0x8400);
-            put16(out + 6, 1);
-            put16(out + 10, 1);
-            int p = 12;
-            p += put_name(out + p, service);
-            put16(out + p, 12), put16(out + p + 2, 1), put32(out + p + 4, 4500);
-            int rd = put_name(out + p + 10, target);
-            put16(out + p + 8, (unsigned)rd);
-            p += 10 + rd;
-            p += put_name(out + p, host);
-            put16(out + p, 1), put16(out + p + 2, 0x8001), put32(out + p + 4, 120), put16(out + p + 8, 4);
-            memcpy(out + p + 10, devs[d].ip, 4);
-            p += 14;
-            sendto(md.fd, out, (size_t)p, 0, (struct sockaddr *)&from, fl);
-        }
     }
     return NULL;
 }
@@ -839,6 +863,7 @@ int _dr_device_close_rename(void *device, const char *new_name)
     else {
         copystr(h->sim->name, new_name, NAMEMAX);
         h->closed = 1;
+        announce(h->sim);
     }
     unlock();
     return r;
@@ -942,6 +967,7 @@ uint16_t _dr_device_num_txflows(void *device)
 {
     struct handle *h = device;
     uint16_t n = 0;
+    if (!h) return 0;
     lock();
     for (int i = 0; h->sim && i < MAXFLOWS; i++) n += h->sim->flows[i].used != 0;
     unlock();
@@ -952,6 +978,7 @@ int _dr_device_txflow_at_index(void *device, uint16_t index, void **flow_ptr)
 {
     struct handle *h = device;
     *flow_ptr = NULL;
+    if (!h) return DR_ERR_INVALID_HANDLE;
     lock();
     for (int i = 0, n = 0; h->sim && i < MAXFLOWS; i++)
         if (h->sim->flows[i].used && n++ == index) {

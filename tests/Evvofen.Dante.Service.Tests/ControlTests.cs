@@ -45,7 +45,9 @@ public class ControlTests(DanteServiceFixture service)
         await _client.PostAsJsonAsync("/dante/devices/NET-1/network", new[] { Static("127.0.0.48") });
         await service.WaitForDeviceAsync(_client, "NET-1", until: d => Has(d, "127.0.0.48", true));
 
-        await _client.PostAsJsonAsync("/dante/devices/NET-1/network", new[] { new DanteNetworkSettings { Index = 0, IsStatic = false } });
+        // NET-1 restarts after that reboot and takes settings again once it is back
+        for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end; await Task.Delay(200))
+            if ((await _client.PostAsJsonAsync("/dante/devices/NET-1/network", new[] { new DanteNetworkSettings { Index = 0, IsStatic = false } })).IsSuccessStatusCode) break;
         await service.WaitForDeviceAsync(_client, "NET-1", until: d => Has(d, "127.0.0.18", false));
     }
 
