@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reactive.Concurrency;
 using Evvofen.ObvoRa.Devices.Generic;
 
 namespace PelneTor.Discover.ViewModels.Operations {
@@ -9,6 +10,16 @@ namespace PelneTor.Discover.ViewModels.Operations {
                                                                         .OfType<Evvofen.ObvoRa.Devices.Configuration.Channels.Inputs.IAuxInputChannel>()
                                                                         .Select(i => new AuxInputChannelViewModel(i))
         ?? Enumerable.Empty<AuxInputChannelViewModel>());
+
+      RxApp.MainThreadScheduler.Schedule(
+        async () => {
+          foreach (var channel in AuxChannels) {
+            try {
+              await channel.RefreshAuxLevelCommand.Execute();
+              await channel.RefreshMuteStateCommand.Execute();
+            } catch { }
+          }
+        });
     }
 
     public ObservableCollection<AuxInputChannelViewModel> AuxChannels { get; }

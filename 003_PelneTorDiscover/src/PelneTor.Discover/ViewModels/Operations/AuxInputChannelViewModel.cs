@@ -51,12 +51,14 @@ public class AuxInputChannelViewModel : DeviceObjectViewModel<IAuxInputChannel>
 
         SetMuteStateCommand.ThrownExceptions.Subscribe(err => Messages.SendError("Error setting mute state: " + err.Message, null));
 
-        this.WhenPropertyChanged(a => a.AuxLevel)
+        this.WhenPropertyChanged(a => a.AuxLevel, false)
             .Where(a => Math.Abs(a.Value - DeviceObject.AuxLevel) > double.Epsilon)
+            .Select(_ => Unit.Default)
             .InvokeCommand(SetAuxLevelCommand);
 
-        this.WhenPropertyChanged(a => a.Mute)
+        this.WhenPropertyChanged(a => a.Mute, false)
             .Where(a => a.Value != (DeviceObject as IMutableAuxInputChannel)?.MuteState)
+            .Select(_ => Unit.Default)
             .InvokeCommand(SetMuteStateCommand);
     }
 
