@@ -173,7 +173,7 @@ public class AudioChannelViewModel : DeviceObjectViewModel<IAudioOutputChannel>
     }
 
     public async Task<double?> GetOverallLevelAsync() =>
-        await DeviceObject.GetChannelLevelAsync();
+        OverallLevel = await DeviceObject.GetChannelLevelAsync();
 
     public void GoLive()
     {
