@@ -23,7 +23,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
 {
     public class KeigaAmp : GenericDanteDevice, IHasAudioOutputs<KeigaAmpPrimaryChannel>, IInputDevice<KeigaAmpInputChannel>,
         ILocatable, ITimeoutLocatable, IAudibleLocatable, IPoEEnabled, IAuthorizable, IConfigurableAuthorization,
-        IFirmwareFileUpdatable, IConfigFileUpdatable, IFactoryResettable, IUptimeTrackable, IGainRollback
+        IFirmwareFileUpdatable, IConfigFileUpdatable, IFactoryResettable, IUptimeTrackable, IGainRollback, ITempTrackable
     {
         public KeigaAmp(string danteServicePath, string danteName, string vendor) : base(danteServicePath)
         {
@@ -48,6 +48,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public PoEType PoEType { get; set; } = PoEType.Auto;
         public IList<PoEType> AvailablePoETypes { get; set; } = new List<PoEType> { PoEType.Auto, PoEType.PoE, PoEType.PoEPlus };
         public double? CurrentRollback { get; set; }
+        public double? Temperature { get; set; } = 40;
         public TimeSpan? Uptime => IsOnline ? DateTime.Now - BootTime : null;
 
         public string FirmwareFileExtensionFilter => "Keiga firmware (*.bin)|*.bin";
@@ -105,6 +106,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
 
         public Task<TimeSpan?> GetUptimeAsync() => Answer(Uptime);
         public Task<double?> GetCurrentRollbackAsync() => Answer(CurrentRollback);
+        public Task<double?> GetTempAsync() => Answer(Temperature);
     }
 
     // The newer Keiga amplifiers, reached on their IP address.
