@@ -40,6 +40,7 @@ namespace Evvofen.Atmosphere.Devices
         public Task SetAuxLevelAsync(double level) => Written(AuxLevel = level);
         public Task<bool> GetMuteStateAsync() => Task.FromResult(MuteState);
         public Task SetMuteStateAsync(bool muted) => Written(MuteState = muted);
+        public override string ToString() => $"Aux Input {InputNumber}";
 
         private static Task Written<T>(T value) => Task.CompletedTask;
     }
@@ -69,6 +70,7 @@ namespace Evvofen.Atmosphere.Devices
         public Task SetDelayAsync(double delayMs) => Written(DelayMs = (int)Math.Round(delayMs));
         public Task<bool> GetMuteStateAsync() => Task.FromResult(_muted);
         public Task SetMuteStateAsync(bool muted) => Written(_muted = muted);
+        public override string ToString() => $"Zone {ChannelNumber}";
 
         private static Task Written<T>(T value) => Task.CompletedTask;
     }

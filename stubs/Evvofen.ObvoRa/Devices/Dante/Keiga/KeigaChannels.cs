@@ -35,6 +35,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public Task SetIsDisabledAsync(bool disabled) => Written(_disabled = disabled);
         public Task<bool> GetIsInvertedAsync() => Task.FromResult(_inverted);
         public Task SetIsInvertedAsync(bool inverted) => Written(_inverted = inverted);
+        public override string ToString() => $"Output {ChannelNumber}";
 
         protected static Task Written<T>(T value) => Task.CompletedTask;
     }
@@ -124,6 +125,8 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
             _muted = muted;
             return Task.CompletedTask;
         }
+
+        public override string ToString() => "Network Input";
     }
 
     public class KeigaAmpSecondaryChannelU : KeigaAmpSecondaryChannel { }
