@@ -22,7 +22,7 @@ namespace PelneTor.Discover.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string BootPMAC2IPMapping { get => (string)this[nameof(BootPMAC2IPMapping)]; set => this[nameof(BootPMAC2IPMapping)] = value; }
 
-        [UserScopedSetting, DefaultSettingValue("")]
+        [UserScopedSetting, DefaultSettingValue("Type,Model,Hostname,Version,IP,Netmask,Mac,SerialNumber,Description,Location,Status,KernelVersion,GroupNumber,MicNumber,Uptime,Locate")]
         public string DisplayedColumns { get => (string)this[nameof(DisplayedColumns)]; set => this[nameof(DisplayedColumns)] = value; }
 
         [ApplicationScopedSetting, DefaultSettingValue("")]
