@@ -66,6 +66,8 @@ namespace PelneTor.Discover.ViewModels
             this.RealDevice.RebootRequired += this.RealDevice_RebootRequired;
             ObservableCollection<SubunitViewModel> subunitColl = new ObservableCollection<SubunitViewModel>();
             this.Subunits = subunitColl.ToObservableChangeSet().AsObservableList();
+            this.Subunits.Connect().ObserveOn(RxApp.MainThreadScheduler).Bind(out var subunitItems).Subscribe();
+            this.SubunitItems = subunitItems;
                                   
 			this._ipString = (from x in this.WhenAnyValue(x => x.IP)
 				select x == null ? null : x.ToString())
@@ -520,6 +522,7 @@ namespace PelneTor.Discover.ViewModels
 		public string TypeDescription { get; }
 		public bool CanLocate => this._canLocateHelper.Value;
 		public IObservableList<SubunitViewModel> Subunits { get; }
+		public ReadOnlyObservableCollection<SubunitViewModel> SubunitItems { get; }
 		
 		public DevicePropertyViewModel<string> Description { get; }
 		public DevicePropertyViewModel<string> KernelVersion { get; }
