@@ -153,7 +153,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 Description = "Test 1",
                 IP = IPAddress.Parse("192.168.10.63"),
                 SubnetMask = GenerateRandomIp(),
-                Mac = "AA-BB-CC-DD-EE-FF",
+                Mac = "AA-BB-CC-DD-EE-F0",
                 Version = DeviceVersion.Parse(GenerateVersionString())
             }));
             
@@ -193,7 +193,7 @@ namespace PelneTor.Discover.Repositories.Mock
                     Description = "Test 5",
                     IP = IPAddress.Parse("192.168.1.122"),
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F2",
+                    Mac = "AA-BB-CC-DD-EE-F5",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
             
@@ -203,7 +203,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 Description = "Test 6",
                 IP = IPAddress.Parse("192.168.1.123"),
                 SubnetMask = GenerateRandomIp(),
-                Mac = "AA-BB-CC-DD-EE-F3",
+                Mac = "AA-BB-CC-DD-EE-F6",
                 Version = DeviceVersion.Parse(GenerateVersionString())
             }));
             
@@ -222,7 +222,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FC4D",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-F7",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -231,7 +231,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FC6D",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-F8",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -240,7 +240,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FC8D",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-F9",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -249,7 +249,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FS4DB",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-FA",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -258,7 +258,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FS6DW",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-FB",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -267,7 +267,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FP6DB",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-FC",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -276,7 +276,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FP6DW",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-FD",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -285,7 +285,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 {
                     Description = "Test FP8DB",
                     SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-FE",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
 
@@ -295,7 +295,7 @@ namespace PelneTor.Discover.Repositories.Mock
 					Description = "Test FP8DW",
 					IP = IPAddress.Parse("192.168.1.133"),
 					SubnetMask = GenerateRandomIp(),
-                    Mac = "AA-BB-CC-DD-EE-F4",
+                    Mac = "AA-BB-CC-DD-EE-E0",
                     Version = DeviceVersion.Parse(GenerateVersionString())
                 }));
         }
