@@ -71,7 +71,7 @@ namespace PelneTor.Discover.Repositories.Mock
                         if (!_polling)
                             break;
                         var macBytes = BitConverter.GetBytes(i);
-                        var ipAddress = new IPAddress(macBytes);
+                        var ipAddress = IPAddress.Parse($"127.1.{i / 250}.{i % 250 + 1}");
                         var macString = BitConverter.ToString(macBytes);
                         var ipx = new IPX(ipAddress, macString)
                         {
@@ -91,7 +91,7 @@ namespace PelneTor.Discover.Repositories.Mock
             var azm8 = new Azm8
             {
                 Description = "Test Atmosphere",
-                IP = IPAddress.Parse("5.6.8.9"),
+                IP = IPAddress.Parse("127.6.8.9"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "FF-AA-BB-DD-00-11",
                 Version = DeviceVersion.Parse(GenerateVersionString())
@@ -116,7 +116,7 @@ namespace PelneTor.Discover.Repositories.Mock
             var azm4 = new Azm4
             {
                 Description = "Test Atmosphere",
-                IP = IPAddress.Parse("5.6.8.42"),
+                IP = IPAddress.Parse("127.6.8.42"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "FF-AA-BB-DD-00-12",
                 Version = DeviceVersion.Parse(GenerateVersionString())
@@ -141,7 +141,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 new Da22Sys("http://localhost:17436", "EVVOFEN-AABBCC", "Keiga")
                 {
                     Description = "Test 1",
-                    IP = IPAddress.Parse("1.2.3.4"),
+                    IP = IPAddress.Parse("127.2.3.4"),
                     SubnetMask = GenerateRandomIp(),
                     Mac = "AA-BB-CC-DD-EE-FF",
                     Version = DeviceVersion.Parse(GenerateVersionString())
@@ -151,7 +151,7 @@ namespace PelneTor.Discover.Repositories.Mock
             new Da63("http://localhost:17436", "EVVOFEN-AABBCC", "Keiga")
             {
                 Description = "Test 1",
-                IP = IPAddress.Parse("192.168.10.63"),
+                IP = IPAddress.Parse("127.168.10.63"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "AA-BB-CC-DD-EE-F0",
                 Version = DeviceVersion.Parse(GenerateVersionString())
@@ -161,7 +161,7 @@ namespace PelneTor.Discover.Repositories.Mock
             new DaPm8Gd("http://localhost:17436", "EVVOFEN-AABBEE", "Keiga")
             {
                 Description = "Test 3",
-                IP = IPAddress.Parse("1.2.3.6"),
+                IP = IPAddress.Parse("127.2.3.6"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "AA-BB-CC-DD-EE-F2",
                 Version = DeviceVersion.Parse(GenerateVersionString())
@@ -171,7 +171,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 new AL003M("http://localhost:17436", "EVVOFEN-AABBFF", "Keiga")
                 {
                     Description = "Test 4",
-                    IP = IPAddress.Parse("1.2.3.7"),
+                    IP = IPAddress.Parse("127.2.3.7"),
                     SubnetMask = GenerateRandomIp(),
                     Mac = "AA-BB-CC-DD-EE-F3",
                     Version = DeviceVersion.Parse(GenerateVersionString())
@@ -181,7 +181,7 @@ namespace PelneTor.Discover.Repositories.Mock
             new DaApx("http://localhost:17436", "AL003M-82004a", "Keiga")
             {
                 Description = "Test 2",
-                IP = IPAddress.Parse("192.168.1.128"),
+                IP = IPAddress.Parse("127.168.1.121"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "AA-BB-CC-DD-EE-F1",
                 Version = DeviceVersion.Parse(GenerateVersionString())
@@ -191,7 +191,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 new DaApx("http://localhost:17436", "AL003M-82004b", "Keiga")
                 {
                     Description = "Test 5",
-                    IP = IPAddress.Parse("192.168.1.122"),
+                    IP = IPAddress.Parse("127.168.1.122"),
                     SubnetMask = GenerateRandomIp(),
                     Mac = "AA-BB-CC-DD-EE-F5",
                     Version = DeviceVersion.Parse(GenerateVersionString())
@@ -201,7 +201,7 @@ namespace PelneTor.Discover.Repositories.Mock
             new DaApx("http://localhost:17436", "AL003M-82004c", "Keiga")
             {
                 Description = "Test 6",
-                IP = IPAddress.Parse("192.168.1.123"),
+                IP = IPAddress.Parse("127.168.1.123"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "AA-BB-CC-DD-EE-F6",
                 Version = DeviceVersion.Parse(GenerateVersionString())
@@ -211,14 +211,14 @@ namespace PelneTor.Discover.Repositories.Mock
             new DaApx("http://localhost:17436", "AL003M-82004d", "Keiga")
             {
                 Description = "Test 7",
-                IP = IPAddress.Parse("192.168.1.124"),
+                IP = IPAddress.Parse("127.168.1.124"),
                 SubnetMask = GenerateRandomIp(),
                 Mac = "AA-BB-CC-DD-EE-F4",
                 Version = DeviceVersion.Parse(GenerateVersionString())
             }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FC4D("http://localhost:17436/dante","FC4D","Keiga",IPAddress.Parse("192.168.1.125"))
+                new FC4D("http://localhost:17436/dante","FC4D","Keiga",IPAddress.Parse("127.168.1.125"))
                 {
                     Description = "Test FC4D",
                     SubnetMask = GenerateRandomIp(),
@@ -227,7 +227,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FC6D("http://localhost:17436/dante","FC6D","Keiga",IPAddress.Parse("192.168.1.126"))
+                new FC6D("http://localhost:17436/dante","FC6D","Keiga",IPAddress.Parse("127.168.1.126"))
                 {
                     Description = "Test FC6D",
                     SubnetMask = GenerateRandomIp(),
@@ -236,7 +236,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FC8D("http://localhost:17436/dante","FC8D","Keiga",IPAddress.Parse("192.168.1.127"))
+                new FC8D("http://localhost:17436/dante","FC8D","Keiga",IPAddress.Parse("127.168.1.127"))
                 {
                     Description = "Test FC8D",
                     SubnetMask = GenerateRandomIp(),
@@ -245,7 +245,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FS4DB("http://localhost:17436/dante","FS4DB","Keiga",IPAddress.Parse("192.168.1.128"))
+                new FS4DB("http://localhost:17436/dante","FS4DB","Keiga",IPAddress.Parse("127.168.1.128"))
                 {
                     Description = "Test FS4DB",
                     SubnetMask = GenerateRandomIp(),
@@ -254,7 +254,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FS6DW("http://localhost:17436/dante","FS6DW","Keiga",IPAddress.Parse("192.168.1.129"))
+                new FS6DW("http://localhost:17436/dante","FS6DW","Keiga",IPAddress.Parse("127.168.1.129"))
                 {
                     Description = "Test FS6DW",
                     SubnetMask = GenerateRandomIp(),
@@ -263,7 +263,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FP6DB("http://localhost:17436/dante","FP6DB","Keiga",IPAddress.Parse("192.168.1.130"))
+                new FP6DB("http://localhost:17436/dante","FP6DB","Keiga",IPAddress.Parse("127.168.1.130"))
                 {
                     Description = "Test FP6DB",
                     SubnetMask = GenerateRandomIp(),
@@ -272,7 +272,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FP6DW("http://localhost:17436/dante","FP6DW","Keiga",IPAddress.Parse("192.168.1.131"))
+                new FP6DW("http://localhost:17436/dante","FP6DW","Keiga",IPAddress.Parse("127.168.1.131"))
                 {
                     Description = "Test FP6DW",
                     SubnetMask = GenerateRandomIp(),
@@ -281,7 +281,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FP8DB("http://localhost:17436/dante","FP8DB","Keiga",IPAddress.Parse("192.168.1.132"))
+                new FP8DB("http://localhost:17436/dante","FP8DB","Keiga",IPAddress.Parse("127.168.1.132"))
                 {
                     Description = "Test FP8DB",
                     SubnetMask = GenerateRandomIp(),
@@ -290,10 +290,10 @@ namespace PelneTor.Discover.Repositories.Mock
                 }));
 
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
-                new FP8DW("http://localhost:17436/dante","FP8DW","Keiga",IPAddress.Parse("192.168.1.133"))
+                new FP8DW("http://localhost:17436/dante","FP8DW","Keiga",IPAddress.Parse("127.168.1.133"))
                 {
 					Description = "Test FP8DW",
-					IP = IPAddress.Parse("192.168.1.133"),
+					IP = IPAddress.Parse("127.168.1.133"),
 					SubnetMask = GenerateRandomIp(),
                     Mac = "AA-BB-CC-DD-EE-E0",
                     Version = DeviceVersion.Parse(GenerateVersionString())
