@@ -1,6 +1,6 @@
 // Stand-in for the maker's Evvofen.ObvoRa library (not served): the common device base.
 // A plain in-memory device: it keeps what is set and answers from it. A reset takes it offline until it has
-// started again (RestartTime later), when it raises CameOnline.
+// started again (RestartTime later), when it raises CameOnline; until then its calls fail.
 using System;
 using System.IO;
 using System.Net;
@@ -103,6 +103,11 @@ namespace Evvofen.ObvoRa.Devices
 
         protected Task<T> Answer<T>(T value)
         {
+            if (!IsOnline)
+            {
+                return Task.FromException<T>(new TimeoutException($"{IP} does not answer"));
+            }
+
             LastResponse = DateTime.Now;
             return Task.FromResult(value);
         }
