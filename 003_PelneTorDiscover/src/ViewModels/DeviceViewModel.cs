@@ -424,7 +424,7 @@ namespace PelneTor.Discover.ViewModels
             LocateCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 await LocateAsync();
-            }, this.WhenAnyValue(x => x.LocateActive).Select(a => !a && CanLocate));
+            }, this.WhenAnyValue(x => x.LocateActive, x => x.CanLocate, (a, canLocate) => !a && canLocate).ObserveOn(RxApp.MainThreadScheduler));
 
             StopLocateCommand = ReactiveCommand.CreateFromTask(StopLocateAsync, this.WhenAnyValue(x => x.LocateActive));
             _displayStringHelper = this.WhenAnyValue(x => x.Type, x => x.Description.Value, x => x.IP, (type, description, ip) =>

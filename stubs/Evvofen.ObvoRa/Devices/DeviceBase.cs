@@ -47,6 +47,11 @@ namespace Evvofen.ObvoRa.Devices
             return Task.CompletedTask;
         }
 
+        // When the locate last turned on ends (its timeout passes); a locatable device locates until then.
+        protected DateTime LocateEnds { get; private set; }
+
+        protected Task SetLocateAsync(bool enabled, TimeSpan timeout) => Answer(LocateEnds = enabled ? DateTime.Now + timeout : DateTime.MinValue);
+
         // How long the device takes to start again after a reset.
         private static readonly TimeSpan RestartTime = TimeSpan.FromSeconds(5);
 

@@ -22,7 +22,7 @@ namespace Evvofen.ObvoRa.Devices.IPX
         public string Password { get; set; }
         public bool IsLoggedIn { get; private set; }
         public bool DhcpEnabled { get; set; }
-        public bool LocateEnabled { get; private set; }
+        public bool LocateEnabled => DateTime.Now < LocateEnds;
         public string Hostname { get; set; }
         public TimeSpan? Uptime => IsOnline ? DateTime.Now - BootTime : null;
         public Uri ConfigurationUri => IP == null ? null : new Uri($"http://{IP}/");
@@ -111,7 +111,9 @@ namespace Evvofen.ObvoRa.Devices.IPX
         }
 
         public Task<bool> GetLocateEnabledAsync() => Answer(LocateEnabled);
-        public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null) => Answer(LocateEnabled = enabled);
+        public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null) => SetLocateAsync(enabled, timeout ?? LocateTime);
+        // A locate given no timeout lasts this long.
+        private static readonly TimeSpan LocateTime = TimeSpan.FromMinutes(3);
         public Task<string> GetHostnameAsync() => Answer(Hostname);
         public Task SetHostnameAsync(string hostname) => Answer(Hostname = hostname);
         public Task<TimeSpan?> GetUptimeAsync() => Answer(Uptime);

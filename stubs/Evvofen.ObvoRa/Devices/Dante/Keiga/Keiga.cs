@@ -42,7 +42,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public string Username { get; set; }
         public string Password { get; set; }
         public bool IsAuthorized { get; private set; }
-        public bool LocateEnabled { get; private set; }
+        public bool LocateEnabled => DateTime.Now < LocateEnds;
         public TimeSpan LocateTimeout { get; set; } = TimeSpan.FromMinutes(3);
         public double LocateLevel { get; set; } = -20;
         public PoEType PoEType { get; set; } = PoEType.Auto;
@@ -76,7 +76,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null)
         {
             LocateTimeout = timeout ?? LocateTimeout;
-            return Answer(LocateEnabled = enabled);
+            return SetLocateAsync(enabled, LocateTimeout);
         }
 
         public Task<TimeSpan> GetLocateTimeoutAsync() => Answer(LocateTimeout);
