@@ -13,25 +13,25 @@ namespace PelneTor.Discover.Repositories
 
         public override IDevice? CreateDevice(string deviceType, IPAddress ip, string mac, string? danteName)
         {
-            return (deviceType?.ToLower() switch
+            return (deviceType?.Replace("-", string.Empty).ToLower() switch
                     {
                         // Atmosphere
                         "azm4" => new Azm4(),
                         "azm8" => new Azm8(),
                         "azmp4" => new AzmP4(),
                         "azmp8" => new AzmP8(),
-                        "azm4-d" => new Azm4d(),
-                        "azm8-d" => new Azm8d(),
-                        "azmp4-d" => new Azmp4d(),
-                        "azmp8-d" => new Azmp8d(),
-                        "azmp8-dw" => new Azmp8dw(),
+                        "azm4d" => new Azm4d(),
+                        "azm8d" => new Azm8d(),
+                        "azmp4d" => new Azmp4d(),
+                        "azmp8d" => new Azmp8d(),
+                        "azmp8dw" => new Azmp8dw(),
 
                         // Keiga Wallmounts
                         "al003m" => new AL003M(DanteServicePath, danteName ?? string.Empty, VendorKeiga),
                         "daapx" => new DaApx(DanteServicePath, danteName ?? string.Empty, VendorKeiga),
                         "da22sys" => new Da22Sys(DanteServicePath, danteName ?? string.Empty, VendorKeiga),
                         "da63" => new Da63(DanteServicePath, danteName ?? string.Empty, VendorKeiga),
-                        "dapm8gd" => new DaPm8Gd(DanteServicePath, danteName ?? string.Empty, VendorKeiga),
+                        "dapm8gdb" => new DaPm8Gd(DanteServicePath, danteName ?? string.Empty, VendorKeiga),
 
                         // Keiga Wallmounts - Va-Magic Devices
                         "fc8d" => new FC8D(DanteServicePath, danteName ?? string.Empty, VendorKeiga, ip),
