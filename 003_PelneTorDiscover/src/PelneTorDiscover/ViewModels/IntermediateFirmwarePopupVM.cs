@@ -15,7 +15,7 @@ public class IntermediateFirmwarePopupViewModel : ReactiveObject
             {
                 try
                 {
-                    var file = System.IO.Path.Combine(dir, device.Mac.Value ?? "unknown");
+                    var file = System.IO.Path.Combine(dir, MainViewModel.GetMacString(device.RealDevice.Mac) ?? "unknown");
                     if (System.IO.File.Exists(file)) System.IO.File.Delete(file);
                     (device.RealDevice as Evvofen.ObvoRa.Devices.IPX.IPX)?.SetStoredPublicKeyPem(null);
                     Messages.SendStatus(Resources.ApplicationStrings.DeleteKeysSuccess, device);

@@ -1019,7 +1019,7 @@ namespace PelneTor.Discover.ViewModels
             }
         }
 
-        private static string GetMacString(string mac)
+        internal static string GetMacString(string mac)
         {
             if (mac == null) return null;
             try

@@ -334,7 +334,7 @@ namespace PelneTor.Discover.Views
                 var keyDirectoryName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Keys");
                 switch (operation)
                 {
-                case CollectKey collectkey  when collectkey.OperableDevices.Count == 1 && File.Exists(Path.Combine(keyDirectoryName, collectkey.OperableDevices.First().RealDevice.Mac)):
+                case CollectKey collectkey  when collectkey.OperableDevices.Count == 1 && File.Exists(Path.Combine(keyDirectoryName, MainViewModel.GetMacString(collectkey.OperableDevices.First().RealDevice.Mac))):
                     return true;
                 }
             } catch (Exception) {

@@ -54,7 +54,7 @@ namespace PelneTor.Discover.Operations.Configuration
                         try
                         {
                             var key = await ipx.GetLivePublicKeyPemAsync();
-                            File.WriteAllText(Path.Combine(dir, device.Mac.Value ?? "unknown"), key);
+                            File.WriteAllText(Path.Combine(dir, MainViewModel.GetMacString(device.RealDevice.Mac) ?? "unknown"), key);
                             Messages.SendStatus("Keys received from " + device.DisplayString, device);
                         }
                         catch
