@@ -10,7 +10,7 @@ namespace PelneTor.Discover.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string Adapter { get => (string)this[nameof(Adapter)]; set => this[nameof(Adapter)] = value; }
 
-        [ApplicationScopedSetting, DefaultSettingValue("")]
+        [ApplicationScopedSetting, DefaultSettingValue(@"%LOCALAPPDATA%\PelneTor\Updates")]
         public string AutoUpdateLocation { get => (string)this[nameof(AutoUpdateLocation)]; set => this[nameof(AutoUpdateLocation)] = value; }
 
         [UserScopedSetting, DefaultSettingValue("192.168.1.100")]

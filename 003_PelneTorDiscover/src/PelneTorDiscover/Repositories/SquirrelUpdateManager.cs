@@ -18,7 +18,7 @@ namespace PelneTor.Discover.Repositories
         {
             try
             {
-                Updater = new UpdateManager(Properties.Settings.Default.AutoUpdateLocation);
+                Updater = new UpdateManager(Environment.ExpandEnvironmentVariables(Properties.Settings.Default.AutoUpdateLocation));
                 SquirrelAwareApp.HandleEvents(v => DanteServiceHelper.EnsureDanteServiceRunning(),
                     onAppUpdate: SquirrelHandleUpdate,
                     onAppUninstall: SquirrelHandleUpdate
