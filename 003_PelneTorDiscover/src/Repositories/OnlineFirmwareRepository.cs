@@ -13,7 +13,7 @@ namespace PelneTor.Discover.Repositories
     {
         private string ManifestPath => Path.Combine(FirmwareLocation, "firmwarePackages.json");
         private static string OnlineManifestPath => Url.Combine(OnlineRepoPath, "firmwarePackages.json");
-        private static string OnlineRepoPath => "https://autoupdate.example/Firmware/";
+        private static string OnlineRepoPath => Properties.Settings.Default.OnlineFirmwareLocation;
 
         private List<FirmwarePackage> LoadedPackages { get; } = new List<FirmwarePackage>();
 

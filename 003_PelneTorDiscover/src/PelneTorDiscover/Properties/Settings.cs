@@ -13,6 +13,9 @@ namespace PelneTor.Discover.Properties
         [ApplicationScopedSetting, DefaultSettingValue(@"%LOCALAPPDATA%\PelneTor\Updates")]
         public string AutoUpdateLocation { get => (string)this[nameof(AutoUpdateLocation)]; set => this[nameof(AutoUpdateLocation)] = value; }
 
+        [ApplicationScopedSetting, DefaultSettingValue("https://autoupdate.example/Firmware/")]
+        public string OnlineFirmwareLocation { get => (string)this[nameof(OnlineFirmwareLocation)]; set => this[nameof(OnlineFirmwareLocation)] = value; }
+
         [UserScopedSetting, DefaultSettingValue("192.168.1.100")]
         public string BootPIPRangeStart { get => (string)this[nameof(BootPIPRangeStart)]; set => this[nameof(BootPIPRangeStart)] = value; }
 
