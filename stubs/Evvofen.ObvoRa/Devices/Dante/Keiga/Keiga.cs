@@ -125,7 +125,9 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         protected override KeigaAmpInputChannel CreateInput() => new KeigaAmpInputChannelU();
 
         public Dictionary<AccParameter, byte> AccessoryParameters { get; } = new() { [AccParameter.PoEConnectedSetting] = 0 };
-        public bool PinkNoiseEnabled { get; private set; }
+        // Pink noise plays until it is turned off or its timeout passes.
+        public bool PinkNoiseEnabled => DateTime.Now < _pinkNoiseEnds;
+        private DateTime _pinkNoiseEnds;
         public double PinkNoiseLevel { get; private set; } = -20;
         public TimeSpan PinkNoiseTimeout { get; private set; } = TimeSpan.FromMinutes(3);
         public int LEDBrightness { get; set; } = 100;
@@ -153,7 +155,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         {
             PinkNoiseTimeout = timeout;
             PinkNoiseLevel = level;
-            return Answer(PinkNoiseEnabled = enabled);
+            return Answer(_pinkNoiseEnds = enabled ? DateTime.Now + timeout : DateTime.MinValue);
         }
 
         public Task<TimeSpan> GetPinkNoiseTimeoutAsync() => Answer(PinkNoiseTimeout);
