@@ -10,8 +10,11 @@ namespace PelneTor.Discover.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string Adapter { get => (string)this[nameof(Adapter)]; set => this[nameof(Adapter)] = value; }
 
-        [ApplicationScopedSetting, DefaultSettingValue("")]
+        [ApplicationScopedSetting, DefaultSettingValue(@"%LOCALAPPDATA%\PelneTor\Updates")]
         public string AutoUpdateLocation { get => (string)this[nameof(AutoUpdateLocation)]; set => this[nameof(AutoUpdateLocation)] = value; }
+
+        [ApplicationScopedSetting, DefaultSettingValue("https://autoupdate.example/Firmware/")]
+        public string OnlineFirmwareLocation { get => (string)this[nameof(OnlineFirmwareLocation)]; set => this[nameof(OnlineFirmwareLocation)] = value; }
 
         [UserScopedSetting, DefaultSettingValue("192.168.1.100")]
         public string BootPIPRangeStart { get => (string)this[nameof(BootPIPRangeStart)]; set => this[nameof(BootPIPRangeStart)] = value; }
@@ -22,7 +25,7 @@ namespace PelneTor.Discover.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string BootPMAC2IPMapping { get => (string)this[nameof(BootPMAC2IPMapping)]; set => this[nameof(BootPMAC2IPMapping)] = value; }
 
-        [UserScopedSetting, DefaultSettingValue("")]
+        [UserScopedSetting, DefaultSettingValue("Type,Model,Hostname,Version,IP,Netmask,Mac,SerialNumber,Description,Location,Status,KernelVersion,GroupNumber,MicNumber,Uptime,Locate")]
         public string DisplayedColumns { get => (string)this[nameof(DisplayedColumns)]; set => this[nameof(DisplayedColumns)] = value; }
 
         [ApplicationScopedSetting, DefaultSettingValue("")]

@@ -42,7 +42,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public string Username { get; set; }
         public string Password { get; set; }
         public bool IsAuthorized { get; private set; }
-        public bool LocateEnabled { get; private set; }
+        public bool LocateEnabled => DateTime.Now < LocateEnds;
         public TimeSpan LocateTimeout { get; set; } = TimeSpan.FromMinutes(3);
         public double LocateLevel { get; set; } = -20;
         public PoEType PoEType { get; set; } = PoEType.Auto;
@@ -77,7 +77,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         public Task SetLocateEnabledAsync(bool enabled, TimeSpan? timeout = null)
         {
             LocateTimeout = timeout ?? LocateTimeout;
-            return Answer(LocateEnabled = enabled);
+            return SetLocateAsync(enabled, LocateTimeout);
         }
 
         public Task<TimeSpan> GetLocateTimeoutAsync() => Answer(LocateTimeout);
@@ -127,7 +127,9 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         protected override KeigaAmpInputChannel CreateInput() => new KeigaAmpInputChannelU();
 
         public Dictionary<AccParameter, byte> AccessoryParameters { get; } = new() { [AccParameter.PoEConnectedSetting] = 0 };
-        public bool PinkNoiseEnabled { get; private set; }
+        // Pink noise plays until it is turned off or its timeout passes.
+        public bool PinkNoiseEnabled => DateTime.Now < _pinkNoiseEnds;
+        private DateTime _pinkNoiseEnds;
         public double PinkNoiseLevel { get; private set; } = -20;
         public TimeSpan PinkNoiseTimeout { get; private set; } = TimeSpan.FromMinutes(3);
         public int LEDBrightness { get; set; } = 100;
@@ -155,7 +157,7 @@ namespace Evvofen.ObvoRa.Devices.Dante.Keiga
         {
             PinkNoiseTimeout = timeout;
             PinkNoiseLevel = level;
-            return Answer(PinkNoiseEnabled = enabled);
+            return Answer(_pinkNoiseEnds = enabled ? DateTime.Now + timeout : DateTime.MinValue);
         }
 
         public Task<TimeSpan> GetPinkNoiseTimeoutAsync() => Answer(PinkNoiseTimeout);
