@@ -68,7 +68,8 @@ namespace PelneTor.Discover.ViewModels.Operations
                 {
                     var reply = pinger.Send(RealDevice.IP);
 
-                    if (reply?.Status == IPStatus.TimedOut)
+                    // A device that stops answering has started its reboot, as FirmwareDeviceViewModel.WaitUntilOnline sees it.
+                    if (reply?.Status == IPStatus.TimedOut || await RealDevice.GetVersionAsync().ContinueWith(t => t.IsFaulted))
                         break;
 
                     await Task.Delay(TimeSpan.FromSeconds(3), cts.Token);
