@@ -275,7 +275,7 @@ namespace PelneTor.Discover.ViewModels
                });
             
             Observable.Interval(TimeSpan.FromSeconds(15)).ObserveOn(RxApp.MainThreadScheduler).Subscribe(async _ => {
-                await DeviceViewModel.PollLocker.WaitAsync().ConfigureAwait(false);
+                await DeviceViewModel.PollLocker.WaitAsync();
                 try
                 {
                     using(var ping = new Ping())
@@ -308,7 +308,7 @@ namespace PelneTor.Discover.ViewModels
             });
 
 			this.RefreshAllPropertiesCommand = ReactiveCommand.CreateFromTask<bool?, bool>(async reportErrors => {
-                await DeviceViewModel.PollLocker.WaitAsync().ConfigureAwait(false);
+                await DeviceViewModel.PollLocker.WaitAsync();
                 try
                 {
                     var result =
