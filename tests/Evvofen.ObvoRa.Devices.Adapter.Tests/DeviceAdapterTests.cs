@@ -56,14 +56,16 @@ namespace Evvofen.ObvoRa.Devices.Adapter.Tests
                 new AmplifierData { Id = 5, BackupEnabled = 1, Type = AmplifierData.AmplifierType.T990120NLT },
                 new AmplifierData { Id = 6, BackupEnabled = 0, Type = AmplifierData.AmplifierType.T9060ZopHP },
                 new AmplifierData { Id = 7, Type = null },
+                new AmplifierData { Id = 8, BackupEnabled = 1, Type = AmplifierData.AmplifierType.T9040NL },
             };
 
             var slots = await new DeviceAdapter(frame).GetAmpSlotsAsync();
 
-            Assert.Equal(new[] { 5, 6, 7 }, slots.Select(s => s.ID));
-            Assert.Equal(new[] { true, false, false }, slots.Select(s => s.BackupEnabled));
-            Assert.Equal(new AmpTypes?[] { AmpTypes.LineDriver, AmpTypes.AudioDistribution16k, null }, slots.Select(s => s.AmpType));
-            Assert.Equal(new[] { true, false, false }, slots.Select(s => s.IsLineDriver));
+            Assert.Equal(new[] { 5, 6, 7, 8 }, slots.Select(s => s.ID));
+            Assert.Equal(new[] { true, false, false, true }, slots.Select(s => s.BackupEnabled));
+            Assert.Equal(new AmpTypes?[] { AmpTypes.LineDriver, AmpTypes.AudioDistribution16k, null, AmpTypes.Output2kStereoNl }, slots.Select(s => s.AmpType));
+            Assert.Equal(new[] { true, false, false, false }, slots.Select(s => s.IsLineDriver));
+            Assert.Equal(new int?[] { 1, 1, 1, 2 }, slots.Select(s => s.NumChannels));
         }
 
         [Fact]

@@ -143,7 +143,7 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 						}
 
 						slot.IsLineDriver = slot.AmpType == Types.AmpTypes.LineDriver;
-						slot.NumChannels = slot.AmpType == Types.AmpTypes.Output2kStereoNl ? 0 : 2;
+						slot.NumChannels = slot.AmpType == Types.AmpTypes.Output2kStereoNl || slot.AmpType == Types.AmpTypes.Output2kStereoHiPower ? 2 : 1;
 
 						slots.Add(slot);
 					}
