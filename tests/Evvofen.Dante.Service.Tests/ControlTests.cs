@@ -34,6 +34,21 @@ public class ControlTests(DanteServiceFixture service)
     }
 
     [Fact]
+    public async Task A_control_message_times_out_while_ten_others_wait_for_their_replies()
+    {
+        await service.WaitForDeviceAsync(_client, "CTRL-1");
+        const string gpioQuery = "0001001100000000";
+
+        var waiting = Enumerable.Range(0, 10).Select(_ => _client.PostAsJsonAsync("/dante/devices/CTRL-1/conmon/control?returnPattern=NONE&timeoutMS=3000", gpioQuery)).ToList();
+        await Task.Delay(1000);
+        var late = await _client.PostAsJsonAsync($"/dante/devices/CTRL-1/conmon/control?returnResponseID={GpioStatus}&timeoutMS=300", gpioQuery);
+        await Task.WhenAll(waiting);
+
+        Assert.Equal(HttpStatusCode.InternalServerError, late.StatusCode);
+        Assert.Equal(GpioStatus, (await (await _client.PostAsJsonAsync($"/dante/devices/CTRL-1/conmon/control?returnResponseID={GpioStatus}", gpioQuery)).Content.ReadFromJsonAsync<Message>())!.Type);
+    }
+
+    [Fact]
     public async Task Network_settings_are_kept_for_reboot_and_taken_on_reset()
     {
         await service.WaitForDeviceAsync(_client, "NET-1");

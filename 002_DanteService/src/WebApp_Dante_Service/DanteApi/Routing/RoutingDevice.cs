@@ -237,7 +237,8 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     /// <inheritdoc cref="M:Evvofen.Dante.Service.DanteApi.Conmon.Messages.Control.ControlMessage.SendAsync(System.IntPtr,System.TimeSpan,System.Threading.CancellationToken)" />
     internal async Task<ConmonMessage?> SendConmonControlMessageAsync(string vendor, byte[] body, conmon_audinate_message_type_t? returnResponseID, string returnPattern, TimeSpan timeout, CancellationToken canceller)
     {
-      await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
+      if (!await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false))
+        throw new TimeoutException();
       try
       {
         return await new ControlMessage(Name, vendor, returnResponseID, returnPattern, body).SendAsync(_deviceHandle, timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
@@ -251,7 +252,8 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     /// <inheritdoc cref="M:Evvofen.Dante.Service.DanteApi.Conmon.Messages.Control.GpioSetMessage.SendAsync(System.IntPtr,System.TimeSpan,System.Threading.CancellationToken)" />
     internal async Task<ConmonMessage?> SetGpioAsync(uint mask, uint values, TimeSpan timeout, CancellationToken canceller)
     {
-      await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
+      if (!await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false))
+        throw new TimeoutException();
       IsSettingGpio = true;
       try
       {
@@ -267,7 +269,8 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     /// <inheritdoc />
     internal async Task<ConmonMessage?> SetNetworkAsync(IList<ConmonNetworkSetting> conmonNetworkSettings, bool reboot, TimeSpan timeout, CancellationToken canceller)
     {
-      await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
+      if (!await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false))
+        throw new TimeoutException();
       try
       {
         foreach (var networkSetting in conmonNetworkSettings)
@@ -356,7 +359,8 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     /// </remarks>
     public async Task ResetAsync(TimeSpan timeout, CancellationToken canceller)
     {
-      await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
+      if (!await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false))
+        throw new TimeoutException();
       try
       {
         await new ResetMessage(false, Name).SendAsync(_deviceHandle, timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
@@ -384,7 +388,8 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
     /// </remarks>
     public async Task FactoryResetAsync(TimeSpan timeout, CancellationToken canceller)
     {
-      await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
+      if (!await ConmonSendLocker.WaitAsync(timeout, canceller).ConfigureAwait(continueOnCapturedContext: false))
+        throw new TimeoutException();
       try
       {
         await new ResetMessage(true, Name).SendAsync(_deviceHandle, timeout, canceller).ConfigureAwait(continueOnCapturedContext: false);
