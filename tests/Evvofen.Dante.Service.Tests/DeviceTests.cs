@@ -92,12 +92,14 @@ public class DeviceTests(DanteServiceFixture service)
     }
 
     [Fact]
-    public async Task A_device_dropped_from_the_device_file_ages_out()
+    public async Task A_device_dropped_from_the_device_file_ages_out_with_its_channels()
     {
         await service.WaitForDeviceAsync(_client, "GONE-1");
 
         File.WriteAllLines(service.DeviceFile, File.ReadAllLines(service.DeviceFile).Where(l => !l.Contains("GONE-1")));
 
         await service.WaitForDeviceAsync(_client, "GONE-1", present: false);
+        Assert.DoesNotContain(await _client.GetFromJsonAsync<List<DanteTransmitter>>("/dante/devices/transmitters") ?? new(), t => t.DeviceName == "GONE-1");
+        Assert.DoesNotContain(await _client.GetFromJsonAsync<List<DanteReceiver>>("/dante/devices/receivers") ?? new(), r => r.DeviceName == "GONE-1");
     }
 }

@@ -185,7 +185,7 @@ namespace Evvofen.Dante.Service.DanteApi
             old.ForEach(o =>
             {
                 Logger.Info("Removing offline device {Device} from the collection", Logger.LogParams(o.Name));
-                _dictionary.TryRemove(o.Name, out var removedItem);
+                TryRemove(o.Name);
 
                 DanteModule.OnStatusChanged(new DeviceRemovedStatusChangedEventArgs(o.Name));
             }
