@@ -208,14 +208,14 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                     }
                 }
 
-                UnmanagedHelper.ThrowIfNot(_dr_device_query_capabilities(device, CallbackDelegate, out var requestId), new[]
-                {
-                    AUD_STATUS.AUD_SUCCESS,
-                    AUD_STATUS.AUD_ERR_CONFLICT,
-                }, null, null);
-                Register(requestId, tcs);
                 try
                 {
+                    UnmanagedHelper.ThrowIfNot(_dr_device_query_capabilities(device, CallbackDelegate, out var requestId), new[]
+                    {
+                        AUD_STATUS.AUD_SUCCESS,
+                        AUD_STATUS.AUD_ERR_CONFLICT,
+                    }, null, null);
+                    Register(requestId, tcs);
                     Logger.Verbose("Sending query_capabilities to {device_name} ({ip_address}), correlation id: {correlation_id}", deviceName,
                         device.GetIpAddress(), ptr);
                     var result = await tcs.Task.WithTimeout(QueryCapabilitiesTimeout).ConfigureAwait(false);
@@ -300,15 +300,15 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                     }
                 }
 
-                UnmanagedHelper.ThrowIfNot(_dr_device_update_component(device, CallbackDelegate, out var requestId, component), new[]
-                {
-                    AUD_STATUS.AUD_SUCCESS,
-                    AUD_STATUS.AUD_ERR_CONFLICT,
-                }, null, null);
-                Register(requestId, tcs);
                 AUD_STATUS result;
                 try
                 {
+                    UnmanagedHelper.ThrowIfNot(_dr_device_update_component(device, CallbackDelegate, out var requestId, component), new[]
+                    {
+                        AUD_STATUS.AUD_SUCCESS,
+                        AUD_STATUS.AUD_ERR_CONFLICT,
+                    }, null, null);
+                    Register(requestId, tcs);
                     Logger.VerboseFormat(
                         "Sending {device_id}->EnqueueUpdateComponent:: {correlation_id:x}, {component}",
                         deviceName,
@@ -451,41 +451,41 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
             var tasks = new List<TaskCompletionSource<AUD_STATUS>>();
             try
             {
-                foreach (var pair in devicesAndRxs)
-                {
-                    var (device, rxChannel) = pair;
-                    var tcs = new TaskCompletionSource<AUD_STATUS>();
-                    tasks.Add(tcs);
-                    using (var ignored = await AsyncDanteApiLocker.EnterAsync(canceller).ConfigureAwait(false))
-                    {
-                        var otherGuy =
-                            MemoryCache.Default.AddOrGetExisting($"{device:x}^{rxChannel:x}", tcs, CallbackPolicy);
-                        if (otherGuy is TaskCompletionSource<AUD_STATUS> completionSource)
-                        {
-                            Logger.VerboseFormat(
-                                "Another request was queued before us for {device_name} ({device_id:x}), will end up waiting until it's complete",
-                                device.GetDeviceName(), device);
-                            var result = await completionSource.Task.WithTimeout(SubscribeSendTimeout).ConfigureAwait(false);
-                            // if the other guy exited with an error, just bail here too
-                            if (result != AUD_STATUS.AUD_SUCCESS)
-                            {
-                                return;
-                            }
-                        }
-
-                        UnmanagedHelper.ThrowIfNot(
-                            _dr_rxchannel_unsubscribe(rxChannel, CallbackDelegate,
-                                out var requestId), new[]
-                            {
-                                AUD_STATUS.AUD_SUCCESS,
-                                AUD_STATUS.AUD_ERR_CONFLICT,
-                            });
-                        Register(requestId, tcs);
-                    }
-                }
-                var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
                 try
                 {
+                    foreach (var pair in devicesAndRxs)
+                    {
+                        var (device, rxChannel) = pair;
+                        var tcs = new TaskCompletionSource<AUD_STATUS>();
+                        tasks.Add(tcs);
+                        using (var ignored = await AsyncDanteApiLocker.EnterAsync(canceller).ConfigureAwait(false))
+                        {
+                            var otherGuy =
+                                MemoryCache.Default.AddOrGetExisting($"{device:x}^{rxChannel:x}", tcs, CallbackPolicy);
+                            if (otherGuy is TaskCompletionSource<AUD_STATUS> completionSource)
+                            {
+                                Logger.VerboseFormat(
+                                    "Another request was queued before us for {device_name} ({device_id:x}), will end up waiting until it's complete",
+                                    device.GetDeviceName(), device);
+                                var result = await completionSource.Task.WithTimeout(SubscribeSendTimeout).ConfigureAwait(false);
+                                // if the other guy exited with an error, fail here too
+                                if (result != AUD_STATUS.AUD_SUCCESS)
+                                {
+                                    UnmanagedHelper.ThrowIfNot(result, AUD_STATUS.AUD_SUCCESS);
+                                }
+                            }
+
+                            UnmanagedHelper.ThrowIfNot(
+                                _dr_rxchannel_unsubscribe(rxChannel, CallbackDelegate,
+                                    out var requestId), new[]
+                                {
+                                    AUD_STATUS.AUD_SUCCESS,
+                                    AUD_STATUS.AUD_ERR_CONFLICT,
+                                });
+                            Register(requestId, tcs);
+                        }
+                    }
+                    var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
                     using var enumerator = tasks2.GetEnumerator();
                     foreach (var pair in devicesAndRxs)
                     {
@@ -530,44 +530,44 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
             var tasks = new List<TaskCompletionSource<AUD_STATUS>>();
             try
             {
-                foreach (var pair in devicesAndRxs)
-                {
-                    var (device, rxChannel) = pair;
-                    var tcs = new TaskCompletionSource<AUD_STATUS>();
-                    tasks.Add(tcs);
-                    using (var ignored = await AsyncDanteApiLocker.EnterAsync(canceller).ConfigureAwait(false))
-                    {
-                        var otherGuy =
-                            MemoryCache.Default.AddOrGetExisting($"{pair.device:x}^{pair.rxChanell:x}", tcs,
-                                CallbackPolicy);
-                        if (otherGuy is TaskCompletionSource<AUD_STATUS> completionSource)
-                        {
-                            Logger.VerboseFormat(
-                                "Another request was queued before us for {device_name} ({device_id:x}), will end up waiting until it's complete",
-                                device.GetDeviceName(), device);
-                            var result = await completionSource.Task.WithTimeout(SubscribeSendTimeout).ConfigureAwait(false);
-                            // if the other guy exited with an error, just bail here too
-                            if (result != AUD_STATUS.AUD_SUCCESS)
-                            {
-                                return;
-                            }
-                        }
-
-                        UnmanagedHelper.ThrowIfNot(
-                            _dr_rxchannel_subscribe(rxChannel, CallbackDelegate,
-                                out var requestId, deviceName, channel), new[]
-                            {
-                                AUD_STATUS.AUD_SUCCESS,
-                                AUD_STATUS.AUD_ERR_CONFLICT,
-                                AUD_STATUS.AUD_ERR_INVALID,
-                                AUD_STATUS.AUD_ERR_NORESOURCE,
-                            });
-                        Register(requestId, tcs);
-                    }
-                }
-                var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
                 try
                 {
+                    foreach (var pair in devicesAndRxs)
+                    {
+                        var (device, rxChannel) = pair;
+                        var tcs = new TaskCompletionSource<AUD_STATUS>();
+                        tasks.Add(tcs);
+                        using (var ignored = await AsyncDanteApiLocker.EnterAsync(canceller).ConfigureAwait(false))
+                        {
+                            var otherGuy =
+                                MemoryCache.Default.AddOrGetExisting($"{pair.device:x}^{pair.rxChanell:x}", tcs,
+                                    CallbackPolicy);
+                            if (otherGuy is TaskCompletionSource<AUD_STATUS> completionSource)
+                            {
+                                Logger.VerboseFormat(
+                                    "Another request was queued before us for {device_name} ({device_id:x}), will end up waiting until it's complete",
+                                    device.GetDeviceName(), device);
+                                var result = await completionSource.Task.WithTimeout(SubscribeSendTimeout).ConfigureAwait(false);
+                                // if the other guy exited with an error, fail here too
+                                if (result != AUD_STATUS.AUD_SUCCESS)
+                                {
+                                    UnmanagedHelper.ThrowIfNot(result, AUD_STATUS.AUD_SUCCESS);
+                                }
+                            }
+
+                            UnmanagedHelper.ThrowIfNot(
+                                _dr_rxchannel_subscribe(rxChannel, CallbackDelegate,
+                                    out var requestId, deviceName, channel), new[]
+                                {
+                                    AUD_STATUS.AUD_SUCCESS,
+                                    AUD_STATUS.AUD_ERR_CONFLICT,
+                                    AUD_STATUS.AUD_ERR_INVALID,
+                                    AUD_STATUS.AUD_ERR_NORESOURCE,
+                                });
+                            Register(requestId, tcs);
+                        }
+                    }
+                    var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
                     using var enumerator = tasks2.GetEnumerator();
                     foreach (var pair in devicesAndRxs)
                     {
@@ -636,16 +636,16 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                     }
                 }
 
-                UnmanagedHelper.ThrowIfNot(
-                    _dr_txflow_config_commit(config, CallbackDelegate, out var requestId), new[]
-                    {
-                        AUD_STATUS.AUD_SUCCESS,
-                        AUD_STATUS.AUD_ERR_CONFLICT,
-                        AUD_STATUS.AUD_ERR_INVALID,
-                    });
-                Register(requestId, tcs);
                 try
                 {
+                    UnmanagedHelper.ThrowIfNot(
+                        _dr_txflow_config_commit(config, CallbackDelegate, out var requestId), new[]
+                        {
+                            AUD_STATUS.AUD_SUCCESS,
+                            AUD_STATUS.AUD_ERR_CONFLICT,
+                            AUD_STATUS.AUD_ERR_INVALID,
+                        });
+                    Register(requestId, tcs);
                     Logger.VerboseFormat("Requesting {device_name}->TxFlow Create: {flow_name}", deviceName,
                         transmitterFlowName);
                     var result = await tcs.Task.WithTimeout(TransmitSendTimeout).ConfigureAwait(false);
@@ -681,15 +681,15 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                     }
                 }
 
-                UnmanagedHelper.ThrowIfNot(
-                    _dr_txflow_delete(ref flowPtr, CallbackDelegate, out var requestId), new[]
-                    {
-                        AUD_STATUS.AUD_SUCCESS,
-                        AUD_STATUS.AUD_ERR_CONFLICT,
-                    });
-                Register(requestId, tcs);
                 try
                 {
+                    UnmanagedHelper.ThrowIfNot(
+                        _dr_txflow_delete(ref flowPtr, CallbackDelegate, out var requestId), new[]
+                        {
+                            AUD_STATUS.AUD_SUCCESS,
+                            AUD_STATUS.AUD_ERR_CONFLICT,
+                        });
+                    Register(requestId, tcs);
                     Logger.VerboseFormat("Requesting {device_name}->TxFlow Delete: {flow_name}", deviceName,
                         transmitterFlowName);
                     var result = await tcs.Task.WithTimeout(TransmitSendTimeout).ConfigureAwait(false);
