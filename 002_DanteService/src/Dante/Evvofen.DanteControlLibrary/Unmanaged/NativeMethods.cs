@@ -1444,7 +1444,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
             IntPtr address
         );
         [DllImport("DanteWrapperCore.dll", EntryPoint = "_dr_txflow_num_slots", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 dr_txflow_num_slots(IntPtr flow, ushort num_slots_ptr);
+        internal static extern UInt32 dr_txflow_num_slots(IntPtr flow, out ushort num_slots_ptr);
 
         [DllImport("DanteWrapperCore.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 _dr_rxflow_get_connections_active(IntPtr flow, ref ushort connection_active);
@@ -1727,7 +1727,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
         internal static extern UInt32 _dr_txflow_config_set_persistent(IntPtr config, UInt32 persistent);
 
         [DllImport("DanteWrapperCore.dll", EntryPoint = "_dr_rxflow_is_manual", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern UInt32 dr_rxflow_is_manual(IntPtr flow, UInt32 is_manual_ptr);
+        internal static extern UInt32 dr_rxflow_is_manual(IntPtr flow, out UInt32 is_manual_ptr);
 
         [DllImport("DanteWrapperCore.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern UInt32 _dr_rxflow_config_new_manual(IntPtr device, UInt16 id, UInt32 num_slots, ref IntPtr config_ptr);
