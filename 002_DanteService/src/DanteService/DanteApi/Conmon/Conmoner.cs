@@ -143,6 +143,7 @@ internal sealed partial class Conmoner : IDisposable
 
         var timeoutStruct = default(timeval);
         timeoutStruct.TvSec = (int)timeout.TotalSeconds;
+        timeoutStruct.TvUsec = (int)(timeout.Ticks % TimeSpan.TicksPerSecond / TimeSpan.TicksPerMicrosecond);
 
         if (vendor != null)
         {
@@ -176,6 +177,7 @@ internal sealed partial class Conmoner : IDisposable
                 timeoutStruct,
                 canceller).ConfigureAwait(false);
         pinned.Free();
+        if (vendor != null) Marshal.FreeHGlobal(vendorId);
 
         return result;
     }
@@ -195,6 +197,7 @@ internal sealed partial class Conmoner : IDisposable
     {
         var timeoutStruct = default(timeval);
         timeoutStruct.TvSec = (int)timeout.TotalSeconds;
+        timeoutStruct.TvUsec = (int)(timeout.Ticks % TimeSpan.TicksPerSecond / TimeSpan.TicksPerMicrosecond);
 
         nint vendorId;
         if (vendor != null)
