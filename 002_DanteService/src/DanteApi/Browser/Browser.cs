@@ -90,6 +90,7 @@ internal sealed partial class Browser : IDisposable
                 Logger.Debug("Browser found a new conmon device: {DeviceName}", deviceName);
                 break;
             case db_node_change_t.DB_NODE_CHANGE_REMOVED:
+                lock (Locker) ConmonMappings.RemoveAll(m => m.Item2 == deviceName);
                 Logger.Debug("Device removed (from DB_NODE_CHANGE_REMOVED) Device: {DeviceName}", deviceName);
                 break;
         }

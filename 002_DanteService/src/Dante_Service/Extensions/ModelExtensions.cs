@@ -31,6 +31,7 @@ namespace Evvofen.Dante.Service.Extensions
                 foreach (var iface in device.InterfaceStatus.Interfaces)
                 {
                     var networkInterface = new DanteNetworkInterface();
+                    networkInterface.Index = index;
                     networkInterface.LinkSpeed = iface.LinkSpeed;
                     networkInterface.LinkUp = (iface.CurrentSettings.Flags & conmon_interface_flags.CONMON_AUDINATE_INTERFACE_FLAG_UP) != 0;
                     networkInterface.MacAddress = iface.MacAddress.ToString();

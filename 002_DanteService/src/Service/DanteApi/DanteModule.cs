@@ -136,7 +136,7 @@ internal sealed partial class DanteModule : IDisposable
                 if (IPAddress.Any == null) throw new InvalidOperationException("Network stack not initialized");
 
                 socket.Bind(new IPEndPoint(ip.Address, 5353));
-                Socket.Add(socket);
+                lock (Socket) Socket.Add(socket);
             }
         }
     }
@@ -171,14 +171,21 @@ internal sealed partial class DanteModule : IDisposable
         RoutingDevice renameDevice = KnownDevices.GetDevice(deviceName);
 
         //Setup a callback for when the device is discovered with its new name 
-        KnownDevices.DeviceOpened += (sender, e) => { if (e.Device.Name == newName) tsc.TrySetResult(); };
+        EventHandler<DeviceFoundStatusChangedEventArgs> onOpened = (sender, e) => { if (e.Device.Name == newName) tsc.TrySetResult(); };
+        KnownDevices.DeviceOpened += onOpened;
+        try
+        {
+            renameDevice.RenameAndClose(newName);
 
-        renameDevice.RenameAndClose(newName);
+            ClearDevice(deviceName);
 
-        ClearDevice(deviceName);
-
-        //Await on a timeout
-        await tsc.Task.WithCancellation(token).WithTimeout(timeout).ConfigureAwait(false);
+            //Await on a timeout
+            await tsc.Task.WithCancellation(token).WithTimeout(timeout).ConfigureAwait(false);
+        }
+        finally
+        {
+            KnownDevices.DeviceOpened -= onOpened;
+        }
     }
 
     /// <summary>Enumerates all discovered devices</summary>
@@ -447,7 +454,7 @@ internal sealed partial class DanteModule : IDisposable
         data.AddRange(BitConverter.GetBytes((ushort)33).Reverse());
         data.AddRange(BitConverter.GetBytes((ushort)1).Reverse());
 
-        Socket.ForEach(s => s.SendTo(data.ToArray(), Discovery.DanteDiscoveryServer.MdnsEndpoint));
+        lock (Socket) Socket.ForEach(s => s.SendTo(data.ToArray(), Discovery.DanteDiscoveryServer.MdnsEndpoint));
         Verbose("MDNS Query sent");
     }
 }

@@ -67,9 +67,10 @@ public class DanteDiscoveryServer
                          .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork
                                      && (!OperatingSystem.IsWindows() || a.PrefixOrigin != PrefixOrigin.WellKnown)))
             {
+                UdpClient s = null;
                 try
                 {
-                    var s = new UdpClient
+                    s = new UdpClient
                     {
                         ExclusiveAddressUse = false,
                         Ttl = 128,
@@ -93,6 +94,7 @@ public class DanteDiscoveryServer
                 }
                 catch (Exception e)
                 {
+                    s?.Close();
                     Logger.Error(e);
                 }
             }
