@@ -78,195 +78,205 @@ namespace PelneTor.Discover.ViewModels.Operations
                 .ObserveOn(RxApp.TaskpoolScheduler)
                 .Subscribe(tuple =>
                 {
-                    var filePath = tuple.Item1 ?? string.Empty;
-                    var deviceType = tuple.Item2;
-
-                    if (deviceType != null && !typeof(IPX).IsAssignableFrom(deviceType))
+                    try
                     {
-                        RxApp.MainThreadScheduler.Schedule(() =>
+                        var filePath = tuple.Item1 ?? string.Empty;
+                        var deviceType = tuple.Item2;
+
+                        // Packages of a file picked before are not sent with this one
+                        RxApp.MainThreadScheduler.Schedule(() => Packages.Clear());
+
+                        if (deviceType != null && !typeof(IPX).IsAssignableFrom(deviceType))
                         {
-                            Packages.Add(new FirmwarePackage
-                            {
-                                UpdateOrder = 1,
-                                PackageType = "Firmware",
-                                Name = "Firmware",
-                                FilePath = FilePath
-                            });
-                        });
-
-                        return;
-                    }
-
-                    var destination = Path.Combine(
-                        Path.GetTempPath(),
-                        "FirmwarePackage");
-
-                    if (Directory.Exists(destination))
-                    {
-                        Directory.Delete(destination, true);
-                    }
-
-                    Tar.ExtractTarGz(FilePath, destination);
-
-                    // Try to find a readme file
-                    var readmeFilePaths = new []
-                    {
-                        "IPX Firmware Release Notes.pdf",
-                        "IPX Firmware Release Notes.docx",
-                        "changelog.txt"
-                    };
-
-                    foreach (var readmeFilePath in readmeFilePaths)
-                    {
-                        var path = Path.Combine(destination, readmeFilePath);
-
-                        if (!File.Exists(path))
-                            continue;
-
-                        var f = new FileInfo(path);
-
-                        var newReadmeFile = Path.GetTempFileName().Replace(".tmp", f.Extension);
-
-                        try
-                        {
-                            File.Copy(path, newReadmeFile, overwrite: true);
                             RxApp.MainThreadScheduler.Schedule(() =>
                             {
-                                ReleaseNotesFilePath = newReadmeFile;
-                            });
-                        }
-                        catch
-                        {
-                            // ignore "in use" errors
-                        }
-
-                        break;
-                    }
-            
-                    var contentPackage = Path.Combine(destination, "content.tgz");
-                    var fileInfo = new FileInfo(filePath);
-                    var fileTime = $"{fileInfo.CreationTime:MMMM d, yyyy}";
-
-                    // Is this an older firmware package without a package manifest?
-                    if (File.Exists(contentPackage))
-                    {
-                        destination = Path.Combine(destination, "content");
-                        Tar.ExtractTarGz(contentPackage, destination);
-                        var path = Path.Combine(destination, "manifest.xml");
-
-                        if (File.Exists(path))
-                        {
-                            var root = XElement.Load(path);
-
-                            RxApp.MainThreadScheduler.Schedule(() =>
-                            {
-                                Details = "v" +
-                                          root.Element("Version")?.Attribute("number")?.Value +
-                                          "b" +
-                                          root.Element("Version")?.Attribute("build")?.Value +
-                                          " (" +
-                                          fileTime +
-                                          ")";
-
                                 Packages.Add(new FirmwarePackage
                                 {
-                                    Name = "IPX",
+                                    UpdateOrder = 1,
+                                    PackageType = "Firmware",
+                                    Name = "Firmware",
                                     FilePath = FilePath
                                 });
                             });
 
                             return;
                         }
-                    }
-                    else
-                    {
-                        // Look for a package_manifest.xml which is used in firmware bundles
-                        var packageManifestPath = Path.Combine(destination, "package_manifest.xml");
 
-                        if (File.Exists(packageManifestPath))
+                        var destination = Path.Combine(
+                            Path.GetTempPath(),
+                            "FirmwarePackage");
+
+                        if (Directory.Exists(destination))
                         {
-                            var root = XElement.Load(packageManifestPath);
+                            Directory.Delete(destination, true);
+                        }
 
-                            var versionString = "Unknown";
+                        Tar.ExtractTarGz(FilePath, destination);
 
-                            // Version is stored in hex with a binary 4/4/4/4 layout (0x0000)
-                            var v = 0;
-                        
+                        // Try to find a readme file
+                        var readmeFilePaths = new []
+                        {
+                            "IPX Firmware Release Notes.pdf",
+                            "IPX Firmware Release Notes.docx",
+                            "changelog.txt"
+                        };
+
+                        foreach (var readmeFilePath in readmeFilePaths)
+                        {
+                            var path = Path.Combine(destination, readmeFilePath);
+
+                            if (!File.Exists(path))
+                                continue;
+
+                            var f = new FileInfo(path);
+
+                            var newReadmeFile = Path.GetTempFileName().Replace(".tmp", f.Extension);
+
                             try
                             {
-                                v = Convert.ToInt32(root.Attribute("number")?.Value, 16);
+                                File.Copy(path, newReadmeFile, overwrite: true);
+                                RxApp.MainThreadScheduler.Schedule(() =>
+                                {
+                                    ReleaseNotesFilePath = newReadmeFile;
+                                });
                             }
                             catch
                             {
+                                // ignore "in use" errors
                             }
 
-                            if (v > 0)
-                            {
-                                versionString =
-                                    $"{(v >> 12) % 16}" +
-                                    $".{(v >> 8) % 16}" +
-                                    $".{(v >> 4) % 16}" +
-                                    $".{v % 16}";
-                            }
+                            break;
+                        }
+            
+                        var contentPackage = Path.Combine(destination, "content.tgz");
+                        var fileInfo = new FileInfo(filePath);
+                        var fileTime = $"{fileInfo.CreationTime:MMMM d, yyyy}";
 
-                            // Build is decimal
-                            if (int.TryParse(root.Attribute("build")?.Value, out var build))
-                            {
-                                versionString = $"{versionString}b{build}";
-                            }
+                        // Is this an older firmware package without a package manifest?
+                        if (File.Exists(contentPackage))
+                        {
+                            destination = Path.Combine(destination, "content");
+                            Tar.ExtractTarGz(contentPackage, destination);
+                            var path = Path.Combine(destination, "manifest.xml");
 
-                            RxApp.MainThreadScheduler.Schedule(() =>
+                            if (File.Exists(path))
                             {
-                                Details = "v" +
-                                          versionString +
-                                          " (" +
-                                          fileTime +
-                                          ")";
-                            });
+                                var root = XElement.Load(path);
 
-                            var elements = root.Elements("Package").ToList();
-
-                            if (elements.Count > 0)
-                            {
-                                foreach (var element in elements)
-                                {
-                                    int.TryParse(element.Attribute("updateorder")?.Value ?? string.Empty,
-                                        out var updateOrder);
-                                    var type = element.Attribute("type")?.Value ?? "Unknown";
-                                    var hash = element.Element("Hash")?.Value;
-                                    var name = element.Element("Name")?.Value;
-                                    var packagePath = Path.Combine(destination, name ?? string.Empty);
-
-                                    if (File.Exists(packagePath))
-                                    {
-                                        RxApp.MainThreadScheduler.Schedule(() =>
-                                        {
-                                            Packages.Add(new FirmwarePackage
-                                            {
-                                                UpdateOrder = updateOrder,
-                                                PackageType = type,
-                                                Hash = hash,
-                                                Name = type,
-                                                FilePath = packagePath,
-                                            });
-                                        });
-                                    }
-                                }
-                            }
-                            else
-                            {
                                 RxApp.MainThreadScheduler.Schedule(() =>
                                 {
+                                    Details = "v" +
+                                              root.Element("Version")?.Attribute("number")?.Value +
+                                              "b" +
+                                              root.Element("Version")?.Attribute("build")?.Value +
+                                              " (" +
+                                              fileTime +
+                                              ")";
+
                                     Packages.Add(new FirmwarePackage
                                     {
-                                        UpdateOrder = 1,
-                                        PackageType = "File System",
                                         Name = "IPX",
-                                        FilePath = FilePath,
+                                        FilePath = FilePath
                                     });
                                 });
+
+                                return;
                             }
                         }
+                        else
+                        {
+                            // Look for a package_manifest.xml which is used in firmware bundles
+                            var packageManifestPath = Path.Combine(destination, "package_manifest.xml");
+
+                            if (File.Exists(packageManifestPath))
+                            {
+                                var root = XElement.Load(packageManifestPath);
+
+                                var versionString = "Unknown";
+
+                                // Version is stored in hex with a binary 4/4/4/4 layout (0x0000)
+                                var v = 0;
+                        
+                                try
+                                {
+                                    v = Convert.ToInt32(root.Attribute("number")?.Value, 16);
+                                }
+                                catch
+                                {
+                                }
+
+                                if (v > 0)
+                                {
+                                    versionString =
+                                        $"{(v >> 12) % 16}" +
+                                        $".{(v >> 8) % 16}" +
+                                        $".{(v >> 4) % 16}" +
+                                        $".{v % 16}";
+                                }
+
+                                // Build is decimal
+                                if (int.TryParse(root.Attribute("build")?.Value, out var build))
+                                {
+                                    versionString = $"{versionString}b{build}";
+                                }
+
+                                RxApp.MainThreadScheduler.Schedule(() =>
+                                {
+                                    Details = "v" +
+                                              versionString +
+                                              " (" +
+                                              fileTime +
+                                              ")";
+                                });
+
+                                var elements = root.Elements("Package").ToList();
+
+                                if (elements.Count > 0)
+                                {
+                                    foreach (var element in elements)
+                                    {
+                                        int.TryParse(element.Attribute("updateorder")?.Value ?? string.Empty,
+                                            out var updateOrder);
+                                        var type = element.Attribute("type")?.Value ?? "Unknown";
+                                        var hash = element.Element("Hash")?.Value;
+                                        var name = element.Element("Name")?.Value;
+                                        var packagePath = Path.Combine(destination, name ?? string.Empty);
+
+                                        if (File.Exists(packagePath))
+                                        {
+                                            RxApp.MainThreadScheduler.Schedule(() =>
+                                            {
+                                                Packages.Add(new FirmwarePackage
+                                                {
+                                                    UpdateOrder = updateOrder,
+                                                    PackageType = type,
+                                                    Hash = hash,
+                                                    Name = type,
+                                                    FilePath = packagePath,
+                                                });
+                                            });
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    RxApp.MainThreadScheduler.Schedule(() =>
+                                    {
+                                        Packages.Add(new FirmwarePackage
+                                        {
+                                            UpdateOrder = 1,
+                                            PackageType = "File System",
+                                            Name = "IPX",
+                                            FilePath = FilePath,
+                                        });
+                                    });
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Messages.SendError("Error loading firmware: " + e.Message);
                     }
                 });
         }
@@ -314,13 +324,17 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                     _ = stream.Seek(376L, SeekOrigin.Current);
 
-                    var output = Path.Combine(outputDir, name);
+                    var output = Path.GetFullPath(Path.Combine(outputDir, name));
+                    if (!output.StartsWith(Path.GetFullPath(outputDir) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                        throw new InvalidOperationException("Could not unpack firmware file");
+
                     var outputDirectory = Path.GetDirectoryName(output) ?? throw new InvalidOperationException("Could not unpack firmware file");
 
                     if (!Directory.Exists(outputDirectory))
                         Directory.CreateDirectory(outputDirectory);
 
-                    if (!name.Equals("./", StringComparison.InvariantCulture)) {
+                    // A directory entry ("./", "sub/") is only the folder created above
+                    if (!name.EndsWith("/", StringComparison.Ordinal)) {
                         using var str = File.Open(output, FileMode.OpenOrCreate, FileAccess.Write);
                         var buf = new byte[size];
                         var read = stream.Read(buf, 0, buf.Length);
