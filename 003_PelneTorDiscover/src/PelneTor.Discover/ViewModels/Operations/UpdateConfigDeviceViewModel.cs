@@ -60,7 +60,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                 CurrentStatus = "Waiting for reboot";
                 Messages.SendStatus(CurrentStatus, this);
-                var pinger = new Ping();
+                using var pinger = new Ping();
                 
                 var rebootTimeout = new CancellationTokenSource();
                 rebootTimeout.CancelAfter(TimeSpan.FromMinutes(2));
@@ -75,6 +75,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                     await Task.Delay(TimeSpan.FromSeconds(3), cts.Token);
                 }
 
+                cts.Token.ThrowIfCancellationRequested();
                 if (rebootTimeout.IsCancellationRequested)
                     throw new Exception("Failed reboot");
 
@@ -92,6 +93,10 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                     await Task.Delay(TimeSpan.FromSeconds(3), cts.Token);
                 }
+
+                cts.Token.ThrowIfCancellationRequested();
+                if (rebootTimeout.IsCancellationRequested)
+                    throw new Exception("Device did not come back after reboot");
                 
                 CurrentProgress = 90;
                 CurrentStatus = "Getting version";
@@ -113,6 +118,10 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                     await Task.Delay(TimeSpan.FromSeconds(3), cts.Token);
                 }
+
+                cts.Token.ThrowIfCancellationRequested();
+                if (rebootTimeout.IsCancellationRequested)
+                    throw new Exception("Timed out getting version");
 
                 CurrentProgress = 100;
                 CurrentStatus = "Done";
