@@ -856,7 +856,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                 return false;
             }
 
-            var ping = new Ping();
+            using var ping = new Ping();
             var timeoutTime = DateTime.Now + waitTime;
 
             do
