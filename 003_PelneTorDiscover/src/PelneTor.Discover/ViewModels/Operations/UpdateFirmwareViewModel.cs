@@ -48,7 +48,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
             FirmwareDetails = new FirmwareDetailsViewModel(FirmwareRepository);
 
-            MessageBus.Current.Listen<Messages.StatusMessage>().ObserveOnDispatcher().Subscribe(a =>
+            MessageBus.Current.Listen<Messages.StatusMessage>().TakeUntil(Observable.FromEventPattern(owner, nameof(Window.Closed))).ObserveOnDispatcher().Subscribe(a =>
             {
                 LastStatus = a.Status;
             });
@@ -254,20 +254,27 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                 if (openResult == true)
                 {
-                    var text = File.ReadAllText(openFileDialog.FileName);
-                    var example = new[] {
-                        new { Type = "ipx", Username = "iedadmin", Password = "password", Ip = "203.0.113.4" },
-                    };
-                    var deviceList = JsonConvert.DeserializeAnonymousType(text, example) ?? throw new FormatException();
-
-                    for (int i = 0; i < deviceList.Length; i++)
+                    try
                     {
-                        var device = Devices.FirstOrDefault(d => d.Device.IPString == deviceList[i].Ip);
-                        if (device != null)
+                        var text = File.ReadAllText(openFileDialog.FileName);
+                        var example = new[] {
+                            new { Type = "ipx", Username = "iedadmin", Password = "password", Ip = "203.0.113.4" },
+                        };
+                        var deviceList = JsonConvert.DeserializeAnonymousType(text, example) ?? throw new FormatException();
+
+                        for (int i = 0; i < deviceList.Length; i++)
                         {
-                            device.Username = deviceList[i].Username;
-                            device.Password = deviceList[i].Password;
+                            var device = Devices.FirstOrDefault(d => d.Device.IPString == deviceList[i].Ip);
+                            if (device != null)
+                            {
+                                device.Username = deviceList[i].Username;
+                                device.Password = deviceList[i].Password;
+                            }
                         }
+                    }
+                    catch
+                    {
+                        Messages.SendError("Error loading user names");
                     }
                 }
             }, updateFirmwareCanUpdate);
@@ -280,9 +287,16 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                 if (openResult == true)
                 {
-                    var obj = (Devices.Select(d => new { Type = "ipx", Username = d.Username, Password = d.Password, Ip = d.Device.IPString })).ToList();
-                    var text = JsonConvert.SerializeObject(obj);
-                    File.WriteAllText(saveFileDialog.FileName, text);
+                    try
+                    {
+                        var obj = (Devices.Select(d => new { Type = "ipx", Username = d.Username, Password = d.Password, Ip = d.Device.IPString })).ToList();
+                        var text = JsonConvert.SerializeObject(obj);
+                        File.WriteAllText(saveFileDialog.FileName, text);
+                    }
+                    catch
+                    {
+                        Messages.SendError("Error saving user names");
+                    }
                 }
             }, updateFirmwareCanUpdate);
         }
