@@ -39,7 +39,7 @@ namespace PelneTor.Discover.ViewModels.Operations {
             }, canSet);
             this.WhenAnyValue(x => x.Username, x => x.Password).Subscribe(async x => {
                 try {
-                    if (DeviceObject.Username != x.Item1 || DeviceObject.Password != x.Item2) {
+                    if (!string.IsNullOrWhiteSpace(x.Item1) && !string.IsNullOrWhiteSpace(x.Item2) && (DeviceObject.Username != x.Item1 || DeviceObject.Password != x.Item2)) {
                         await SetUsernameAndPasswordCommand.Execute();
                     }
                 } catch {
