@@ -114,10 +114,7 @@ public class UpdateLoginInfoViewModel : ReactiveObject, IRoutableViewModel
             });
 
             await Task.WhenAll(DeviceList.Where(d => d.Status != DeviceLoginEntryViewModel.StatusCodes.Authorized).Select(ReAuthorize).ToArray());
-            if (DeviceList.All(d => d.Status == DeviceLoginEntryViewModel.StatusCodes.Authorized))
-            {
-                CanChangeLoginInfo = true;
-            }
+            CanChangeLoginInfo = true;
         }, changeButtonValid);
     }
 
