@@ -74,6 +74,7 @@ public class DeviceLoginEntryViewModel : ReactiveObject
                     {
                         await authorizable.LogOutAsync();
                         IsAuthorized = false;
+                        Status = StatusCodes.Waiting;
                     }
                 }
                 catch
@@ -122,9 +123,12 @@ public class DeviceLoginEntryViewModel : ReactiveObject
 
     public async Task SetUserNameAndPasswordAsync(string username, string password)
     {
+        // The UI thread's context, so a call from a background thread switches to it
+        var dispatcher = System.Windows.Application.Current.Dispatcher;
         var jtFactory =
             new Microsoft.VisualStudio.Threading.JoinableTaskFactory(
-                new Microsoft.VisualStudio.Threading.JoinableTaskContext());
+                new Microsoft.VisualStudio.Threading.JoinableTaskContext(
+                    dispatcher.Thread, new System.Windows.Threading.DispatcherSynchronizationContext(dispatcher)));
         await jtFactory.SwitchToMainThreadAsync();
 
         if (!IsAuthorized)
