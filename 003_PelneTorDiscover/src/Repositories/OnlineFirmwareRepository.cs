@@ -78,11 +78,7 @@ namespace PelneTor.Discover.Repositories
 
         public Task UpdatePackageAsync(FirmwarePackage package)
         {
-            var pkg = LoadedPackages.FirstOrDefault(p => p.DeviceType == package.DeviceType);
-            if (pkg != null)
-            {
-                LoadedPackages.Remove(pkg);
-            }
+            LoadedPackages.RemoveAll(p => p.DeviceType == package.DeviceType && p.FileName == package.FileName);
 
             LoadedPackages.Add(package);
 
