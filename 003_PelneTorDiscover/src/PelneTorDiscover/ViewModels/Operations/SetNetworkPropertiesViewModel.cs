@@ -72,7 +72,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                 _ => "Subnet mask required");
 
             this.ValidationRule(
-                x => x.IpAddress,
+                x => x.NewIpAddress,
                 ip => string.IsNullOrWhiteSpace(ip) || IPAddress.TryParse(ip, out var _),
                 ip => $"{ip} is an invalid ip address");
 
