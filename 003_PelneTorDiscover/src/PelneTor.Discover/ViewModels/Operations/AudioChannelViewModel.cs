@@ -97,11 +97,12 @@ public class AudioChannelViewModel : DeviceObjectViewModel<IAudioOutputChannel>
             await Task.WhenAll(GetBgmLevelAsync(), GetDelayAsync(), GetDuckLevelAsync(), GetOverallLevelAsync());
         });
 
+        // Each setter skips what the channel lacks or has unset, so the children's own conditions don't hold back 'set all'
         SetAllCommand = ReactiveCommand.CreateCombined([
-            SetBgmLevelCommand,
-            SetDelayCommand,
-            SetDuckLevelCommand,
-            SetOverallLevelCommand
+            ReactiveCommand.CreateFromTask(SetBgmLevelAsync),
+            ReactiveCommand.CreateFromTask(SetDelayAsync),
+            ReactiveCommand.CreateFromTask(SetDuckLevelAsync),
+            ReactiveCommand.CreateFromTask(SetOverallLevelAsync)
         ]);
     }
 
