@@ -40,7 +40,7 @@ namespace PelneTor.Discover.ViewModels.Operations {
             var entriesChanges = Entries.ToObservableChangeSet();
             
             _isSelected = entriesChanges.AutoRefresh(e => e.IsSelected).ToCollection().Select(entries => {
-                if (entries.All(e => e.IsSelected && e.Selectable)) {
+                if (entries.All(e => e.IsSelected || !e.Selectable) && entries.Any(e => e.IsSelected)) {
                     return (bool?)true;
                 }
 
