@@ -53,6 +53,7 @@ namespace PelneTor.Discover.Repositories
                 {
                     //flat xml file
                     //no categories, just items
+                    var category = new ConfigCategoryViewModel{Category = "General"};
                     foreach (XElement configItem in ipConfigFile.Elements("ConfigItem"))
                     {
                         string id = configItem.Attribute("ID")?.Value;
@@ -60,7 +61,6 @@ namespace PelneTor.Discover.Repositories
                         string value = configItem.Element("Value")?.Value;
                         var valueElements = configItem.Elements().Where(e => e.Name.LocalName != "Name").ToList();
 
-                        var category = new ConfigCategoryViewModel{Category = "General"};
                         var entries = new List<ConfigEntryViewModel>();
                         if (!string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(name) &&
                             value != null)
@@ -77,10 +77,11 @@ namespace PelneTor.Discover.Repositories
                         }
 
                         category.Entries.AddRange(entries);
-                        if (category.Entries.Any())
-                        {
-                            yield return category;
-                        }
+                    }
+
+                    if (category.Entries.Any())
+                    {
+                        yield return category;
                     }
                 }
             }
