@@ -37,6 +37,7 @@ namespace PelneTor.Discover.Operations.Configuration
             }
             catch (Exception e)
             {
+                Messages.SendError("Error collecting keys: " + e.Message);
                 return false;
             }
         }
