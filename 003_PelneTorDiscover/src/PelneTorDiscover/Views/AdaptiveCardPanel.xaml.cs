@@ -21,6 +21,9 @@ namespace PelneTor.Discover.Views
                 {
                     foreach (var element in JsonNode.Parse(await _provider.GetAdaptiveCardAsync())!["body"]!.AsArray())
                     {
+                        // Only inputs are shown; a TextBlock, image or container has no value to submit
+                        if (((string)element!["type"])?.StartsWith("Input.", StringComparison.Ordinal) != true)
+                            continue;
                         var id = (string)element!["id"];
                         var value = (string)element["value"];
                         Control input = (string)element["type"] == "Input.Toggle"
