@@ -129,7 +129,7 @@ public class InputViewModel : ReactiveObject, IRoutableViewModel, IActivatableVi
                         if (NetworkChannel is not null)
                         {
                             var gain = await NetworkChannel.GetNetworkInputLevelAsync();
-                            InputGain = (int)gain;
+                            InputGain = gain;
                         }
 
                         if (NetworkChannel is IMutable inputMutable)
