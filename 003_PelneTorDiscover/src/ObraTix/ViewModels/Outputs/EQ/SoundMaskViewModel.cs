@@ -54,6 +54,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             LowPassBands = lowPasses.Select(b => new SoundmaskPassBandViewModel(device, eqBands.IndexOf(b) + 1, b)).ToList();
             HasLowPassBands = LowPassBands.Any();
             NoiseLevel = RepresentativeChannel.NoiseLevel;
+            Mute = !RepresentativeChannel.SoundmaskingEnabled;
 
             ApplyCommand = ReactiveCommand.CreateFromTask(
                 async () =>
@@ -119,7 +120,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                 },
                 this.WhenAnyValue(v => v.HaveCopied).Select(copied => copied || s_copyEq != null));
 
-            LoadCommand = ReactiveCommand.Create(
+            LoadCommand = ReactiveCommand.CreateFromTask(
                 async () =>
                 {
                     IsLoading = true;
@@ -172,7 +173,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
         [Reactive] public bool BypassHighPassBands { get; set; }
         [Reactive] public bool BypassParametricBands { get; set; }
         [Reactive] public bool HaveCopied { get; set; }
-        public ReactiveCommand<Unit, Task> LoadCommand { get; set; }
+        public ReactiveCommand<Unit, Unit> LoadCommand { get; set; }
         [Reactive] public bool IsLoading { get; set; }
 
         public List<SoundmaskPassBandViewModel> HighPassBands { get; }
