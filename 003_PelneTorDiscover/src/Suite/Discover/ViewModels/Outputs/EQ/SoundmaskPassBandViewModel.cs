@@ -142,6 +142,11 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                         _ => [default(FilterTypes)],
                     };
                     break;
+                case Dna2404D _:
+                case T112 _:
+                case T112C _:
+                    types = [band.FilterType];
+                    break;
                 default:
                     types = [];
                     break;
