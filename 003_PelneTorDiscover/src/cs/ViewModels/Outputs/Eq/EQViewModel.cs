@@ -120,6 +120,7 @@ public class EQViewModel : ReactiveObject
                         "Are you sure? This will set all gain values on the device(s) to 0.",
                         "Set All EQ Flat"))
                 {
+                    Gain = 0;
                     foreach (var band in Bands)
                     {
                         band.Gain = 0;
@@ -128,6 +129,7 @@ public class EQViewModel : ReactiveObject
                     {
                         try
                         {
+                            await channel.LoadEQAsync();
                             channel.EqGain = 0;
                             foreach (var band in channel.EQBands)
                             {
@@ -141,6 +143,7 @@ public class EQViewModel : ReactiveObject
                                         break;
                                 }
                             }
+                            await channel.SaveEQAsync();
                             Messages.SendStatus($"EQ saved for channel {channel.ChannelNumber}", device);
                         }
                         catch
@@ -372,6 +375,7 @@ public class EQViewModel : ReactiveObject
                         return;
                     }
 
+                    await _EqWriteLock.WaitAsync();
                     try
                     {
                         await RepresentativeChannel.LoadEQAsync();
@@ -381,6 +385,10 @@ public class EQViewModel : ReactiveObject
                     catch
                     {
                         Messages.SendError("Error setting EQ properties");
+                    }
+                    finally
+                    {
+                        _EqWriteLock.Release();
                     }
                 });
             });
