@@ -169,9 +169,10 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
             RxApp.MainThreadScheduler.Schedule(async () =>
             {
                 Loading = true;
+                var loaded = RepresentativeDevice.Status != DeviceConnectionState.Offline;
                 try
                 {
-                    if (RepresentativeDevice.Status != DeviceConnectionState.Offline)
+                    if (loaded)
                     {
                         try
                         {
@@ -188,6 +189,7 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
                         catch
                         {
                             Messages.SendError("Error retrieving masking settings", RepresentativeDevice);
+                            loaded = false;
                         }
                     }
 
@@ -230,11 +232,12 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
                     catch
                     {
                         Messages.SendError("Error getting masking properties");
+                        loaded = false;
                     }
                 }
                 finally
                 {
-                    RepresentativeDevice.Status = DeviceConnectionState.Connected;
+                    RepresentativeDevice.Status = loaded ? DeviceConnectionState.Connected : DeviceConnectionState.Offline;
 
                     Loading = false;
                 }
