@@ -236,46 +236,64 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                             {
                                 RxApp.MainThreadScheduler.Schedule(async () =>
                                 {
-                                    await ApplyIfPresentIntAsync("locate_timeout_seconds", s => ((KeigaAmp)keigaUDevice).SetLocateTimeoutAsync(TimeSpan.FromSeconds(s)));
-                                    await ApplyIfPresentDoubleAsync("locate_level", l => ((KeigaAmp)keigaUDevice).SetLocateLevelAsync(l));
+                                    try
+                                    {
+                                        await ApplyIfPresentIntAsync("locate_timeout_seconds", s => ((KeigaAmp)keigaUDevice).SetLocateTimeoutAsync(TimeSpan.FromSeconds(s)));
+                                        await ApplyIfPresentDoubleAsync("locate_level", l => ((KeigaAmp)keigaUDevice).SetLocateLevelAsync(l));
 
-                                    await ApplyIfPresentDoubleAsync("pinknoise_level", l => keigaUDevice.SetPinkNoiseEnabledAsync(false, TimeSpan.FromMinutes(3), l));
+                                        await ApplyIfPresentDoubleAsync("pinknoise_level", l => keigaUDevice.SetPinkNoiseEnabledAsync(false, TimeSpan.FromMinutes(3), l));
 
-                                    await ApplyIfPresentIntAsync("ledbrightness_level", s => keigaUDevice.SetLEDBrightnessAsync(s));
+                                        await ApplyIfPresentIntAsync("ledbrightness_level", s => keigaUDevice.SetLEDBrightnessAsync(s));
 
-                                    KeigaAmpPrimaryChannelU? channel = keigaUDevice.Channels.First();
-                                    KeigaAmpInputChannelU? inputChannel = keigaUDevice.Inputs.First();
-                                    KeigaAmpSecondaryChannelU? secondaryChannel = channel.SecondaryChannel;
-                                    KeigaAmpMaskingChannelU? soundMaskChannel = channel as KeigaAmpMaskingChannelU;
+                                        KeigaAmpPrimaryChannelU? channel = keigaUDevice.Channels.First();
+                                        KeigaAmpInputChannelU? inputChannel = keigaUDevice.Inputs.First();
+                                        KeigaAmpSecondaryChannelU? secondaryChannel = channel.SecondaryChannel;
+                                        KeigaAmpMaskingChannelU? soundMaskChannel = channel as KeigaAmpMaskingChannelU;
 
-                                    await ApplyIfPresentBoolAsync("secondary_enabled", e => secondaryChannel.SetIsDisabledAsync(!e));
-                                    await ApplyIfPresentDoubleAsync("input_level", l => inputChannel.SetNetworkInputLevelAsync(l));
-                                    await ApplyIfPresentBoolAsync("input_mute", m => inputChannel.SetMuteStateAsync(m));
-                                    await ApplyIfPresentDoubleAsync("output_level", l => channel.SetChannelLevelAsync(l));
-                                    await ApplyIfPresentBoolAsync("output_mute", m => channel.SetMuteStateAsync(m));
-
-                                    deviceUpdateSemaphore.Release();
+                                        await ApplyIfPresentBoolAsync("secondary_enabled", e => secondaryChannel.SetIsDisabledAsync(!e));
+                                        await ApplyIfPresentDoubleAsync("input_level", l => inputChannel.SetNetworkInputLevelAsync(l));
+                                        await ApplyIfPresentBoolAsync("input_mute", m => inputChannel.SetMuteStateAsync(m));
+                                        await ApplyIfPresentDoubleAsync("output_level", l => channel.SetChannelLevelAsync(l));
+                                        await ApplyIfPresentBoolAsync("output_mute", m => channel.SetMuteStateAsync(m));
+                                    }
+                                    catch
+                                    {
+                                        Messages.SendError("Error importing configuration", device);
+                                    }
+                                    finally
+                                    {
+                                        deviceUpdateSemaphore.Release();
+                                    }
                                 });
                             }
                             else if (device.RealDevice is KeigaAmp keigaDevice)
                             {
                                 RxApp.MainThreadScheduler.Schedule(async () =>
                                 {
-                                    await ApplyIfPresentIntAsync("locate_timeout_seconds", s => keigaDevice.SetLocateTimeoutAsync(TimeSpan.FromSeconds(s)));
-                                    await ApplyIfPresentDoubleAsync("locate_level", l => keigaDevice.SetLocateLevelAsync(l));
+                                    try
+                                    {
+                                        await ApplyIfPresentIntAsync("locate_timeout_seconds", s => keigaDevice.SetLocateTimeoutAsync(TimeSpan.FromSeconds(s)));
+                                        await ApplyIfPresentDoubleAsync("locate_level", l => keigaDevice.SetLocateLevelAsync(l));
 
-                                    KeigaAmpPrimaryChannel? channel = keigaDevice.Channels.First();
-                                    KeigaAmpInputChannel? inputChannel = keigaDevice.Inputs.First();
-                                    KeigaAmpSecondaryChannel? secondaryChannel = channel.SecondaryChannel;
-                                    KeigaAmpMaskingChannel? soundMaskChannel = channel as KeigaAmpMaskingChannel;
+                                        KeigaAmpPrimaryChannel? channel = keigaDevice.Channels.First();
+                                        KeigaAmpInputChannel? inputChannel = keigaDevice.Inputs.First();
+                                        KeigaAmpSecondaryChannel? secondaryChannel = channel.SecondaryChannel;
+                                        KeigaAmpMaskingChannel? soundMaskChannel = channel as KeigaAmpMaskingChannel;
 
-                                    await ApplyIfPresentBoolAsync("secondary_enabled", e => secondaryChannel.SetIsDisabledAsync(!e));
-                                    await ApplyIfPresentDoubleAsync("input_level", l => inputChannel.SetNetworkInputLevelAsync(l));
-                                    await ApplyIfPresentBoolAsync("input_mute", m => inputChannel.SetMuteStateAsync(m));
-                                    await ApplyIfPresentDoubleAsync("output_level", l => channel.SetChannelLevelAsync(l));
-                                    await ApplyIfPresentBoolAsync("output_mute", m => channel.SetMuteStateAsync(m));
-
-                                    deviceUpdateSemaphore.Release();
+                                        await ApplyIfPresentBoolAsync("secondary_enabled", e => secondaryChannel.SetIsDisabledAsync(!e));
+                                        await ApplyIfPresentDoubleAsync("input_level", l => inputChannel.SetNetworkInputLevelAsync(l));
+                                        await ApplyIfPresentBoolAsync("input_mute", m => inputChannel.SetMuteStateAsync(m));
+                                        await ApplyIfPresentDoubleAsync("output_level", l => channel.SetChannelLevelAsync(l));
+                                        await ApplyIfPresentBoolAsync("output_mute", m => channel.SetMuteStateAsync(m));
+                                    }
+                                    catch
+                                    {
+                                        Messages.SendError("Error importing configuration", device);
+                                    }
+                                    finally
+                                    {
+                                        deviceUpdateSemaphore.Release();
+                                    }
                                 });
                             }
                         }
