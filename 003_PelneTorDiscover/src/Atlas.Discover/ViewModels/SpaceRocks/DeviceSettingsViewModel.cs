@@ -394,7 +394,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         {
             if (pinknoise is ITimeoutPinkNoise)
             {
-                var generating = await myPNDevice!.GetPinkNoiseEnabledAsync();
+                var generating = await pinknoise.GetPinkNoiseEnabledAsync();
                 await pinknoise.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), PinkNoiseLevel);
             }
         });
@@ -526,7 +526,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
                         if (Messages.UserVerify(ownerWindow, "Are you sure you wish to change the Dante name?  This may have undesired effects", "Change Dante Name?"))
                             await dante.SetDanteNameAsync(DanteDeviceName);
                         else
-                            DanteDeviceName = dante.DanteModelName;
+                            DanteDeviceName = dante.DanteName;
                     }
                 }
                 catch
