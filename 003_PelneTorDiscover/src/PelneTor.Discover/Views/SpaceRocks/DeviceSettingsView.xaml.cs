@@ -37,14 +37,21 @@ namespace PelneTor.Discover.Views.SpaceRocks
                 {
                     if (ViewModel.RepresentativeDevice.RealDevice is IPoEEnabled poeDevice)
                     {
-                        var availablePoEModes = await poeDevice.GetAvailablePoETypesAsync();
+                        try
+                        {
+                            var availablePoEModes = await poeDevice.GetAvailablePoETypesAsync();
 
-                        RdoPoeNone.Visibility = availablePoEModes.Contains(PoEType.none) ? Visibility.Visible : Visibility.Collapsed;
-                        RdoPoeAuto.Visibility = availablePoEModes.Contains(PoEType.auto) ? Visibility.Visible : Visibility.Collapsed;
-                        RdoPoe.Visibility = availablePoEModes.Contains(PoEType.poe) ? Visibility.Visible : Visibility.Collapsed;
-                        RdoPoePlus.Visibility = availablePoEModes.Contains(PoEType.poePlus) ? Visibility.Visible : Visibility.Collapsed;
-                        RdoPoePlusPlusT3.Visibility = availablePoEModes.Contains(PoEType.poePlusPlusT3) ? Visibility.Visible : Visibility.Collapsed;
-                        RdoPoePlusPlusT4.Visibility = availablePoEModes.Contains(PoEType.poePlusPlusT4) ? Visibility.Visible : Visibility.Collapsed;
+                            RdoPoeNone.Visibility = availablePoEModes.Contains(PoEType.none) ? Visibility.Visible : Visibility.Collapsed;
+                            RdoPoeAuto.Visibility = availablePoEModes.Contains(PoEType.auto) ? Visibility.Visible : Visibility.Collapsed;
+                            RdoPoe.Visibility = availablePoEModes.Contains(PoEType.poe) ? Visibility.Visible : Visibility.Collapsed;
+                            RdoPoePlus.Visibility = availablePoEModes.Contains(PoEType.poePlus) ? Visibility.Visible : Visibility.Collapsed;
+                            RdoPoePlusPlusT3.Visibility = availablePoEModes.Contains(PoEType.poePlusPlusT3) ? Visibility.Visible : Visibility.Collapsed;
+                            RdoPoePlusPlusT4.Visibility = availablePoEModes.Contains(PoEType.poePlusPlusT4) ? Visibility.Visible : Visibility.Collapsed;
+                        }
+                        catch
+                        {
+                            Messages.SendError("Error getting available PoE types", ViewModel.RepresentativeDevice);
+                        }
 
                         // Hide this for now.
                         ChkPoePowerGainMatchEnabled.Visibility = Visibility.Collapsed;
