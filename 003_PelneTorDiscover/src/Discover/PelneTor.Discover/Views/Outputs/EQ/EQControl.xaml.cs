@@ -1,6 +1,7 @@
 using PelneTor.Discover.ViewModels.Outputs.EQ;
 using MahApps.Metro.Controls;
 using ReactiveUI;
+using System;
 using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
@@ -88,24 +89,28 @@ namespace PelneTor.Discover.Views.Outputs.EQ {
                     .DisposeWith(disposed);
 
                 // Bind bands to UI
-                this.OneWayBind(ViewModel, x => x.Bands, x => x.ItemBands.ItemsSource);
+                this.OneWayBind(ViewModel, x => x.Bands, x => x.ItemBands.ItemsSource)
+                    .DisposeWith(disposed);
 
                 // Redraw the renderer when a band requests it
                 if (ViewModel != null) {
-                    foreach (var band in ViewModel.Bands) {
-                        band.RenderRequested += (_, e) => {
-                            if (Renderer != null) {
-                                Renderer.RequestDraw();
-                            }
-                        };
-                    }
-                    // Redraw renderer when main view asks for it
-                    ViewModel.RenderRequested += (_, e) => {
+                    var viewModel = ViewModel;
+                    EventHandler<bool> bandRenderRequested = (_, e) => {
                         if (Renderer != null) {
                             Renderer.RequestDraw();
                         }
                     };
-                    ViewModel.BandSelected += (_, e) => {
+                    foreach (var band in viewModel.Bands) {
+                        band.RenderRequested += bandRenderRequested;
+                    }
+                    // Redraw renderer when main view asks for it
+                    EventHandler renderRequested = (_, e) => {
+                        if (Renderer != null) {
+                            Renderer.RequestDraw();
+                        }
+                    };
+                    viewModel.RenderRequested += renderRequested;
+                    EventHandler<EQBandViewModel> bandSelected = (_, e) => {
                         if (Renderer !=null) {
                             Renderer.SelBand = e;
 
@@ -113,6 +118,17 @@ namespace PelneTor.Discover.Views.Outputs.EQ {
                         }
                         
                     };
+                    viewModel.BandSelected += bandSelected;
+
+                    // Unhook on deactivation; the renderer is made anew on the next activation.
+                    Disposable.Create(() => {
+                        foreach (var band in viewModel.Bands) {
+                            band.RenderRequested -= bandRenderRequested;
+                        }
+                        viewModel.RenderRequested -= renderRequested;
+                        viewModel.BandSelected -= bandSelected;
+                        Renderer?.Dispose();
+                    }).DisposeWith(disposed);
                 }
                     
                  RefreshRenderer();
