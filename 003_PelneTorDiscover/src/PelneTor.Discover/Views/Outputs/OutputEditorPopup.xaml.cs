@@ -29,16 +29,20 @@ public partial class OutputEditorPopup : ReactiveWindow<OutputChannelsViewModel>
                     .DisposeWith(disposed);
 
                 this.OneWayBind(ViewModel, vm => vm.HasSecondaryLevel, v => v.ColSecondaryLevel.Visibility,
-                        s => s ? Visibility.Visible : Visibility.Collapsed);
+                        s => s ? Visibility.Visible : Visibility.Collapsed)
+                    .DisposeWith(disposed);
                 
                 this.OneWayBind(ViewModel, vm => vm.HasBgmLevel, v => v.ColBgmLevel.Visibility,
-                        s => s ? Visibility.Visible : Visibility.Collapsed);
+                        s => s ? Visibility.Visible : Visibility.Collapsed)
+                    .DisposeWith(disposed);
                 
                 this.OneWayBind(ViewModel, vm => vm.HasDelay, v => v.ColDelay.Visibility,
-                        s => s ? Visibility.Visible : Visibility.Collapsed);
+                        s => s ? Visibility.Visible : Visibility.Collapsed)
+                    .DisposeWith(disposed);
                 
                 this.OneWayBind(ViewModel, vm => vm.HasDuckLevel, v => v.ColDuckLevel.Visibility,
-                        s => s ? Visibility.Visible : Visibility.Collapsed);
+                        s => s ? Visibility.Visible : Visibility.Collapsed)
+                    .DisposeWith(disposed);
 
                 Observable.FromEventPattern<EventArgs>(CloseButton, "Click")
                     .Subscribe(_ => Close())
