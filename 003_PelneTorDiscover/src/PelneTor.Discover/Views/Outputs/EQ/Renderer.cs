@@ -508,13 +508,13 @@ public sealed class Renderer : IDisposable {
 						var f2 = freq * (freq / f1);
 						_pointF1 = new Point(
 							GetFrequencyX(f2),
-							GetdBy(SelBand.Gain ?? 0)
+							GetdBy(gain + (SelBand.Gain ?? 0))
 						);
 						_pointF2 =
 							new Point(
 								GetFrequencyX(f1),
 								GetdBy(
-									SelBand.Gain ?? 0
+									gain + (SelBand.Gain ?? 0)
 								)
 							);
 					}
@@ -1472,7 +1472,7 @@ public sealed class Renderer : IDisposable {
 		}
 
 		foreach (var freqRaw in frequencies) {
-			var bandResponseSum = 0.0;
+			var bandResponseSum = gain;
 
 			foreach (var band in EQ.Bands) {
 				var bandResponse = 0.0;
@@ -1531,7 +1531,7 @@ public sealed class Renderer : IDisposable {
 				var path = filterMagFigs[band.Index];
 
 				bandResponse = Math.Max(
-					bandResponse,
+					gain + bandResponse,
 					DbScale[0]
 				);
 
@@ -1616,7 +1616,7 @@ public sealed class Renderer : IDisposable {
 		}
 
 		magFig.Segments = pathSegments;
-		if (pathSegments[0] is LineSegment pathLine) {
+		if (pathSegments.FirstOrDefault() is LineSegment pathLine) {
 			magFig.StartPoint = pathLine.Point;
 		}
 	}
@@ -1815,13 +1815,13 @@ public sealed class Renderer : IDisposable {
 						: (int)_origCenter;
 
 				var posNowGain = Math.Abs(
-					GetdBy(_origGain) -
+					GetdBy(EQ.Gain + _origGain) -
 					mouse.Y
 				);
 
 				band.Gain =
 					posNowGain > 5
-						? gain
+						? gain - EQ.Gain
 						: _origGain;
 
 				break;
