@@ -87,6 +87,10 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                             await ch.SaveSoundmaskingAsync();
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        Messages.SendError("Error saving Masking settings: " + ex.Message);
+                    }
                     finally
                     {
                         IsLoading = false;
