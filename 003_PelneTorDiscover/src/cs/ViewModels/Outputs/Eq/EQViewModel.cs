@@ -321,6 +321,10 @@ public class EQViewModel : ReactiveObject
                     }
                 }
             }
+            catch
+            {
+                Messages.SendError($"Error saving EQ for channel {RepresentativeChannel.ChannelNumber}", RepresentativeDevice);
+            }
             finally
             {
                 _EqWriteLock.Release();
