@@ -42,7 +42,7 @@ namespace PelneTor.Discover.ViewModels
                     }
                     if (objectCount > 0)
                     {
-                        MaxPage = (int)Math.Ceiling((double)objectCount / pageSize);
+                        MaxPage = objectCount / pageSize;
                         if (objectCount % pageSize != 0)
                             MaxPage++;
                         PageList = Enumerable.Range(1, MaxPage).ToList();
@@ -62,7 +62,7 @@ namespace PelneTor.Discover.ViewModels
                         var (sortMemberPath, sortDirection, pageSize, currentPage) = tuple;
                         CalculatePages(sortMemberPath, sortDirection, pageSize, currentPage);
                     }).DisposeWith(disposed);
-                this.WhenAnyValue(x => x.ObjectCount).Throttle(FromSeconds(.25)).Subscribe(_ => CalculatePages());
+                this.WhenAnyValue(x => x.ObjectCount).Throttle(FromSeconds(.25)).Subscribe(_ => CalculatePages()).DisposeWith(disposed);
 
                 this.WhenAnyValue(x => x.MaxPage)
                     .Subscribe(p => PageList = Enumerable.Range(1, p)

@@ -67,8 +67,9 @@ namespace PelneTor.Discover.ViewModels
                         entries = entries.Where(e => Filter(e)).ToList();
                     var entryCount = entries.Count();
                     // page count
-                    if (MaxPage != entryCount)
-                        MaxPage = (int)Math.Ceiling(entryCount / (double)pageSize.Value);
+                    var maxPage = (int)Math.Ceiling(entryCount / (double)pageSize.Value);
+                    if (MaxPage != maxPage)
+                        MaxPage = maxPage;
 
                     if (entryCount == 0)
                     {
@@ -94,8 +95,11 @@ namespace PelneTor.Discover.ViewModels
                     for (var i = 0; i < entries.Count(); i++)
                     {
                         var item = entries[i];
-                        if (!PagedItemsSource.Contains(item))
+                        var index = PagedItemsSource.IndexOf(item);
+                        if (index < 0)
                             PagedItemsSource.Insert(i, item);
+                        else if (index != i)
+                            PagedItemsSource.Move(index, i);
                     }
                 }
                 finally
