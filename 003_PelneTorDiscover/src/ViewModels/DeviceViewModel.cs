@@ -419,7 +419,7 @@ namespace PelneTor.Discover.ViewModels
                     await StopLocateAsync();
                 else
                     await LocateAsync();
-            }, Observable.Return(CanLocate));
+            }, this.WhenAnyValue(x => x.CanLocate).ObserveOn(RxApp.MainThreadScheduler));
             
             LocateCommand = ReactiveCommand.CreateFromTask(async () =>
             {
@@ -443,7 +443,7 @@ namespace PelneTor.Discover.ViewModels
                 try
                 {
                     var canceler = _refreshCanceller;
-                    if (!x && Status == DeviceConnectionState.ConnectionFailed && canceler.IsCancellationRequested)
+                    if (!x && Status == DeviceConnectionState.ConnectionFailed && !canceler.IsCancellationRequested)
                     {
                         Status = DeviceConnectionState.Offline;
 
@@ -741,8 +741,8 @@ namespace PelneTor.Discover.ViewModels
 			{
 				try
 				{
-					await pinknoise.SetPinkNoiseEnabledAsync(true, timeout, level);
-					PinkNoiseActive = true;
+					await pinknoise.SetPinkNoiseEnabledAsync(enabled, timeout, level);
+					PinkNoiseActive = enabled;
 					RxApp.TaskpoolScheduler.ScheduleAsync(async (scheduler, ct) =>
 														  {
 															  var active = true;
