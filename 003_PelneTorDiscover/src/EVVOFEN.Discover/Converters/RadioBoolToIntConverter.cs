@@ -17,7 +17,7 @@ namespace PelneTor.Discover.Converters
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-            => parameter;
+            => value is true ? parameter : Binding.DoNothing;
 
         public int GetAffinityForObjects(Type fromType, Type toType)
         {

@@ -15,7 +15,7 @@ namespace PelneTor.Discover.ViewModels.Logs
 
             if (severityLower.Contains("warn"))
                 return LogSeverity.Warning;
-            else if (severityLower.Contains("crit"))
+            else if (severityLower.Contains("crit") || severityLower.Contains("emerg") || severityLower.Contains("alert"))
                 return LogSeverity.Critical;
             else if (severityLower.Contains("err"))
                 return LogSeverity.Error;

@@ -98,7 +98,7 @@ namespace PelneTor.Discover.ViewModels.Logs
                     else
                         LogEntries = new List<LogEntryViewModel>();
 
-                    RefreshView(LogEntries, EntryFilter, MinimumEntryTime, MaximumEntryTime);
+                    RefreshView(LogEntries, EntryFilter, MinimumTime, MaximumTime);
                 }
                 catch (Exception err)
                 {

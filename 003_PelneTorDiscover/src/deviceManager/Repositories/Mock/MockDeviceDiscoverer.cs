@@ -28,7 +28,7 @@ namespace PelneTor.Discover.Repositories.Mock
 
         public IList<IDevice> DiscoveredDevices { get; } = new List<IDevice>();
 
-        private readonly Random _r = new();
+        private readonly Random _r = Random.Shared;
 
         private bool _polling;
 
@@ -137,7 +137,7 @@ namespace PelneTor.Discover.Repositories.Mock
                 });
             DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered, azm4));
 
-            DevicesChanged?.Invoke(this, new DeviceFoundEventArgs(DiscoveryAction.Discovered,
+            OnDevicesChanged(new DeviceFoundEventArgs(DiscoveryAction.Discovered,
                 new Da22Sys("http://localhost:17436", "EVVOFEN-AABBCC", "Keiga")
                 {
                     Description = "Test 1",
@@ -322,6 +322,7 @@ namespace PelneTor.Discover.Repositories.Mock
         {
             IDevice dev = e.Device;
 
+            lock (_deviceList)
             if (!_deviceList.Contains(dev))
             {
                 _deviceList.Add(dev);

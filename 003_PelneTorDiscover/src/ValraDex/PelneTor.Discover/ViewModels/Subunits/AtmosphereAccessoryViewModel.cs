@@ -87,6 +87,7 @@ namespace PelneTor.Discover.ViewModels.Subunits
             }
             catch
             {
+                LocateActive = false;
                 Messages.SendError($"Error setting locate enabled", Owner);
             }
         }
