@@ -28,18 +28,18 @@ namespace PelneTor.Discover.Views {
 
 				this.OneWayBind(ViewModel, x => x.AddressingModes, x => x.AddressingModeBox.ItemsSource).DisposeWith(disposed);
 				this.OneWayBind(ViewModel, x => x.CanDhcp, x => x.AddressingModeBox.IsEnabled).DisposeWith(disposed);
-				this.BindCommand(ViewModel, x => x.SetIpAddressCommand, x => x.OkButton);
+				this.BindCommand(ViewModel, x => x.SetIpAddressCommand, x => x.OkButton).DisposeWith(disposed);
 
 				this.Bind(ViewModel, x => x.AddressingMode, x => x.AddressingModeBox.SelectedItem).DisposeWith(disposed);
 
 				this.Bind(ViewModel, x => x.NewIpAddress, x => x.StaticIpBox.Text).DisposeWith(disposed);
-				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.StaticIpBox.IsEnabled);
+				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.StaticIpBox.IsEnabled).DisposeWith(disposed);
 
 				this.Bind(ViewModel, x => x.SubnetMask, x => x.SubnetMaskBox.Text).DisposeWith(disposed);
-				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.SubnetMaskBox.IsEnabled);
+				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.SubnetMaskBox.IsEnabled).DisposeWith(disposed);
 
 				this.Bind(ViewModel, x => x.Gateway, x => x.DefaultGatewayBox.Text).DisposeWith(disposed);
-				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.DefaultGatewayBox.IsEnabled);
+				this.OneWayBind(ViewModel, x => x.CanSetStaticProperties, x => x.DefaultGatewayBox.IsEnabled).DisposeWith(disposed);
 
 				//Close on OK subscription
 				var executed = false;
@@ -48,7 +48,7 @@ namespace PelneTor.Discover.Views {
 						this.Close();
 					if (x && !executed)
 						executed = true;
-				});
+				}).DisposeWith(disposed);
 
 				//Close subscription
 				CloseButton.Click += (sender, args) => this.Close();
@@ -57,25 +57,32 @@ namespace PelneTor.Discover.Views {
 
 			var toTest = ViewModel.RealDevice;
 			Task.Run(async () => {
-				if (toTest.SubnetMask == null)
-					await toTest.GetSubnetMaskAsync();
-				if(toTest.Gateway == null)
-					await toTest.GetGatewayAsync();
-
-				var mode = AddressingMode.Static;
-				if(toTest is IDhcpEnabled dhcp)
+				try
 				{
-					var dhcpEnabled = await dhcp.GetDhcpEnabledAsync();
-					mode = dhcpEnabled ? AddressingMode.Dhcp : AddressingMode.Static;
-				}
+					if (toTest.SubnetMask == null)
+						await toTest.GetSubnetMaskAsync();
+					if(toTest.Gateway == null)
+						await toTest.GetGatewayAsync();
 
-				RxApp.MainThreadScheduler.Schedule(() => {
-					ViewModel.IpAddress = toTest.IP?.ToString();
-					ViewModel.NewIpAddress = ViewModel.IpAddress;
-					ViewModel.SubnetMask = toTest.SubnetMask?.ToString();
-					ViewModel.AddressingMode = mode;
-					ViewModel.Gateway = toTest.Gateway?.ToString();
-				});
+					var mode = AddressingMode.Static;
+					if(toTest is IDhcpEnabled dhcp)
+					{
+						var dhcpEnabled = await dhcp.GetDhcpEnabledAsync();
+						mode = dhcpEnabled ? AddressingMode.Dhcp : AddressingMode.Static;
+					}
+
+					RxApp.MainThreadScheduler.Schedule(() => {
+						ViewModel.IpAddress = toTest.IP?.ToString();
+						ViewModel.NewIpAddress = ViewModel.IpAddress;
+						ViewModel.SubnetMask = toTest.SubnetMask?.ToString();
+						ViewModel.AddressingMode = mode;
+						ViewModel.Gateway = toTest.Gateway?.ToString();
+					});
+				}
+				catch (Exception err)
+				{
+					Messages.SendError($"Error reading network settings: {err.Message}", ViewModel.Device);
+				}
 			}).Forget();
 		}
 

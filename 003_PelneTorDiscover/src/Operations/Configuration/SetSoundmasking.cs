@@ -17,7 +17,7 @@ namespace PelneTor.Discover.Operations.Configuration
         public override string Hint => "Set Masking properties for any or all zones";
 
         protected override bool IsValidInternal(IList<DeviceViewModel> operableDevices)
-            => operableDevices.All(d => d.RealDevice is IHasAudioOutputs<ISoundmaskingChannel>);
+            => base.IsValidInternal(operableDevices) && operableDevices.All(d => d.RealDevice is IHasAudioOutputs<ISoundmaskingChannel>);
 
 
         private static IList<OutputSelectionWindow> PopupFactory(IEnumerable<DeviceViewModel> devices)

@@ -43,6 +43,7 @@ namespace PelneTor.Discover.Operations.Configuration
                     {
                         await ResetLocker.WaitAsync();
                         Messages.SendStatus($"Reset {device.DisplayString} to factory defaults", device);
+                        var failed = false;
                         try
                         {
                             // ReSharper disable once InvertIf
@@ -56,25 +57,29 @@ namespace PelneTor.Discover.Operations.Configuration
                         }
                         catch
                         {
+                            failed = true;
                             Messages.SendStatus($"Reset {device.DisplayString} to factory defaults failed", device);
                         }
                         finally
                         {
                             ResetLocker.Release();
-                            RxApp.MainThreadScheduler.Schedule(async () =>
+                            if (!failed)
                             {
-                                try
+                                RxApp.MainThreadScheduler.Schedule(async () =>
                                 {
-                                    resettable.IsOnline = false;
-                                    var main = MainWindow.Instance?.ViewModel;
-                                    if (main != null) await main.RemoveDeviceAsync(device);
-                                }
-                                catch (Exception e)
-                                {
-                                    Logger.Exception(e);
-                                }
-                            });
-                            Messages.SendStatus($"Reset {device.DisplayString} to factory defaults complete, device may reboot", device);
+                                    try
+                                    {
+                                        resettable.IsOnline = false;
+                                        var main = MainWindow.Instance?.ViewModel;
+                                        if (main != null) await main.RemoveDeviceAsync(device);
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        Logger.Exception(e);
+                                    }
+                                });
+                                Messages.SendStatus($"Reset {device.DisplayString} to factory defaults complete, device may reboot", device);
+                            }
                         }
                     }
                 }

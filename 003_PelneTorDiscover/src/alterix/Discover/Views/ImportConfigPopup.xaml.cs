@@ -18,7 +18,7 @@ namespace PelneTor.Discover.Views
 
             this.WhenActivated(disposed =>
             {
-                this.OneWayBind(ViewModel, x => x.DevicesView.View, x => x.DevicesGrid.ItemsSource);
+                this.OneWayBind(ViewModel, x => x.DevicesView.View, x => x.DevicesGrid.ItemsSource).DisposeWith(disposed);
                 this.OneWayBind(ViewModel, x => x.CommandText, x => x.CommandLabel.Text, x => x?.ToUpper()).DisposeWith(disposed);
                 this.OneWayBind(ViewModel, x => x.UpdateConfigCommand, x => x.UpdateButton.Command).DisposeWith(disposed);
                 this.Bind(ViewModel, x => x.FilePath, x => x.FileTextBox.Text, FileTextBox.TextEntered()).DisposeWith(disposed);

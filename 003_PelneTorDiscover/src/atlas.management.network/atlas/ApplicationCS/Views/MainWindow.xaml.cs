@@ -137,7 +137,8 @@ namespace PelneTor.Discover.Views
                 // Highlight the event log button when there are errors.
                 this.OneWayBind(ViewModel, x => x.HasErrors, v => v.EventLogButton.Background, e => e
                         ? Application.Current.Resources["Red1Brush"] as Brush
-                        : Application.Current.Resources["Gray1Brush"] as Brush);
+                        : Application.Current.Resources["Gray1Brush"] as Brush)
+                    .DisposeWith(disposed);
 
                 // Bind nav bar
                 this.OneWayBind(ViewModel, x => x.PagerViewModel, x => x.PagerControl.ViewModel)
