@@ -56,6 +56,7 @@ namespace PelneTor.Discover.Views {
 			});
 
 			var toTest = ViewModel.RealDevice;
+			var device = ViewModel.Device;
 			Task.Run(async () => {
 				try
 				{
@@ -81,7 +82,7 @@ namespace PelneTor.Discover.Views {
 				}
 				catch (Exception err)
 				{
-					Messages.SendError($"Error reading network settings: {err.Message}", ViewModel.Device);
+					Messages.SendError($"Error reading network settings: {err.Message}", device);
 				}
 			}).Forget();
 		}
