@@ -469,10 +469,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                                     device.GetDeviceName(), device);
                                 var result = await completionSource.Task.WithTimeout(SubscribeSendTimeout).ConfigureAwait(false);
                                 // if the other guy exited with an error, fail here too
-                                if (result != AUD_STATUS.AUD_SUCCESS)
-                                {
-                                    UnmanagedHelper.ThrowIfNot(result, AUD_STATUS.AUD_SUCCESS);
-                                }
+                                result.ThrowIfNotSuccess();
                             }
 
                             UnmanagedHelper.ThrowIfNot(
@@ -549,10 +546,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                                     device.GetDeviceName(), device);
                                 var result = await completionSource.Task.WithTimeout(SubscribeSendTimeout).ConfigureAwait(false);
                                 // if the other guy exited with an error, fail here too
-                                if (result != AUD_STATUS.AUD_SUCCESS)
-                                {
-                                    UnmanagedHelper.ThrowIfNot(result, AUD_STATUS.AUD_SUCCESS);
-                                }
+                                result.ThrowIfNotSuccess();
                             }
 
                             UnmanagedHelper.ThrowIfNot(
