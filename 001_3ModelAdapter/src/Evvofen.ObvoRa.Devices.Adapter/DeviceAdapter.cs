@@ -472,11 +472,10 @@ namespace Evvofen.ObvoRa.Devices.Adapter
         {
             get
             {
-                var _t = _device.GetType();
-                var formodel = ModelMediators;
-                foreach (var d in formodel)
+                var deviceType = _device.GetType();
+                foreach (var d in ModelMediators)
                 {
-	                if (d.Contains(_t))
+	                if (d.Contains(deviceType))
 	                {
 		                return d.Key;
 	                }
