@@ -541,9 +541,7 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 		            return ips; })),
 				(DeviceTypes.IPX, typeof(IPX.IPX), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
 
-					var ipx = new IPX.IPX(ip, mac);
-
-					return ipx; })),
+					return new IPX.IPX(ip, mac); })),
 	            (DeviceTypes.BackupAudioServer, typeof(Bas1544), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
 
 		            var bas1544 = new Bas1544();
@@ -642,9 +640,7 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 					return device; })),
 	            (DeviceTypes.LIR1200, typeof(Lir1200), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
 
-		            var real = new Lir1200(ip.ToString(), Settings.Default.DefaultLirPort);
-
-		            return real; })),
+		            return new Lir1200(ip.ToString(), Settings.Default.DefaultLirPort); })),
 	            (DeviceTypes.T9032LVio, typeof(TitanT9032Lvio), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9032Lvio();
