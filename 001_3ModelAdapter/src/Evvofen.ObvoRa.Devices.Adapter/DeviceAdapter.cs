@@ -61,7 +61,7 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 
 				foreach (var amp in ampCards)
 				{
-					var adapter = new AmpSlot
+					var slot = new AmpSlot
 					{
 						ID = slotId++,
 						BackupEnabled = amp.AmpEnable.PropValue ?? false
@@ -75,21 +75,21 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 							case IpauCard.AmpModel.T9040RY:
 							case IpauCard.AmpModel.T9052RY:
 							case IpauCard.AmpModel.T9030NL:
-								adapter.NumChannels = 2;
+								slot.NumChannels = 2;
 								break;
 							case IpauCard.AmpModel.T9064LVIO:
 							case IpauCard.AmpModel.T9032MT:
 							case IpauCard.AmpModel.T9098MT:
 							case IpauCard.AmpModel.T90120NL:
-								adapter.NumChannels = 1;
+								slot.NumChannels = 1;
 								break;
 							default:
-								adapter.NumChannels = 0;
+								slot.NumChannels = 0;
 								break;
 						}
 					}
 
-					slots.Add(adapter);
+					slots.Add(slot);
 				}
 
 				return slots;
