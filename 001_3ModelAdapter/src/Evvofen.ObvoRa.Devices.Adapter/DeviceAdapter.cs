@@ -511,10 +511,10 @@ namespace Evvofen.ObvoRa.Devices.Adapter
                     return inboxx2; })),
 	            (DeviceTypes.InboxR8, typeof(InboxR8), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
 
-		            var inboxx2 = new InboxR8();
-		            inboxx2.IP = ip;
+		            var inboxR8 = new InboxR8();
+		            inboxR8.IP = ip;
 
-		            return inboxx2; })),
+		            return inboxR8; })),
 	            (DeviceTypes.AIO_1544D, typeof(Aio1544D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
 
 		            var aio = new Aio1544D(DanteServicePath);
@@ -586,16 +586,16 @@ namespace Evvofen.ObvoRa.Devices.Adapter
 		            return dna; })),
 				(DeviceTypes.GenericCobranetDevice, typeof(GenericCobranetDevice), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
 
-					var dna = new GenericCobranetDevice(8, 4);
-					dna.IP = ip;
+					var device = new GenericCobranetDevice(8, 4);
+					device.IP = ip;
 
-					return dna; })),
+					return device; })),
 				(DeviceTypes.GenericDanteDevice, typeof(GenericDanteDevice), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
 
-					var dna = new GenericDanteDevice(DanteServicePath);
-					dna.IP = ip;
+					var device = new GenericDanteDevice(DanteServicePath);
+					device.IP = ip;
 
-					return dna; })),
+					return device; })),
 				(DeviceTypes.ICM, typeof(Icm), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
 
 					var device = new Icm();
