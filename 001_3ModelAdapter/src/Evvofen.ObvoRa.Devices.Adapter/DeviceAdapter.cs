@@ -503,324 +503,324 @@ namespace Evvofen.ObvoRa.Devices.Adapter
         {
             var devices = new (DeviceTypes modelType, Type deviceType, Func<IPAddress, string, int, IDevice> init)[]
             {
-                (DeviceTypes.InboxX2, typeof(InboxX2), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+                (DeviceTypes.InboxX2, typeof(InboxX2), (IPAddress ip, string mac, int port) => {
 
                     var inboxx2 = new InboxX2();
 					inboxx2.IP = ip;
 
-                    return inboxx2; })),
-	            (DeviceTypes.InboxR8, typeof(InboxR8), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+                    return inboxx2; }),
+	            (DeviceTypes.InboxR8, typeof(InboxR8), (IPAddress ip, string mac, int port) => {
 
 		            var inboxR8 = new InboxR8();
 		            inboxR8.IP = ip;
 
-		            return inboxR8; })),
-	            (DeviceTypes.AIO_1544D, typeof(Aio1544D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return inboxR8; }),
+	            (DeviceTypes.AIO_1544D, typeof(Aio1544D), (IPAddress ip, string mac, int port) => {
 
 		            var aio = new Aio1544D(DanteServicePath);
 		            aio.IP = ip;
 
-		            return aio; })),
-	            (DeviceTypes.AudioInputOutputLocalRaxSerialNumber1522, typeof(Aiolr1522), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return aio; }),
+	            (DeviceTypes.AudioInputOutputLocalRaxSerialNumber1522, typeof(Aiolr1522), (IPAddress ip, string mac, int port) => {
 
 		            var aiolr1522 = new Aiolr1522();
 		            aiolr1522.IP = ip;
 
-		            return aiolr1522; })),
-	            (DeviceTypes.Outbox, typeof(OutboxX2.OutboxX2), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return aiolr1522; }),
+	            (DeviceTypes.Outbox, typeof(OutboxX2.OutboxX2), (IPAddress ip, string mac, int port) => {
 
 		            var outboxx2 = new OutboxX2.OutboxX2();
 		            outboxx2.IP = ip;
 
-		            return outboxx2; })),
-	            (DeviceTypes.AtlasIPSpeaker, typeof(AtlasIPSpeaker), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return outboxx2; }),
+	            (DeviceTypes.AtlasIPSpeaker, typeof(AtlasIPSpeaker), (IPAddress ip, string mac, int port) => {
 
 		            var ips = new AtlasIPSpeaker(AtlasIPSpeaker.Option._2wire);
 		            ips.IP = ip;
 
-		            return ips; })),
-				(DeviceTypes.IPX, typeof(IPX.IPX), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return ips; }),
+				(DeviceTypes.IPX, typeof(IPX.IPX), (IPAddress ip, string mac, int port) => {
 
-					return new IPX.IPX(ip, mac); })),
-	            (DeviceTypes.BackupAudioServer, typeof(Bas1544), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return new IPX.IPX(ip, mac); }),
+	            (DeviceTypes.BackupAudioServer, typeof(Bas1544), (IPAddress ip, string mac, int port) => {
 
 		            var bas1544 = new Bas1544();
 		            bas1544.IP = ip;
 
-		            return bas1544; })),
-	            (DeviceTypes.CS550, typeof(CS550.CS550), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return bas1544; }),
+	            (DeviceTypes.CS550, typeof(CS550.CS550), (IPAddress ip, string mac, int port) => {
 
 		            var cs550 = new CS550.CS550();
 		            cs550.IP = ip;
 
-		            return cs550; })),
-				(DeviceTypes.DDC, typeof(Ddc), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return cs550; }),
+				(DeviceTypes.DDC, typeof(Ddc), (IPAddress ip, string mac, int port) => {
 
 					var ddc = new Ddc();
 					ddc.IP = ip;
 
-					return ddc; })),
-		        (DeviceTypes.DNA2404D, typeof(Dna2404D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return ddc; }),
+		        (DeviceTypes.DNA2404D, typeof(Dna2404D), (IPAddress ip, string mac, int port) => {
 
 					var dna = new Dna2404D(DanteServicePath);
 					dna.IP = ip;
 
-					return dna; })),
-	            (DeviceTypes.DNA7800, typeof(Dna7800.Dna7800), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return dna; }),
+	            (DeviceTypes.DNA7800, typeof(Dna7800.Dna7800), (IPAddress ip, string mac, int port) => {
 
 					var dna = new Dna7800.Dna7800();
 		            dna.IP = ip;
 
-		            return dna;})),
-		        (DeviceTypes.DNA, typeof(Dna2404D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return dna;}),
+		        (DeviceTypes.DNA, typeof(Dna2404D), (IPAddress ip, string mac, int port) => {
 
 			        var dna = new Dna2404D(DanteServicePath);
 			        dna.IP = ip;
 
-			        return dna; })),
-	            (DeviceTypes.HV8Switch, typeof(Dna7800.Dna7800), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return dna; }),
+	            (DeviceTypes.HV8Switch, typeof(Dna7800.Dna7800), (IPAddress ip, string mac, int port) => {
 
 		            var dna = new Dna7800.Dna7800();
 		            dna.IP = ip;
 
-		            return dna; })),
-				(DeviceTypes.GenericCobranetDevice, typeof(GenericCobranetDevice), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return dna; }),
+				(DeviceTypes.GenericCobranetDevice, typeof(GenericCobranetDevice), (IPAddress ip, string mac, int port) => {
 
 					var device = new GenericCobranetDevice(8, 4);
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.GenericDanteDevice, typeof(GenericDanteDevice), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.GenericDanteDevice, typeof(GenericDanteDevice), (IPAddress ip, string mac, int port) => {
 
 					var device = new GenericDanteDevice(DanteServicePath);
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.ICM, typeof(Icm), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.ICM, typeof(Icm), (IPAddress ip, string mac, int port) => {
 
 					var device = new Icm();
 					device.IP = ip;
 
-					return device; })),
-		        (DeviceTypes.IpCsd, typeof(IPCSD1), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return device; }),
+		        (DeviceTypes.IpCsd, typeof(IPCSD1), (IPAddress ip, string mac, int port) => {
 
 			        var device = new IPCSD1(DanteServicePath);
 			        device.IP = ip;
 
-			        return device; })),
-	            (DeviceTypes.IpCsd4Button, typeof(IPCSD4), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return device; }),
+	            (DeviceTypes.IpCsd4Button, typeof(IPCSD4), (IPAddress ip, string mac, int port) => {
 
 		            var device = new IPCSD4(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.DanteDab, typeof(DanteDab), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.DanteDab, typeof(DanteDab), (IPAddress ip, string mac, int port) => {
 
 		            var device = new DanteDab(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.IpUsbDSoundcard, typeof(IpUsbD), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.IpUsbDSoundcard, typeof(IpUsbD), (IPAddress ip, string mac, int port) => {
 
 		            var device = new IpUsbD(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.IpCsdTouchscreen, typeof(IPCSDTouch), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.IpCsdTouchscreen, typeof(IPCSDTouch), (IPAddress ip, string mac, int port) => {
 
 		            var device = new IPCSDTouch(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-				(DeviceTypes.LI1516, typeof(LI1516), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return device; }),
+				(DeviceTypes.LI1516, typeof(LI1516), (IPAddress ip, string mac, int port) => {
 
 					var device = new LI1516();
 					device.IP = ip;
 
-					return device; })),
-	            (DeviceTypes.LIR1200, typeof(Lir1200), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return device; }),
+	            (DeviceTypes.LIR1200, typeof(Lir1200), (IPAddress ip, string mac, int port) => {
 
-		            return new Lir1200(ip.ToString(), Settings.Default.DefaultLirPort); })),
-	            (DeviceTypes.T9032LVio, typeof(TitanT9032Lvio), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return new Lir1200(ip.ToString(), Settings.Default.DefaultLirPort); }),
+	            (DeviceTypes.T9032LVio, typeof(TitanT9032Lvio), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9032Lvio();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.T9064LVio, typeof(TitanT9064Lvio), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.T9064LVio, typeof(TitanT9064Lvio), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9064Lvio();
 		            device.IP = ip;
 
-		            return device; })),
-				(DeviceTypes.Ms524, typeof(MS524), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return device; }),
+				(DeviceTypes.Ms524, typeof(MS524), (IPAddress ip, string mac, int port) => {
 
 					var device = new MS524();
 					device.IP = ip;
 
-					return device; })),
-	            (DeviceTypes.MS528, typeof(MS528.MS528), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return device; }),
+	            (DeviceTypes.MS528, typeof(MS528.MS528), (IPAddress ip, string mac, int port) => {
 
 		            var device = new MS528.MS528();
 		            device.IP = ip;
 
-		            return device; })),
-		        (DeviceTypes.NA1542, typeof(NA1542), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+		        (DeviceTypes.NA1542, typeof(NA1542), (IPAddress ip, string mac, int port) => {
 
 			        var device = new NA1542();
 			        device.IP = ip;
 
-			        return device; })),
-	            (DeviceTypes.NA1542D, typeof(NA1542D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return device; }),
+	            (DeviceTypes.NA1542D, typeof(NA1542D), (IPAddress ip, string mac, int port) => {
 
 		            var device = new NA1542D(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.NA1581, typeof(NA1581), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.NA1581, typeof(NA1581), (IPAddress ip, string mac, int port) => {
 
 		            var device = new NA1581();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.NA1581D, typeof(NA1581D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.NA1581D, typeof(NA1581D), (IPAddress ip, string mac, int port) => {
 
 		            var device = new NA1581D(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-				(DeviceTypes.SRM, typeof(Srm), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return device; }),
+				(DeviceTypes.SRM, typeof(Srm), (IPAddress ip, string mac, int port) => {
 
 					var device = new Srm();
 					device.IP = ip;
 
-					return device; })),
-	            (DeviceTypes.T112D, typeof(T112), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return device; }),
+	            (DeviceTypes.T112D, typeof(T112), (IPAddress ip, string mac, int port) => {
 
 		            var device = new T112(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-				(DeviceTypes.T112C, typeof(T112C), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return device; }),
+				(DeviceTypes.T112C, typeof(T112C), (IPAddress ip, string mac, int port) => {
 
 					var device = new T112C();
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.T9016RY, typeof(TitanT9016RY), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.T9016RY, typeof(TitanT9016RY), (IPAddress ip, string mac, int port) => {
 
 					var device = new TitanT9016RY();
 					device.IP = ip;
 
-					return device; })),
-		        (DeviceTypes.T9032MT, typeof(TitanT9032MT), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return device; }),
+		        (DeviceTypes.T9032MT, typeof(TitanT9032MT), (IPAddress ip, string mac, int port) => {
 
 			        var device = new TitanT9032MT();
 			        device.IP = ip;
 
-			        return device; })),
-	            (DeviceTypes.T9032NL, typeof(TitanT9032NS), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return device; }),
+	            (DeviceTypes.T9032NL, typeof(TitanT9032NS), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9032NS();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.T9032RY, typeof(TitanT9032RY), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.T9032RY, typeof(TitanT9032RY), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9032RY();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.T9040NL, typeof(TitanT9040Nlr), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.T9040NL, typeof(TitanT9040Nlr), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9040Nlr();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.T9116ZoP, typeof(TitanT9116Zop), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.T9116ZoP, typeof(TitanT9116Zop), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9116Zop();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.T9160, typeof(TitanT9160), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.T9160, typeof(TitanT9160), (IPAddress ip, string mac, int port) => {
 
 		            var device = new TitanT9160();
 		            device.IP = ip;
 
-		            return device; })),
-		        (DeviceTypes.T9160Mt48Audio, typeof(TitanT9160MT48), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+		        (DeviceTypes.T9160Mt48Audio, typeof(TitanT9160MT48), (IPAddress ip, string mac, int port) => {
 
 			        var device = new TitanT9160MT48();
 			        device.IP = ip;
 
-			        return device; })),
-	            (DeviceTypes.TEL1000, typeof(Tel1100), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return device; }),
+	            (DeviceTypes.TEL1000, typeof(Tel1100), (IPAddress ip, string mac, int port) => {
 
 		            var device = new Tel1100(ip.ToString(), Settings.Default.DefaultTelPort);
 		            device.IP = ip;
 
-		            return device; })),
-				(DeviceTypes.T9032DSP, typeof(TitanT9032DSP), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+		            return device; }),
+				(DeviceTypes.T9032DSP, typeof(TitanT9032DSP), (IPAddress ip, string mac, int port) => {
 
 					var device = new TitanT9032DSP();
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.T9024DSP, typeof(TitanT9024DSP), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.T9024DSP, typeof(TitanT9024DSP), (IPAddress ip, string mac, int port) => {
 
 					var device = new TitanT9024DSP();
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.T9016DSP, typeof(TitanT9016DSP), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.T9016DSP, typeof(TitanT9016DSP), (IPAddress ip, string mac, int port) => {
 
 					var device = new TitanT9016DSP();
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.T9008DSP, typeof(TitanT9008DSP), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.T9008DSP, typeof(TitanT9008DSP), (IPAddress ip, string mac, int port) => {
 
 					var device = new TitanT9008DSP();
 					device.IP = ip;
 
-					return device; })),
-				(DeviceTypes.ZOP1544D, typeof(Zop1544), (Func<IPAddress, string, int, IDevice>)((IPAddress ip, string mac, int port) => {
+					return device; }),
+				(DeviceTypes.ZOP1544D, typeof(Zop1544), (IPAddress ip, string mac, int port) => {
 
 					var device = new Zop1544(DanteServicePath);
 					device.IP = ip;
 
-					return device; })),
-		        (DeviceTypes.ZOP1544C, typeof(Zop1544C.Zop1544C), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+					return device; }),
+		        (DeviceTypes.ZOP1544C, typeof(Zop1544C.Zop1544C), (IPAddress ip, string mac, int port) => {
 
 			        var device = new Zop1544C.Zop1544C();
 			        device.IP = ip;
 
-			        return device; })),
-	            (DeviceTypes.AudioScience, typeof(AudioScienceSoundcard), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return device; }),
+	            (DeviceTypes.AudioScience, typeof(AudioScienceSoundcard), (IPAddress ip, string mac, int port) => {
 
 		            var device = new AudioScienceSoundcard();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.MS571C, typeof(MS571C.MS571C), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.MS571C, typeof(MS571C.MS571C), (IPAddress ip, string mac, int port) => {
 
 		            var device = new MS571C.MS571C();
 		            device.IP = ip;
 
-		            return device; })),
-	            (DeviceTypes.MS571D, typeof(MS571D), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+	            (DeviceTypes.MS571D, typeof(MS571D), (IPAddress ip, string mac, int port) => {
 
 		            var device = new MS571D(DanteServicePath);
 		            device.IP = ip;
 
-		            return device; })),
-		        (DeviceTypes.LookHear, typeof(LookHear), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+		            return device; }),
+		        (DeviceTypes.LookHear, typeof(LookHear), (IPAddress ip, string mac, int port) => {
 
-			        return new LookHear(ip) { Port = (ushort) port }; })),
-	            (DeviceTypes.AudioLevelXDante, typeof(ALXD), (Func<IPAddress, string, int, IDevice>) ((IPAddress ip, string mac, int port) => {
+			        return new LookHear(ip) { Port = (ushort) port }; }),
+	            (DeviceTypes.AudioLevelXDante, typeof(ALXD), (IPAddress ip, string mac, int port) => {
 
-		            return new ALXD(DanteServicePath, ip, "") { Mac = mac }; }))
+		            return new ALXD(DanteServicePath, ip, "") { Mac = mac }; })
             };
 
             ModelMediators = devices.ToLookup(d => d.modelType, d => d.deviceType);
