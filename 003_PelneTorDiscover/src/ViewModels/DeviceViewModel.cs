@@ -111,11 +111,11 @@ namespace PelneTor.Discover.ViewModels
             }, true);
             this.SerialNumber = new DevicePropertyViewModel<string>("Serial Number", this, async () =>
             {
-                if (!(RealDevice is ISerialNumberIdentifiable id))
+                if (!(RealDevice is ISerialNumberIdentifiable device))
                     return null;
                 try
                 {
-                    return await id.GetSerialNumberAsync();
+                    return await device.GetSerialNumberAsync();
                 }
                 catch
                 {
@@ -167,8 +167,7 @@ namespace PelneTor.Discover.ViewModels
             {
                 if (this.RealDevice is ILocatable device)
                 {
-                    var bol = await device.GetLocateEnabledAsync();
-                    return bol;
+                    return await device.GetLocateEnabledAsync();
                 }
                 return null;
             }, _ => this.Locate?.ToString(), async l =>
@@ -227,8 +226,8 @@ namespace PelneTor.Discover.ViewModels
                                   DeviceTempState newState;
                                   if (RealDevice.IsOnline)
                                   {
-                                      var tempCheck = await rollbackDevice.GetCurrentRollbackAsync().ConfigureAwait(false);
-                                      newState = tempCheck > 0
+                                      var rollback = await rollbackDevice.GetCurrentRollbackAsync().ConfigureAwait(false);
+                                      newState = rollback > 0
                                                      ? DeviceTempState.OverTemp
                                                      : DeviceTempState.Operational;
                                   }
@@ -394,16 +393,16 @@ namespace PelneTor.Discover.ViewModels
             switch (this.RealDevice)
 			{
 				case IContainsSubunits<AtmosphereAccessory> subAmp:
-					foreach (var mc in subAmp.SubUnits.Where(n => n.Node > 0))
-						subunitColl.Add(new AtmosphereAccessoryViewModel(this, mc));
+					foreach (var accessory in subAmp.SubUnits.Where(n => n.Node > 0))
+						subunitColl.Add(new AtmosphereAccessoryViewModel(this, accessory));
 					break;
 				case IContainsSubunits<IDanteModule> danteAmp:
-					foreach (var di in danteAmp.SubUnits)
-						subunitColl.Add(new DanteModuleViewModel(this, di));
+					foreach (var danteModule in danteAmp.SubUnits)
+						subunitColl.Add(new DanteModuleViewModel(this, danteModule));
 					break;
 				case IContainsSubunits<GenericCobranetDevice> cobranetAmp:
-					foreach (var ci in cobranetAmp.SubUnits)
-						subunitColl.Add(new CobranetModuleViewModel(this, ci));
+					foreach (var cobranetModule in cobranetAmp.SubUnits)
+						subunitColl.Add(new CobranetModuleViewModel(this, cobranetModule));
 					break;
 			}
 			this._hasSubunitsHelper = this.Subunits.CountChanged.Select(s => s > 0).ToProperty(this, x => x.HasSubunits, false, null);
@@ -424,7 +423,7 @@ namespace PelneTor.Discover.ViewModels
             LocateCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 await LocateAsync();
-            }, this.WhenAnyValue(x => x.LocateActive, x => x.CanLocate, (a, canLocate) => !a && canLocate).ObserveOn(RxApp.MainThreadScheduler));
+            }, this.WhenAnyValue(x => x.LocateActive, x => x.CanLocate, (locateActive, canLocate) => !locateActive && canLocate).ObserveOn(RxApp.MainThreadScheduler));
 
             StopLocateCommand = ReactiveCommand.CreateFromTask(StopLocateAsync, this.WhenAnyValue(x => x.LocateActive));
             _displayStringHelper = this.WhenAnyValue(x => x.Type, x => x.Description.Value, x => x.IP, (type, description, ip) =>
@@ -667,9 +666,7 @@ namespace PelneTor.Discover.ViewModels
             get
             {
                 var deviceIp = IP?.ToString();
-                var identifier = deviceIp ?? Mac?.Value ?? Description?.Value;
-
-                return identifier;
+                return deviceIp ?? Mac?.Value ?? Description?.Value;
             }
 		}
 		public async Task StopLocateAsync()
