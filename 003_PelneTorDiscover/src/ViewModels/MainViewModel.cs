@@ -228,10 +228,10 @@ namespace PelneTor.Discover.ViewModels
                         NotificationList.Add(notification);
                     }
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Logger.Exception(ex1);
-                    Messages.SendStatus($"Could not check for updates: {ex1.Message}");
+                    Logger.Exception(ex);
+                    Messages.SendStatus($"Could not check for updates: {ex.Message}");
                 }
             });
             ImportCommand = ReactiveCommand.CreateFromTask(async () =>
@@ -250,17 +250,17 @@ namespace PelneTor.Discover.ViewModels
                             }
                             await ImportDevicesFromCsvAsync(ofd.FileName);
                         }
-                        catch (Exception e1)
+                        catch (Exception ex)
                         {
-                            Logger.Exception(e1);
-                            Messages.SendError($"Error importing *.csv file: {e1.Message}");
+                            Logger.Exception(ex);
+                            Messages.SendError($"Error importing *.csv file: {ex.Message}");
                         }
                     }
                     ofd = null;
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Messages.SendError($"Error importing *.csv file: {ex1.Message}");
+                    Messages.SendError($"Error importing *.csv file: {ex.Message}");
                 }
             });
             DragImportCommand = ReactiveCommand.Create<DragEventArgs>(e =>
@@ -276,9 +276,9 @@ namespace PelneTor.Discover.ViewModels
                         {
                             await ImportDevicesFromCsvAsync(file);
                         }
-                        catch (Exception e1)
+                        catch (Exception ex)
                         {
-                            Logger.Exception(e1);
+                            Logger.Exception(ex);
                             Messages.SendError($"Error importing: {file}");
                         }
                     }
@@ -328,7 +328,7 @@ namespace PelneTor.Discover.ViewModels
             _hasErrorsHelper = statusChanges.FilterOnObservable(status => status.WhenAnyValue(x => x.IsError)).AsObservableList().CountChanged
                 .Select(c => c > 0)
                 .ToProperty(this, x => x.HasErrors);
-            var eventLog = statusChanges.AsObservableList().CountChanged
+            var hasStatusEvents = statusChanges.AsObservableList().CountChanged
                 .Throttle(TimeSpan.FromSeconds(0.1))
                 .Prepend(0)
                 .ObserveOnDispatcher()
@@ -342,7 +342,7 @@ namespace PelneTor.Discover.ViewModels
                     _statusWindow.Closed += (_, _) => _statusWindow = null;
                     _statusWindow.Show();
                 }
-            }, eventLog);
+            }, hasStatusEvents);
 
             var columnNames = Settings.Default.DisplayedColumns.Split(',').ToList();
             Columns = new Dictionary<string, ColumnViewModel>
@@ -698,11 +698,11 @@ namespace PelneTor.Discover.ViewModels
 
                         foreach (var viewModel in devices)
                         {
-                            if (viewModel.RealDevice is IDisposable id)
+                            if (viewModel.RealDevice is IDisposable disposable)
                             {
                                 try
                                 {
-                                    id.Dispose();
+                                    disposable.Dispose();
                                 }
                                 catch
                                 {
@@ -722,9 +722,9 @@ namespace PelneTor.Discover.ViewModels
                             }
                         }
                     }
-                    catch (Exception e1)
+                    catch (Exception ex)
                     {
-                        Logger.Exception(e1);
+                        Logger.Exception(ex);
                     }
                 });
             });
@@ -841,30 +841,30 @@ namespace PelneTor.Discover.ViewModels
                                                 ha.Hostname = record.Hostname;
                                             }
 
-                                            var m = DeviceViewModel.ScrubMac(newDevice.Mac);
-                                            if (DeviceList.Any(d => d.Mac.Value == m))
+                                            var scrubbedMac = DeviceViewModel.ScrubMac(newDevice.Mac);
+                                            if (DeviceList.Any(d => d.Mac.Value == scrubbedMac))
                                             {
                                                 continue;
                                             }
 
-                                            var model = new DeviceViewModel(newDevice);
+                                            var deviceViewModel = new DeviceViewModel(newDevice);
                                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                                             {
-                                                AddDevice(model);
-                                                if (model.RealDevice is IRequiresInitialization id)
+                                                AddDevice(deviceViewModel);
+                                                if (deviceViewModel.RealDevice is IRequiresInitialization initializable)
                                                 {
-                                                    id.InitializeAsync();
+                                                    initializable.InitializeAsync();
                                                 }
                                                 else
                                                 {
-                                                    model.ForceRefreshStatus();
+                                                    deviceViewModel.ForceRefreshStatus();
                                                 }
                                             });
-                                            Messages.SendStatus($"Imported device at: {newDevice.IP}", model);
+                                            Messages.SendStatus($"Imported device at: {newDevice.IP}", deviceViewModel);
                                         }
-                                        catch (Exception e1)
+                                        catch (Exception ex)
                                         {
-                                            Messages.SendError($"Error importing {record.Type} at {record.IP}: {e1.Message}");
+                                            Messages.SendError($"Error importing {record.Type} at {record.IP}: {ex.Message}");
                                         }
                                     }
                                     else
@@ -922,13 +922,13 @@ namespace PelneTor.Discover.ViewModels
             {
                 try
                 {
-                    NetworkAdapterRepository.GetNetworkAdapters().ToList().ForEach(i =>
+                    NetworkAdapterRepository.GetNetworkAdapters().ToList().ForEach(adapter =>
                     {
-                        if (i.Guid.ToString() == Settings.Default.Adapter)
+                        if (adapter.Guid.ToString() == Settings.Default.Adapter)
                         {
-                            i.IsSelected = true;
+                            adapter.IsSelected = true;
                         }
-                        GuiAdapters.Add(i);
+                        GuiAdapters.Add(adapter);
                     });
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -958,8 +958,8 @@ namespace PelneTor.Discover.ViewModels
                 try
                 {
                     _deviceList.Remove(vm);
-                    var mac = GetDeviceKey(vm);
-                    _deviceDictionary.Remove(mac);
+                    var key = GetDeviceKey(vm);
+                    _deviceDictionary.Remove(key);
                     DeviceDiscoverer.DiscoveredDevices.Remove(vm.RealDevice);
                     if (vm.RealDevice is IDisposable dev)
                     {
@@ -1100,9 +1100,9 @@ namespace PelneTor.Discover.ViewModels
                                 {
                                     try
                                     {
-                                        if (discoveredDevice is IRequiresInitialization id)
+                                        if (discoveredDevice is IRequiresInitialization initializable)
                                         {
-                                            await id.InitializeAsync();
+                                            await initializable.InitializeAsync();
                                         }
                                     }
                                     catch
