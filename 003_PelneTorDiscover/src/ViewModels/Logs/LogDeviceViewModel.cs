@@ -69,8 +69,8 @@ namespace PelneTor.Discover.ViewModels.Logs
                 .ObserveOnDispatcher()
                 .Subscribe(tuple =>
             {
-                var (list, str, dt, dt1) = tuple;
-                RefreshView(list, str, dt, dt1);
+                var (logEntries, entryFilter, minimumTime, maximumTime) = tuple;
+                RefreshView(logEntries, entryFilter, minimumTime, maximumTime);
             });
 
             //wire up the log puller
@@ -179,11 +179,11 @@ namespace PelneTor.Discover.ViewModels.Logs
                   {
                       if (File.Exists(saveFileDialog.FileName))
                           File.Delete(saveFileDialog.FileName);
-                      using (FileStream ms = File.OpenWrite(saveFileDialog.FileName))
+                      using (FileStream stream = File.OpenWrite(saveFileDialog.FileName))
                       {
-                          using (StreamWriter sw = new StreamWriter(ms))
+                          using (StreamWriter writer = new StreamWriter(stream))
                           {
-                              CsvSerializer.WriteRecords(sw, LogEntries);
+                              CsvSerializer.WriteRecords(writer, LogEntries);
                           }
                       }
 
@@ -237,8 +237,8 @@ namespace PelneTor.Discover.ViewModels.Logs
                     case LogRanges.SinceYesterday:
                         {
                             var midnightToday = DateTime.Today;
-                            var lastWeek = midnightToday.Subtract(TimeSpan.FromDays(1));
-                            MinimumTime = lastWeek;
+                            var yesterday = midnightToday.Subtract(TimeSpan.FromDays(1));
+                            MinimumTime = yesterday;
                             MaximumTime = null;
                             break;
                         }

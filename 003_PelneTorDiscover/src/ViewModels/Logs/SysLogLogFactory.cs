@@ -38,11 +38,11 @@ namespace PelneTor.Discover.ViewModels.Logs
             };
         }
 
-        public static LogEntryViewModel FromModel(string model)
+        public static LogEntryViewModel FromModel(string message)
         {
             return new LogEntryViewModel
             {
-                Message = model,
+                Message = message,
             };
         }
 
