@@ -90,8 +90,8 @@ namespace PelneTor.Discover.ViewModels
                         StatusView.GroupDescriptions.Clear();
                         if (x)
                         {
-                            var groupingList = new PropertyGroupDescription(nameof(StatusEventViewModel.DeviceDescription));
-                            StatusView.GroupDescriptions.Add(groupingList);
+                            var grouping = new PropertyGroupDescription(nameof(StatusEventViewModel.DeviceDescription));
+                            StatusView.GroupDescriptions.Add(grouping);
                         }
                         StatusView.View.Refresh();
                     }

@@ -20,12 +20,12 @@ public class UpdateLoginInfoViewModel : ReactiveObject, IRoutableViewModel
 {
     private readonly ObservableAsPropertyHelper<int> _authorizedCountHelper;
     private readonly ObservableAsPropertyHelper<int> _incorrectCredentialsCountHelper;
-    private readonly ObservableAsPropertyHelper<bool> _invalidormismatchedPasswordHelper;
+    private readonly ObservableAsPropertyHelper<bool> _invalidOrMismatchedPasswordsHelper;
     public bool InvalidOrMismatchedPasswords
     {
         get
         {
-            return _invalidormismatchedPasswordHelper.Value;
+            return _invalidOrMismatchedPasswordsHelper.Value;
         }
     }
     private readonly ObservableAsPropertyHelper<bool> _invalidUsernameHelper;
@@ -73,7 +73,7 @@ public class UpdateLoginInfoViewModel : ReactiveObject, IRoutableViewModel
 
 
 
-        _invalidormismatchedPasswordHelper = this.WhenAnyValue(x => x.NewPassword, x => x.ConfirmPassword).Select(tuple => tuple.Item1.IsEmpty() || tuple.Item2.IsEmpty() || string.IsNullOrWhiteSpace(tuple.Item1) || string.IsNullOrWhiteSpace(tuple.Item2) || tuple.Item1 != tuple.Item2).ToProperty(this, x => x.InvalidOrMismatchedPasswords);
+        _invalidOrMismatchedPasswordsHelper = this.WhenAnyValue(x => x.NewPassword, x => x.ConfirmPassword).Select(tuple => tuple.Item1.IsEmpty() || tuple.Item2.IsEmpty() || string.IsNullOrWhiteSpace(tuple.Item1) || string.IsNullOrWhiteSpace(tuple.Item2) || tuple.Item1 != tuple.Item2).ToProperty(this, x => x.InvalidOrMismatchedPasswords);
 
         //username doesnt have the same uniqueness checks that the server enforces, as there is no reason for them to be unique (besides perhaps accountability)
         var usernameObservable = this.WhenAnyValue(x => x.NewUsername);
