@@ -24,7 +24,7 @@ public sealed class Renderer : IDisposable {
 		_brushBackground = Evvofen.GUI.Brushes.PrimaryBlackBrush;
 		_brushGrid = System.Windows.Media.Brushes.DimGray;
 		_brushMagnitude = Evvofen.GUI.Brushes.PrimaryBrightBrush;
-		_brushTextselector = Evvofen.GUI.Brushes.PrimaryWhiteBrush;
+		_brushText = Evvofen.GUI.Brushes.PrimaryWhiteBrush;
 		RegisterEvents();
 		// Started on the UI thread: each wait resumes there, so the drawing touches the canvas from it.
 		_ = DrawLoopAsync();
@@ -71,7 +71,7 @@ public sealed class Renderer : IDisposable {
 	private readonly Brush _brushBackground;
 	private readonly Brush _brushGrid;
 	private readonly Brush _brushMagnitude;
-	private readonly Brush _brushTextselector;
+	private readonly Brush _brushText;
 
 	private double _centerPx;
 
@@ -301,7 +301,7 @@ public sealed class Renderer : IDisposable {
 			};
 
 			//Draw Scales
-			foreach (var (name, pos) in
+			foreach (var (frequency, label) in
 				new[] {
 					(20.0, "20"),
 					(100.0, "100"),
@@ -316,8 +316,8 @@ public sealed class Renderer : IDisposable {
 				);
 
 				var text = new TextBlock {
-					Foreground = _brushTextselector,
-					Text = pos
+					Foreground = _brushText,
+					Text = label
 				};
 
 				text.Measure(measureSize);
@@ -326,7 +326,7 @@ public sealed class Renderer : IDisposable {
 
 				// Center text
 				text.Margin = new Thickness(
-					GetFrequencyX(name) -
+					GetFrequencyX(frequency) -
 					size.Width / 2,
 					ch -
 					ScaleMarginBottom +
@@ -341,10 +341,10 @@ public sealed class Renderer : IDisposable {
 			}
 
 			foreach (
-				var scale in DbScale.Where(_ => _ % 6 == 0)
+				var scale in DbScale.Where(db => db % 6 == 0)
 			) {
 				var text = new TextBlock {
-					Foreground = _brushTextselector,
+					Foreground = _brushText,
 					Text = scale.ToString(
 						CultureInfo.InvariantCulture
 					)
@@ -1601,16 +1601,9 @@ public sealed class Renderer : IDisposable {
 			);
 
 
-			var pathSegment =
-				filterMagFig.Segments[0] is
-					LineSegment
-					line
-					? line
-					: null;
-
-			if (pathSegment is not null) {
+			if (filterMagFig.Segments[0] is LineSegment line) {
 				filterMagFig.StartPoint =
-					pathSegment
+					line
 						.Point;
 			}
 		}
@@ -1631,10 +1624,8 @@ public sealed class Renderer : IDisposable {
 	}
 
 	private double GetYdB(double y) {
-		var db = (_centerPx - y) /
+		return (_centerPx - y) /
 		         _decibelHeight;
-
-		return db;
 	}
 
 	private readonly
