@@ -10,8 +10,7 @@ namespace PelneTor.Discover.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             var doubleval = (double?)value;
-            var scale = ScaleFactor;
-            return doubleval * scale;
+            return doubleval * ScaleFactor;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
