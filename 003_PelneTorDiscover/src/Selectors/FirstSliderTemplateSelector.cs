@@ -7,16 +7,16 @@ namespace PelneTor.Discover.Selectors
     public class FirstSliderTemplateSelector : DataTemplateSelector
     {
         private const int FirstBandIndex = 2;
-        public DataTemplate FirstTemplate { get; set; }
+        public DataTemplate BandTemplate { get; set; }
 
-        public DataTemplate SecondTemplate { get; set; }
+        public DataTemplate FirstBandTemplate { get; set; }
 
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
             var index = (item as SoundmaskParametricBandViewModel)?.Index;
             if (index == FirstBandIndex)
-                return SecondTemplate;
-            return FirstTemplate;
+                return FirstBandTemplate;
+            return BandTemplate;
         }
     }
 }

@@ -29,9 +29,9 @@ public partial class SoundmaskingView
             this.OneWayBind(ViewModel, vm => vm.EnableSoundmasking, v => v.HighpassView.IsEnabled).DisposeWith(disposed);
             this.OneWayBind(ViewModel, vm => vm.EnableSoundmasking, v => v.ItmBands.IsEnabled).DisposeWith(disposed);
 
-            this.OneWayBind(ViewModel, vm => vm.MultiDeviceMaskingViewModel.IsMultiDevice, v => v.MultiDeviceInputGainView.IsMultiDevice).DisposeWith(disposed);
-            this.OneWayBind(ViewModel, vm => vm.MultiDeviceMaskingViewModel.ApplyCommand, v => v.MultiDeviceInputGainView.ApplyCommand).DisposeWith(disposed);
-            this.Bind(ViewModel, vm => vm.MultiDeviceMaskingViewModel.IsSelected, v => v.MultiDeviceInputGainView.IsSelected).DisposeWith(disposed);
+            this.OneWayBind(ViewModel, vm => vm.MultiDeviceMaskingViewModel.IsMultiDevice, v => v.MultiDeviceMaskingView.IsMultiDevice).DisposeWith(disposed);
+            this.OneWayBind(ViewModel, vm => vm.MultiDeviceMaskingViewModel.ApplyCommand, v => v.MultiDeviceMaskingView.ApplyCommand).DisposeWith(disposed);
+            this.Bind(ViewModel, vm => vm.MultiDeviceMaskingViewModel.IsSelected, v => v.MultiDeviceMaskingView.IsSelected).DisposeWith(disposed);
 
             this.OneWayBind(ViewModel, vm => vm.MultiDeviceHpFilterViewModel.IsMultiDevice, v => v.MultiDeviceHpFilterView.IsMultiDevice).DisposeWith(disposed);
             this.OneWayBind(ViewModel, vm => vm.MultiDeviceHpFilterViewModel.ApplyCommand, v => v.MultiDeviceHpFilterView.ApplyCommand).DisposeWith(disposed);
