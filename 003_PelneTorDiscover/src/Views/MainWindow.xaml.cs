@@ -264,7 +264,7 @@ namespace PelneTor.Discover.Views
                                     ToolTip = operation.Hint,
                                     Tag = operation,
                                     Command = operation.Command,
-                                    IsChecked = KeyIsCollectedBool(operation),
+                                    IsChecked = IsKeyCollected(operation),
                                     Visibility = operation.Command.CanExecute(null) ? Visibility.Visible : Visibility.Collapsed
                                 };
 
@@ -329,7 +329,7 @@ namespace PelneTor.Discover.Views
         /// </summary>
         /// <param name="operation">the operation for the selected device.</param>
         /// <returns></returns>
-        private static bool KeyIsCollectedBool(IDiscoverOperation operation)
+        private static bool IsKeyCollected(IDiscoverOperation operation)
         {
             try {
                 var keyDirectoryName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Keys");
@@ -453,7 +453,7 @@ namespace PelneTor.Discover.Views
                         ToolTip = operation.Hint,
                         Tag = operation,
                         Command = operation.Command,
-                        IsChecked = KeyIsCollectedBool(operation),
+                        IsChecked = IsKeyCollected(operation),
                         Visibility = operation.Command.CanExecute(null) ? Visibility.Visible : Visibility.Collapsed
                     };
                     
@@ -473,10 +473,10 @@ namespace PelneTor.Discover.Views
             });
         }
 
-        private void Device_PropertyChanged(object deviceSelected, System.ComponentModel.PropertyChangedEventArgs propChanged)
+        private void Device_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (propChanged.PropertyName != "IsSelected") return;
-            if (deviceSelected is not DeviceViewModel device) return;
+            if (e.PropertyName != "IsSelected") return;
+            if (sender is not DeviceViewModel device) return;
             foreach (DeviceViewModel dev in DevicesGrid.SelectedItems.OfType<DeviceViewModel>())
             {
                 dev.IsSelected = device.IsSelected;

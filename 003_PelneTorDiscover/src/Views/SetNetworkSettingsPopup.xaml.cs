@@ -55,29 +55,29 @@ namespace PelneTor.Discover.Views {
 
 			});
 
-			var toTest = ViewModel.RealDevice;
+			var realDevice = ViewModel.RealDevice;
 			var device = ViewModel.Device;
 			Task.Run(async () => {
 				try
 				{
-					if (toTest.SubnetMask == null)
-						await toTest.GetSubnetMaskAsync();
-					if(toTest.Gateway == null)
-						await toTest.GetGatewayAsync();
+					if (realDevice.SubnetMask == null)
+						await realDevice.GetSubnetMaskAsync();
+					if(realDevice.Gateway == null)
+						await realDevice.GetGatewayAsync();
 
 					var mode = AddressingMode.Static;
-					if(toTest is IDhcpEnabled dhcp)
+					if(realDevice is IDhcpEnabled dhcp)
 					{
 						var dhcpEnabled = await dhcp.GetDhcpEnabledAsync();
 						mode = dhcpEnabled ? AddressingMode.Dhcp : AddressingMode.Static;
 					}
 
 					RxApp.MainThreadScheduler.Schedule(() => {
-						ViewModel.IpAddress = toTest.IP?.ToString();
+						ViewModel.IpAddress = realDevice.IP?.ToString();
 						ViewModel.NewIpAddress = ViewModel.IpAddress;
-						ViewModel.SubnetMask = toTest.SubnetMask?.ToString();
+						ViewModel.SubnetMask = realDevice.SubnetMask?.ToString();
 						ViewModel.AddressingMode = mode;
-						ViewModel.Gateway = toTest.Gateway?.ToString();
+						ViewModel.Gateway = realDevice.Gateway?.ToString();
 					});
 				}
 				catch (Exception err)

@@ -53,7 +53,7 @@ public partial class InputView : ReactiveUserControl<InputViewModel>
             this.Bind(ViewModel, vm => vm.MultiDeviceInputViewModel.IsSelected, v => v.MultiInputGainView.IsSelected)
                 .DisposeWith(disposed);
 
-            this.OneWayBind(ViewModel, vm => vm.IsInputMuted, v => v.SpeakerUnmute.Visibility, miute => !miute ? Visibility.Visible : Visibility.Hidden)
+            this.OneWayBind(ViewModel, vm => vm.IsInputMuted, v => v.SpeakerUnmute.Visibility, muted => !muted ? Visibility.Visible : Visibility.Hidden)
                 .DisposeWith(disposed);
 
             this.OneWayBind(ViewModel, vm => vm.Loading, v => v.IsEnabled, l => !l)

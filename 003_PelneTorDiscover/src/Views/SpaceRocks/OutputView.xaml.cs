@@ -80,7 +80,7 @@ namespace PelneTor.Discover.Views.SpaceRocks
         });
     }
 
-    private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
+    private void ChangeAmpMode_OnClick(object sender, RoutedEventArgs e)
     {
       ViewModel?.ChangeAmpMode();
     }
