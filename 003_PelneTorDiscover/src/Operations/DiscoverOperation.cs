@@ -119,7 +119,7 @@ namespace PelneTor.Discover.Operations
 
 
         public override string MenuCaption => ButtonCaption + "...";
-        private TPopupWindow MyForm { get; set; }
+        private TPopupWindow CurrentPopup { get; set; }
         protected bool ShowModal { get; set; }
 
         protected bool ShowParallel { get; set; }
@@ -151,12 +151,12 @@ namespace PelneTor.Discover.Operations
                         }
                         else
                         {
-                            if (MyForm != null) MyForm.Close();
-                            MyForm = window;
+                            if (CurrentPopup != null) CurrentPopup.Close();
+                            CurrentPopup = window;
 
-                            MyForm.Show();
+                            CurrentPopup.Show();
                             bool closed = false;
-                            MyForm.Closed += async (s, e) =>
+                            CurrentPopup.Closed += async (s, e) =>
                             {
                                 closed = true;
                                 foreach (var view in operableDevices)

@@ -44,7 +44,7 @@ namespace PelneTor.Discover.Operations.Configuration
                 channelVms.Add(new SetChannelLevelViewModel(device, levelControl, muteControl, disableControl, channel.ToString()));
             }
 
-            void AddinputLevelControl(List<SetChannelLevelViewModel> channelVms, DeviceViewModel device, INetworkInputChannel channel)
+            void AddInputLevelControl(List<SetChannelLevelViewModel> channelVms, DeviceViewModel device, INetworkInputChannel channel)
             {
                 var levelControl = new DevicePropertyViewModel<double>("Level", device, channel.GetNetworkInputLevelAsync, null,
                     channel.SetNetworkInputLevelAsync);
@@ -75,7 +75,7 @@ namespace PelneTor.Discover.Operations.Configuration
                 {
                     foreach (var networkInputChannel in networkInputDevice.Inputs)
                     {
-                        AddinputLevelControl(channelVms, device, networkInputChannel);
+                        AddInputLevelControl(channelVms, device, networkInputChannel);
                     }
                 }
                 //gather Audio outputs

@@ -52,12 +52,12 @@ namespace PelneTor.Discover.Operations.Configuration
                 }
             }
 
-            var all2 = viewModel.Devices
+            var firmwareDevices = viewModel.Devices
                 .Select(d => d.DeviceObject)
                 .ToList();
 
-            var isOurDevices = all2.All(d => d is AtmosphereDevice);
-            var isSameDeviceType = all2.Select(c => c.GetType()).Distinct().Count() == 1;
+            var isOurDevices = firmwareDevices.All(d => d is AtmosphereDevice);
+            var isSameDeviceType = firmwareDevices.Select(c => c.GetType()).Distinct().Count() == 1;
 
             if (!isOurDevices && !isSameDeviceType)
             {
