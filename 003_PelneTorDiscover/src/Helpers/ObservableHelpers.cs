@@ -11,7 +11,7 @@ namespace PelneTor.Discover.Helpers
         public static IObservable<RoutedEventArgs> TextEntered(this TextBox textBox) =>
             textBox.Events().LostFocus.Merge(
                     textBox.Events().LostKeyboardFocus)
-                .Merge(textBox.Events().KeyDown.Where(pre => pre.Key == Key.Return ||
-                                                             pre.Key == Key.Tab));
+                .Merge(textBox.Events().KeyDown.Where(args => args.Key == Key.Return ||
+                                                              args.Key == Key.Tab));
     }
 }

@@ -13,7 +13,7 @@ namespace PelneTor.Discover.Repositories
         /// </summary>
         public IEnumerable<NetworkAdapterViewModel> GetNetworkAdapters()
         {
-            var adapters = NetworkInterface.GetAllNetworkInterfaces() // 4) now go to each NetworkInterface (network connection in OS)
+            return NetworkInterface.GetAllNetworkInterfaces() // 4) now go to each NetworkInterface (network connection in OS)
                 .Where(nif => // 1) it must meet several conditions
                     ((nif.NetworkInterfaceType == NetworkInterfaceType.Ethernet
                       || nif.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)) // 1a) it must be an ethernet (cable) or wireless (wifi) adapter
@@ -54,7 +54,6 @@ namespace PelneTor.Discover.Repositories
                             select f).ToList())
                     }
                 );
-            return adapters;
         }
     }
 }

@@ -34,8 +34,8 @@ namespace PelneTor.Discover.Repositories
         {
             try
             {
-                Process squirrelProcess = Process.Start("sc", "stop \"Dante Service\"");
-                squirrelProcess?.WaitForExit();
+                Process stopService = Process.Start("sc", "stop \"Dante Service\"");
+                stopService?.WaitForExit();
             }
             catch {}
             try
@@ -87,13 +87,12 @@ namespace PelneTor.Discover.Repositories
 
         private static UpdateInfo CreateFromSquirrel(Squirrel.UpdateInfo updateInfo)
         {
-            var response = new UpdateInfo
+            return new UpdateInfo
             {
                 FutureReleaseEntry = CreateFromSquirrel(updateInfo.FutureReleaseEntry),
                 ReleasesToApply = updateInfo.ReleasesToApply?.Select(CreateFromSquirrel).ToList(),
                 CurrentlyInstalledVersion = CreateFromSquirrel(updateInfo.CurrentlyInstalledVersion)
             };
-            return response;
         }
     }
 }

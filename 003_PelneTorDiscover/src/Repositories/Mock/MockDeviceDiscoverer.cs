@@ -28,7 +28,7 @@ namespace PelneTor.Discover.Repositories.Mock
 
         public IList<IDevice> DiscoveredDevices { get; } = new List<IDevice>();
 
-        private readonly Random _r = Random.Shared;
+        private readonly Random _random = Random.Shared;
 
         private bool _polling;
 
@@ -47,16 +47,16 @@ namespace PelneTor.Discover.Repositories.Mock
 
         private string GenerateVersionString()
         {
-            return $"{_r.Next(01, 16)}.{_r.Next(01, 16)}.{_r.Next(01, 16)}.{_r.Next(01, 16)}";
+            return $"{_random.Next(01, 16)}.{_random.Next(01, 16)}.{_random.Next(01, 16)}.{_random.Next(01, 16)}";
         }
 
         private IPAddress GenerateRandomIp()
         {
             return IPAddress.Parse(
-				$"{  _r.Next(1, 255)}." +
-				$"{_r.Next(1, 255)}." +
-				$"{_r.Next(1, 255)}." +
-				$"{  _r.Next(1, 255)}");
+				$"{  _random.Next(1, 255)}." +
+				$"{_random.Next(1, 255)}." +
+				$"{_random.Next(1, 255)}." +
+				$"{  _random.Next(1, 255)}");
         }
 
         public void StartPolling(Guid adapter, int intervalMs, bool doWcfPollRoutine = false)
@@ -81,7 +81,7 @@ namespace PelneTor.Discover.Repositories.Mock
                         
                         OnDevicesChanged(new DeviceFoundEventArgs(DiscoveryAction.Discovered, ipx));
 
-                        await Task.Delay(_r.Next(1, 250), c).ConfigureAwait(false);
+                        await Task.Delay(_random.Next(1, 250), c).ConfigureAwait(false);
                     }
                     await Task.Delay(TimeSpan.FromSeconds(30), c);
                     _polling = false;
@@ -312,7 +312,7 @@ namespace PelneTor.Discover.Repositories.Mock
             var sb = new StringBuilder();
 
             for (var i = 0; i < 8; i++)
-                sb.Append((char)_r.Next(10, 127));
+                sb.Append((char)_random.Next(10, 127));
 
             return sb.ToString();
         }
@@ -335,9 +335,9 @@ namespace PelneTor.Discover.Repositories.Mock
                         {
                             try
                             {
-                                await Task.Delay(TimeSpan.FromSeconds(_r.Next(25, 30)), cts.Token);
+                                await Task.Delay(TimeSpan.FromSeconds(_random.Next(25, 30)), cts.Token);
                                 OnDevicesChanged(new DeviceFoundEventArgs(DiscoveryAction.Offline, dev));
-                                await Task.Delay(TimeSpan.FromSeconds(_r.Next(8, 12)), cts.Token);
+                                await Task.Delay(TimeSpan.FromSeconds(_random.Next(8, 12)), cts.Token);
                                 OnDevicesChanged(new DeviceFoundEventArgs(DiscoveryAction.Discovered, dev));
                             }
                             catch
