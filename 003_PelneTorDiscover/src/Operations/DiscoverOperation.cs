@@ -159,9 +159,9 @@ namespace PelneTor.Discover.Operations
                             CurrentPopup.Closed += async (s, e) =>
                             {
                                 closed = true;
-                                foreach (var view in operableDevices)
+                                foreach (var device in operableDevices)
                                 {
-                                   await view.RefreshAllPropertiesCommand.Execute();
+                                   await device.RefreshAllPropertiesCommand.Execute();
 
                                 }
 

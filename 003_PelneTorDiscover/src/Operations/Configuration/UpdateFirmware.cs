@@ -56,10 +56,10 @@ namespace PelneTor.Discover.Operations.Configuration
                 .Select(d => d.DeviceObject)
                 .ToList();
 
-            var isOurDevices = firmwareDevices.All(d => d is AtmosphereDevice);
+            var areAtmosphereDevices = firmwareDevices.All(d => d is AtmosphereDevice);
             var isSameDeviceType = firmwareDevices.Select(c => c.GetType()).Distinct().Count() == 1;
 
-            if (!isOurDevices && !isSameDeviceType)
+            if (!areAtmosphereDevices && !isSameDeviceType)
             {
                 Messages.SendError(ApplicationStrings.errAllDevicesMustBeOfTheSameType, all.FirstOrDefault());
                 return null;
