@@ -810,29 +810,28 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private async Task<bool> GetDeviceVersionSuccess()
         {
-            var firstCompletion = Task.Run(() => Task.Delay(TimeSpan.FromSeconds(5)));
+            var timeout = Task.Run(() => Task.Delay(TimeSpan.FromSeconds(5)));
             DeviceVersion version = null;
             var getVersion = Task.Run(
                 async () =>
                     {
                         try
                         {
-                            var device2 = this.Device.RealDevice as IPXConnectionDevice;
+                            var connectionDevice = this.Device.RealDevice as IPXConnectionDevice;
 
-                            if (device2 != null)
+                            if (connectionDevice != null)
                             {
-                                await device2.LogOutAsync().ConfigureAwait(false);
+                                await connectionDevice.LogOutAsync().ConfigureAwait(false);
                             }
 
-                            var version2 = await this.Device.RealDevice.GetVersionAsync().ConfigureAwait(false);
-                            version = version2;
+                            version = await this.Device.RealDevice.GetVersionAsync().ConfigureAwait(false);
                         }
                         catch (Exception ex)
                         {
                             Logger.Exception(ex);
                         }
                     });
-            await Task.WhenAny(firstCompletion, getVersion).ConfigureAwait(false);
+            await Task.WhenAny(timeout, getVersion).ConfigureAwait(false);
             if (version != null)
             {
                 this.Device.RaisePropertyChanged(nameof(this.Device.Version));

@@ -43,7 +43,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                         return 0;
 
 
-                    return (float)updated / (float)toUpdate;
+                    return (float)updated / toUpdate;
                 }
             ).ToProperty(this, t => t.PercentageUpdated);
 
@@ -124,13 +124,13 @@ namespace PelneTor.Discover.ViewModels.Operations
             _updateInProgress = UpdateConfigCommand.IsExecuting.ToProperty(this, x => x.UpdateInProgress);
             _commandText = this.WhenAnyValue(x => x.CommandState, x => x.UpdateInProgress).Select((x) =>
             {
-                CommandMode c = x.Item1;
-                bool u = x.Item2;
+                CommandMode mode = x.Item1;
+                bool updating = x.Item2;
 
-                if (u)
+                if (updating)
                     return ApplicationStrings.Updating;
 
-                return c switch
+                return mode switch
                 {
                     CommandMode.All => ApplicationStrings.Update,
                     CommandMode.Retry => ApplicationStrings.Retry,
@@ -155,7 +155,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                 }
             }, openFileCanExecute);
 
-            var settingsCanExecute = this.WhenAnyValue(x => x.UpdateInProgress, x => x.HasConfigEntries, (ip, hce) => !ip && hce);
+            var settingsCanExecute = this.WhenAnyValue(x => x.UpdateInProgress, x => x.HasConfigEntries, (inProgress, hasEntries) => !inProgress && hasEntries);
             SelectSettingsCommand = ReactiveCommand.CreateFromTask(async () =>
             {
                 var vm = new ConfigEntrySelectionViewModel();
@@ -172,9 +172,9 @@ namespace PelneTor.Discover.ViewModels.Operations
             {
                 int updated = x.Item1;
                 int toUpdate = x.Item2;
-                float p = x.Item3;
+                float percentage = x.Item3;
 
-                return $"{updated} / {toUpdate} Updated: ({p:P0})";
+                return $"{updated} / {toUpdate} Updated: ({percentage:P0})";
             }).ToProperty(this, x => x.ProgressDescription);
 
             _devicesView = this.WhenAnyValue(d => d.DeviceList).Select(x =>

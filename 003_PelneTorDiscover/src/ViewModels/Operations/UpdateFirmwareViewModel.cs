@@ -53,7 +53,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                 LastStatus = a.Status;
             });
 
-            _percentageUpdated = this.WhenAnyValue(x => x.DevicesToUpdate, x => x.DevicesUpdated, (toUpdate, updated) => toUpdate == 0 ? 0 : ((double)updated) / ((double)toUpdate))
+            _percentageUpdated = this.WhenAnyValue(x => x.DevicesToUpdate, x => x.DevicesUpdated, (toUpdate, updated) => toUpdate == 0 ? 0 : ((double)updated) / toUpdate)
                 .ToProperty(this, x => x.PercentageUpdated);
 
             _commandState = Devices.ToObservableChangeSet()
@@ -289,8 +289,8 @@ namespace PelneTor.Discover.ViewModels.Operations
                 {
                     try
                     {
-                        var obj = (Devices.Select(d => new { Type = "ipx", Username = d.Username, Password = d.Password, Ip = d.Device.IPString })).ToList();
-                        var text = JsonConvert.SerializeObject(obj);
+                        var credentials = (Devices.Select(d => new { Type = "ipx", Username = d.Username, Password = d.Password, Ip = d.Device.IPString })).ToList();
+                        var text = JsonConvert.SerializeObject(credentials);
                         File.WriteAllText(saveFileDialog.FileName, text);
                     }
                     catch
