@@ -108,9 +108,9 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                 _ => null
             };
 
-            if (RepresentativeDevice.RealDevice is KeigaAmpU kepiga)
+            if (RepresentativeDevice.RealDevice is KeigaAmpU keigaU)
             {
-                BuildKeigaUCategories(kepiga);
+                BuildKeigaUCategories(keigaU);
             }
             else if (RepresentativeDevice.RealDevice is KeigaAmp keiga) 
             {
@@ -431,8 +431,8 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                             maskingLevelsCategory.Entries.Add(new ConfigEntryViewModel($"noise_level", (await soundMaskChannel.GetSoundmaskingNoiseLevelAsync()).ToString(CultureInfo.InvariantCulture)));
                         }
 
-                        locateCategory.Entries.Add(new ConfigEntryViewModel($"locate_level", (await ((Evvofen.ObvoRa.Devices.Dante.Keiga.KeigaAmp)device).GetLocateLevelAsync()).ToString(CultureInfo.InvariantCulture)));
-                        locateCategory.Entries.Add(new ConfigEntryViewModel($"locate_timeout_seconds", (await ((Evvofen.ObvoRa.Devices.Dante.Keiga.KeigaAmp)device).GetLocateTimeoutAsync()).TotalSeconds.ToString(CultureInfo.InvariantCulture)));
+                        locateCategory.Entries.Add(new ConfigEntryViewModel($"locate_level", (await device.GetLocateLevelAsync()).ToString(CultureInfo.InvariantCulture)));
+                        locateCategory.Entries.Add(new ConfigEntryViewModel($"locate_timeout_seconds", (await device.GetLocateTimeoutAsync()).TotalSeconds.ToString(CultureInfo.InvariantCulture)));
                         inputCategory.Entries.Add(new ConfigEntryViewModel($"input_level", (await inputChannel.GetNetworkInputLevelAsync()).ToString(CultureInfo.InvariantCulture)));
                         inputCategory.Entries.Add(new ConfigEntryViewModel($"input_mute", (await inputChannel.GetMuteStateAsync()).ToString()));
                         outputCategory.Entries.Add(new ConfigEntryViewModel($"output_level", (await channel.GetChannelLevelAsync()).ToString(CultureInfo.InvariantCulture)));

@@ -314,15 +314,15 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         IsMultiDevice = OperableDevices.Count > 1;
         LiveCommunication = !IsMultiDevice;
 
-        var myDevice = RepresentativeDevice.RealDevice as ILocatable;
-        var myPNDevice = RepresentativeDevice.RealDevice as IGeneratesPinkNoise;
-        var myPNTDevice = RepresentativeDevice.RealDevice as ITimeoutPinkNoise;
-        var myAlDevice = RepresentativeDevice.RealDevice as IAudibleLocatable;
-        var myTlDevice = RepresentativeDevice.RealDevice as ITimeoutLocatable;
+        var myLocatableDevice = RepresentativeDevice.RealDevice as ILocatable;
+        var myPinkNoiseDevice = RepresentativeDevice.RealDevice as IGeneratesPinkNoise;
+        var myTimeoutPinkNoiseDevice = RepresentativeDevice.RealDevice as ITimeoutPinkNoise;
+        var myAudibleLocateDevice = RepresentativeDevice.RealDevice as IAudibleLocatable;
+        var myTimeoutLocateDevice = RepresentativeDevice.RealDevice as ITimeoutLocatable;
         var myLEDDevice = RepresentativeDevice.RealDevice as ILEDBrightness;
         var myPoePowerMatchGainDevice = RepresentativeDevice.RealDevice as IPoePowerMatchGain;
         var myTempDevice = RepresentativeDevice.RealDevice as ITempTrackable;
-        var mypoeDevice = RepresentativeDevice.RealDevice as IPoEEnabled;
+        var myPoeDevice = RepresentativeDevice.RealDevice as IPoEEnabled;
         var myRollbackDevice = RepresentativeDevice.RealDevice as IGainRollback;
 
         _isThreeMinuteDurationHelper = this.WhenAnyValue(x => x.LocateDurationSeconds, x => (bool?)(x == 180))
@@ -409,10 +409,9 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         {
             if (poepowermatch is not null)
             {
-                var d = poepowermatch;
-                var v1 = PoEPowerGainMatch;
-                var v2 = await d.GetPoePowerPercentageAsync();
-                await d.SetPoePowerMatchGainEnabledAsync(v1, v2);
+                var enabled = PoEPowerGainMatch;
+                var powerPercentage = await poepowermatch.GetPoePowerPercentageAsync();
+                await poepowermatch.SetPoePowerMatchGainEnabledAsync(enabled, powerPercentage);
             }
         });
 
@@ -609,20 +608,20 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
                         if (RepresentativeDevice.RealDevice is IDanteModule dante)
                             DanteDeviceName = dante.DanteName;
 
-                        if (myDevice is not null)
-                            await myDevice.GetLocateEnabledAsync();
+                        if (myLocatableDevice is not null)
+                            await myLocatableDevice.GetLocateEnabledAsync();
 
-                        if (myAlDevice is not null)
-                            LocateLevel = await myAlDevice.GetLocateLevelAsync();
+                        if (myAudibleLocateDevice is not null)
+                            LocateLevel = await myAudibleLocateDevice.GetLocateLevelAsync();
 
-                        if (myTlDevice is not null)
-                            LocateDurationSeconds = (int)(await myTlDevice.GetLocateTimeoutAsync()).TotalSeconds;
+                        if (myTimeoutLocateDevice is not null)
+                            LocateDurationSeconds = (int)(await myTimeoutLocateDevice.GetLocateTimeoutAsync()).TotalSeconds;
 
-                        if (myPNDevice is not null)
-                            PinkNoiseLevel = await myPNDevice.GetPinkNoiseLevelAsync();
+                        if (myPinkNoiseDevice is not null)
+                            PinkNoiseLevel = await myPinkNoiseDevice.GetPinkNoiseLevelAsync();
 
-                        if (myPNTDevice is not null)
-                            PinkNoiseDurationSeconds = (int)(await myPNTDevice.GetPinkNoiseTimeoutAsync()).TotalSeconds;
+                        if (myTimeoutPinkNoiseDevice is not null)
+                            PinkNoiseDurationSeconds = (int)(await myTimeoutPinkNoiseDevice.GetPinkNoiseTimeoutAsync()).TotalSeconds;
 
                         if (myLEDDevice is not null)
                             LEDBrightness = await myLEDDevice.GetLEDBrightnessAsync();
@@ -641,8 +640,8 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
                             AmplifierChannelMode = isDisabled ? AmplifierChannelMode.OneChannel : AmplifierChannelMode.TwoChannel;
                         }
 
-                        if (mypoeDevice is not null)
-                            PoEType = await mypoeDevice.GetPoETypeAsync();
+                        if (myPoeDevice is not null)
+                            PoEType = await myPoeDevice.GetPoETypeAsync();
 
                         if (myTempDevice is not null)
                             Temp = (await myTempDevice.GetTempAsync()).GetValueOrDefault();
@@ -722,7 +721,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
 
                 this.WhenAnyValue(x => x.PoEPowerGainMatch)
                     .Skip(1)
-                    .Subscribe(PoEPowerMatchGainChangingHander)
+                    .Subscribe(PoEPowerMatchGainChangingHandler)
                     .DisposeWith(disposed);
             });
         });
@@ -767,8 +766,8 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         {
             try
             {
-                if (LiveCommunication && myTlDevice is not null)
-                    await myTlDevice.SetLocateTimeoutAsync(TimeSpan.FromSeconds(d));
+                if (LiveCommunication && myTimeoutLocateDevice is not null)
+                    await myTimeoutLocateDevice.SetLocateTimeoutAsync(TimeSpan.FromSeconds(d));
             }
             catch
             {
@@ -780,8 +779,8 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         {
             try
             {
-                if (LiveCommunication && myAlDevice is not null)
-                    await myAlDevice.SetLocateLevelAsync(l);
+                if (LiveCommunication && myAudibleLocateDevice is not null)
+                    await myAudibleLocateDevice.SetLocateLevelAsync(l);
             }
             catch
             {
@@ -793,10 +792,10 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         {
             try
             {
-                if (LiveCommunication && myPNDevice is not null)
+                if (LiveCommunication && myPinkNoiseDevice is not null)
                 {
-                    var generating = await myPNDevice.GetPinkNoiseEnabledAsync();
-                    await myPNDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(d), PinkNoiseLevel);
+                    var generating = await myPinkNoiseDevice.GetPinkNoiseEnabledAsync();
+                    await myPinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(d), PinkNoiseLevel);
                 }
             }
             catch
@@ -809,10 +808,10 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         {
             try
             {
-                if (LiveCommunication && myPNDevice is not null)
+                if (LiveCommunication && myPinkNoiseDevice is not null)
                 {
-                    var generating = await myPNDevice.GetPinkNoiseEnabledAsync();
-                    await myPNDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), l);
+                    var generating = await myPinkNoiseDevice.GetPinkNoiseEnabledAsync();
+                    await myPinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), l);
                 }
             }
             catch
@@ -834,7 +833,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void PoEPowerMatchGainChangingHander(bool p)
+        async void PoEPowerMatchGainChangingHandler(bool p)
         {
             try
             {
@@ -860,14 +859,14 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void AmplifierChannelModeChangingHandler(AmplifierChannelMode t)
+        async void AmplifierChannelModeChangingHandler(AmplifierChannelMode mode)
         {
             try
             {
                 if (LiveCommunication && RepresentativeDevice.RealDevice is IHasAudioOutputs<IAudioOutputChannel> hasAudio
                     && hasAudio.Channels.FirstOrDefault() is IHasAudioOutputs<IAudioOutputChannel> hasAudioStage2
                     && hasAudioStage2.Channels.FirstOrDefault() is IDisableable disableable)
-                    await disableable.SetIsDisabledAsync(t == Discover.ViewModels.SpaceRocks.AmplifierChannelMode.OneChannel);
+                    await disableable.SetIsDisabledAsync(mode == Discover.ViewModels.SpaceRocks.AmplifierChannelMode.OneChannel);
             }
             catch
             {

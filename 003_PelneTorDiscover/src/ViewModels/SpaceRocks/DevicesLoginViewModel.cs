@@ -96,7 +96,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                         }
                     }).ToArray());
                 },
-                this.WhenAnyValue(vm => vm.Username, vm => vm.Password, IsLoginCorrect));
+                this.WhenAnyValue(vm => vm.Username, vm => vm.Password, HasUsernameAndPassword));
 
             SetPasswordCommand = ReactiveCommand.CreateFromTask(
                 async () =>
@@ -183,7 +183,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
         #endregion Public Properties
 
         #region Private Methods
-        private bool IsLoginCorrect(string user, string password) => !string.IsNullOrWhiteSpace(user) && !string.IsNullOrWhiteSpace(password);
+        private bool HasUsernameAndPassword(string user, string password) => !string.IsNullOrWhiteSpace(user) && !string.IsNullOrWhiteSpace(password);
         #endregion Private Methods
     }
 }

@@ -128,14 +128,12 @@ public class InputViewModel : ReactiveObject, IRoutableViewModel, IActivatableVi
 
                         if (NetworkChannel is not null)
                         {
-                            var gain = await NetworkChannel.GetNetworkInputLevelAsync();
-                            InputGain = gain;
+                            InputGain = await NetworkChannel.GetNetworkInputLevelAsync();
                         }
 
                         if (NetworkChannel is IMutable inputMutable)
                         {
-                            var muted = await inputMutable.GetMuteStateAsync();
-                            IsInputMuted = muted;
+                            IsInputMuted = await inputMutable.GetMuteStateAsync();
                         }
 
                         if (EqViewModel is not null)

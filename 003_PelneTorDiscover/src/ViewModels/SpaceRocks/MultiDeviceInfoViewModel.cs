@@ -31,9 +31,9 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
 
             this.WhenActivated(disposed =>
             {
-                foreach (DeviceInfoPanelEntryViewModel c in DeviceEntries)
+                foreach (DeviceInfoPanelEntryViewModel entry in DeviceEntries)
                 {
-                    c.WhenAnyValue(d => d.Device.Status).Subscribe(_ =>
+                    entry.WhenAnyValue(d => d.Device.Status).Subscribe(_ =>
                     {
                         this.OnlineCount = this.DeviceEntries.Count(d => d.Device.Status is DeviceConnectionState.Connected or DeviceConnectionState.Busy);
                         this.OfflineCount = this.DeviceEntries.Count(d => d.Device.Status == DeviceConnectionState.Offline);

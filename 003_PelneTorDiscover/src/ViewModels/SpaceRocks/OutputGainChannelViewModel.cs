@@ -189,8 +189,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                                 await keigaAmp.GetAllDataUAsync();
 
                             // Get the output gain value
-                            var currentGain = await OutputChannel.GetChannelLevelAsync();
-                            Gain = currentGain;
+                            Gain = await OutputChannel.GetChannelLevelAsync();
                             
                             // On updates, commit the value back to the channel
                             this.WhenAnyValue(c => c.Gain)
@@ -216,8 +215,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                             if (MutableChannel != null)
                             {
                                 // Update with the current mute state
-                                var currentMuteState = await MutableChannel.GetMuteStateAsync();
-                                IsMuted = currentMuteState;
+                                IsMuted = await MutableChannel.GetMuteStateAsync();
 
                                 // On updates, commit the value back to the channel
                                 this.WhenAnyValue(c => c.IsMuted)
@@ -244,16 +242,14 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                             if (DisableableChannel != null)
                             {
                                 // Update with the current disabled state
-                                var isDisabled = await DisableableChannel.GetIsDisabledAsync();
-                                IsDisabled = isDisabled;
+                                IsDisabled = await DisableableChannel.GetIsDisabledAsync();
                             }
 
                             // If this channel can be inverted
                             if (InvertibleChannel != null)
                             {
                                 // Update with the current invert state
-                                var currentInvertState = await InvertibleChannel.GetIsInvertedAsync();
-                                IsInverted = currentInvertState;
+                                IsInverted = await InvertibleChannel.GetIsInvertedAsync();
 
                                 // On updates, commit the value back to the channel
                                 this.WhenAnyValue(c => c.IsInverted)

@@ -76,9 +76,9 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                     {
                         allPrimaryChannels.Add((device, channel));
 
-                        if (channel is IHasAudioOutputs<IAudioOutputChannel> channel2)
+                        if (channel is IHasAudioOutputs<IAudioOutputChannel> channelWithSubChannels)
                         {
-                            foreach (var subChannel in channel2.Channels)
+                            foreach (var subChannel in channelWithSubChannels.Channels)
                             {
                                 allSecondaryChannels.Add((device, subChannel));
                             }

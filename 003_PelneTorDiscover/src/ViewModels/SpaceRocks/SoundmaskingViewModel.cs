@@ -223,11 +223,9 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
 
                     try
                     {
-                        var enabled = await channel.GetSoundmaskingEnabledAsync();
-                        EnableSoundmasking = enabled;
+                        EnableSoundmasking = await channel.GetSoundmaskingEnabledAsync();
 
-                        double gain = await channel.GetSoundmaskingNoiseLevelAsync();
-                        SoundmaskGain = gain;
+                        SoundmaskGain = await channel.GetSoundmaskingNoiseLevelAsync();
                     }
                     catch
                     {

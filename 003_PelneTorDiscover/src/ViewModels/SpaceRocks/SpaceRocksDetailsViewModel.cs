@@ -22,7 +22,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
   /// </summary>
   public class SpaceRocksDetailsViewModel : ReactiveObject, IScreen
   {
-    private Window _ownerWindow { get; }
+    private Window OwnerWindow { get; }
 
     /// <summary>
     /// Constructor.
@@ -31,7 +31,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
       Window ownerWindow,
       IList<DeviceViewModel> operableDevices)
     {
-      _ownerWindow = ownerWindow;
+      OwnerWindow = ownerWindow;
       OperableDevices = operableDevices;
       Router = new RoutingState();
 
@@ -80,9 +80,9 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
           $"Device Details: {displayString}")
         .ToProperty(this, x => x.WindowTitle);
 
-      InputCommand = ReactiveCommand.CreateFromTask(async () => await Router.NavigateAndReset.Execute(new InputViewModel(this._ownerWindow, this, this.OperableDevices)));
-      DetailsCommand = ReactiveCommand.CreateFromTask(async () => await Router.NavigateAndReset.Execute(new DetailsViewModel(this._ownerWindow, this, this.OperableDevices)));
-      OutputCommand = ReactiveCommand.CreateFromTask(async () => await Router.NavigateAndReset.Execute(new OutputViewModel(this._ownerWindow, this, this.OperableDevices)));
+      InputCommand = ReactiveCommand.CreateFromTask(async () => await Router.NavigateAndReset.Execute(new InputViewModel(this.OwnerWindow, this, this.OperableDevices)));
+      DetailsCommand = ReactiveCommand.CreateFromTask(async () => await Router.NavigateAndReset.Execute(new DetailsViewModel(this.OwnerWindow, this, this.OperableDevices)));
+      OutputCommand = ReactiveCommand.CreateFromTask(async () => await Router.NavigateAndReset.Execute(new OutputViewModel(this.OwnerWindow, this, this.OperableDevices)));
 
       // Determine if soundmasking should show
       if (RepresentativeDevice.RealDevice is IHasAudioOutputs<ISoundmaskingChannel>)
