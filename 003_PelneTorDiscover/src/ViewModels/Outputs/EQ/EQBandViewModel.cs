@@ -265,9 +265,9 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                 Bandwidth = peq.Bandwidth;
                 Gain = peq.Gain;
             }
-            else if (loadedBand is IEQPassFilter ieq)
+            else if (loadedBand is IEQPassFilter pass)
             {
-                Slope = ieq.Slope;
+                Slope = pass.Slope;
             }
         }
 
@@ -295,47 +295,47 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             }
         }
 
-        private double? CoerceBandwidth((double? Bandwidth, FilterTypes type) tuple)
+        private double? CoerceBandwidth((double? bandwidth, FilterTypes type) tuple)
         {
-            var (Bandwidth, type) = tuple;
+            var (bandwidth, type) = tuple;
 
             switch (type)
             {
                 case FilterTypes.SingleSlopeShelvingHighpass:
                 case FilterTypes.Notch:
-                    if (Bandwidth < 0.1)
+                    if (bandwidth < 0.1)
                     {
                         this.Bandwidth = 0.1;
                         return 0.1;
                     }
-                    else if (Bandwidth < 0)
+                    else if (bandwidth < 0)
                     {
-                        Bandwidth *= -1;
+                        bandwidth *= -1;
                     }
-                    else if (Bandwidth > 40)
+                    else if (bandwidth > 40)
                     {
-                        Bandwidth = 40;
+                        bandwidth = 40;
                     }
-                    return Bandwidth;
+                    return bandwidth;
             }
 
             return null;
         }
 
-        private double? CoerceGain((double? Gain, FilterTypes type) tuple)
+        private double? CoerceGain((double? gain, FilterTypes type) tuple)
         {
-            var (Gain, type) = tuple;
+            var (gain, type) = tuple;
 
             switch (type)
             {
                 case FilterTypes.SingleSlopeShelvingHighpass:
-                    return Math.Max(Math.Min(Gain ?? 0, MaximumGain), MinimumGain);
+                    return Math.Max(Math.Min(gain ?? 0, MaximumGain), MinimumGain);
                 case FilterTypes.Notch:
-                    return Math.Max(Math.Min(Gain ?? 0, 0), MinimumGain);
+                    return Math.Max(Math.Min(gain ?? 0, 0), MinimumGain);
                 case FilterTypes.KeigaShelfPass:
-                    return Math.Max(Math.Min(Gain ?? 0, MaximumGain), MinimumGain);
+                    return Math.Max(Math.Min(gain ?? 0, MaximumGain), MinimumGain);
                 case FilterTypes.SingleSlopeShelvingLowpass:
-                    return Math.Max(Math.Min(Gain ?? 0, MaximumGain), MinimumGain);
+                    return Math.Max(Math.Min(gain ?? 0, MaximumGain), MinimumGain);
                 case FilterTypes.None:
                     return 0;
             }
@@ -562,13 +562,13 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             }
         }
 
-        private async void SendEnabled(bool t)
+        private async void SendEnabled(bool enabled)
         {
             if (LiveCommunication)
             {
                 try
                 {
-                    RepresentativeBand.IsBypassed = !t;
+                    RepresentativeBand.IsBypassed = !enabled;
                     await ExecuteBandCommandAsync(() => RepresentativeBand.SaveAsync());
                 }
                 catch

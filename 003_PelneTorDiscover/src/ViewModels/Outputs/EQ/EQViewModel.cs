@@ -48,7 +48,7 @@ public class EQViewModel : ReactiveObject
     public ReactiveCommand<Unit, Unit> SetFlatCommand { get; }
     internal bool LiveCommunication { get; }
 
-    private readonly SemaphoreSlim _EqWriteLock = new(1, 1);
+    private readonly SemaphoreSlim _eqWriteLock = new(1, 1);
 
     public EQViewModel(Window ownerWindow, List<(DeviceViewModel device, IEQChannel channel)> channels,
         bool liveCommunication, bool isMultiDevice, bool deferInitialLoad = false)
@@ -102,8 +102,6 @@ public class EQViewModel : ReactiveObject
             });
         }
 
-        var bs = RepresentativeChannel.EQBands.ToList();
-
         Gain = RepresentativeChannel.EqGain;
 
         this.Changed.Subscribe(_ =>
@@ -113,7 +111,7 @@ public class EQViewModel : ReactiveObject
 
         SetFlatCommand = ReactiveCommand.CreateFromTask(async () =>
         {
-            await _EqWriteLock.WaitAsync();
+            await _eqWriteLock.WaitAsync();
             try
             {
                 if (Messages.UserVerify(OwnerWindow,
@@ -155,12 +153,12 @@ public class EQViewModel : ReactiveObject
             }
             finally
             {
-                _EqWriteLock.Release();
+                _eqWriteLock.Release();
             }
         });
         CopyCommand = ReactiveCommand.CreateFromTask(async () =>
         {
-            await _EqWriteLock.WaitAsync();
+            await _eqWriteLock.WaitAsync();
             try
             {
                 s_copyEq = Clone();
@@ -168,12 +166,12 @@ public class EQViewModel : ReactiveObject
             }
             finally
             {
-                _EqWriteLock.Release();
+                _eqWriteLock.Release();
             }
         });
         PasteCommand = ReactiveCommand.CreateFromTask(async () =>
         {
-            await _EqWriteLock.WaitAsync();
+            await _eqWriteLock.WaitAsync();
             try
             {
                 if (s_copyEq != null &&
@@ -189,8 +187,7 @@ public class EQViewModel : ReactiveObject
                     {
                         foreach (var band in Bands)
                         {
-                            var rBand = band.RepresentativeBand;
-                            switch (rBand)
+                            switch (band.RepresentativeBand)
                             {
                                 case IParametricEQFilter param:
                                     if (band.Gain != null)
@@ -300,10 +297,10 @@ public class EQViewModel : ReactiveObject
                                         }
 
                                         break;
-                                    case IEQPassFilter shelf:
+                                    case IEQPassFilter pass:
                                         if (bandVm.Slope != null)
                                         {
-                                            shelf.Slope = (int)bandVm.Slope;
+                                            pass.Slope = (int)bandVm.Slope;
                                         }
 
                                         break;
@@ -327,7 +324,7 @@ public class EQViewModel : ReactiveObject
             }
             finally
             {
-                _EqWriteLock.Release();
+                _eqWriteLock.Release();
             }
         }, this.WhenAnyValue(v => v.HaveCopied).Select(copied => copied || s_copyEq != null));
 
@@ -379,7 +376,7 @@ public class EQViewModel : ReactiveObject
                         return;
                     }
 
-                    await _EqWriteLock.WaitAsync();
+                    await _eqWriteLock.WaitAsync();
                     try
                     {
                         await RepresentativeChannel.LoadEQAsync();
@@ -392,7 +389,7 @@ public class EQViewModel : ReactiveObject
                     }
                     finally
                     {
-                        _EqWriteLock.Release();
+                        _eqWriteLock.Release();
                     }
                 });
             });

@@ -199,7 +199,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             #region Setting up save values
 
             RawCenterFrequency = (int)band.CenterFrequency;
-            var type = band.FilterType; FilterTypesString = type.ToString();
+            FilterTypesString = band.FilterType.ToString();
             Bypass = band.IsBypassed ?? false;
             RawBandwidth = band.Bandwidth;
             RawGain = band.Gain;

@@ -199,7 +199,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             {
                 if (!AvailableTypes.Contains(s))
                 {
-                    FilterTypesString = (string?)AvailableTypes.FirstOrDefault();
+                    FilterTypesString = AvailableTypes.FirstOrDefault();
                 }
             });
             this.WhenAnyValue(v => v.FilterClassString).Subscribe(s =>

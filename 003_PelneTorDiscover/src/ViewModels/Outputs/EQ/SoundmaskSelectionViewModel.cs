@@ -18,10 +18,10 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ {
 		private IList<DeviceViewModel> OperableDevices { get; }
 
 		protected override Task PerformActionAsync(IEnumerable<IOutputChannel> channels) {
-			var d = DeviceSelectors.Select(selector => selector.Device).OfType<IHasAudioOutputs<ISoundmaskingChannel>>().FirstOrDefault() ?? throw new InvalidOperationException("Device doesn't support soundmasking");
+			var device = DeviceSelectors.Select(selector => selector.Device).OfType<IHasAudioOutputs<ISoundmaskingChannel>>().FirstOrDefault() ?? throw new InvalidOperationException("Device doesn't support soundmasking");
 
 			new SoundmaskPopup {
-				ViewModel = new SoundMaskViewModel(d, channels.OfType<ISoundmaskingChannel>(), OperableDevices)
+				ViewModel = new SoundMaskViewModel(device, channels.OfType<ISoundmaskingChannel>(), OperableDevices)
 			}.Show();
 
 			return Task.CompletedTask;
