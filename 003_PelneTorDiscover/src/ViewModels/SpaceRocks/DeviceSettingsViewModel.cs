@@ -308,8 +308,8 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         RepresentativeDevice = OperableDevices.FirstOrDefault() ?? throw new ArgumentException("Devices list is empty", nameof(devices));
 
         Increment = RepresentativeDevice.RealDevice is KeigaAmp
-            ? ViewModels.Enums.GainIncrement.One
-            : ViewModels.Enums.GainIncrement.Half;
+            ? ViewModels.Enums.GainIncrement.OneDb
+            : ViewModels.Enums.GainIncrement.HalfDb;
 
         IsMultiDevice = OperableDevices.Count > 1;
         LiveCommunication = !IsMultiDevice;
@@ -742,7 +742,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
                 return;
             }
 
-            LocateLevel = Increment == ViewModels.Enums.GainIncrement.One ? Math.Round(lvl) : Math.Round(2 * lvl) / 2;
+            LocateLevel = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(lvl) : Math.Round(2 * lvl) / 2;
         }
 
         void PinkNoiseLevelLimitHandler(double lvl)
@@ -759,7 +759,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
                 return;
             }
 
-            PinkNoiseLevel = Increment == ViewModels.Enums.GainIncrement.One ? Math.Round(lvl) : Math.Round(2 * lvl) / 2;
+            PinkNoiseLevel = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(lvl) : Math.Round(2 * lvl) / 2;
         }
 
         async void LocateDurationSecondsChangingHandler(int d)

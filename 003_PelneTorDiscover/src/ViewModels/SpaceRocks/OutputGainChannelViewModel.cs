@@ -152,7 +152,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
             RepresentativeDevice = OperableDevices.FirstOrDefault() ?? throw new InvalidOperationException("Device list empty");
 
             // Set the increment depending on device type
-            Increment = RepresentativeDevice.RealDevice is KeigaAmp ? ViewModels.Enums.GainIncrement.Integer : ViewModels.Enums.GainIncrement.Half;
+            Increment = RepresentativeDevice.RealDevice is KeigaAmp ? ViewModels.Enums.GainIncrement.OneDb : ViewModels.Enums.GainIncrement.HalfDb;
 
             // Toggle the mute state
             ToggleMuteCommand = ReactiveCommand.Create(() =>
@@ -176,7 +176,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                             Gain = GainMaximum;
                         // Otherwise use the device's supported snap increment
                         else
-                            Gain = Increment == ViewModels.Enums.GainIncrement.Integer ? Math.Round(g) : Math.Round(g * 2) / 2.0d;
+                            Gain = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(g) : Math.Round(g * 2) / 2.0d;
                     }).DisposeWith(disposed);
 
                     // Update modifications on the main thread

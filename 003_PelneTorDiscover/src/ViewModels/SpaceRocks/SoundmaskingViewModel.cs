@@ -34,7 +34,7 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
         OperableDevices = operableDevices ?? Locator.Current.GetService<IList<DeviceViewModel>>() ?? throw new InvalidOperationException("No devices provided");
 
         RepresentativeDevice = OperableDevices.First();
-        Increment = RepresentativeDevice.RealDevice is KeigaAmp ? GainIncrement.WholeDb : GainIncrement.HalfDb;
+        Increment = RepresentativeDevice.RealDevice is KeigaAmp ? GainIncrement.OneDb : GainIncrement.HalfDb;
 
         IsMultiDevice = OperableDevices.Count > 1;
         LiveCommunication = !IsMultiDevice;
@@ -255,7 +255,7 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
                         }
                         else
                         {
-                            SoundmaskGain = Increment == GainIncrement.WholeDb ? Math.Round(g) : (Math.Round(g * 2)) / 2;
+                            SoundmaskGain = Increment == GainIncrement.OneDb ? Math.Round(g) : (Math.Round(g * 2)) / 2;
                         }
                     })
                     .DisposeWith(disposed);
@@ -359,7 +359,7 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
         }
         else
         {
-            SoundmaskGain = Increment == GainIncrement.WholeDb ? Math.Round(g) : (Math.Round(g * 2)) / 2;
+            SoundmaskGain = Increment == GainIncrement.OneDb ? Math.Round(g) : (Math.Round(g * 2)) / 2;
         }
     }
 }

@@ -116,7 +116,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             OperableDevice = operableDevice ?? throw new InvalidOperationException("No device provided");
             RepresentativeDevice = OperableDevice ?? throw new InvalidOperationException("No device");
 
-            Increment = RepresentativeDevice.RealDevice is KeigaAmp ? GainIncrement.Quarter : GainIncrement.Half;
+            Increment = RepresentativeDevice.RealDevice is KeigaAmp ? GainIncrement.OneDb : GainIncrement.HalfDb;
 
             _filterTypesHelper = this
                .WhenAnyValue(f => f.FilterTypesString)
@@ -274,7 +274,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                 else if ( d > MaximumGain)
                 { Gain = MaximumGain; return; }
 
-                Gain = Increment == GainIncrement.Quarter
+                Gain = Increment == GainIncrement.OneDb
                     ? Math.Round(d ?? 0)
                     : Math.Round(2 * (d ?? 0)) / 2.0;
 
