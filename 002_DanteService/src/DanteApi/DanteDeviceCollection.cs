@@ -232,12 +232,12 @@ namespace Evvofen.Dante.Service.DanteApi
                                             .ToDictionary(k => k.ToString()));
                                 }
 
-                                var interFaceQuery =
-                                    new Conmon.Messages.Control.IniterfaceQueryMessage(e.DanteName);
+                                var interfaceQuery =
+                                    new Conmon.Messages.Control.InterfaceQueryMessage(e.DanteName);
                                 var manufacturerQuery = new Conmon.Messages.Control.QueryMessage(
                                     e.DanteName, Unmanaged.Types.Conmon.conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_MANF_VERSIONS_QUERY,
                                     Unmanaged.Types.Conmon.conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_MANF_VERSIONS_STATUS);
-                                var interFace = await interFaceQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(5), cts.Token)
+                                var interFace = await interfaceQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(5), cts.Token)
                                     .ConfigureAwait(false);
                                 var manufacturer = await manufacturerQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(50), cts.Token)
                                     .ConfigureAwait(false);

@@ -9,10 +9,10 @@ using Microsoft.VisualStudio.Threading;
 
 namespace Evvofen.Dante.Service.DanteApi.Conmon.Messages.Control
 {
-    internal class IniterfaceQueryMessage : ControlMessage
+    internal class InterfaceQueryMessage : ControlMessage
     {
 
-        internal IniterfaceQueryMessage(string deviceName) :
+        internal InterfaceQueryMessage(string deviceName) :
             base(deviceName, conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_INTERFACE_STATUS, null)
         {
         }
