@@ -26,7 +26,7 @@ public class RouteController : ControllerBase
     [HttpPut]
     [Route("start")]
     [SwaggerOperation(OperationId = "StartRoute", Summary = "Starts a new route")]
-    [SwaggerResponse(200, Description = "Route attempted.  Results in content body", Type = typeof(RouteResults))]
+    [SwaggerResponse(StatusCodes.Status200OK, Description = "Route attempted.  Results in content body", Type = typeof(RouteResults))]
     public async Task<ActionResult<RouteResults>> StartRouteAsync([FromBody][SwaggerRequestBody(Required = true)] DanteRoute route)
     {
         if (route.Receivers?.Select(rx => $"{rx.ChannelName}@{rx.DeviceName}").Distinct().Count() != route.Receivers?.Count)
@@ -45,7 +45,7 @@ public class RouteController : ControllerBase
     [HttpPut]
     [Route("stop")]
     [SwaggerOperation(OperationId = "StopRoute", Summary = "Stops an existing route")]
-    [SwaggerResponse(200, Description = "End route attempted.  Results in content body", Type = typeof(RouteResults))]
+    [SwaggerResponse(StatusCodes.Status200OK, Description = "End route attempted.  Results in content body", Type = typeof(RouteResults))]
     public async Task<ActionResult<RouteResults>> StopRouteAsync([FromBody][SwaggerRequestBody(Required = true)] DanteRoute route)
     {
         if (route.Receivers?.Select(rx => $"{rx.ChannelName}@{rx.DeviceName}").Distinct().Count() != route.Receivers?.Count)

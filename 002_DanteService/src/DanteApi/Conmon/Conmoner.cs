@@ -160,7 +160,7 @@ internal sealed partial class Conmoner : IDisposable
 
         message = new conmon_message_body_t
         {
-            Size = 65535,
+            Size = SafeNativeMethods.ConmonMessageClassVendorSpecific,
             Data = vendorId,
         };
 
@@ -218,7 +218,7 @@ internal sealed partial class Conmoner : IDisposable
                 deviceHandle,
                 _conmonClientHandle,
                 deviceName,
-                65535,
+                SafeNativeMethods.ConmonMessageClassVendorSpecific,
                 vendorId,
                 msg,
                 size,

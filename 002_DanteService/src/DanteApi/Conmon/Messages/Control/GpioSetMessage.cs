@@ -30,7 +30,7 @@ namespace Evvofen.Dante.Service.DanteApi.Conmon.Messages.Control
 
             try
             {
-                NativeMethods._conmon_audinate_init_gpio_control(msg, (uint)(Conmoner.CongestionDelay.TotalMilliseconds * 1000), 1, 1);
+                NativeMethods._conmon_audinate_init_gpio_control(msg, (uint)(Conmoner.CongestionDelay.TotalMilliseconds * 1000), SafeNativeMethods.ConmonAudinateGpioControlFieldOutputState, 1);
                 NativeMethods._conmon_audinate_gpio_control_state_set_at_index(msg, 0, Mask, Values);
                 var size = NativeMethods._conmon_audinate_gpio_control_get_size(msg);
                 Conmoner.ConmonMessageReceived += ConmonerOnConmonMessageReceived;

@@ -36,7 +36,7 @@ internal class ResetMessage : ControlMessage
         {
             NativeMethods._conmon_audinate_init_sys_reset_control(msg, CongestionDelayWindowUs);
 
-            NativeMethods._conmon_audinate_sys_reset_control_set_mode(msg, Factory ? (ushort)1 : (ushort)0);
+            NativeMethods._conmon_audinate_sys_reset_control_set_mode(msg, Factory ? SafeNativeMethods.ConmonAudinateSysResetFactory : SafeNativeMethods.ConmonAudinateSysResetSoft);
 
             var size = NativeMethods._conmon_audinate_sys_reset_control_get_size(msg);
 
