@@ -104,7 +104,7 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
 
     internal IEnumerable<TransmitFlow> GetTransmitFlows(int numFlows)
     {
-      for (ushort index = 0; (int) index < numFlows; ++index)
+      for (ushort index = 0; index < numFlows; ++index)
       {
         nint handle = SafeNativeMethods.dr_device_txflow_at_index(this._deviceHandle, index);
         if (handle == nint.Zero)
@@ -124,12 +124,7 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
         NativeMethods._dr_device_mark_component_stale(this._deviceHandle, component);
       else if (NativeMethods._dr_device_is_component_stale(this._deviceHandle, component) == 0U)
       {
-        object[] objArray = new object[2]
-        {
-          (object) component,
-          (object) this.Name
-        };
-        Logger.Verbose("{component} on {DeviceName} was not stale", Logger.LogParams(objArray));
+        Logger.Verbose("{component} on {DeviceName} was not stale", Logger.LogParams(component, this.Name));
         return;
       }
       await SafeNativeMethods.dr_device_update_componentAsync(this._deviceHandle, this.Name, component, canceller).ConfigureAwait(continueOnCapturedContext: false);
@@ -142,8 +137,8 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
       RxStatus[] finalStatuses,
       CancellationToken canceller)
     {
-      Logger.Verbose("Waiting for {finalStatuses} on {Receivers}@{DeviceName}", Logger.LogParams((object) finalStatuses, (object) ((IEnumerable<ReceiveChannel>) receivers).Select<ReceiveChannel, string>((Func<ReceiveChannel, string>) (r => r.ChannelName)), (object) this.Name));
-      List<ReceiveChannel> receiveChannels = ((IEnumerable<ReceiveChannel>) receivers).ToList<ReceiveChannel>();
+      Logger.Verbose("Waiting for {finalStatuses} on {Receivers}@{DeviceName}", Logger.LogParams(finalStatuses, receivers.Select(r => r.ChannelName), this.Name));
+      List<ReceiveChannel> receiveChannels = receivers.ToList();
       do
       {
         await this.UpdateComponentAsync(dr_device_component_t.DR_DEVICE_COMPONENT_RXCHANNELS, true, canceller).ConfigureAwait(false);
@@ -151,15 +146,10 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
         {
           if (receiver.Status != receiver.GetCurrentStatus())
           {
-            object[] objArray = new object[2]
-            {
-              (object) receiver.ToString(),
-              (object) receiver.Status
-            };
-            Logger.Info("{ReceiverName} status {Status}", Logger.LogParams(objArray));
+            Logger.Info("{ReceiverName} status {Status}", Logger.LogParams(receiver.ToString(), receiver.Status));
           }
         }
-        receiveChannels = ((IEnumerable<ReceiveChannel>) receiveChannels).Where<ReceiveChannel>((Func<ReceiveChannel, bool>) (r => !((IEnumerable<RxStatus>) finalStatuses).Contains<RxStatus>(r.Status) && !receiversErrored(r))).ToList<ReceiveChannel>();
+        receiveChannels = receiveChannels.Where(r => !finalStatuses.Contains(r.Status) && !receiversErrored(r)).ToList();
         if (RoutingDevice.ReceiveStatusCheckFrequency > TimeSpan.Zero && receiveChannels.Count > 0)
           await Task.Delay(RoutingDevice.ReceiveStatusCheckFrequency, canceller).ConfigureAwait(false);
       }
@@ -172,54 +162,48 @@ namespace Evvofen.Dante.Service.DanteApi.Routing
 
     private async Task UpdateReceiveChannelsAsync(CancellationToken canceller)
     {
-      (ushort numberOfChannels, nint nameArray) tuple = SafeNativeMethods.dr_device_get_rxchannels(this._deviceHandle);
-      ushort numberOfChannels = tuple.numberOfChannels;
-      nint nameArray = tuple.nameArray;
-      Logger.Info((string) ($"{this.Name} has {numberOfChannels.ToString()} receivers"));
+      var (numberOfChannels, channels) = SafeNativeMethods.dr_device_get_rxchannels(this._deviceHandle);
+      Logger.Info($"{this.Name} has {numberOfChannels.ToString()} receivers");
       List<ReceiveChannel> newReceivers = new List<ReceiveChannel>();
-      if (numberOfChannels > (ushort) 0)
+      if (numberOfChannels > 0)
       {
         await this.UpdateComponentAsync(dr_device_component_t.DR_DEVICE_COMPONENT_RXCHANNELS, true, canceller).ConfigureAwait(false);
-        nint[] channelHandleArray = new nint[(int) numberOfChannels];
-        Marshal.Copy(nameArray, channelHandleArray, 0, (int) numberOfChannels);
-        nint[] source = channelHandleArray;
-        for (int index1 = 0; index1 < source.Length; ++index1)
+        nint[] channelHandleArray = new nint[numberOfChannels];
+        Marshal.Copy(channels, channelHandleArray, 0, numberOfChannels);
+        for (int index = 0; index < channelHandleArray.Length; ++index)
         {
-          nint handle = source[index1];
+          nint handle = channelHandleArray[index];
           string name = SafeNativeMethods.dr_rxchannel_get_name(handle);
           if (name != null)
             newReceivers.Add(new ReceiveChannel(this, name, this._deviceHandle, handle));
         }
       }
-      this.Receivers = (IReadOnlyCollection<ReceiveChannel>) new ReadOnlyCollection<ReceiveChannel>((IList<ReceiveChannel>) newReceivers);
-      if ((long) numberOfChannels != (long) this.Receivers.Count)
+      this.Receivers = new ReadOnlyCollection<ReceiveChannel>(newReceivers);
+      if (numberOfChannels != this.Receivers.Count)
         throw new DapiException(AUD_STATUS.AUD_ERR_NOTINITIALISED, "Receivers were not added correctly");
     }
 
     private async Task UpdateTransmitChannelsAsync(CancellationToken canceller)
     {
-      (ushort channelCount, nint nameArray) tuple = SafeNativeMethods.dr_device_get_txchannels(this._deviceHandle);
-      ushort channelCount = tuple.channelCount;
-      nint nameArray = tuple.nameArray;
-      Logger.Info((string) ($"{this.Name} has {channelCount.ToString()} transmitters"));
+      var (channelCount, channels) = SafeNativeMethods.dr_device_get_txchannels(this._deviceHandle);
+      Logger.Info($"{this.Name} has {channelCount.ToString()} transmitters");
       List<TransmitChannel> newTransmitters = new List<TransmitChannel>();
-      if (channelCount > (ushort) 0)
+      if (channelCount > 0)
       {
         await this.UpdateComponentAsync(dr_device_component_t.DR_DEVICE_COMPONENT_TXCHANNELS, true, canceller).ConfigureAwait(false);
         this.MaxTransmitFlows = SafeNativeMethods.dr_device_max_txflows(this._deviceHandle);
-        nint[] channelHandleArray = new nint[(int) channelCount];
-        Marshal.Copy(nameArray, channelHandleArray, 0, (int) channelCount);
-        nint[] source = channelHandleArray;
-        for (int index = 0; index < source.Length; ++index)
+        nint[] channelHandleArray = new nint[channelCount];
+        Marshal.Copy(channels, channelHandleArray, 0, channelCount);
+        for (int index = 0; index < channelHandleArray.Length; ++index)
         {
-          nint channel = source[index];
+          nint channel = channelHandleArray[index];
           string canonicalName = SafeNativeMethods.dr_txchannel_get_canonical_name(channel);
           if (canonicalName != null)
             newTransmitters.Add(new TransmitChannel(this, canonicalName, channel));
         }
       }
-      this.Transmitters = (IReadOnlyCollection<TransmitChannel>) new ReadOnlyCollection<TransmitChannel>((IList<TransmitChannel>) newTransmitters);
-      if ((long) channelCount != (long) this.Transmitters.Count)
+      this.Transmitters = new ReadOnlyCollection<TransmitChannel>(newTransmitters);
+      if (channelCount != this.Transmitters.Count)
         throw new DapiException(AUD_STATUS.AUD_ERR_NOTINITIALISED);
     }
 
