@@ -100,14 +100,14 @@ public record ConmonMessage
         var bodySize = NativeMethods
                 ._conmon_message_head_get_body_size(head);
 
-        var t = new byte[bodySize];
-        Marshal.Copy(body, t, 0, bodySize);
+        var bodyBytes = new byte[bodySize];
+        Marshal.Copy(body, bodyBytes, 0, bodySize);
 
         Type = NativeMethods
             ._conmon_audinate_message_get_type(body);
         Version = NativeMethods
             ._conmon_audinate_message_get_version(body);
-        Body = t;
+        Body = bodyBytes;
         BodyHexString = Convert.ToHexString(Body);
     }
 

@@ -21,17 +21,16 @@ public sealed record GpioStatusMessage : ConmonMessage
         : base(channelType, channelDirection, head, body)
     {
         States = Array.Empty<SafeNativeMethods.GpioState>();
-        var names = new List<SafeNativeMethods.GpioState>();
+        var states = new List<SafeNativeMethods.GpioState>();
         for (ushort i = 0;
              i < NativeMethods._conmon_audinate_gpio_status_get_state_num(body);
              i++)
         {
-            var s = SafeNativeMethods.conmon_audinate_gpio_status_state_get_at_index(
-                body, i);
-            names.Add(s);
+            states.Add(SafeNativeMethods.conmon_audinate_gpio_status_state_get_at_index(
+                body, i));
         }
 
-        States = names;
+        States = states;
     }
 
     /// <summary>

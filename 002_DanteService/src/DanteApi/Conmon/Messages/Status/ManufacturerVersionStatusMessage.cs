@@ -35,22 +35,22 @@ internal record ManufacturerVersionStatusMessage : ConmonMessage
 		Manufacturer = Marshal.PtrToStringAnsi(NativeMethods._conmon_audinate_manf_versions_status_get_manufacturer(body)) ?? string.Empty;
 		ManufacturerName = Marshal.PtrToStringAnsi(NativeMethods._conmon_audinate_manf_versions_status_get_manufacturer_name(body)) ?? string.Empty;
 		nint ptr = NativeMethods._conmon_audinate_manf_versions_status_get_model_id(body);
-		var modelId = new byte[8];
-		Marshal.Copy(ptr, modelId, 0, 8);
-		ModelId = Convert.ToHexString(modelId);
+		var idBytes = new byte[8];
+		Marshal.Copy(ptr, idBytes, 0, 8);
+		ModelId = Convert.ToHexString(idBytes);
 		ModelName = Marshal.PtrToStringAnsi(NativeMethods._conmon_audinate_manf_versions_status_get_model_name(body)) ?? string.Empty;
 		ptr = NativeMethods._conmon_audinate_manf_versions_status_get_serial_id(body);
-		Marshal.Copy(ptr, modelId, 0, 8);
-		SerialId = Convert.ToHexString(modelId);
+		Marshal.Copy(ptr, idBytes, 0, 8);
+		SerialId = Convert.ToHexString(idBytes);
 		dante_version_t modelVersion = dante_version_t.FromRawVersion(NativeMethods._conmon_audinate_manf_versions_status_get_model_version(body));
-		ModelVersion = new((int)modelVersion.major, (int)modelVersion.minor, (int)modelVersion.bugfix);
+		ModelVersion = new(modelVersion.major, modelVersion.minor, modelVersion.bugfix);
 		Capabilities = NativeMethods._conmon_audinate_manf_versions_status_get_capabilities(body);
 		ModelVersionString = Marshal.PtrToStringAnsi(NativeMethods._conmon_audinate_manf_versions_status_get_model_version_string(body)) ?? string.Empty;
 		dante_version_t version = new();
 		uint build = 0;
 		NativeMethods._conmon_audinate_manf_versions_status_get_software_version_build(body, ref version, ref build);
-		SoftwareVersion = new((int)version.major, (int)version.minor, (int)version.bugfix, (int)build);
+		SoftwareVersion = new(version.major, version.minor, version.bugfix, (int)build);
 		NativeMethods._conmon_audinate_manf_versions_status_get_firmware_version_build(body, ref version, ref build);
-		FirmwareVersion = new((int)version.major, (int)version.minor, (int)version.bugfix, (int)build);
+		FirmwareVersion = new(version.major, version.minor, version.bugfix, (int)build);
 	}
 }
