@@ -20,7 +20,7 @@ internal sealed partial class DanteModule
 
         var runtime = NativeMethods._dapi_get_runtime(_dapiHandle);
         var canceller = _pollingCanceller.Token;
-        _utilsTask = Task.Factory.StartNew(() =>
+        _runtimeTask = Task.Factory.StartNew(() =>
         {
             while (!canceller.IsCancellationRequested)
             {
@@ -37,7 +37,7 @@ internal sealed partial class DanteModule
         if (Disposed) return;
         Disposed = true;
         _pollingCanceller.Cancel();
-        _utilsTask?.Wait(TimeSpan.FromSeconds(5));
+        _runtimeTask?.Wait(TimeSpan.FromSeconds(5));
         if (disposing)
         {
             Conmoner.ConmonMessageReceived -= OnConmonMessageReceived;

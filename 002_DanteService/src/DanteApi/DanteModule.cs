@@ -26,7 +26,7 @@ internal sealed partial class DanteModule : IDisposable
     internal static uint HandlesLimit { get; set; } = 1000;
     internal static TimeSpan PollingFrequency { get; set; } = TimeSpan.FromSeconds(30);
 
-    private static readonly List<Socket> Socket = new();
+    private static readonly List<Socket> Sockets = new();
     private const string UninitializedErrorMessage = "Router has not be initialized";
     private static DanteModule _defaultInstance;
     private static readonly object InstanceLocker = new();
@@ -36,7 +36,7 @@ internal sealed partial class DanteModule : IDisposable
     private readonly Browser.Browser _browserInstance;
     private IntPtr _dapiHandle;
     private IntPtr _devicesHandle;
-    private Task _utilsTask;
+    private Task _runtimeTask;
 
     private void OnConmonMessageReceived(object sender, ConmonMessageEventArgs msg)
     {
@@ -48,9 +48,9 @@ internal sealed partial class DanteModule : IDisposable
             if (msg.IncomingMessage is GpioStatusMessage gm)
             {
                 if (device.IsSettingGpio) return;
-                foreach (SafeNativeMethods.GpioState info in gm.States)
+                foreach (SafeNativeMethods.GpioState state in gm.States)
                 {
-                    StatusChanged?.Invoke(null, new GpioStatusChangedEventArgs(msg.DeviceName, info.TriggerMask, info.InputValue));
+                    StatusChanged?.Invoke(null, new GpioStatusChangedEventArgs(msg.DeviceName, state.TriggerMask, state.InputValue));
                 }
             }
             else if (msg.IncomingMessage is InterfaceStatusMessage im)
@@ -97,7 +97,7 @@ internal sealed partial class DanteModule : IDisposable
     /// <summary>Ctor</summary>
     private DanteModule()
     {
-        if (Socket.Count == 0)
+        if (Sockets.Count == 0)
         {
             Task.Run(GetSockets).Forget();
         }
@@ -136,7 +136,7 @@ internal sealed partial class DanteModule : IDisposable
                 if (IPAddress.Any == null) throw new InvalidOperationException("Network stack not initialized");
 
                 socket.Bind(new IPEndPoint(ip.Address, 5353));
-                lock (Socket) Socket.Add(socket);
+                lock (Sockets) Sockets.Add(socket);
             }
         }
     }
@@ -144,9 +144,9 @@ internal sealed partial class DanteModule : IDisposable
     /// <summary>Event fired when the status of a Dante device changes</summary>
     public static event EventHandler<StatusChangedEventArgs>? StatusChanged;
 
-    internal static void OnStatusChanged(StatusChangedEventArgs errorStatusChangedEventArgs)
+    internal static void OnStatusChanged(StatusChangedEventArgs eventArgs)
     {
-        StatusChanged?.Invoke(null, errorStatusChangedEventArgs);
+        StatusChanged?.Invoke(null, eventArgs);
     }
 
     /// <summary>Gets instance of DanteModule</summary>
@@ -454,7 +454,7 @@ internal sealed partial class DanteModule : IDisposable
         data.AddRange(BitConverter.GetBytes((ushort)33).Reverse());
         data.AddRange(BitConverter.GetBytes((ushort)1).Reverse());
 
-        lock (Socket) Socket.ForEach(s => s.SendTo(data.ToArray(), Discovery.DanteDiscoveryServer.MdnsEndpoint));
+        lock (Sockets) Sockets.ForEach(s => s.SendTo(data.ToArray(), Discovery.DanteDiscoveryServer.MdnsEndpoint));
         Verbose("MDNS Query sent");
     }
 }
