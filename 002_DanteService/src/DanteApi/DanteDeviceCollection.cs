@@ -24,7 +24,7 @@ namespace Evvofen.Dante.Service.DanteApi
     {
         // Underlying collection
         private readonly DanteDiscoveryServer _danteDiscoveryServer = new();
-        private readonly ConcurrentDictionary<string, RoutingDevice> _dictionary = new();
+        private readonly ConcurrentDictionary<string, RoutingDevice> _devices = new();
         private nint _devicesHandle = nint.Zero;
         private ImmutableDictionary<string, ReceiveChannel> _receivers = ImmutableDictionary<string, ReceiveChannel>.Empty;
         private ImmutableDictionary<string, TransmitChannel> _transmitters = ImmutableDictionary<string, TransmitChannel>.Empty;
@@ -59,7 +59,7 @@ namespace Evvofen.Dante.Service.DanteApi
         /// Gets an <c>IEnumerable</c> instance with the current list of opened <c>RoutingDevice</c>s
         /// for the network.
         /// </summary>
-        internal IEnumerable<RoutingDevice> CurrentDevices => _dictionary.Values;
+        internal IEnumerable<RoutingDevice> CurrentDevices => _devices.Values;
 
         /// <summary>
         /// Whether this instance has been disposed.
@@ -89,7 +89,7 @@ namespace Evvofen.Dante.Service.DanteApi
                 device.Dispose();
             }
 
-            _dictionary.Clear();
+            _devices.Clear();
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace Evvofen.Dante.Service.DanteApi
                         device.Dispose();
                     }
 
-                    _dictionary.Clear();
+                    _devices.Clear();
                     _openerSemaphore.Dispose();
                 }
 
@@ -181,7 +181,7 @@ namespace Evvofen.Dante.Service.DanteApi
         /// </param>
         internal void ScanDevicesForAge(TimeSpan cutoffTime)
         {
-            var old = _dictionary.Values.Where(d => DateTime.Now.Subtract(d.LastResponseTime) > cutoffTime).ToList();
+            var old = _devices.Values.Where(d => DateTime.Now.Subtract(d.LastResponseTime) > cutoffTime).ToList();
             old.ForEach(o =>
             {
                 Logger.Info("Removing offline device {Device} from the collection", Logger.LogParams(o.Name));
@@ -200,7 +200,7 @@ namespace Evvofen.Dante.Service.DanteApi
         private void DanteDiscoveryServer_DeviceFound(object sender, DanteDeviceFoundEventArgs e)
         {
             var needsToOpen = false;
-            var device = _dictionary.GetOrAdd(e.DanteName, key =>
+            var device = _devices.GetOrAdd(e.DanteName, key =>
             {
                 Logger.Info("Adding device {Device} to the collection", Logger.LogParams(e.DanteName));
 
@@ -237,9 +237,9 @@ namespace Evvofen.Dante.Service.DanteApi
                                 var manufacturerQuery = new Conmon.Messages.Control.QueryMessage(
                                     e.DanteName, Unmanaged.Types.Conmon.conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_MANF_VERSIONS_QUERY,
                                     Unmanaged.Types.Conmon.conmon_audinate_message_type_t.CONMON_AUDINATE_MESSAGE_TYPE_MANF_VERSIONS_STATUS);
-                                var interFace = await interfaceQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(5), cts.Token)
+                                await interfaceQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(5), cts.Token)
                                     .ConfigureAwait(false);
-                                var manufacturer = await manufacturerQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(50), cts.Token)
+                                await manufacturerQuery.SendAsync(device._deviceHandle, TimeSpan.FromSeconds(50), cts.Token)
                                     .ConfigureAwait(false);
 
                                 var args = new DeviceFoundStatusChangedEventArgs(device);
@@ -272,7 +272,7 @@ namespace Evvofen.Dante.Service.DanteApi
         /// <returns>True if removed, otherwise false.</returns>
         internal bool TryRemove(string deviceName)
         {
-            if (_dictionary.TryRemove(deviceName, out var removedItem))
+            if (_devices.TryRemove(deviceName, out var removedItem))
             {
                 removedItem.Dispose();
                 if (removedItem.Receivers != null)
@@ -296,7 +296,7 @@ namespace Evvofen.Dante.Service.DanteApi
         {
             try
             {
-                return _dictionary[deviceName] ?? throw new KeyNotFoundException("Dante device is null");
+                return _devices[deviceName] ?? throw new KeyNotFoundException("Dante device is null");
             }
             catch (KeyNotFoundException e)
             {
@@ -409,7 +409,7 @@ namespace Evvofen.Dante.Service.DanteApi
         /// <returns>Whether the device exists in the collection or not.</returns>
         internal bool ContainsDevice(string deviceName)
         {
-            return _dictionary.ContainsKey(deviceName);
+            return _devices.ContainsKey(deviceName);
         }
 
         #endregion
