@@ -105,8 +105,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                         });
                     Register(requestId, tcs);
 
-                    var result = await tcs.Task.WithTimeout(ConmonMessageSendTimeout).ConfigureAwait(false);
-                    return result;
+                    return await tcs.Task.WithTimeout(ConmonMessageSendTimeout).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -374,10 +373,9 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
         internal static PhysicalAddress? conmon_audinate_interface_get_mac_address(IntPtr ifPtr, IntPtr body)
         {
             var valuePointer = _conmon_audinate_interface_get_mac_address(ifPtr, body);
-            var macPointer = new byte[6];
-            Marshal.Copy(valuePointer, macPointer, 0, 6);
-            var address = new PhysicalAddress(macPointer);
-            return address;
+            var macBytes = new byte[6];
+            Marshal.Copy(valuePointer, macBytes, 0, 6);
+            return new PhysicalAddress(macBytes);
         }
 
         internal static IPAddress? conmon_audinate_interface_get_ip_address(IntPtr ifPtr, IntPtr body)
@@ -482,8 +480,8 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                             Register(requestId, tcs);
                         }
                     }
-                    var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
-                    using var enumerator = tasks2.GetEnumerator();
+                    var timedTasks = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
+                    using var enumerator = timedTasks.GetEnumerator();
                     foreach (var pair in devicesAndRxs)
                     {
                          var (device, _) = pair;
@@ -502,7 +500,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                             pair.rxChannel.GetName(),
                             t.Result);
                     }
-                    foreach (var t in tasks2)
+                    foreach (var t in timedTasks)
                     {
                         UnmanagedHelper.ThrowIfNot(t.Result, AUD_STATUS.AUD_SUCCESS);
                     }
@@ -522,7 +520,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
             }
         }
 
-        internal static async Task dr_rxchannel_subscribe_multiAsync((IntPtr device, IntPtr rxChanell)[] devicesAndRxs, string? deviceName, string channel, CancellationToken canceller)
+        internal static async Task dr_rxchannel_subscribe_multiAsync((IntPtr device, IntPtr rxChannel)[] devicesAndRxs, string? deviceName, string channel, CancellationToken canceller)
         {
             var tasks = new List<TaskCompletionSource<AUD_STATUS>>();
             try
@@ -537,7 +535,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                         using (var ignored = await AsyncDanteApiLocker.EnterAsync(canceller).ConfigureAwait(false))
                         {
                             var otherGuy =
-                                MemoryCache.Default.AddOrGetExisting($"{pair.device:x}^{pair.rxChanell:x}", tcs,
+                                MemoryCache.Default.AddOrGetExisting($"{pair.device:x}^{pair.rxChannel:x}", tcs,
                                     CallbackPolicy);
                             if (otherGuy is TaskCompletionSource<AUD_STATUS> completionSource)
                             {
@@ -561,15 +559,15 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                             Register(requestId, tcs);
                         }
                     }
-                    var tasks2 = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
-                    using var enumerator = tasks2.GetEnumerator();
+                    var timedTasks = tasks.ConvertAll(t => t.Task.WithTimeout(SubscribeSendTimeout));
+                    using var enumerator = timedTasks.GetEnumerator();
                     foreach (var pair in devicesAndRxs)
                     {
                         enumerator.MoveNext();
                         var t = enumerator.Current;
                         Logger.Verbose("Sending subscribe command {device_name}->RxChannels {rx}->TxChannels {tx}",
                             deviceName,
-                            pair.rxChanell.GetName(),
+                            pair.rxChannel.GetName(),
                             channel);
                         await t.NoThrowAwaitable();
                         if (t.Result != AUD_STATUS.AUD_SUCCESS)
@@ -578,11 +576,11 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                         }
                         Logger.Debug("Subscribe command {device_name}->RxChannels {rx}->TxChannels {tx} {result}",
                             deviceName,
-                            pair.rxChanell.GetName(),
+                            pair.rxChannel.GetName(),
                             channel,
                             t.Result);
                     }
-                    foreach (var t in tasks2)
+                    foreach (var t in timedTasks)
                     {
                         UnmanagedHelper.ThrowIfNot(t.Result, AUD_STATUS.AUD_SUCCESS);
                     }
@@ -591,7 +589,7 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged
                 {
                     foreach (var pair in devicesAndRxs)
                     {
-                        MemoryCache.Default.Remove($"{pair.device:x}^{pair.rxChanell:x}");
+                        MemoryCache.Default.Remove($"{pair.device:x}^{pair.rxChannel:x}");
                     }
                 }
             }
