@@ -56,10 +56,8 @@ internal sealed partial class Browser : IDisposable
         SafeNativeMethods.db_browse_start_config(_browseHandle, cfg);
     }
     
-    private static void BrowseNodeChangedCallback(IntPtr browse, ref db_node_t nodePtr, db_node_change_t nodeChange)
+    private static void BrowseNodeChangedCallback(IntPtr browse, ref db_node_t node, db_node_change_t nodeChange)
     {
-        var node = nodePtr;
-
         if (node.type != db_node_type_t.DB_NODE_TYPE_DEVICE)
         {
             Logger.Verbose("{NodeType} {NodeChange}", node.type, nodeChange);
