@@ -214,7 +214,7 @@ public class DeviceController
             // Convert the body of the message.  Strip out invalid characters that might break simple convert
             var body = Convert.FromHexString(BodyHexString.Replace(" ", null).Replace("-", null));
             using var cts = new CancellationTokenSource(timeoutMS + 1000);
-            var returnValue = await DanteModule.DefaultInstance().SendConmonControlMessageAsync(
+            return await DanteModule.DefaultInstance().SendConmonControlMessageAsync(
                     deviceName,
                     vendor,
                     body,
@@ -223,7 +223,6 @@ public class DeviceController
                     TimeSpan.FromMilliseconds(timeoutMS),
                     cts.Token)
                 .ConfigureAwait(false);
-            return returnValue;
         }
         catch (Exception ex)
         {

@@ -98,7 +98,7 @@ namespace Evvofen.Dante.Service.Extensions
         internal static DanteStatusChanged ToDanteStatusChanged(this StatusChangedEventArgs args)
             => args.Type switch
             {
-                StatusChangedType.DEVICE_FOUND => (DanteStatusChanged)new DanteDeviceFound(
+                StatusChangedType.DEVICE_FOUND => new DanteDeviceFound(
                     ((DeviceFoundStatusChangedEventArgs)args)
                         .Device.ToDanteDevice()),
                 StatusChangedType.DEVICE_REMOVED => new DanteDeviceRemoved(((DeviceRemovedStatusChangedEventArgs)args)
@@ -110,16 +110,16 @@ namespace Evvofen.Dante.Service.Extensions
                 _ => null,
             };
 
-        internal static ConmonNetworkSetting ToConmonNetworkSetting(this DanteNetworkSettings args)
+        internal static ConmonNetworkSetting ToConmonNetworkSetting(this DanteNetworkSettings settings)
         {
             return new ConmonNetworkSetting
             {
-                IsStatic = args.IsStatic,
-                Index = (ushort)args.Index,
-                Address = !string.IsNullOrWhiteSpace(args.IpAddress) && IPAddress.TryParse(args.IpAddress, out var ipAddress) ? ipAddress : null,
-                Netmask = !string.IsNullOrWhiteSpace(args.Netmask) && IPAddress.TryParse(args.Netmask, out var netmask) ? netmask : null,
-                Gateway = !string.IsNullOrWhiteSpace(args.Gateway) && IPAddress.TryParse(args.Gateway, out var gateway) ? gateway : null,
-                DnsServer = !string.IsNullOrWhiteSpace(args.DnsServer) && IPAddress.TryParse(args.DnsServer, out var dns) ? dns : null,
+                IsStatic = settings.IsStatic,
+                Index = (ushort)settings.Index,
+                Address = !string.IsNullOrWhiteSpace(settings.IpAddress) && IPAddress.TryParse(settings.IpAddress, out var ipAddress) ? ipAddress : null,
+                Netmask = !string.IsNullOrWhiteSpace(settings.Netmask) && IPAddress.TryParse(settings.Netmask, out var netmask) ? netmask : null,
+                Gateway = !string.IsNullOrWhiteSpace(settings.Gateway) && IPAddress.TryParse(settings.Gateway, out var gateway) ? gateway : null,
+                DnsServer = !string.IsNullOrWhiteSpace(settings.DnsServer) && IPAddress.TryParse(settings.DnsServer, out var dns) ? dns : null,
             };
         }
     }
