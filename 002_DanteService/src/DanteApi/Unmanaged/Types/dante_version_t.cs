@@ -6,19 +6,19 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged.Types
     {
         // Major Component
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private byte major_0;
+        private byte _major;
         // Minor Component
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private byte minor_0;
+        private byte _minor;
         // Bug Fix Component
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private ushort bugfix_0;
+        private ushort _bugfix;
         // Major Component
-        public byte major { readonly get => major_0; set => major_0 = value; }
+        public byte major { readonly get => _major; set => _major = value; }
         // Minor Component
-        public byte minor { readonly get => minor_0; set => minor_0 = value; }
+        public byte minor { readonly get => _minor; set => _minor = value; }
         // Bug Fix Component
-        public ushort bugfix { readonly get => bugfix_0; set => bugfix_0 = value; }
+        public ushort bugfix { readonly get => _bugfix; set => _bugfix = value; }
 
         public static dante_version_t FromRawVersion(uint rawVersion)
         {
@@ -63,12 +63,12 @@ namespace Evvofen.Dante.Service.DanteApi.Unmanaged.Types
 
         public static bool operator ==(dante_version_t left, dante_version_t right) => left.Equals(right);
 
-        public override readonly int GetHashCode() => (((major_0 * -1521134295) + minor_0) * -1521134295) + bugfix_0;
+        public override readonly int GetHashCode() => (((_major * -1521134295) + _minor) * -1521134295) + _bugfix;
 
         public override readonly bool Equals([System.Diagnostics.CodeAnalysis.NotNullWhen(true)] object? obj)
             => obj is dante_version_t other && this.Equals(other);
 
         public readonly bool Equals(dante_version_t other)
-            => major_0 == other.major_0 && minor_0 == other.minor_0 && bugfix_0 == other.bugfix_0;
+            => _major == other._major && _minor == other._minor && _bugfix == other._bugfix;
     }
 }
