@@ -130,7 +130,7 @@ internal sealed partial class DanteModule : IDisposable
             foreach (UnicastIPAddressInformation ip in ips)
             {
                 var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 socket.ExclusiveAddressUse = false;
 
                 if (IPAddress.Any == null) throw new InvalidOperationException("Network stack not initialized");

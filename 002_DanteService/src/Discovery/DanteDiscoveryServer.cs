@@ -79,7 +79,7 @@ public class DanteDiscoveryServer
 
                     s.Client.SetSocketOption(
                         SocketOptionLevel.Socket,
-                        SocketOptionName.IpTimeToLive,
+                        SocketOptionName.ReuseAddress,
                         true);
 
                     s.Client.SetSocketOption(
