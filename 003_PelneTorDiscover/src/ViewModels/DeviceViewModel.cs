@@ -51,8 +51,8 @@ namespace PelneTor.Discover.ViewModels
         private readonly ObservableAsPropertyHelper<bool> _hasCobranetModulesHelper;
         private readonly ObservableAsPropertyHelper<bool> _hasDanteModulesHelper;
         private readonly ObservableAsPropertyHelper<bool> _hasSubunitsHelper;
-        private readonly ObservableAsPropertyHelper<string> _ipString;
-        private readonly ObservableAsPropertyHelper<bool> _isRefreshing;
+        private readonly ObservableAsPropertyHelper<string> _ipStringHelper;
+        private readonly ObservableAsPropertyHelper<bool> _isRefreshingHelper;
         private readonly ObservableAsPropertyHelper<string> _statusStringHelper;
 
         private DateTime? _lastResponse;
@@ -69,7 +69,7 @@ namespace PelneTor.Discover.ViewModels
             this.Subunits.Connect().ObserveOn(RxApp.MainThreadScheduler).Bind(out var subunitItems).Subscribe();
             this.SubunitItems = subunitItems;
                                   
-			this._ipString = (from x in this.WhenAnyValue(x => x.IP)
+			this._ipStringHelper = (from x in this.WhenAnyValue(x => x.IP)
 				select x == null ? null : x.ToString())
                 .ToProperty(this, x => x.IPString, false, null);
 
@@ -126,8 +126,8 @@ namespace PelneTor.Discover.ViewModels
             {
                 if (!(this.RealDevice is IMicStation device))
                     return null;
-                var gr = await device.GetGroupNumberAsync();
-                return gr > 0 ? new int?(gr) : null;
+                var groupNumber = await device.GetGroupNumberAsync();
+                return groupNumber > 0 ? new int?(groupNumber) : null;
             }, x => x?.ToString() ?? NotAvailable, async m =>
             {
                 if (this.RealDevice is IMicStation device && m.HasValue)
@@ -177,8 +177,8 @@ namespace PelneTor.Discover.ViewModels
             });
             this.Netmask = new DevicePropertyViewModel<ComparableIp>("Netmask", this, async () =>
             {
-                var sn = await RealDevice.GetSubnetMaskAsync();
-                return sn != null ? new ComparableIp(sn.GetAddressBytes()) : null;
+                var subnetMask = await RealDevice.GetSubnetMaskAsync();
+                return subnetMask != null ? new ComparableIp(subnetMask.GetAddressBytes()) : null;
             }, x => x?.ToString())
             {
                 Value = RealDevice.SubnetMask != null ? new ComparableIp(RealDevice.SubnetMask.GetAddressBytes()) : null
@@ -341,7 +341,7 @@ namespace PelneTor.Discover.ViewModels
                     DeviceViewModel.PollLocker.Release();
                 }
             });
-            this._isRefreshing = this.RefreshAllPropertiesCommand.IsExecuting.ToProperty(this, x => x.IsRefreshing);
+            this._isRefreshingHelper = this.RefreshAllPropertiesCommand.IsExecuting.ToProperty(this, x => x.IsRefreshing);
 
             switch(this.RealDevice)
             {
@@ -597,7 +597,7 @@ namespace PelneTor.Discover.ViewModels
 
 		public string IPString
 		{
-			get => this._ipString?.Value;
+			get => this._ipStringHelper?.Value;
 			set
 			{
 				if(value != null && IPAddress.TryParse(value, out var addr))
@@ -615,8 +615,8 @@ namespace PelneTor.Discover.ViewModels
             get {
                 if(!this._lastResponse.HasValue)
                     return this.RealDevice.LastResponse;
-				var realLR = this.RealDevice.LastResponse;
-                return new DateTime?((realLR > this._lastResponse) ? realLR : this._lastResponse.Value);
+				var realLastResponse = this.RealDevice.LastResponse;
+                return new DateTime?((realLastResponse > this._lastResponse) ? realLastResponse : this._lastResponse.Value);
             }
 			set => this.RaiseAndSetIfChanged(ref this._lastResponse, value);
 		}
@@ -627,7 +627,7 @@ namespace PelneTor.Discover.ViewModels
 		public bool CanSetGroupNumber { get; }
 		public bool CanSetLocation { get; }
 		public bool CanSetHostname { get; }
-		public bool IsRefreshing => _isRefreshing.Value;
+		public bool IsRefreshing => _isRefreshingHelper.Value;
         
         [Reactive]
         public bool DetailsExpanded { get; set; }
@@ -688,9 +688,9 @@ namespace PelneTor.Discover.ViewModels
 		{
 			try
 			{
-				if (RealDevice is IGeneratesPinkNoise pinky)
+				if (RealDevice is IGeneratesPinkNoise pinkNoise)
 				{
-					await pinky.SetPinkNoiseEnabledAsync(false, TimeSpan.FromSeconds(0), -50);
+					await pinkNoise.SetPinkNoiseEnabledAsync(false, TimeSpan.FromSeconds(0), -50);
 					PinkNoiseActive = false;
 				}
             }
@@ -734,11 +734,11 @@ namespace PelneTor.Discover.ViewModels
 
 		public async Task PinkNoiseAsync(bool enabled, TimeSpan timeout, double level = 50)
 		{
-			if (this.RealDevice is IGeneratesPinkNoise pinknoise )
+			if (this.RealDevice is IGeneratesPinkNoise pinkNoise )
 			{
 				try
 				{
-					await pinknoise.SetPinkNoiseEnabledAsync(enabled, timeout, level);
+					await pinkNoise.SetPinkNoiseEnabledAsync(enabled, timeout, level);
 					PinkNoiseActive = enabled;
 					RxApp.TaskpoolScheduler.ScheduleAsync(async (scheduler, ct) =>
 														  {
@@ -748,7 +748,7 @@ namespace PelneTor.Discover.ViewModels
 																  await Task.Delay(TimeSpan.FromSeconds(10), ct);
 																  try
 																  {
-																	  active = await pinknoise.GetPinkNoiseEnabledAsync();
+																	  active = await pinkNoise.GetPinkNoiseEnabledAsync();
 																  }
 																  catch
 																  {
