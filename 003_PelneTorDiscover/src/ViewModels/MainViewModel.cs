@@ -152,7 +152,7 @@ namespace PelneTor.Discover.ViewModels
             DeviceDiscoverer.EnableIednet = true;
             DeviceDiscoverer.EnableMulticast = true;
 
-            DeviceDiscoverer.DevicesChanged += DeviceFinder_DevicesChanged;
+            DeviceDiscoverer.DevicesChanged += DeviceDiscoverer_DevicesChanged;
             MessageBus.Current.Listen<Messages.ErrorMessage>()
                 .ObserveOnDispatcher()
                 .Subscribe(error =>
@@ -1197,7 +1197,7 @@ namespace PelneTor.Discover.ViewModels
             });
         }
 
-        private void DeviceFinder_DevicesChanged(object sender, DeviceFoundEventArgs e)
+        private void DeviceDiscoverer_DevicesChanged(object sender, DeviceFoundEventArgs e)
         {
             switch (e.Action)
             {

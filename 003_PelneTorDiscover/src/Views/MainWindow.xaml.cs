@@ -33,7 +33,7 @@ namespace PelneTor.Discover.Views
     /// </summary>
     public partial class MainWindow : ReactiveWindow<MainViewModel>
     {
-        private readonly CancellationTokenSource _programCancelToken = new CancellationTokenSource();
+        private readonly CancellationTokenSource _programCanceller = new CancellationTokenSource();
         public MainWindow()
         {
             ViewModel = new MainViewModel();
@@ -150,11 +150,11 @@ namespace PelneTor.Discover.Views
                 // Connect Sorting visualization
                 ApplyStoredSortDirection();
                 var dataGridColumnHeaders = DevicesGrid.FindVisualChildren<DataGridColumnHeader>();
-                foreach (var dataGridColumn in dataGridColumnHeaders)
+                foreach (var columnHeader in dataGridColumnHeaders)
                 {
-                    if (dataGridColumn.ContextMenu is not null)
+                    if (columnHeader.ContextMenu is not null)
                     {
-                        dataGridColumn.ContextMenu.ItemsSource = ViewModel.ColumnList;
+                        columnHeader.ContextMenu.ItemsSource = ViewModel.ColumnList;
                     }
                 }
 
@@ -335,7 +335,7 @@ namespace PelneTor.Discover.Views
                 var keyDirectoryName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Keys");
                 switch (operation)
                 {
-                case CollectKey collectkey  when collectkey.OperableDevices.Count == 1 && File.Exists(Path.Combine(keyDirectoryName, MainViewModel.GetMacString(collectkey.OperableDevices.First().RealDevice.Mac))):
+                case CollectKey collectKey  when collectKey.OperableDevices.Count == 1 && File.Exists(Path.Combine(keyDirectoryName, MainViewModel.GetMacString(collectKey.OperableDevices.First().RealDevice.Mac))):
                     return true;
                 }
             } catch (Exception) {
@@ -444,7 +444,7 @@ namespace PelneTor.Discover.Views
             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
             {
                 // Rebuild the Operations context menu.
-                var mnu = new ContextMenu();
+                var contextMenu = new ContextMenu();
                 foreach (var operation in ViewModel.Operations.ToList())
                 {
                     var menuItem = new MenuItem
@@ -459,16 +459,16 @@ namespace PelneTor.Discover.Views
                     
                     // Hide operations that cannot run.
                     operation.Command.CanExecuteChanged += (_, _) => menuItem.Visibility = operation.Command.CanExecute(null) ? Visibility.Visible : Visibility.Collapsed;
-                    mnu.Items.Add(menuItem);
+                    contextMenu.Items.Add(menuItem);
                 }
 
-                mnu.Items.Add(new Separator());
-                if (mnu.Items.Count > 1)
+                contextMenu.Items.Add(new Separator());
+                if (contextMenu.Items.Count > 1)
                 {
-                    mnu.Items.RemoveAt(mnu.Items.Count - 1);
+                    contextMenu.Items.RemoveAt(contextMenu.Items.Count - 1);
                 }
 
-                OperationsButton.ContextMenu = mnu;
+                OperationsButton.ContextMenu = contextMenu;
                 OperationsButton.IsEnabled = ViewModel.Operations.Any();
             });
         }
@@ -514,7 +514,7 @@ namespace PelneTor.Discover.Views
             {
                 ViewModel?.StopPolling();
                 ViewModel?.StopBootPServer();
-                _programCancelToken.Cancel();
+                _programCanceller.Cancel();
             }
         }
     }
