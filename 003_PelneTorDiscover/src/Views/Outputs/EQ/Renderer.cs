@@ -18,9 +18,9 @@ using ReactiveUI;
 namespace PelneTor.Discover.Views.Outputs.EQ;
 
 public sealed class Renderer : IDisposable {
-	public Renderer(Canvas c, EQViewModel e) {
-		Canvas = c;
-		EQ = e;
+	public Renderer(Canvas canvas, EQViewModel eq) {
+		Canvas = canvas;
+		EQ = eq;
 		_brushBackground = Evvofen.GUI.Brushes.PrimaryBlackBrush;
 		_brushGrid = System.Windows.Media.Brushes.DimGray;
 		_brushMagnitude = Evvofen.GUI.Brushes.PrimaryBrightBrush;
@@ -141,7 +141,7 @@ public sealed class Renderer : IDisposable {
 		);
 	}
 
-	private double GetdBy(double db) {
+	private double GetDbY(double db) {
 		return _centerPx - db * _decibelHeight;
 	}
 
@@ -257,7 +257,7 @@ public sealed class Renderer : IDisposable {
 			var dbScaleYs = new double[DbScale.Length];
 
 			for (var i = 0; i < DbScale.Length; i++) {
-				dbScaleYs[i] = GetdBy(
+				dbScaleYs[i] = GetDbY(
 					DbScale[i]
 				);
 			}
@@ -363,7 +363,7 @@ public sealed class Renderer : IDisposable {
 				text.Margin = new Thickness(
 					ScaleMarginLeft -
 					size.Width - 2,
-					GetdBy(scale) -
+					GetDbY(scale) -
 					size.Height /
 					2,
 					0,
@@ -392,7 +392,7 @@ public sealed class Renderer : IDisposable {
 					filterResponse.IsClosed = true;
 					filterResponse.IsFilled = true;
 
-					var responseG = new PathGeometry {
+					var responseGeometry = new PathGeometry {
 						Figures = [
 							filterResponse
 						]
@@ -423,7 +423,7 @@ public sealed class Renderer : IDisposable {
 							new SolidColorBrush(
 								magnitudeColor
 							),
-						Data = responseG,
+						Data = responseGeometry,
 						Fill = new SolidColorBrush(
 							fillColor
 						)
@@ -460,18 +460,18 @@ public sealed class Renderer : IDisposable {
 						case FilterTypes.HighShelf:
 						case FilterTypes.LowShelf:
 							centreX = GetFrequencyX(band.CenterFrequency ?? 1000);
-							centreY = GetdBy(gain + (band.Gain ?? 0));
+							centreY = GetDbY(gain + (band.Gain ?? 0));
 							break;
 						case FilterTypes.ParametricEQ:
 						case FilterTypes.Gain:
 							centreX = GetFrequencyX(band.CenterFrequency ?? 1000);
-							centreY = GetdBy(gain + (band.Gain ?? 0));
+							centreY = GetDbY(gain + (band.Gain ?? 0));
 							break;
 						case FilterTypes.Allpass:
 						case FilterTypes.HighPass:
 						case FilterTypes.LowPass:
 							centreX = GetFrequencyX(band.CenterFrequency ?? 1000);
-							centreY = GetdBy(gain);
+							centreY = GetDbY(gain);
 							break;
 					}
 
@@ -508,12 +508,12 @@ public sealed class Renderer : IDisposable {
 						var f2 = freq * (freq / f1);
 						_pointF1 = new Point(
 							GetFrequencyX(f2),
-							GetdBy(gain + (SelBand.Gain ?? 0))
+							GetDbY(gain + (SelBand.Gain ?? 0))
 						);
 						_pointF2 =
 							new Point(
 								GetFrequencyX(f1),
-								GetdBy(
+								GetDbY(
 									gain + (SelBand.Gain ?? 0)
 								)
 							);
@@ -731,12 +731,12 @@ public sealed class Renderer : IDisposable {
 	}
 
 	public static double ComputeShelvingLow(
-		int CenterFreq,
+		int centerFreq,
 		double freq, // freq
 		double gain,
 		double slope
 	) {
-		if (CenterFreq == 0) return 0;
+		if (centerFreq == 0) return 0;
 		var V0 = Math.Pow(10, gain / 40);
 		var alpha =
 			1 / Math.Sqrt(
@@ -757,7 +757,7 @@ public sealed class Renderer : IDisposable {
 					2
 				) *
 				Math.Pow(
-					CenterFreq,
+					centerFreq,
 					4
 				) - (2 * Math.Pow(
 						alpha,
@@ -768,7 +768,7 @@ public sealed class Renderer : IDisposable {
 					2
 				) *
 				V0 * Math.Pow(
-					CenterFreq,
+					centerFreq,
 					2
 				) +
 				Math.Pow(
@@ -785,7 +785,7 @@ public sealed class Renderer : IDisposable {
 					2
 				) *
 			Math.Pow(
-				CenterFreq,
+				centerFreq,
 				4
 			) - (2 * Math.Pow(
 					alpha,
@@ -796,7 +796,7 @@ public sealed class Renderer : IDisposable {
 				2
 			) *
 			V0 * Math.Pow(
-				CenterFreq,
+				centerFreq,
 				2
 			) + Math.Pow(
 				alpha,
@@ -813,12 +813,12 @@ public sealed class Renderer : IDisposable {
 	}
 
 	public static double ComputeShelvingHigh(
-		double CenterFreq,
+		double centerFreq,
 		double freq, // freq
 		double gain,
 		double slope
 	) {
-		if (CenterFreq == 0.0)
+		if (centerFreq == 0.0)
 			return 0;
 		var V0 = Math.Pow(
 			10,
@@ -840,7 +840,7 @@ public sealed class Renderer : IDisposable {
 						2
 					) *
 				Math.Pow(
-					CenterFreq,
+					centerFreq,
 					4
 				) - (2 * Math.Pow(
 						alpha,
@@ -851,7 +851,7 @@ public sealed class Renderer : IDisposable {
 					2
 				) *
 				V0 * Math.Pow(
-					CenterFreq,
+					centerFreq,
 					2
 				) +
 				Math.Pow(
@@ -875,7 +875,7 @@ public sealed class Renderer : IDisposable {
 				2
 			) *
 			Math.Pow(
-				CenterFreq,
+				centerFreq,
 				4
 			) - (2 * Math.Pow(
 					alpha,
@@ -886,7 +886,7 @@ public sealed class Renderer : IDisposable {
 				2
 			) *
 			V0 * Math.Pow(
-				CenterFreq,
+				centerFreq,
 				2
 			) + Math.Pow(
 				alpha,
@@ -900,7 +900,7 @@ public sealed class Renderer : IDisposable {
 	}
 
 	public static double ComputePEQ(
-		double CenterFreq,
+		double centerFreq,
 		double freq, // freq
 		double gain,
 		double q
@@ -916,7 +916,7 @@ public sealed class Renderer : IDisposable {
 					q,
 					2
 				) * V0 * Math.Pow(
-					CenterFreq,
+					centerFreq,
 					4
 				) +
 				Math.Pow(
@@ -927,7 +927,7 @@ public sealed class Renderer : IDisposable {
 					freq,
 					4
 				) + Math.Pow(
-					CenterFreq,
+					centerFreq,
 					2
 				) *
 				(Math.Pow(
@@ -951,7 +951,7 @@ public sealed class Renderer : IDisposable {
 					q,
 					2
 				) * V0 * Math.Pow(
-					CenterFreq,
+					centerFreq,
 					4
 				) +
 				Math.Pow(
@@ -962,7 +962,7 @@ public sealed class Renderer : IDisposable {
 					freq,
 					4
 				) + Math.Pow(
-					CenterFreq,
+					centerFreq,
 					2
 				) *
 				(Math.Pow(
@@ -980,26 +980,26 @@ public sealed class Renderer : IDisposable {
 	}
 
 	public static double ComputeLowPass(
-		double CenterFreq,
+		double centerFreq,
 		double freq, // freq
 		int slope
 	) {
-		if (CenterFreq == 0.0)
+		if (centerFreq == 0.0)
 			return 0;
 
 		return slope switch {
 			12 =>
 				20 * Math.Log10(
-					CenterFreq *
-					CenterFreq /
+					centerFreq *
+					centerFreq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) * (2 -
 							1 / Math.Pow(
@@ -1014,16 +1014,16 @@ public sealed class Renderer : IDisposable {
 				),
 			18 =>
 				20 * Math.Log10(
-					CenterFreq *
-					CenterFreq /
+					centerFreq *
+					centerFreq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) * (2 -
 							1 / Math.Pow(
@@ -1038,16 +1038,16 @@ public sealed class Renderer : IDisposable {
 				),
 			24 =>
 				20 * Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) * (2 -
 								1 / Math.Pow(
@@ -1062,16 +1062,16 @@ public sealed class Renderer : IDisposable {
 					) +
 					20 *
 					Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) *
 							(2 -
@@ -1087,16 +1087,16 @@ public sealed class Renderer : IDisposable {
 					),
 			30 =>
 				20 * Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) * (2 -
 								1 / Math.Pow(
@@ -1110,16 +1110,16 @@ public sealed class Renderer : IDisposable {
 						)
 					) +
 					20 * Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) * (2 -
 								1 / Math.Pow(
@@ -1134,16 +1134,16 @@ public sealed class Renderer : IDisposable {
 					),
 			36 =>
 				20 * Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) * (2 -
 								1 / Math.Pow(
@@ -1157,16 +1157,16 @@ public sealed class Renderer : IDisposable {
 						)
 					) +
 					20 * Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) * (2 -
 								1 / Math.Pow(
@@ -1180,16 +1180,16 @@ public sealed class Renderer : IDisposable {
 						)
 					) +
 					20 * Math.Log10(
-						CenterFreq *
-						CenterFreq /
+						centerFreq *
+						centerFreq /
 						Math.Sqrt(
 							Math.Pow(
-								CenterFreq,
+								centerFreq,
 								4
 							) -
 							Math.Pow(
 								freq *
-								CenterFreq,
+								centerFreq,
 								2
 							) * (2 -
 								1 / Math.Pow(
@@ -1207,11 +1207,11 @@ public sealed class Renderer : IDisposable {
 	}
 
 	public static double ComputeHighPass(
-		double CenterFreq,
+		double centerFreq,
 		double freq,
 		int slope
 	) {
-		if (CenterFreq == 0.0)
+		if (centerFreq == 0.0)
 			return 0;
 
 		return slope switch {
@@ -1220,12 +1220,12 @@ public sealed class Renderer : IDisposable {
 				freq /
 				Math.Sqrt(
 					Math.Pow(
-						CenterFreq,
+						centerFreq,
 						4
 					) -
 					Math.Pow(
 						freq *
-						CenterFreq,
+						centerFreq,
 						2
 					) *
 					(2 - 1 /
@@ -1244,12 +1244,12 @@ public sealed class Renderer : IDisposable {
 				freq /
 				Math.Sqrt(
 					Math.Pow(
-						CenterFreq,
+						centerFreq,
 						4
 					) -
 					Math.Pow(
 						freq *
-						CenterFreq,
+						centerFreq,
 						2
 					) *
 					(2 - 1 /
@@ -1268,12 +1268,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1292,12 +1292,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1316,12 +1316,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1340,12 +1340,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1364,12 +1364,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1388,12 +1388,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1412,12 +1412,12 @@ public sealed class Renderer : IDisposable {
 					freq /
 					Math.Sqrt(
 						Math.Pow(
-							CenterFreq,
+							centerFreq,
 							4
 						) -
 						Math.Pow(
 							freq *
-							CenterFreq,
+							centerFreq,
 							2
 						) *
 						(2 -
@@ -1453,21 +1453,21 @@ public sealed class Renderer : IDisposable {
 		filterMagFigs = new Dictionary<int, PathFigure>();
 
 		foreach (var band in EQ.Bands) {
-			var m = new PathFigure();
-			m.Segments = [
+			var filterFigure = new PathFigure();
+			filterFigure.Segments = [
 				new LineSegment {
 					Point = new Point(
 						GetFrequencyX(
 							frequencies[0]
 						),
-						GetdBy(gain)
+						GetDbY(gain)
 					)
 				}
 			];
 
 			filterMagFigs.Add(
 				band.Index,
-				m
+				filterFigure
 			);
 		}
 
@@ -1550,7 +1550,7 @@ public sealed class Renderer : IDisposable {
 										GetFrequencyX(
 											freqRaw
 										),
-										GetdBy(
+										GetDbY(
 											bandResponse
 										)
 									)
@@ -1571,7 +1571,7 @@ public sealed class Renderer : IDisposable {
 										GetFrequencyX(
 											freqRaw
 										),
-										GetdBy(
+										GetDbY(
 											bandResponseSum
 										)
 									)
@@ -1593,7 +1593,7 @@ public sealed class Renderer : IDisposable {
 										frequencies
 											.Last()
 									),
-									GetdBy(
+									GetDbY(
 										gain
 									)
 								)
@@ -1806,7 +1806,7 @@ public sealed class Renderer : IDisposable {
 						: (int)_origCenter;
 
 				var posNowGain = Math.Abs(
-					GetdBy(EQ.Gain + _origGain) -
+					GetDbY(EQ.Gain + _origGain) -
 					mouse.Y
 				);
 
@@ -1915,7 +1915,7 @@ public sealed class Renderer : IDisposable {
 					null
 				) {
 					double pos =
-						GetdBy((double)
+						GetDbY((double)
 							band
 								.Gain);
 
@@ -1930,7 +1930,7 @@ public sealed class Renderer : IDisposable {
 					null
 				) {
 					double pos =
-						GetdBy((double)
+						GetDbY((double)
 							band
 								.Gain);
 
