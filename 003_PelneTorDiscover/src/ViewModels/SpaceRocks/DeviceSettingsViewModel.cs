@@ -30,7 +30,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
     private readonly ObservableAsPropertyHelper<bool> _isPoePlusHelper;
     private readonly ObservableAsPropertyHelper<bool> _isPoePlusPlusT3Helper;
     private readonly ObservableAsPropertyHelper<bool> _isPoePlusPlusT4Helper;
-    private readonly ObservableAsPropertyHelper<bool> _isPoeGainMatch;
+    private readonly ObservableAsPropertyHelper<bool> _isPoePowerGainMatchHelper;
     private readonly ObservableAsPropertyHelper<bool> _isLocatingHelper;
     private readonly ObservableAsPropertyHelper<bool?> _isThreeMinuteDurationHelper;
     private readonly ObservableAsPropertyHelper<bool?> _isFifteenMinuteDurationHelper;
@@ -265,7 +265,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
 
     public bool IsPoePowerGainMatch
     {
-        get => _isPoeGainMatch.Value;
+        get => _isPoePowerGainMatchHelper.Value;
         set => PoEPowerGainMatch = value;
     }
 
@@ -346,7 +346,7 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
         _isIndefiniteDurationPinkHelper = this.WhenAnyValue(x => x.PinkNoiseDurationSeconds, x => (bool?)(x == 0))
             .ToProperty(this, x => x.IsIndefiniteDurationPink);
 
-        _isPoeGainMatch = this.WhenAnyValue(x => x.PoEPowerGainMatch)
+        _isPoePowerGainMatchHelper = this.WhenAnyValue(x => x.PoEPowerGainMatch)
             .ToProperty(this, x => x.IsPoePowerGainMatch);
 
         var locateTargets = new List<(DeviceViewModel vm, ILocatable device)>();
@@ -390,28 +390,28 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
                 await audibleDevice.SetLocateLevelAsync(LocateLevel);
         });
 
-        MultiDevicePinkNoiseViewModel = new MultiDeviceViewModel<IGeneratesPinkNoise>("setting pink noise timeout", pinkTargets, async pinknoise =>
+        MultiDevicePinkNoiseViewModel = new MultiDeviceViewModel<IGeneratesPinkNoise>("setting pink noise timeout", pinkTargets, async pinkNoiseDevice =>
         {
-            if (pinknoise is ITimeoutPinkNoise)
+            if (pinkNoiseDevice is ITimeoutPinkNoise)
             {
-                var generating = await pinknoise.GetPinkNoiseEnabledAsync();
-                await pinknoise.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), PinkNoiseLevel);
+                var generating = await pinkNoiseDevice.GetPinkNoiseEnabledAsync();
+                await pinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), PinkNoiseLevel);
             }
         });
 
-        MultiDeviceLEDBrightnessViewModel = new MultiDeviceViewModel<ILEDBrightness>("setting LED Brightness", ledTargets, async ledbrightness =>
+        MultiDeviceLEDBrightnessViewModel = new MultiDeviceViewModel<ILEDBrightness>("setting LED Brightness", ledTargets, async ledDevice =>
         {
-            if (ledbrightness is not null)
-                await ledbrightness.SetLEDBrightnessAsync(LEDBrightness);
+            if (ledDevice is not null)
+                await ledDevice.SetLEDBrightnessAsync(LEDBrightness);
         });
 
-        MultiDevicePoePowerMatchGainViewModel = new MultiDeviceViewModel<IPoePowerMatchGain>("setting PoE Power Match Gain", poePowerMatchTargets, async poepowermatch =>
+        MultiDevicePoePowerMatchGainViewModel = new MultiDeviceViewModel<IPoePowerMatchGain>("setting PoE Power Match Gain", poePowerMatchTargets, async powerMatchDevice =>
         {
-            if (poepowermatch is not null)
+            if (powerMatchDevice is not null)
             {
                 var enabled = PoEPowerGainMatch;
-                var powerPercentage = await poepowermatch.GetPoePowerPercentageAsync();
-                await poepowermatch.SetPoePowerMatchGainEnabledAsync(enabled, powerPercentage);
+                var powerPercentage = await powerMatchDevice.GetPoePowerPercentageAsync();
+                await powerMatchDevice.SetPoePowerMatchGainEnabledAsync(enabled, powerPercentage);
             }
         });
 
@@ -423,12 +423,12 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             IsSelected = true
         };
 
-        MultiDeviceChannelModeViewModel = new MultiDeviceViewModel<IDisableable>("setting channel mode", channelTargets, async disable =>
+        MultiDeviceChannelModeViewModel = new MultiDeviceViewModel<IDisableable>("setting channel mode", channelTargets, async channel =>
         {
             if (AmplifierChannelMode == AmplifierChannelMode.OneChannel)
-                await disable.SetIsDisabledAsync(true);
+                await channel.SetIsDisabledAsync(true);
             else if (AmplifierChannelMode == AmplifierChannelMode.TwoChannel)
-                await disable.SetIsDisabledAsync(false);
+                await channel.SetIsDisabledAsync(false);
         });
 
         _isLocatingHelper = OperableDevices
@@ -728,46 +728,46 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
 
         return;
 
-        void LocateLevelLimitHandler(double lvl)
+        void LocateLevelLimitHandler(double level)
         {
-            if (lvl < LocateLevelMinimum)
+            if (level < LocateLevelMinimum)
             {
                 LocateLevel = LocateLevelMinimum;
                 return;
             }
 
-            if (lvl > LocateLevelMaximum)
+            if (level > LocateLevelMaximum)
             {
                 LocateLevel = LocateLevelMaximum;
                 return;
             }
 
-            LocateLevel = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(lvl) : Math.Round(2 * lvl) / 2;
+            LocateLevel = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(level) : Math.Round(2 * level) / 2;
         }
 
-        void PinkNoiseLevelLimitHandler(double lvl)
+        void PinkNoiseLevelLimitHandler(double level)
         {
-            if (lvl < PinkNoiseLevelMinimum)
+            if (level < PinkNoiseLevelMinimum)
             {
                 PinkNoiseLevel = PinkNoiseLevelMinimum;
                 return;
             }
 
-            if (lvl > PinkNoiseLevelMaximum)
+            if (level > PinkNoiseLevelMaximum)
             {
                 PinkNoiseLevel = PinkNoiseLevelMaximum;
                 return;
             }
 
-            PinkNoiseLevel = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(lvl) : Math.Round(2 * lvl) / 2;
+            PinkNoiseLevel = Increment == ViewModels.Enums.GainIncrement.OneDb ? Math.Round(level) : Math.Round(2 * level) / 2;
         }
 
-        async void LocateDurationSecondsChangingHandler(int d)
+        async void LocateDurationSecondsChangingHandler(int seconds)
         {
             try
             {
                 if (LiveCommunication && myTimeoutLocateDevice is not null)
-                    await myTimeoutLocateDevice.SetLocateTimeoutAsync(TimeSpan.FromSeconds(d));
+                    await myTimeoutLocateDevice.SetLocateTimeoutAsync(TimeSpan.FromSeconds(seconds));
             }
             catch
             {
@@ -775,12 +775,12 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void LocateLevelChangingHandler(double l)
+        async void LocateLevelChangingHandler(double level)
         {
             try
             {
                 if (LiveCommunication && myAudibleLocateDevice is not null)
-                    await myAudibleLocateDevice.SetLocateLevelAsync(l);
+                    await myAudibleLocateDevice.SetLocateLevelAsync(level);
             }
             catch
             {
@@ -788,14 +788,14 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void PinkNoiseDurationSecondsChangingHandler(int d)
+        async void PinkNoiseDurationSecondsChangingHandler(int seconds)
         {
             try
             {
                 if (LiveCommunication && myPinkNoiseDevice is not null)
                 {
                     var generating = await myPinkNoiseDevice.GetPinkNoiseEnabledAsync();
-                    await myPinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(d), PinkNoiseLevel);
+                    await myPinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(seconds), PinkNoiseLevel);
                 }
             }
             catch
@@ -804,14 +804,14 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void PinkNoiseLevelChangingHandler(double l)
+        async void PinkNoiseLevelChangingHandler(double level)
         {
             try
             {
                 if (LiveCommunication && myPinkNoiseDevice is not null)
                 {
                     var generating = await myPinkNoiseDevice.GetPinkNoiseEnabledAsync();
-                    await myPinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), l);
+                    await myPinkNoiseDevice.SetPinkNoiseEnabledAsync(generating, TimeSpan.FromSeconds(PinkNoiseDurationSeconds), level);
                 }
             }
             catch
@@ -820,12 +820,12 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void LEDBrightnessChangingHandler(int b)
+        async void LEDBrightnessChangingHandler(int brightness)
         {
             try
             {
                 if (LiveCommunication && myLEDDevice is not null)
-                    await myLEDDevice.SetLEDBrightnessAsync(b);
+                    await myLEDDevice.SetLEDBrightnessAsync(brightness);
             }
             catch
             {
@@ -833,12 +833,12 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void PoEPowerMatchGainChangingHandler(bool p)
+        async void PoEPowerMatchGainChangingHandler(bool enabled)
         {
             try
             {
                 if (LiveCommunication && myPoePowerMatchGainDevice is not null)
-                    await myPoePowerMatchGainDevice.SetPoePowerMatchGainEnabledAsync(p, PoEPower);
+                    await myPoePowerMatchGainDevice.SetPoePowerMatchGainEnabledAsync(enabled, PoEPower);
             }
             catch
             {
@@ -846,12 +846,12 @@ public class DeviceSettingsViewModel : ReactiveObject, IRoutableViewModel, IActi
             }
         }
 
-        async void PoETypeChangingHandler(PoEType t)
+        async void PoETypeChangingHandler(PoEType type)
         {
             try
             {
                 if (LiveCommunication && RepresentativeDevice.RealDevice is IPoEEnabled poeDevice)
-                    await poeDevice.SetPoETypeAsync(t);
+                    await poeDevice.SetPoETypeAsync(type);
             }
             catch
             {

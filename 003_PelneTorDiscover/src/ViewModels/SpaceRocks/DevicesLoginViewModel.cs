@@ -36,8 +36,8 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
             _authorizedCountHelper =
                 deviceStatuses
                     .Select(
-                        devAuths =>
-                            devAuths.Count(d => 
+                        devStatuses =>
+                            devStatuses.Count(d => 
                                 d == DeviceLoginEntryViewModel.StatusCodes.Authorized)
                     )
                 .ToProperty(this, vm => vm.AuthorizedCount);
@@ -45,8 +45,8 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
             _unauthorizedCountHelper =
                 deviceStatuses
                     .Select(
-                        devAuths =>
-                            devAuths.Count(d =>
+                        devStatuses =>
+                            devStatuses.Count(d =>
                                 d == DeviceLoginEntryViewModel.StatusCodes.IncorrectCredentials)
                     )
                     .ToProperty(this, vm => vm.UnauthorizedCount);
@@ -73,10 +73,10 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
             LoginCommand = ReactiveCommand.CreateFromTask(
                 async () =>
                 {
-                    var tf = new JoinableTaskFactory(new JoinableTaskContext());
+                    var taskFactory = new JoinableTaskFactory(new JoinableTaskContext());
                     await Task.WhenAll(DevicesViewModels.Where(d => !d.IsAuthorized).Select(async loginDevice =>
                     {
-                        await tf.SwitchToMainThreadAsync();
+                        await taskFactory.SwitchToMainThreadAsync();
                         try
                         {
                             loginDevice.Username = Username;

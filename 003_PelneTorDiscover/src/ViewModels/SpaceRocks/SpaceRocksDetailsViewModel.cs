@@ -115,7 +115,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
       this.WhenAnyValue(x => x.IsMultiDevice, x => x.RepresentativeDevice.Status,
         (isMultiDevice, status) =>
           !isMultiDevice && status == DeviceConnectionState.Offline)
-        .ToProperty(this, x => x.SingleDeviceModeDeviceOffline, out _singleDeviceModeDeviceOffline);
+        .ToProperty(this, x => x.SingleDeviceModeDeviceOffline, out _singleDeviceModeDeviceOfflineHelper);
     }
 
     public bool HasSoundmasking { get; }
@@ -147,14 +147,14 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
 
     public RoutingState Router { get; }
 
-    public bool SingleDeviceModeDeviceOffline => _singleDeviceModeDeviceOffline.Value;
+    public bool SingleDeviceModeDeviceOffline => _singleDeviceModeDeviceOfflineHelper.Value;
 
     private readonly ObservableAsPropertyHelper<bool> _isDetailsHelper;
     private readonly ObservableAsPropertyHelper<bool> _isInputHelper;
     private readonly ObservableAsPropertyHelper<bool> _isOutputHelper;
     private readonly ObservableAsPropertyHelper<bool> _isSoundmaskingHelper;
     private readonly ObservableAsPropertyHelper<bool> _canEditHelper;
-    private readonly ObservableAsPropertyHelper<bool> _singleDeviceModeDeviceOffline;
+    private readonly ObservableAsPropertyHelper<bool> _singleDeviceModeDeviceOfflineHelper;
     private readonly ObservableAsPropertyHelper<string> _windowTitleHelper;
   }
 }
