@@ -57,8 +57,8 @@ namespace PelneTor.Discover.Operations
                             device.RequiresReboot = false;
                             try
                             {
-                                MainViewModel model = MainWindow.Instance?.ViewModel;
-                                if (model != null) await model.RemoveDeviceAsync(device);
+                                MainViewModel mainViewModel = MainWindow.Instance?.ViewModel;
+                                if (mainViewModel != null) await mainViewModel.RemoveDeviceAsync(device);
                             }
                             catch (Exception ex)
                             {

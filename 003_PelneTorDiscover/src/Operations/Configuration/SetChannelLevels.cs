@@ -112,8 +112,8 @@ namespace PelneTor.Discover.Operations.Configuration
             if (!base.IsValidInternal(operableDevices))
                 return false;
             var realDevices = operableDevices.Select(d => d.RealDevice).ToList();
-            var distinctDevices = realDevices.Select(o => o?.GetType()).Distinct().Count();
-            if (distinctDevices > 1)
+            var deviceTypeCount = realDevices.Select(o => o?.GetType()).Distinct().Count();
+            if (deviceTypeCount > 1)
                 return false;
 
             var audioOutputDevices = realDevices.OfType<IHasAudioOutputs<IAudioOutputChannel>>().ToList();

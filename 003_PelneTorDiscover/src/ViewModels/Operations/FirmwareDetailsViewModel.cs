@@ -128,9 +128,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             if (!File.Exists(path))
                                 continue;
 
-                            var f = new FileInfo(path);
+                            var readmeFileInfo = new FileInfo(path);
 
-                            var newReadmeFile = Path.GetTempFileName().Replace(".tmp", f.Extension);
+                            var newReadmeFile = Path.GetTempFileName().Replace(".tmp", readmeFileInfo.Extension);
 
                             try
                             {
@@ -195,23 +195,23 @@ namespace PelneTor.Discover.ViewModels.Operations
                                 var versionString = "Unknown";
 
                                 // Version is stored in hex with a binary 4/4/4/4 layout (0x0000)
-                                var v = 0;
+                                var versionNumber = 0;
                         
                                 try
                                 {
-                                    v = Convert.ToInt32(root.Attribute("number")?.Value, 16);
+                                    versionNumber = Convert.ToInt32(root.Attribute("number")?.Value, 16);
                                 }
                                 catch
                                 {
                                 }
 
-                                if (v > 0)
+                                if (versionNumber > 0)
                                 {
                                     versionString =
-                                        $"{(v >> 12) % 16}" +
-                                        $".{(v >> 8) % 16}" +
-                                        $".{(v >> 4) % 16}" +
-                                        $".{v % 16}";
+                                        $"{(versionNumber >> 12) % 16}" +
+                                        $".{(versionNumber >> 8) % 16}" +
+                                        $".{(versionNumber >> 4) % 16}" +
+                                        $".{versionNumber % 16}";
                                 }
 
                                 // Build is decimal

@@ -34,17 +34,17 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private readonly ObservableAsPropertyHelper<bool> _isErrored;
 
-        private SemaphoreSlim _cancelToken;
+        private SemaphoreSlim _canceller;
 
-        private string username;
+        private string _username;
 
-        private string password;
+        private string _password;
 
-        private int? progress;
+        private int? _progress;
 
-        private string currentStatus;
+        private string _currentStatus;
 
-        private string errorString;
+        private string _errorString;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="FirmwareDeviceViewModel"/> class.
@@ -101,16 +101,16 @@ namespace PelneTor.Discover.ViewModels.Operations
         }
 
         /// <summary>
-        /// Gets or sets the cancel token.
+        /// Gets or sets the canceller, released to cancel the update.
         /// </summary>
-        public SemaphoreSlim CancelToken
+        public SemaphoreSlim Canceller
         {
             get
             {
-                return this._cancelToken ?? (this._cancelToken = new SemaphoreSlim(0));
+                return this._canceller ?? (this._canceller = new SemaphoreSlim(0));
             }
 
-            set => this._cancelToken = value;
+            set => this._canceller = value;
         }
 
         /// <summary>
@@ -136,8 +136,8 @@ namespace PelneTor.Discover.ViewModels.Operations
         /// </summary>
         public string Username
         {
-            get => this.username;
-            set => this.RaiseAndSetIfChanged(ref this.username, value);
+            get => this._username;
+            set => this.RaiseAndSetIfChanged(ref this._username, value);
         }
 
         /// <summary>
@@ -145,8 +145,8 @@ namespace PelneTor.Discover.ViewModels.Operations
         /// </summary>
         public string Password
         {
-            get => this.password;
-            set => this.RaiseAndSetIfChanged(ref this.password, value);
+            get => this._password;
+            set => this.RaiseAndSetIfChanged(ref this._password, value);
         }
 
         /// <summary>
@@ -154,8 +154,8 @@ namespace PelneTor.Discover.ViewModels.Operations
         /// </summary>
         public int? Progress
         {
-            get => this.progress;
-            set => this.RaiseAndSetIfChanged(ref this.progress, value);
+            get => this._progress;
+            set => this.RaiseAndSetIfChanged(ref this._progress, value);
         }
 
         /// <summary>
@@ -163,8 +163,8 @@ namespace PelneTor.Discover.ViewModels.Operations
         /// </summary>
         public string CurrentStatus
         {
-            get => this.currentStatus;
-            set => this.RaiseAndSetIfChanged(ref this.currentStatus, value);
+            get => this._currentStatus;
+            set => this.RaiseAndSetIfChanged(ref this._currentStatus, value);
         }
 
         /// <summary>
@@ -172,8 +172,8 @@ namespace PelneTor.Discover.ViewModels.Operations
         /// </summary>
         public string ErrorString
         {
-            get => this.errorString;
-            set => this.RaiseAndSetIfChanged(ref this.errorString, value);
+            get => this._errorString;
+            set => this.RaiseAndSetIfChanged(ref this._errorString, value);
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         public void Dispose()
         {
-            this._cancelToken?.Dispose();
+            this._canceller?.Dispose();
             this._inProgress.Dispose();
             this._isErrored.Dispose();
         }
@@ -341,7 +341,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                 var isFirstPackage = true;
                 var devicesUpdated = true;
 
-                foreach (var p in firmwareDetails.Packages.OrderBy(p => p.UpdateOrder).ToList())
+                foreach (var package in firmwareDetails.Packages.OrderBy(p => p.UpdateOrder).ToList())
                 {
                     var baseProgress = progress;
                     var currentFileProgress = 0;
@@ -368,7 +368,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                         if (currentFileProgress != fileProgress)
                         {
                             currentFileProgress = fileProgress;
-                            ReportProgress(string.Empty, "Sending " + (p.Name ?? "Application"), currentFileProgress);
+                            ReportProgress(string.Empty, "Sending " + (package.Name ?? "Application"), currentFileProgress);
                         }
                     }
 
@@ -377,14 +377,14 @@ namespace PelneTor.Discover.ViewModels.Operations
                         this.DeviceObject.FileProgress += OnFileProgress;
                         try
                         {
-                            await this.DeviceObject.UpdateFirmwareFileAsync(p.FilePath, this.CancelToken);
+                            await this.DeviceObject.UpdateFirmwareFileAsync(package.FilePath, this.Canceller);
                         }
                         catch (Exception ex)
                         {
                             var demystified = ex.Demystify();
                             Logger.Exception(demystified);
-                            this.SetDeviceError("Error sending " + p.Name);
-                            throw new Exception("Error sending " + p.Name, demystified);
+                            this.SetDeviceError("Error sending " + package.Name);
+                            throw new Exception("Error sending " + package.Name, demystified);
                         }
                         finally
                         {
@@ -408,9 +408,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                         ipxDevice.FirmwareUploadFile = null;
                     }
 
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         return false;
                     }
 
@@ -424,17 +424,17 @@ namespace PelneTor.Discover.ViewModels.Operations
                     await SendPackageAsync();
                     ReportProgress($"File sent to {this.DisplayString}", "Waiting for reboot", 75);
 
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         return false;
                     }
 
                     var rebooted = await this.WaitUntilOnline(IPStatus.TimedOut, TimeSpan.FromMinutes(10));
 
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         return false;
                     }
 
@@ -493,9 +493,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             0);
                         var originalUploadFile = ipxDevice.FirmwareUploadFile;
 
-                        if (await this.CancelToken.WaitAsync(10))
+                        if (await this.Canceller.WaitAsync(10))
                         {
-                            this.CancelToken.Release();
+                            this.Canceller.Release();
                             return false;
                         }
 
@@ -503,9 +503,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                         await SendPackageAsync();
                         ReportProgress($"File sent to {this.DisplayString}", "Waiting for reboot", 50);
 
-                        if (await this.CancelToken.WaitAsync(10))
+                        if (await this.Canceller.WaitAsync(10))
                         {
-                            this.CancelToken.Release();
+                            this.Canceller.Release();
                             return false;
                         }
 
@@ -518,9 +518,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             break;
                         }
 
-                        if (await this.CancelToken.WaitAsync(10))
+                        if (await this.Canceller.WaitAsync(10))
                         {
-                            this.CancelToken.Release();
+                            this.Canceller.Release();
                             return false;
                         }
 
@@ -531,9 +531,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             break;
                         }
 
-                        if (await this.CancelToken.WaitAsync(10))
+                        if (await this.Canceller.WaitAsync(10))
                         {
-                            this.CancelToken.Release();
+                            this.Canceller.Release();
                             return false;
                         }
 
@@ -559,9 +559,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                         continue;
                     }
 
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         this.SendDeviceFailure("Update canceled", "Update canceled");
                         return false;
                     }
@@ -575,10 +575,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                     }
 
                     ReportProgress($"{this.DisplayString} rebooted", "Getting version", 85);
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
                         this.SendDeviceFailure("Update canceled", "Update canceled");
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         return false;
                     }
 
@@ -684,10 +684,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                     return true;
                 }
 
-                if (await this.CancelToken.WaitAsync(10))
+                if (await this.Canceller.WaitAsync(10))
                 {
                     this.SendDeviceFailure("Update canceled", "Update canceled");
-                    this.CancelToken.Release();
+                    this.Canceller.Release();
                     return false;
                 }
 
@@ -707,10 +707,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                         return false;
                     }
 
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
                         this.SendDeviceFailure("Update canceled", "Update canceled");
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         return false;
                     }
 
@@ -719,10 +719,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                         throw new Exception("Device failed forced reboot");
                     }
 
-                    if (await this.CancelToken.WaitAsync(10))
+                    if (await this.Canceller.WaitAsync(10))
                     {
                         this.SendDeviceFailure("Update canceled", "Update canceled");
-                        this.CancelToken.Release();
+                        this.Canceller.Release();
                         return false;
                     }
 
@@ -778,9 +778,9 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private async Task<bool> WaitForCommunications(TimeSpan timeout)
         {
-            if (await this.CancelToken.WaitAsync(10).ConfigureAwait(false))
+            if (await this.Canceller.WaitAsync(10).ConfigureAwait(false))
             {
-                this.CancelToken.Release();
+                this.Canceller.Release();
                 return false;
             }
 
@@ -849,9 +849,9 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private async Task<bool> WaitUntilOnline(IPStatus status, TimeSpan waitTime)
         {
-            if (await this.CancelToken.WaitAsync(10).ConfigureAwait(false))
+            if (await this.Canceller.WaitAsync(10).ConfigureAwait(false))
             {
-                this.CancelToken.Release();
+                this.Canceller.Release();
                 return false;
             }
 

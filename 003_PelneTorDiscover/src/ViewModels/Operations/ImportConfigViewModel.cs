@@ -47,16 +47,16 @@ namespace PelneTor.Discover.ViewModels.Operations
                 }
             ).ToProperty(this, t => t.PercentageUpdated);
 
-            IObservable<IChangeSet<ConfigCategoryViewModel>> docChangeset = ConfigCategories
+            IObservable<IChangeSet<ConfigCategoryViewModel>> categoryChanges = ConfigCategories
                 .ToObservableChangeSet();
 
-            _selectionCount = docChangeset
+            _selectionCount = categoryChanges
                 .AutoRefresh(x => x.SelectionCount)
                 .ToCollection()
                 .Select(entries => entries.Sum(e => e.SelectionCount))
                 .ToProperty(this, x => x.SelectionCount);
 
-            _hasConfigEntries = docChangeset
+            _hasConfigEntries = categoryChanges
                 .ToCollection()
                 .Select(entries => entries == null ? false : entries.Any())
                 .ToProperty(this, x => x.HasConfigEntries);

@@ -19,9 +19,9 @@ namespace PelneTor.Discover.ViewModels.Operations {
       var channels = new List<AudioChannelViewModel>();
       if (devices is not null) {
         foreach (var device in devices) {
-          if (device.RealDevice is IHasAudioOutputs<IAudioOutputChannel> d) {
+          if (device.RealDevice is IHasAudioOutputs<IAudioOutputChannel> outputDevice) {
             channels.AddRange(
-              d.Channels
+              outputDevice.Channels
               .Select(channel =>
                 new AudioChannelViewModel(device, channel)));
           }

@@ -90,12 +90,12 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                         this.WhenValueChanged(vm => vm.IsEnabled)
                             .Skip(1)
-                            .Subscribe(async m =>
+                            .Subscribe(async enabled =>
                                 {
                                     try
                                     {
-                                        if (disableProperty?.SetCommand != null && m != null)
-                                            await disableProperty.SetCommand.Execute(!m.Value);
+                                        if (disableProperty?.SetCommand != null && enabled != null)
+                                            await disableProperty.SetCommand.Execute(!enabled.Value);
                                     }
                                     catch
                                     {

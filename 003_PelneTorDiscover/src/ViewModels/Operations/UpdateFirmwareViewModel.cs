@@ -107,7 +107,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                     foreach (var device in devicesToUpdate)
                     {
-                        device.CancelToken = _updateFirmwareCanceller;
+                        device.Canceller = _updateFirmwareCanceller;
                         device.SetDeviceProgress("Waiting");
                     }
 
@@ -119,7 +119,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                     await Task.WhenAll(devicesToUpdate.Select(device => Task.Run(async () =>
                     {
                         device.FirmwareDetails = FirmwareDetails;
-                        device.CancelToken = _updateFirmwareCanceller;
+                        device.Canceller = _updateFirmwareCanceller;
                         try
                         {
                             await batchEnforcer.WaitAsync().ConfigureAwait(false);
@@ -283,9 +283,9 @@ namespace PelneTor.Discover.ViewModels.Operations
             {
                 SaveFileDialog saveFileDialog = new SaveFileDialog();
                 saveFileDialog.Filter = "JSON Files|*.json";
-                var openResult = saveFileDialog.ShowDialog();
+                var saveResult = saveFileDialog.ShowDialog();
 
-                if (openResult == true)
+                if (saveResult == true)
                 {
                     try
                     {
