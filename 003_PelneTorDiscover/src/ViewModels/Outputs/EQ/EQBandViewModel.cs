@@ -348,9 +348,9 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             RenderRequested?.Invoke(this, false);
         }
 
-        private void ApplyTypeDefaults(FilterTypes t)
+        private void ApplyTypeDefaults(FilterTypes type)
         {
-            switch (t)
+            switch (type)
             {
                 case FilterTypes.ParametricEQ:
                     CenterFrequency ??= 1000;
@@ -413,21 +413,21 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                     return;
             }
         }
-        private void ValidateFilterType(string s)
+        private void ValidateFilterType(string typeName)
         {
-            if (!AvailableTypes.Contains(s))
+            if (!AvailableTypes.Contains(typeName))
                 FilterTypesString = AvailableTypes.FirstOrDefault();
         }
 
-        private void ValidateFilterClass(string s)
+        private void ValidateFilterClass(string className)
         {
-            if (!AvailableClasses.Contains(s))
+            if (!AvailableClasses.Contains(className))
                 FilterClassString = AvailableClasses.FirstOrDefault();
         }
 
-        private void ValidateSlope(int? s)
+        private void ValidateSlope(int? slope)
         {
-            if (s.HasValue && !AvailableSlopes.Contains(s.Value))
+            if (slope.HasValue && !AvailableSlopes.Contains(slope.Value))
                 RawSlope = AvailableSlopes.FirstOrDefault();
         }
 
@@ -435,13 +435,13 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
         private const int MaxFreqHz = 20000;
         private const double MinShelfSlope = 0d;
         private const double MaxShelfSlope = 2d;
-        private void ClampCenterFrequency(int? f)
+        private void ClampCenterFrequency(int? frequency)
         {
-            if (f.HasValue)
+            if (frequency.HasValue)
             {
-                if (f.Value > MaxFreqHz)
+                if (frequency.Value > MaxFreqHz)
                     CenterFrequency = MaxFreqHz;
-                else if (f.Value < MinFreqHz)
+                else if (frequency.Value < MinFreqHz)
                     CenterFrequency = MinFreqHz;
             }
         }

@@ -435,8 +435,8 @@ public class EQViewModel : ReactiveObject
         return result;
     }
 
-    protected virtual void OnBandSelected(EQBandViewModel e)
+    protected virtual void OnBandSelected(EQBandViewModel band)
     {
-        BandSelected?.Invoke(this, e);
+        BandSelected?.Invoke(this, band);
     }
 }

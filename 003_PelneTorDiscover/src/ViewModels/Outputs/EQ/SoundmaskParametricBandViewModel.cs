@@ -266,26 +266,26 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
             });
 
             var gainChanged = this.WhenAnyValue(vm => vm.Gain);
-            gainChanged.Subscribe(d =>
+            gainChanged.Subscribe(gain =>
             {
                 // Limit our power
-                if (d < MinimumGain)
+                if (gain < MinimumGain)
                 { Gain = MinimumGain; return; }
-                else if ( d > MaximumGain)
+                else if ( gain > MaximumGain)
                 { Gain = MaximumGain; return; }
 
                 Gain = Increment == GainIncrement.OneDb
-                    ? Math.Round(d ?? 0)
-                    : Math.Round(2 * (d ?? 0)) / 2.0;
+                    ? Math.Round(gain ?? 0)
+                    : Math.Round(2 * (gain ?? 0)) / 2.0;
 
             });
 
             // Throttled send
-            gainChanged.Skip(1).Throttle(TimeSpan.FromSeconds(0.25)).Subscribe(async d =>
+            gainChanged.Skip(1).Throttle(TimeSpan.FromSeconds(0.25)).Subscribe(async gain =>
             {
-                if (LiveCommunication && d != null)
+                if (LiveCommunication && gain != null)
                 {
-                    try { await band.SetGainAsync(d.Value); }
+                    try { await band.SetGainAsync(gain.Value); }
                     catch { Messages.SendError("Error sending masking gain.", null); }
                 }
             });

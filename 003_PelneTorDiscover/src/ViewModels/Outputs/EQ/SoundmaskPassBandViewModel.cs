@@ -249,13 +249,13 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                 {
                 });
 
-            this.WhenAnyValue(vm => vm.Bypass).Skip(1).Subscribe(async c =>
+            this.WhenAnyValue(vm => vm.Bypass).Skip(1).Subscribe(async isBypassed =>
             {
                 try
                 {
                     if (LiveCommunication)
                     {
-                        await band.SetIsBypassedAsync(c);
+                        await band.SetIsBypassedAsync(isBypassed);
                     }
                 }
                 catch

@@ -25,7 +25,7 @@ namespace PelneTor.Discover.Views.Outputs.EQ
                     .DisposeWith(disposed);
                 this.OneWayBind(ViewModel, vm => vm.MultiViewModel.ApplyCommand, v => v.MultiView.ApplyCommand)
                     .DisposeWith(disposed);
-                this.OneWayBind(ViewModel, vm => vm.IdColor, v => v.IdCircle.Fill, c => (Brush)new SolidColorBrush(c))
+                this.OneWayBind(ViewModel, vm => vm.IdColor, v => v.IdCircle.Fill, c => new SolidColorBrush(c))
                     .DisposeWith(disposed);
                 this.OneWayBind(ViewModel, vm => vm.DisplayString, v => v.TitleLabel.Text)
                     .DisposeWith(disposed);
