@@ -124,7 +124,7 @@ namespace PelneTor.Discover.ViewModels
 
         public ReactiveCommand<Unit, Unit> ClearCommand { get; }
 
-        private void StatusCollectionViewFilter(object s, FilterEventArgs e)
+        private void StatusCollectionViewFilter(object sender, FilterEventArgs e)
         {
             if (string.IsNullOrWhiteSpace(FilterString))
                 e.Accepted = true;

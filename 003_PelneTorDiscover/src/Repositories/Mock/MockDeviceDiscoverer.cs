@@ -61,7 +61,7 @@ namespace PelneTor.Discover.Repositories.Mock
 
         public void StartPolling(Guid adapter, int intervalMs, bool doWcfPollRoutine = false)
         {
-            Scheduler.ScheduleAsync(RxApp.TaskpoolScheduler, async (_, c) =>
+            Scheduler.ScheduleAsync(RxApp.TaskpoolScheduler, async (_, cancellationToken) =>
             {
                 _polling = true;
                 while (_polling)
@@ -81,9 +81,9 @@ namespace PelneTor.Discover.Repositories.Mock
                         
                         OnDevicesChanged(new DeviceFoundEventArgs(DiscoveryAction.Discovered, ipx));
 
-                        await Task.Delay(_random.Next(1, 250), c).ConfigureAwait(false);
+                        await Task.Delay(_random.Next(1, 250), cancellationToken).ConfigureAwait(false);
                     }
-                    await Task.Delay(TimeSpan.FromSeconds(30), c);
+                    await Task.Delay(TimeSpan.FromSeconds(30), cancellationToken);
                     _polling = false;
                 }
             });

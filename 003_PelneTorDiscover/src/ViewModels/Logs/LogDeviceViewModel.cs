@@ -92,8 +92,7 @@ namespace PelneTor.Discover.ViewModels.Logs
                     LogEntries.Clear();
                     if (logs != null)
                     {
-                        var entries = logs.Select(SysLogLogFactory.FromModel);
-                        LogEntries = entries.ToList();
+                        LogEntries = logs.Select(SysLogLogFactory.FromModel).ToList();
                     }
                     else
                         LogEntries = new List<LogEntryViewModel>();

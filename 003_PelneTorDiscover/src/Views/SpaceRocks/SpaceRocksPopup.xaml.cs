@@ -37,9 +37,9 @@ namespace PelneTor.Discover.Views.SpaceRocks
                 // Ensure waiting for the logout to finish asynchronously before exiting
                 ViewModel.LogoutCommand.IsExecuting
                     .Skip(1) // The first notification will be for the current false state
-                    .Subscribe(e =>
+                    .Subscribe(isExecuting =>
                     {
-                        if (!e)
+                        if (!isExecuting)
                         {
                             _allowClose = true;
                             // ReSharper disable once AsyncConverter.AsyncAwaitMayBeElidedHighlighting
