@@ -40,7 +40,7 @@ namespace PelneTor.Discover.Repositories
             catch {}
             try
             {
-                ServiceController controller = new ServiceController("Dante Service");
+                ServiceController controller = new ServiceController(DanteServiceHelper.ServiceName);
                 controller.Stop();
             }
             catch { }

@@ -107,7 +107,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
                         p.FilterTypesString = FilterTypes.HighAndLowPass.ToString();
                     }
                     foreach (var h in HighPassBands) h.CenterFrequency = 0;
-                    foreach (var l in LowPassBands) l.CenterFrequency = 20000;
+                    foreach (var l in LowPassBands) l.CenterFrequency = SoundmaskPassBandViewModel.MaxFreqHz;
                 });
 
             CopyCommand = ReactiveCommand.Create(
