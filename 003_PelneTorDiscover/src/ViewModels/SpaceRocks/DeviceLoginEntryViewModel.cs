@@ -37,13 +37,12 @@ public class DeviceLoginEntryViewModel : ReactiveObject
         _statusBrushHelper = statusObservable
             .Select(s =>
             {
-                Brush r = s switch
+                return s switch
                 {
                     StatusCodes.Waiting => Evvofen.GUI.Brushes.PrimaryBlackBrush,
                     StatusCodes.IncorrectCredentials => new SolidColorBrush(Colors.Red),
                     _ => new SolidColorBrush(Colors.Green)
                 };
-                return r;
             })
             .ToProperty(this, x => x.StatusBrush);
         
