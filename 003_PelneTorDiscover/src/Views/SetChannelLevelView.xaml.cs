@@ -36,7 +36,7 @@ namespace PelneTor.Discover.Views {
 				this.OneWayBind(ViewModel, vm => vm.Mute, v => v.ChkMute.Visibility, (m) => !m.HasValue ? Visibility.Collapsed : Visibility.Visible).DisposeWith(disposed);
 
 				this.Bind(ViewModel, vm => vm.IsEnabled, v => v.ChkEnabled.IsChecked).DisposeWith(disposed);
-				this.OneWayBind(ViewModel, vm => vm.IsEnabled, v => v.grdLevel.IsEnabled).DisposeWith(disposed);
+				this.OneWayBind(ViewModel, vm => vm.IsEnabled, v => v.GrdLevel.IsEnabled).DisposeWith(disposed);
 				this.OneWayBind(ViewModel, vm => vm.IsEnabled, v => v.ChkEnabled.Visibility, (e) => !e.HasValue ? Visibility.Collapsed : Visibility.Visible).DisposeWith(disposed);
 			});
 		}

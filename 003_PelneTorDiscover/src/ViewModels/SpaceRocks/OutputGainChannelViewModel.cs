@@ -254,7 +254,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                                 // On updates, commit the value back to the channel
                                 this.WhenAnyValue(c => c.IsInverted)
                                     .Skip(1)
-                                    .Subscribe(async i =>
+                                    .Subscribe(async inverted =>
                                     {
                                         // Occurs if device is doing multi-device operation
                                         if (!LiveCommunication)
@@ -263,7 +263,7 @@ namespace PelneTor.Discover.ViewModels.SpaceRocks
                                         try
                                         {
                                             if (InvertibleChannel != null)
-                                                await InvertibleChannel.SetIsInvertedAsync(i);
+                                                await InvertibleChannel.SetIsInvertedAsync(inverted);
                                         }
                                         catch
                                         {

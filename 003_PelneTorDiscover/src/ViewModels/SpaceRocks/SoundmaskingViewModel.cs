@@ -283,7 +283,7 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
 
                 this.WhenAnyValue(x => x.EnableSoundmasking)
                     .Skip(1)
-                    .Subscribe(async e =>
+                    .Subscribe(async enabled =>
                     {
                         if (!LiveCommunication)
                         {
@@ -292,7 +292,7 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
 
                         try
                         {
-                            await channel.SetSoundmaskingEnabledAsync(e).ConfigureAwait(false);
+                            await channel.SetSoundmaskingEnabledAsync(enabled).ConfigureAwait(false);
                         }
                         catch
                         {
@@ -347,19 +347,19 @@ public class SoundmaskingViewModel : ReactiveObject, IRoutableViewModel, IActiva
 
     public IScreen HostScreen { get; }
 
-    private void GainSelected(double g)
+    private void GainSelected(double gain)
     {
-        if (g < SoundmaskGainMinimum)
+        if (gain < SoundmaskGainMinimum)
         {
             SoundmaskGain = SoundmaskGainMinimum;
         }
-        else if (g > SoundmaskGainMaximum)
+        else if (gain > SoundmaskGainMaximum)
         {
             SoundmaskGain = SoundmaskGainMaximum;
         }
         else
         {
-            SoundmaskGain = Increment == GainIncrement.OneDb ? Math.Round(g) : (Math.Round(g * 2)) / 2;
+            SoundmaskGain = Increment == GainIncrement.OneDb ? Math.Round(gain) : (Math.Round(gain * 2)) / 2;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace PelneTor.Discover.ViewModels.Outputs.EQ
     public class EQSelectionViewModel : OutputSelectionViewModel
     {
         public EQSelectionViewModel(IEnumerable<IDevice> devices, IList<DeviceViewModel> operableDevices)
-            : base(devices, (IOutputChannel d) => d is IEQChannel) { OperableDevices = operableDevices; }
+            : base(devices, (IOutputChannel channel) => channel is IEQChannel) { OperableDevices = operableDevices; }
 
         private IList<DeviceViewModel> OperableDevices { get; }
 

@@ -11,7 +11,7 @@ using Splat;
 
 namespace PelneTor.Discover.ViewModels.Outputs.EQ {
 	public class SoundmaskSelectionViewModel : OutputSelectionViewModel {
-		public SoundmaskSelectionViewModel(IEnumerable<Evvofen.ObvoRa.Devices.IDevice> devices, IList<DeviceViewModel> operableDevices) : base(devices, d => d is ISoundmaskingChannel) {
+		public SoundmaskSelectionViewModel(IEnumerable<Evvofen.ObvoRa.Devices.IDevice> devices, IList<DeviceViewModel> operableDevices) : base(devices, channel => channel is ISoundmaskingChannel) {
 			OperableDevices = operableDevices ?? Locator.Current.GetService<IList<DeviceViewModel>>() ?? throw new InvalidOperationException("No devices provided");
 		}
 
