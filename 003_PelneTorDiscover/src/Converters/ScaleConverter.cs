@@ -9,8 +9,8 @@ namespace PelneTor.Discover.Converters
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var doubleval = (double?)value;
-            return doubleval * ScaleFactor;
+            var doubleValue = (double?)value;
+            return doubleValue * ScaleFactor;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

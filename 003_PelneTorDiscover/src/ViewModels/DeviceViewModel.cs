@@ -257,10 +257,10 @@ namespace PelneTor.Discover.ViewModels
                 Value = DeviceViewModel.ScrubMac(this.RealDevice.Mac)
             };
             this.WhenAnyValue(x => x.RealDevice).Subscribe(x => {
-                var newip = x?.IP == null ? null : new ComparableIp(x.IP.GetAddressBytes());
+                var newIp = x?.IP == null ? null : new ComparableIp(x.IP.GetAddressBytes());
                 this.Mac.Value = DeviceViewModel.ScrubMac(x?.Mac);
                 
-                this.IP = newip;
+                this.IP = newIp;
                 this.Description.Value = x?.Name ?? x?.Description;
 
                 if (Location.Value == null)
