@@ -34,7 +34,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private readonly ObservableAsPropertyHelper<bool> _isErrored;
 
-        private SemaphoreSlim _canceller;
+        private SemaphoreSlim _cancelToken;
 
         private string _username;
 
@@ -101,16 +101,16 @@ namespace PelneTor.Discover.ViewModels.Operations
         }
 
         /// <summary>
-        /// Gets or sets the canceller, released to cancel the update.
+        /// Gets or sets the cancel token.
         /// </summary>
-        public SemaphoreSlim Canceller
+        public SemaphoreSlim CancelToken
         {
             get
             {
-                return this._canceller ?? (this._canceller = new SemaphoreSlim(0));
+                return this._cancelToken ?? (this._cancelToken = new SemaphoreSlim(0));
             }
 
-            set => this._canceller = value;
+            set => this._cancelToken = value;
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         public void Dispose()
         {
-            this._canceller?.Dispose();
+            this._cancelToken?.Dispose();
             this._inProgress.Dispose();
             this._isErrored.Dispose();
         }
@@ -377,7 +377,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                         this.DeviceObject.FileProgress += OnFileProgress;
                         try
                         {
-                            await this.DeviceObject.UpdateFirmwareFileAsync(package.FilePath, this.Canceller);
+                            await this.DeviceObject.UpdateFirmwareFileAsync(package.FilePath, this.CancelToken);
                         }
                         catch (Exception ex)
                         {
@@ -408,9 +408,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                         ipxDevice.FirmwareUploadFile = null;
                     }
 
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         return false;
                     }
 
@@ -424,17 +424,17 @@ namespace PelneTor.Discover.ViewModels.Operations
                     await SendPackageAsync();
                     ReportProgress($"File sent to {this.DisplayString}", "Waiting for reboot", 75);
 
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         return false;
                     }
 
                     var rebooted = await this.WaitUntilOnline(IPStatus.TimedOut, TimeSpan.FromMinutes(10));
 
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         return false;
                     }
 
@@ -493,9 +493,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             0);
                         var originalUploadFile = ipxDevice.FirmwareUploadFile;
 
-                        if (await this.Canceller.WaitAsync(10))
+                        if (await this.CancelToken.WaitAsync(10))
                         {
-                            this.Canceller.Release();
+                            this.CancelToken.Release();
                             return false;
                         }
 
@@ -503,9 +503,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                         await SendPackageAsync();
                         ReportProgress($"File sent to {this.DisplayString}", "Waiting for reboot", 50);
 
-                        if (await this.Canceller.WaitAsync(10))
+                        if (await this.CancelToken.WaitAsync(10))
                         {
-                            this.Canceller.Release();
+                            this.CancelToken.Release();
                             return false;
                         }
 
@@ -518,9 +518,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             break;
                         }
 
-                        if (await this.Canceller.WaitAsync(10))
+                        if (await this.CancelToken.WaitAsync(10))
                         {
-                            this.Canceller.Release();
+                            this.CancelToken.Release();
                             return false;
                         }
 
@@ -531,9 +531,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                             break;
                         }
 
-                        if (await this.Canceller.WaitAsync(10))
+                        if (await this.CancelToken.WaitAsync(10))
                         {
-                            this.Canceller.Release();
+                            this.CancelToken.Release();
                             return false;
                         }
 
@@ -559,9 +559,9 @@ namespace PelneTor.Discover.ViewModels.Operations
                         continue;
                     }
 
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         this.SendDeviceFailure("Update canceled", "Update canceled");
                         return false;
                     }
@@ -575,10 +575,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                     }
 
                     ReportProgress($"{this.DisplayString} rebooted", "Getting version", 85);
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
                         this.SendDeviceFailure("Update canceled", "Update canceled");
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         return false;
                     }
 
@@ -684,10 +684,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                     return true;
                 }
 
-                if (await this.Canceller.WaitAsync(10))
+                if (await this.CancelToken.WaitAsync(10))
                 {
                     this.SendDeviceFailure("Update canceled", "Update canceled");
-                    this.Canceller.Release();
+                    this.CancelToken.Release();
                     return false;
                 }
 
@@ -707,10 +707,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                         return false;
                     }
 
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
                         this.SendDeviceFailure("Update canceled", "Update canceled");
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         return false;
                     }
 
@@ -719,10 +719,10 @@ namespace PelneTor.Discover.ViewModels.Operations
                         throw new Exception("Device failed forced reboot");
                     }
 
-                    if (await this.Canceller.WaitAsync(10))
+                    if (await this.CancelToken.WaitAsync(10))
                     {
                         this.SendDeviceFailure("Update canceled", "Update canceled");
-                        this.Canceller.Release();
+                        this.CancelToken.Release();
                         return false;
                     }
 
@@ -778,9 +778,9 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private async Task<bool> WaitForCommunications(TimeSpan timeout)
         {
-            if (await this.Canceller.WaitAsync(10).ConfigureAwait(false))
+            if (await this.CancelToken.WaitAsync(10).ConfigureAwait(false))
             {
-                this.Canceller.Release();
+                this.CancelToken.Release();
                 return false;
             }
 
@@ -849,9 +849,9 @@ namespace PelneTor.Discover.ViewModels.Operations
 
         private async Task<bool> WaitUntilOnline(IPStatus status, TimeSpan waitTime)
         {
-            if (await this.Canceller.WaitAsync(10).ConfigureAwait(false))
+            if (await this.CancelToken.WaitAsync(10).ConfigureAwait(false))
             {
-                this.Canceller.Release();
+                this.CancelToken.Release();
                 return false;
             }
 

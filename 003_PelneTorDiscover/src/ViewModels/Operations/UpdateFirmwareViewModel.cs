@@ -107,7 +107,7 @@ namespace PelneTor.Discover.ViewModels.Operations
 
                     foreach (var device in devicesToUpdate)
                     {
-                        device.Canceller = _updateFirmwareCanceller;
+                        device.CancelToken = _updateFirmwareCanceller;
                         device.SetDeviceProgress("Waiting");
                     }
 
@@ -119,7 +119,7 @@ namespace PelneTor.Discover.ViewModels.Operations
                     await Task.WhenAll(devicesToUpdate.Select(device => Task.Run(async () =>
                     {
                         device.FirmwareDetails = FirmwareDetails;
-                        device.Canceller = _updateFirmwareCanceller;
+                        device.CancelToken = _updateFirmwareCanceller;
                         try
                         {
                             await batchEnforcer.WaitAsync().ConfigureAwait(false);
